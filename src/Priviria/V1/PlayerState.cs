@@ -5,7 +5,7 @@ namespace Priviria.V1 {
 
   /// <summary>
   /// Holds one player's whole state as a single message. Scalar fields left at zero, false or ""
-  /// (DroneMode at DRONE_MODE_HOLD) are never written and cannot be told apart from absent ones.
+  /// (DroneMode at DRONE_MODE_UNSPECIFIED) are never written and cannot be told apart from absent ones.
   /// Repeated fields are never null. WaypointOverride, Onboarding and DroneBay stay null until set
   /// or read.
   /// </summary>
@@ -763,7 +763,7 @@ namespace Priviria.V1 {
     /// The field starts at HOLD, not at the enum's default(T). Tests, the hash, writing and merging
     /// all treat HOLD as the unset value.
     /// </summary>
-    private global::Priviria.V1.DroneMode droneMode_ = global::Priviria.V1.DroneMode.DRONE_MODE_HOLD;
+    private global::Priviria.V1.DroneMode droneMode_ = global::Priviria.V1.DroneMode.Unspecified;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
     public global::Priviria.V1.DroneMode DroneMode {
@@ -1221,9 +1221,9 @@ namespace Priviria.V1 {
       if (TalentRespecCost != 0L) hash ^= TalentRespecCost.GetHashCode();
       if (SellBonusActive != false) hash ^= SellBonusActive.GetHashCode();
       if (SellEstimate != 0L) hash ^= SellEstimate.GetHashCode();
-      // DRONE_MODE_HOLD is the field's initial value and the value treated as "not set". It is
+      // DRONE_MODE_UNSPECIFIED is the field's initial value and the value treated as "not set". It is
       // left out of the hash, the wire and merges exactly as 0 is for the number fields.
-      if (DroneMode != global::Priviria.V1.DroneMode.DRONE_MODE_HOLD) hash ^= DroneMode.GetHashCode();
+      if (DroneMode != global::Priviria.V1.DroneMode.Unspecified) hash ^= DroneMode.GetHashCode();
       if (DroneTargetEntityId != 0UL) hash ^= DroneTargetEntityId.GetHashCode();
       if (EnergyRegenDelayRemaining != 0D) hash ^= pbc::ProtobufEqualityComparers.BitwiseDoubleEqualityComparer.GetHashCode(EnergyRegenDelayRemaining);
       if (BoostActive != false) hash ^= BoostActive.GetHashCode();
@@ -1456,7 +1456,7 @@ namespace Priviria.V1 {
       // A player in HOLD sends no tag 54 at all. Readers see HOLD only because it is also what
       // they start from. Changing the initial value in the field declaration alone would make old
       // bytes read as a different mode.
-      if (DroneMode != global::Priviria.V1.DroneMode.DRONE_MODE_HOLD) {
+      if (DroneMode != global::Priviria.V1.DroneMode.Unspecified) {
         output.WriteRawTag(176, 3);
         output.WriteEnum((int) DroneMode);
       }
@@ -1702,7 +1702,7 @@ namespace Priviria.V1 {
       if (SellEstimate != 0L) {
         size += 2 + pb::CodedOutputStream.ComputeInt64Size(SellEstimate);
       }
-      if (DroneMode != global::Priviria.V1.DroneMode.DRONE_MODE_HOLD) {
+      if (DroneMode != global::Priviria.V1.DroneMode.Unspecified) {
         size += 2 + pb::CodedOutputStream.ComputeEnumSize((int) DroneMode);
       }
       if (DroneTargetEntityId != 0UL) {
@@ -1927,7 +1927,7 @@ namespace Priviria.V1 {
       }
       // Merging a source in HOLD keeps the target's current mode. Returning to HOLD has to be
       // assigned directly.
-      if (other.DroneMode != global::Priviria.V1.DroneMode.DRONE_MODE_HOLD) {
+      if (other.DroneMode != global::Priviria.V1.DroneMode.Unspecified) {
         DroneMode = other.DroneMode;
       }
       // A zero target id in the source is skipped, so merge alone cannot clear the drone's target.

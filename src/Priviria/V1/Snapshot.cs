@@ -362,7 +362,7 @@ namespace Priviria.V1 {
 
     /// <summary>Field number for the "relation" field.</summary>
     public const int RelationFieldNumber = 13;
-    private global::Priviria.V1.PlayerRelation relation_ = global::Priviria.V1.PlayerRelation.PlayerRelationUnspecified;
+    private global::Priviria.V1.PlayerRelation relation_ = global::Priviria.V1.PlayerRelation.Unspecified;
     /// <summary>
     /// Player relation
     /// </summary>
@@ -375,7 +375,7 @@ namespace Priviria.V1 {
 
     /// <summary>Field number for the "clan_role" field.</summary>
     public const int ClanRoleFieldNumber = 14;
-    private global::Priviria.V1.ClanRole clanRole_ = global::Priviria.V1.ClanRole.ClanRoleUnspecified;
+    private global::Priviria.V1.ClanRole clanRole_ = global::Priviria.V1.ClanRole.Unspecified;
     /// <summary>
     /// Clan role
     /// </summary>
@@ -450,8 +450,8 @@ namespace Priviria.V1 {
       if (ClanCrestShape.Length != 0) hash ^= ClanCrestShape.GetHashCode();
       if (ClanCrestColor.Length != 0) hash ^= ClanCrestColor.GetHashCode();
       if (StaffBadge.Length != 0) hash ^= StaffBadge.GetHashCode();
-      if (Relation != global::Priviria.V1.PlayerRelation.PlayerRelationUnspecified) hash ^= Relation.GetHashCode();
-      if (ClanRole != global::Priviria.V1.ClanRole.ClanRoleUnspecified) hash ^= ClanRole.GetHashCode();
+      if (Relation != global::Priviria.V1.PlayerRelation.Unspecified) hash ^= Relation.GetHashCode();
+      if (ClanRole != global::Priviria.V1.ClanRole.Unspecified) hash ^= ClanRole.GetHashCode();
       hash ^= badges_.GetHashCode();
       if (_unknownFields != null) {
         hash ^= _unknownFields.GetHashCode();
@@ -519,11 +519,11 @@ namespace Priviria.V1 {
         output.WriteRawTag(98);
         output.WriteString(StaffBadge);
       }
-      if (Relation != global::Priviria.V1.PlayerRelation.PlayerRelationUnspecified) {
+      if (Relation != global::Priviria.V1.PlayerRelation.Unspecified) {
         output.WriteRawTag(104);
         output.WriteEnum((int) Relation);
       }
-      if (ClanRole != global::Priviria.V1.ClanRole.ClanRoleUnspecified) {
+      if (ClanRole != global::Priviria.V1.ClanRole.Unspecified) {
         output.WriteRawTag(112);
         output.WriteEnum((int) ClanRole);
       }
@@ -582,10 +582,10 @@ namespace Priviria.V1 {
       if (StaffBadge.Length != 0) {
         size += 1 + pb::CodedOutputStream.ComputeStringSize(StaffBadge);
       }
-      if (Relation != global::Priviria.V1.PlayerRelation.PlayerRelationUnspecified) {
+      if (Relation != global::Priviria.V1.PlayerRelation.Unspecified) {
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) Relation);
       }
-      if (ClanRole != global::Priviria.V1.ClanRole.ClanRoleUnspecified) {
+      if (ClanRole != global::Priviria.V1.ClanRole.Unspecified) {
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ClanRole);
       }
       size += badges_.CalculateSize(_repeated_badges_codec);
@@ -639,10 +639,10 @@ namespace Priviria.V1 {
       if (other.StaffBadge.Length != 0) {
         StaffBadge = other.StaffBadge;
       }
-      if (other.Relation != global::Priviria.V1.PlayerRelation.PlayerRelationUnspecified) {
+      if (other.Relation != global::Priviria.V1.PlayerRelation.Unspecified) {
         Relation = other.Relation;
       }
-      if (other.ClanRole != global::Priviria.V1.ClanRole.ClanRoleUnspecified) {
+      if (other.ClanRole != global::Priviria.V1.ClanRole.Unspecified) {
         ClanRole = other.ClanRole;
       }
       badges_.Add(other.badges_);
