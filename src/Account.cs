@@ -7,7 +7,6 @@ using UnityEngine.Analytics;
 using UnityEngine.Networking;
 using Unity.Services.Core;
 using UnityEngine.UnityConsent;
-using Selbevan.Shared;
 
 namespace Selbevan.Client
 {

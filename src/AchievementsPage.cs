@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Priviria.V1;
-using K = Selbevan.Client.Kit;
 
 namespace Selbevan.Client
 {

@@ -4,7 +4,6 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
-using Selbevan.Shared.KuiKit;
 
 namespace Selbevan.Client {
 

@@ -162,8 +162,8 @@ namespace Selbevan.Client
             // Again appears only when a recall was kept, so local and unsolicited entries never
             // offer it.
             if (entry.Recall != null) Quiet(K.Button(I18n.T("ui.admin.again"), () => Again?.Invoke(entry.Recall), K.Tone.Ghost, K.Size.S)).In(head);
-            entry.Copy = Quiet(K.Button(I18n.T("ui.admin.copy"), () => CopyOut(entry), K.Tone.Ghost, K.Size.S))
-                .Arm(() => TextOf(entry))
+            entry.Copy = Clip.Arm(Quiet(K.Button(I18n.T("ui.admin.copy"), () => CopyOut(entry), K.Tone.Ghost, K.Size.S)),
+                () => TextOf(entry))
                 .In(head);
 
             entry.Body = K.Box("adm-entry__body").In(entry.Box);
@@ -490,12 +490,12 @@ namespace Selbevan.Client
                 Plain(code, "adm-code__text").In(row);
                 // Declared first so the click handler can reach its own button.
                 Button copy = null;
-                copy = Quiet(K.Button(I18n.T("ui.admin.copy"), () =>
+                copy = Clip.Arm(Quiet(K.Button(I18n.T("ui.admin.copy"), () =>
                 {
                     Clip.Copy(code);
                     K.SetButtonText(copy, I18n.T("ui.admin.copied"));
                     copy.schedule.Execute(() => K.SetButtonText(copy, I18n.T("ui.admin.copy"))).StartingIn((long)(CopiedSeconds * 1000));
-                }, K.Tone.Secondary, K.Size.S)).Arm(() => code).In(row);
+                }, K.Tone.Secondary, K.Size.S)), () => code).In(row);
             }
         }
 

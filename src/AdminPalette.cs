@@ -92,7 +92,7 @@ namespace Selbevan.Client
                     button.Add(AdminText.Plain(def.Description, "adm-row__desc"));
                     // The role a command needs shows only to viewers from
                     // Gamemaster up, and only for commands above Moderator.
-                    if (viewer >= AdminRole.Gamemaster && viewer != AdminRole.Unknown
+                    if (viewer >= AdminRole.GameMaster && viewer != AdminRole.Unknown
                         && def.MinRole > AdminRole.Moderator && def.MinRole != AdminRole.Unknown)
                     {
                         button.Add(K.Badge(AdminBackend.RoleText(def.MinRoleToken), K.BadgeTone.Neutral).Cls("ml-8", "no-shrink"));

@@ -27,7 +27,7 @@ namespace Selbevan.Client
             // down, so the wait time and cooldown count move. It calls Tick before the stage
             // checks, so Tick runs every second while the page is visible.
             Root.schedule.Execute(() => { if (this.Visible && (store.Tick() || store.Stage == ArenaStage.Queued || store.CooldownSeconds > 0)) Refresh(); }).Every(1000);
-            Root.Mark();
+            PageTouch.Mark(Root);
         }
 
         bool Visible => App.Shell != null && App.Shell.IsOpen && App.Shell.CurrentId == Id;
@@ -77,7 +77,7 @@ namespace Selbevan.Client
             // While queued, the queue card replaces the cooldown notice.
             if (stage != ArenaStage.Queued && cooldown > 0) K.Notice(K.NoticeTone.Info, I18n.T("arenaReason.cooldown"), Ui.Time(cooldown)).Cls("mb-8").In(left);
 
-            K.Section(I18n.T("arena.title"), collapsible: true).In(left);
+            K.Section(I18n.T("arena.title")).In(left);
             // Joining is allowed only from Idle or Unspecified. In the Found, Starting, InMatch
             // and Result stages the join buttons stay disabled.
             bool canQueue = stage == ArenaStage.Idle || stage == ArenaStage.Unspecified;
@@ -105,7 +105,7 @@ namespace Selbevan.Client
                 if (mo.TeamSize > 1) K.Text(I18n.T("ui.arena.groupNote", ("size", mo.TeamSize)), "c-muted", "t-12", "wrap", "mt-8").In(card);
             }
 
-            K.Section(I18n.T("ui.arena.how"), collapsible: true).In(right);
+            K.Section(I18n.T("ui.arena.how")).In(right);
             var rules = K.Card("mb-8").In(right);
             foreach (var line in new[] { "ui.arena.how.ship", "ui.arena.how.nothingLost", "ui.arena.how.rating", "arena.repeatNote" })
                 K.Text("·  " + I18n.T(line), "c-2", "wrap", "mb-8").In(rules);

@@ -55,10 +55,10 @@ namespace Selbevan.Client
         /// </summary>
         public int Pages => Math.Max(1, (Total + PageSize - 1) / PageSize);
 
-        public void Query(AuctionScope scope, int page) { Query(scope, Sort, Kind, page); }
+        public void Query(AuctionScope scope, int page = 0) { Query(scope, Sort, Kind, page); }
 
         /// <summary>Run a query.</summary>
-        public void Query(AuctionScope scope, AuctionSort sort, AuctionItemKind kind, int page)
+        public void Query(AuctionScope scope, AuctionSort sort, AuctionItemKind kind, int page = 0)
         {
             Scope = scope;
             Sort = sort;
@@ -168,7 +168,7 @@ namespace Selbevan.Client
                         else if (r.Kind == AuctionActionKind.Cancel)
                             Say(I18n.T("ui.auction.done.cancel"), false);
                         // Every action changes the market: re-query at once while docked.
-                        if (r.Kind != AuctionActionKind.Unset && session.Player != null
+                        if (r.Kind != AuctionActionKind.Unspecified && session.Player != null
                             && session.Player.AtStation) Reload();
                         else Changed?.Invoke();
                         break;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Google.Protobuf;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Selbevan.V1;
+using Priviria.V1;
 using Object = UnityEngine.Object;
 
 namespace Selbevan.Client

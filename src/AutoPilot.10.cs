@@ -16,7 +16,7 @@ namespace Selbevan.Client
 
 
         // The player flies by hand, and does that per goal, as often as needful.
-        IEnumerator DeveloperPilot()
+        IEnumerator ChainPlay()
         {
             string playerName = session.Account != null ? session.Account.display_name : "";
             plainPilot = true;
@@ -92,7 +92,7 @@ namespace Selbevan.Client
                 // The note is cleared before each step so refusals are logged against the step
                 // they happened in.
                 stepNote = "";
-                yield return PlayStep(code, quest, StepDone, until);
+                yield return Quest(quest, code, StepDone, until);
 
                 string note = stepNote;
                 if (StepDone())

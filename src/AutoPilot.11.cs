@@ -9,9 +9,9 @@ namespace Selbevan.Client
     {
         // ---------------------------------------------------------- Clan
 
-        IEnumerator ClanRun()
+        IEnumerator ClanShots()
         {
-            // ClanRun drives the clan checks in a fixed order, and each later step depends on
+            // ClanShots drives the clan checks in a fixed order, and each later step depends on
             // state set up earlier. It founds or reuses a clan, seeds level and storage, docks,
             // does a storage round trip, then missions, an optional buddy, reward overflow and an
             // optional disband. The pilot name falls back to "Nova" when -pilot is absent.
@@ -111,8 +111,8 @@ namespace Selbevan.Client
                     long total = 0;
                     if (store.Storage != null)
                         foreach (var stack in store.Storage.Stacks)
-                            if (stack.ResourceId == item)
-                                total += stack.Count;
+                            if (stack.ItemId == item)
+                                total += stack.Quantity;
                     return total;
                 }
                 var before = Stored();

@@ -832,6 +832,80 @@ namespace Selbevan.Client
                 cis = 70;
                 return true;
             }
+
+            // The step to resume at, what the caller waits on now, and the values kept across
+            // steps.
+            public int cis;
+            public object cit;
+            public AutoPilot ciu;
+            private AutoPilot.lk civ;
+            private AutoPilot.lo ciw;
+            private string cix;
+            private int ciy, cjd;
+            private float ciz, cje;
+            private long cja, cjb;
+            private NavNode cjc;
+            private System.Action<ServerMessage> cjf;
+
+            object System.Collections.Generic.IEnumerator<object>.Current => cit;
+            object System.Collections.IEnumerator.Current => cit;
+            void System.Collections.IEnumerator.Reset() => throw new System.NotSupportedException();
+            void System.IDisposable.Dispose() { }
         }
+
+        /// <summary>The drone test (-dronewire): the steps of nm, W00 to W26.</summary>
+        System.Collections.IEnumerator DroneWireShots() => new nm { ciu = this };
+
+        /// <summary>The drone test's shared values and the conditions its steps wait on.</summary>
+        private sealed class lk
+        {
+            public AutoPilot bwj;
+            public int droneHits;
+            public DroneWire wire;
+            public string pick;
+            public int withoutAegis;
+            public double repairBefore;
+            public string answer;
+
+            // A drone's hit names the drone as its cause.
+            public void bwk(System.Collections.Generic.IList<CombatEvent> events) { foreach (CombatEvent e in events) if (e.Kind == CombatEventKind.Hit && e.CauseId.StartsWith("drone.")) droneHits++; }
+            public bool bwl() => DroneWire.Ready(bwj.session);
+            public bool bwm(ShipTypeInfo ship) => ship.Id == bwj.session.Player.ActiveShipId;
+            public bool bwn(string formation) => formation != bwj.session.Player.DroneFormationId;
+            public bool bwo() => bwj.session.Player.DroneFormationId == pick || wire.Refusal.Length > 0;
+            public bool bwp() => bwj.session.Player.DroneTypeOrders.Any(o => o.DroneId == "drone.gunship" && o.Mode == DroneMode.Guard) || wire.Refusal.Length > 0;
+            public int bwq() => bwj.session.HasSelf ? bwj.session.Self.MaxShield : 0;
+            public bool bwr() => bwq() > withoutAegis;
+            public bool bws() => bwj.session.Player.RepairPerSecond > repairBefore;
+            public System.Collections.IEnumerator bwt(string droneId) { yield return bwj.AskDrone(wire, droneId); answer = bwj.droneAnswer; }
+            public bool bwu() => bwj.LiveNpcs() > 0;
+            public bool bwv(EntityState e) => e.Kind == EntityKind.Npc && e.Hull > 0;
+            public bool bww() => Heard("cue.ability.drone_mark");
+            public bool bwx() { DroneBayEntryView g = wire.Bay.Entry("drone.gunship"); return g != null && g.Alive < g.Fitted; }
+            public bool bwy() => bwj.Docked();
+            public bool bwz() { DroneBayEntryView g = wire.Bay.Entry("drone.gunship"); return g != null && g.Alive == g.Fitted; }
+            public bool bxa() => wire.Bay.Entry("drone.prism") != null;
+            public bool bxb() => Heard("cue.ability.drone_switch");
+            bool Heard(string cue) => bwj.app.Audio != null && bwj.app.Audio.Counts.ContainsKey(cue);
+        }
+
+        /// <summary>The converter steps: the profile wanted and the answer heard to a switch.</summary>
+        private sealed class lo
+        {
+            public lk bxf;
+            public string other;
+            public string switched { get => bxf.bwj.switchedProfile; set => bxf.bwj.switchedProfile = value; }
+            public void bxg(ServerMessage m) => bxf.bwj.OnProfileSwitched(m);
+            public bool bxh() => ProfileActive(bxf.wire, other) || switched.Length > 0;
+            public bool bxi() => bxf.bwj.ProfileSwitchAnswered();
+        }
+
+        /// <summary>Where a mark attempt measures from: the spotter, else the own ship.</summary>
+        private struct ln
+        {
+            public Vector2 hawk;
+        }
+
+        private static float ahs(EntityState e, ref ln scope) => Vector2.Distance(new Vector2((float)e.X, (float)e.Y), scope.hawk);
     }
 }

@@ -16,7 +16,7 @@ namespace Selbevan.Client
     {
         // Flight demo: the pilot is given the requested hull, flies it through a few scenes
         // and is put back into the ship she started in.
-        IEnumerator RecordPilot()
+        IEnumerator FlyShip()
         {
             // Both arguments are optional and fall back to the defaults named here.
             string pilot = SelbevanApp.Arg("-pilot") ?? "Nova";
@@ -37,16 +37,16 @@ namespace Selbevan.Client
             // change.
             yield return Teleport(pilot, session.Welcome.SectorId == "sector.02" ? "sector.03" : "sector.02", 3000, 3000);
             yield return Teleport(pilot, "sector.01", 3200, 5200);
-            dock = null;
+            Landmark dock = null;
             // The first station in the landmark list becomes the dock.
             foreach (var l in session.Landmarks)
                 if (l.Kind == LandmarkKind.Station && dock == null) dock = l;
             // shopSaid is cleared before subscribing, so the check message shows only shop replies
             // from this run.
             shopSaid = "";
-            session.MessageReceived += OnFixupMessage;
+            session.MessageReceived += OnShopResult;
             if (dock == null) { checks.Add("FAIL flyship: no station in sector 1"); yield break; }
-            yield return Fixup(ship);
+            yield return SwitchShip(pilot, dock, ship);
             Check($"flyship: the pilot flies {ship}", session.Player.ActiveShipId == ship,
                 $"owned: {string.Join(",", session.Player.OwnedShipIds)}, docked: {session.Player.AtStation}, shop said: {shopSaid} — {ConsoleSaid("give-ship")}");
             // The scenes run only if the switch worked; max-hull reset and gm off below run either
@@ -70,8 +70,8 @@ namespace Selbevan.Client
                 app.Shell.Close();
                 // back home and into the ship she arrived in
                 yield return Teleport(pilot, "sector.01", 3200, 5200);
-                // Fixup puts her back into the ship captured before give-ship.
-                yield return Fixup(startShip);
+                // SwitchShip puts her back into the ship captured before give-ship.
+                yield return SwitchShip(pilot, dock, startShip);
             }
             Console("max-hull", new[] { pilot, "reset" });
             Console("gm", new[] { pilot, "off" });
@@ -80,7 +80,7 @@ namespace Selbevan.Client
 
         // Mines the named resource until `amount` is held, `done` reports true or `until` passes;
         // with no deposit here she goes on through a portal to the next sector first.
-        IEnumerator MineResource(string resource, float until, Func<bool> done, long amount)
+        IEnumerator Mine(string resource, long amount, Func<bool> done, float until)
         {
             Landmark field = NearestLandmark(l => l.Kind == LandmarkKind.Deposit && l.ResourceId == resource);
             if (field == null)
@@ -110,7 +110,7 @@ namespace Selbevan.Client
             yield return FlyNear(field.X, field.Y, Mathf.Max(120f, (float)field.Radius * 0.6f), until, done);
             // The loop ends on whichever comes first: the deadline, the done callback, or the
             // amount held.
-            while (Time.time < until && !done() && Held(resource) < amount)
+            while (Time.time < until && !done() && CargoOf(resource) < amount)
             {
                 yield return Alive();
                 // collect the nearest loose resource, or circle the deposit until one shows up
@@ -144,12 +144,12 @@ namespace Selbevan.Client
                 // The loop polls every half second; it does not run every frame.
                 yield return new WaitForSeconds(0.5f);
             }
-            stepNote += $"mined to {Held(resource)}/{amount} {resource} in {session.Welcome.SectorId}; ";
+            stepNote += $"mined to {CargoOf(resource)}/{amount} {resource} in {session.Welcome.SectorId}; ";
         }
 
         // The trailer recording: the station, drones, mining, a fight, the boss and the galaxy
         // map, each take recorded as its own clip.
-        IEnumerator Trailer()
+        IEnumerator MsTrailer()
         {
             string pilota = SelbevanApp.Arg("-pilot") ?? "Nova";
             string buddy = SelbevanApp.Arg("-buddy-name") ?? "";
@@ -170,6 +170,8 @@ namespace Selbevan.Client
             // -trailer-only=t3,t5 names the takes to record.
             var only = new HashSet<string>((SelbevanApp.Arg("-trailer-only") ?? "").Split(',',
                 StringSplitOptions.RemoveEmptyEntries));
+            bool mining = false, fighting = false, framing = false;
+            int startHits;
 
             yield return Teleport(pilota, "sector.01", 900, 650);
             // t1 and t5 share the station setup, so either one alone still runs the whole block.
@@ -193,14 +195,14 @@ namespace Selbevan.Client
                 yield return new WaitForSeconds(0.5f);
                 session.MoveTo(beacon.X + beacon.Radius * 2.2, beacon.Y + beacon.Radius * 0.7);
                 if (only.Contains("t1"))
-                    yield return RunClip("t1-station", 7, null);
+                    yield return RunClip(recorder, dir, ffmpeg, "t1-station", 7, null);
                 WorldView.ProofFocus = null;
                 yield return ClearEnemiesNear(1600);
                 session.MoveTo(session.Self.X + 2500, session.Self.Y - 700);
                 yield return new WaitForSeconds(2.5f);
                 WorldView.ProofZoom = 0.8f;
                 if (only.Contains("t5"))
-                    yield return RunClip("t5-drohnen", 7, null);
+                    yield return RunClip(recorder, dir, ffmpeg, "t5-drohnen", 7, null);
             }
             yield return Teleport(pilota, "sector.02", 2600, 2400);
 
@@ -212,10 +214,10 @@ namespace Selbevan.Client
                     ((int)(field.X + field.Radius * 0.35)).ToString(), ((int)(field.Y + field.Radius * 0.2)).ToString() });
                 yield return new WaitForSeconds(3.5f);
                 mining = true;
-                StartCoroutine(MiningLoop());
+                StartCoroutine(MineNearby(() => mining));
                 yield return new WaitForSeconds(1f);
                 WorldView.ProofZoom = 0.9f;
-                yield return RunClip("t3-abbau", 7, null);
+                yield return RunClip(recorder, dir, ffmpeg, "t3-abbau", 7, null);
                 mining = false;
             }
             else if (field == null) checks.Add($"FAIL T3: no crystal field in {session.Welcome.SectorId}");
@@ -231,13 +233,13 @@ namespace Selbevan.Client
                 Console("spawn-npcs", new[] { "6", "npc.raider", pilota });
                 yield return new WaitForSeconds(1.5f);
                 fighting = true;
-                StartCoroutine(FightLoop());
+                StartCoroutine(FightNearest(() => fighting));
                 // The hit count is taken as a baseline so that only hits from this fight count.
                 // The clip waits for 8 of them, or 12 s at most.
                 startHits = hitsDealt;
                 yield return WaitFor(() => hitsDealt - startHits >= 8, 12);
                 WorldView.ProofZoom = 0.85f;
-                yield return RunClip("t2-kampf", 9, null);
+                yield return RunClip(recorder, dir, ffmpeg, "t2-kampf", 9, null);
                 fighting = false;
                 session.ClearTarget();
             }
@@ -268,7 +270,7 @@ namespace Selbevan.Client
                 checks.Add($"INFO boss fight {bosses.Fighting}, pilot now at {(int)session.Self.X},{(int)session.Self.Y}, boss in frame {Boss(out _)}");
                 framing = true;
                 WorldView.ProofZoom = 0.62f;
-                StartCoroutine(FramingLoop());
+                StartCoroutine(FrameBoss(() => framing));
                 // The search gives up after 60 s of game time, and the boss fight must still be
                 // running for it to continue.
                 float giveUp = Time.time + 60;
@@ -291,7 +293,7 @@ namespace Selbevan.Client
                     if (!announced) yield return null;
                 }
                 bossHoldFire = false;
-                yield return RunClip("t4-boss", 9, null);
+                yield return RunClip(recorder, dir, ffmpeg, "t4-boss", 9, null);
                 // The check passes only if an announcement was seen. The phase reached is logged
                 // with it.
                 Check("T4: the boss clip starts with an announced attack", announced, "phase " + phase);
@@ -308,7 +310,7 @@ namespace Selbevan.Client
             {
                 app.Shell.Open("map.galaxy");
                 yield return new WaitForSeconds(1.5f);
-                yield return RunClip("t6-galaxie", 5, null);
+                yield return RunClip(recorder, dir, ffmpeg, "t6-galaxie", 5, null);
                 app.Shell.Close();
             }
             // The HUD, labels, refill and pilot look set up at the start are restored here, and

@@ -13,14 +13,14 @@ namespace Selbevan.Client
 {
     public partial class AutoPilot : MonoBehaviour
     {
-        IEnumerator Schritt1()
+        IEnumerator PadTest()
         {
             var name = SelbevanApp.Arg("-pilot") ?? "Nova";
             yield return Teleport(name, "sector.01", 900, 650);
-            var pad = InputSystem.AddDevice<Gamepad>("ProofPad");
-            var st = default(GamepadState);
+            pad = InputSystem.AddDevice<Gamepad>("ProofPad");
+            padState = default(GamepadState);
             var pm = app.GetComponent<GamepadNav>();
-            yield return Wait2(0.3f);
+            yield return HoldPad(0.3f);
 
             app.Shell.Open("map.sector");
             // Waits well past the one hidden frame so resolved styles and layout are ready before
@@ -30,7 +30,7 @@ namespace Selbevan.Client
             var vorher = mp != null ? mp.DevView : Vector3.zero;
             // RT is held for 0.8 s and then released; the zoom is read after a further 0.2 s so
             // the last frames of input have landed in the map's view.
-            st.rightTrigger = 1f; yield return Wait2(0.8f); st.rightTrigger = 0f; yield return Wait2(0.2f);
+            padState.rightTrigger = 1f; yield return HoldPad(0.8f); padState.rightTrigger = 0f; yield return HoldPad(0.2f);
             var nachher = mp != null ? mp.DevView : Vector3.zero;
             var sign = app.UiRoot.Q(className: "h-gh__pad");
             Check("P09: the cockpit shows the controller's sign (RT) instead of the key",
@@ -46,8 +46,8 @@ namespace Selbevan.Client
             Check("P02: RT zooms the sector map", nachher.z > vorher.z + 0.2f,
                 vorher.z.ToString("0.00") + " → " + nachher.z.ToString("0.00"));
 
-            st.rightStick = new Vector2(0.9f, 0f); yield return Wait2(0.6f);
-            st.rightStick = Vector2.zero; yield return Wait2(0.2f);
+            padState.rightStick = new Vector2(0.9f, 0f); yield return HoldPad(0.6f);
+            padState.rightStick = Vector2.zero; yield return HoldPad(0.2f);
             var da = mp != null ? mp.DevView : Vector3.zero;
             // A stick held at 0.9 for 0.6 s must move the view more than one unit on x; the
             // baseline is the view after zooming, not the one before it.
@@ -55,7 +55,7 @@ namespace Selbevan.Client
                 nachher.x.ToString("0") + " → " + da.x.ToString("0"));
             yield return Shot("P03-karte-gamepad");
 
-            yield return Gp(GamepadButton.West);
+            yield return PressPad(GamepadButton.West);
             yield return new WaitForSeconds(0.6f);
             yield return Shot("P04-karte-auswahl");
 
@@ -67,8 +67,8 @@ namespace Selbevan.Client
             // more than a pixel can scroll at all.
             var scroll = app.Shell.Root.Query<ScrollView>().Where(v => v.resolvedStyle.display != DisplayStyle.None && v.contentContainer.layout.height > v.contentViewport.layout.height + 1f).First();
             var vor2 = scroll != null ? scroll.scrollOffset.y : 0f;
-            st.rightStick = new Vector2(0f, -0.9f); yield return Wait2(0.5f);
-            st.rightStick = Vector2.zero; yield return Wait2(0.2f);
+            padState.rightStick = new Vector2(0f, -0.9f); yield return HoldPad(0.5f);
+            padState.rightStick = Vector2.zero; yield return HoldPad(0.2f);
             // Pulling the stick down must raise scrollOffset.y by more than 20, which rules out
             // jitter of a few pixels.
             Check("P05: the right stick scrolls the page",
@@ -80,17 +80,17 @@ namespace Selbevan.Client
             yield return new WaitForSeconds(0.8f);
             // The field is emptied before the handler is attached, so only an echo that arrives
             // after this point can satisfy P07.
-            sent = ""; Action<ServerMessage> da3 = OnServerMessage; session.MessageReceived += da3;
-            yield return Gp(GamepadButton.RightShoulder);
+            sentChat = ""; Action<ServerMessage> da3 = OnChatSent; session.MessageReceived += da3;
+            yield return PressPad(GamepadButton.RightShoulder);
             yield return new WaitForSeconds(0.4f);
             Check("P06: RB opens the quick chat", pm.QuickChatOpen, "");
             yield return Shot("P06-schnellchat");
-            yield return Gp(GamepadButton.South);
-            yield return WaitFor(() => sent.Length > 0, 4f);
+            yield return PressPad(GamepadButton.South);
+            yield return WaitFor(() => sentChat.Length > 0, 4f);
             // The handler is detached whether or not an echo came within the 4 s, so later steps
             // never write to the field.
             session.MessageReceived -= da3;
-            Check("P07: A sends the focused quick message", sent == "o7", sent.Length > 0 ? sent : "nothing heard back");
+            Check("P07: A sends the focused quick message", sentChat == "o7", sentChat.Length > 0 ? sentChat : "nothing heard back");
             Check("P07: the quick chat closed", !pm.QuickChatOpen, "");
 
             // P08 — the second weapon's ammunition: D-pad down steps through it.
@@ -98,7 +98,7 @@ namespace Selbevan.Client
             // Counts the filled ammunition slots; with fewer than two there is nothing to step to,
             // and P08 passes without a change.
             int im = 0; foreach (var ns in session.Player.AmmoSlots2) if (!string.IsNullOrEmpty(ns)) im++;
-            yield return Gp(GamepadButton.DpadDown);
+            yield return PressPad(GamepadButton.DpadDown);
             yield return WaitFor(() => session.Player.ActiveAmmoSlot2 != slot2, 3f);
             Check("P08: D-pad down steps the second weapon's ammunition",
                 im < 2 || session.Player.ActiveAmmoSlot2 != slot2,
@@ -122,7 +122,7 @@ namespace Selbevan.Client
 
         // -- PERF: measured scenes over a logged-in world ---------------------
 
-        IEnumerator SchrittPerf()
+        IEnumerator Perf()
         {
             PerfMeter meter = gameObject.AddComponent<PerfMeter>();
             // The runner's isolation switches (`-perf-variant`, comma-separated) turn one thing off without changing the measured scene, so the report can say *which* part of a frame is expensive.
@@ -157,7 +157,7 @@ namespace Selbevan.Client
                 checks.Add("PERF {\"scene\":\"load\",\"engineToPlayableS\":" + s.ToString("0.0", CultureInfo.InvariantCulture) +
                            ",\"platform\":\"" + Application.platform + "\"}");
             }
-            string me = OwnName;
+            string me = app.Social.OwnName;
 
             // -- Scene 1: the quiet world, 20 seconds of nothing but the pilot. -------------------------------------
             Console("teleport", new[] { me, "sector.01", "900", "650" });
@@ -172,7 +172,7 @@ namespace Selbevan.Client
             {
                 // Without the console the run waits up to 60 s for the player's own entity to show
                 // up in the frame.
-                yield return WaitFor(() => session.Frame.Any(e => e.Id == spawnId), 60f);
+                yield return WaitFor(() => session.Frame.Any(e => e.Id == session.SelfId), 60f);
             }
             // A settle time before measuring keeps the arrival work out of the quiet window.
             yield return new WaitForSeconds(4f);
@@ -259,5 +259,8 @@ namespace Selbevan.Client
             if (cheat) Console("max-hull", new[] { me, "reset" });        // the cheat that kept the pilot alive is switched off again at the end
             plainPilot = false;
         }
+
+        // The audio director's counts so far, as the first fields of a scene's perf line.
+        string Heard() => app.Audio == null ? "" : "\"cuesHeard\":" + app.Audio.Resolved + ",\"cuesSilent\":" + app.Audio.Silent + ",";
     }
 }

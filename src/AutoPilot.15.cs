@@ -40,7 +40,7 @@ namespace Selbevan.Client
                     yield return Hunt(target, done, until);
                     break;
                 case "onboard_drone_kill":
-                    yield return Hunt("", done, until, customerOnly: true);
+                    yield return Hunt("", done, until, withDrone: true);
                     break;
                 case "onboard_ore": case "onboard_collect":
                     yield return Mine(target, count, done, until);
@@ -151,7 +151,7 @@ namespace Selbevan.Client
                     // A recipe with zero or negative duration refines at once. Any other starts a
                     // timed job.
                     session.Shop(new ShopAction { Kind = recipe.DurationSeconds <= 0
-                        ? ShopActionKind.RefineInstant : ShopActionKind.StartRefine, RecipeId = recipe.Id });
+                        ? ShopActionKind.Refine : ShopActionKind.StartRefine, RecipeId = recipe.Id });
                     yield return new WaitForSeconds(1.5f);
                     if (recipe.DurationSeconds > 0)
                     {

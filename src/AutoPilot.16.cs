@@ -2,12 +2,8 @@ using System;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Selbevan.Client.Ui;
-using Selbevan.Client.Ui.Screens;
 using Priviria.V1;
-using EntityState = Priviria.V1.EntityState;
 using Landmark = Priviria.V1.Landmark;
-using PortalState = Priviria.V1.PortalState;
 
 namespace Selbevan.Client
 {
@@ -19,7 +15,7 @@ namespace Selbevan.Client
     /// </summary>
     public partial class AutoPilot : MonoBehaviour
     {
-        private IEnumerator Run()
+        private IEnumerator PortalWakeTest()
         {
             var nick = SelbevanApp.Arg("-pilot") ?? "Nova";
             var buddy = SelbevanApp.Arg("-buddy-name") ?? "";
@@ -74,7 +70,7 @@ namespace Selbevan.Client
             // Marks and buildings. The pilot's own structures are marked on the map, and
             // "Auf der Karte zeigen" opens the sector map on that structure's card. Without one here, the
             // pilot flies to another sector and places the cheapest structure his level allows.
-            SectorMapPage SectorMap() => app.Shell.Tree.Find("map.sector")?.Page as SectorMapPage;
+            MapPage SectorMap() => app.Shell.Tree.Find("map.sector")?.Page as MapPage;
             var structures = StructureStore.Get(session);
             var where = "";
             if (structures.Markers.Count == 0)
@@ -262,7 +258,7 @@ namespace Selbevan.Client
         /// R1: proof of the reporting and blocking. An incoming player mail is reported, the player's card is
         /// reported as well, and a group invitation to a blocked player is refused ("group_blocked").
         /// </summary>
-        private IEnumerator CheckModeration()
+        private IEnumerator ReportShots()
         {
             var buddy = SelbevanApp.Arg("-buddy-name") ?? "";
             if (buddy.Length == 0)
@@ -291,16 +287,14 @@ namespace Selbevan.Client
                 // only during this window of 25 seconds.
                 store.Query();
                 yield return new WaitForSeconds(2f);
-                // FindLast takes the newest mail that is neither the pilot's own nor from the
-                // system sender.
-                fromBuddy = store.Mails.FindLast(m => m.SenderId != SelbevanApp.PlayerCode && m.SenderId != SystemSender);
+                // FindLast takes the newest mail from the buddy that is not a system mail.
+                fromBuddy = store.Mails.FindLast(m => FromBuddy(m, buddy));
             }
             Check("R00: the buddy's mail is in the inbox", fromBuddy != null, store.Mails.Count + " mails");
             if (fromBuddy == null) yield break;
             store.Read(fromBuddy.Id);
-            // The screenshot needs the opened mail itself, not the previous detail or a list still
-            // loading.
-            yield return WaitFor(() => store.Detail?.Id == fromBuddy.Id && !store.ItemsLoading, 6f);
+            // The screenshot needs the opened mail itself, not the previous detail.
+            yield return WaitFor(() => IsOpen(store, fromBuddy), 6f);
             yield return new WaitForSeconds(0.5f);
             yield return Shot("R01a-post-mit-melden");
 
@@ -343,10 +337,10 @@ namespace Selbevan.Client
             string groupReason = null;
             void OnGroupAnswer(ServerMessage msg)
             {
-                // Only refusals of group requests are kept, so other refusals arriving during the
-                // wait cannot set the reason.
-                if (msg.Kind == ServerMessageKind.Refused && msg.Refused != null && msg.Refused.Reply == ClientReply.Group)
-                    groupReason = msg.Refused.Reason;
+                // Only group action results are kept, so other answers arriving during the wait
+                // cannot set the reason.
+                if (msg.PayloadCase == ServerMessage.PayloadOneofCase.GroupActionResult)
+                    groupReason = msg.GroupActionResult.Reason;
             }
             session.MessageReceived += OnGroupAnswer;
             app.Social.InviteToGroup(buddy);

@@ -1267,7 +1267,7 @@ namespace Selbevan.Client
             if (aliveAtLogout)
             {
                 Check("logout completes on the start screen without reconnecting",
-                    session.Phase == SessionPhase.StartScreen && session.LastCloseCode == 4015,
+                    session.Phase == SessionPhase.LoggedOut && session.LastCloseCode == 4015,
                     "phase " + session.Phase + ", close " + session.LastCloseCode + ", after " + (Time.unscaledTime - logoutStart).ToString("0.0") + " s");
             }
             else

@@ -18,9 +18,6 @@ namespace Selbevan.Client
         /// this field inside that method.
         /// </summary>
         int destroyed, shot;
-        SelbevanApp app;
-        GameSession session;
-        bool consoleHooked, plainPilot;
 
         /// <summary>
         /// Searches newest first, so a command sent more than once reports its latest reply.
@@ -171,11 +168,11 @@ namespace Selbevan.Client
             yield return new WaitForSeconds(1.2f);
             yield return Shot("M05-karte-sektor-s1");
             yield return Shot("M11-legende");
-            Check("M07: station card", Map().DevPick(LandmarkKind.Station), "");
+            Check("M07: station card", SectorMap().DevPick(LandmarkKind.Station), "");
             yield return new WaitForSeconds(0.5f);
             yield return Shot("M07-auswahl-station");
             // Clears the map selection so the next page opens without the station card.
-            Map().DevReset();
+            SectorMap().DevReset();
             app.Shell.Open("map.markers");
             yield return new WaitForSeconds(0.8f);
             yield return Shot("M09-markierungen");
@@ -188,19 +185,19 @@ namespace Selbevan.Client
             app.Shell.Open("map.galaxy");
             yield return new WaitForSeconds(1.5f);
             yield return Shot("M16-galaxie");
-            Check("M16: the server placed the sectors", Map().DevGalaxyPlaced(), "");
-            Map().DevGalaxyPick("sector.04");
+            Check("M16: the server placed the sectors", SectorMap().DevGalaxyPlaced(), "");
+            SectorMap().DevGalaxyPick("sector.04");
             yield return new WaitForSeconds(0.6f);
             yield return Shot("M17-galaxie-auswahl");
             app.Shell.Close();
             yield return Teleport(pilot, "sector.02", 6000, 4000);
             app.Shell.Open("map.sector");
             yield return new WaitForSeconds(1.2f);
-            bool anomaly = Map().DevPickAnomaly();
+            bool anomaly = SectorMap().DevPickAnomaly();
             yield return new WaitForSeconds(0.5f);
             yield return Shot("M08-auswahl-anomalieportal");
             Check("M08: an anomaly's entrance gets its card with the window's state", anomaly, "");
-            Map().DevReset();
+            SectorMap().DevReset();
             app.Shell.Close();
             yield return Teleport(pilot, "sector.04", 1200, 2200);
             // Hull is raised again on arrival, since enemies may already have hit the pilot during
@@ -226,16 +223,16 @@ namespace Selbevan.Client
             yield return Shot("M13-telefon-ecke");
             yield return Shot("M18-gegnerflaechen-s4");
             Check("M18: sector 4 sends its enemy areas", session.Welcome.NpcAreas.Count > 0, session.Welcome.NpcAreas.Count + " areas");
-            Map().DevSheet(1);
+            SectorMap().DevSheet(1);
             yield return new WaitForSeconds(0.5f);
             yield return Shot("M14-blatt-halb");
-            Map().DevSheet(0);
+            SectorMap().DevSheet(0);
             // Taps a free spot 900 by 400 units away from the pilot, so the tap menu opens without
             // hitting the pilot's own ship.
-            Check("M15: tap menu", Map().DevTapFree(session.Self.X + 900d, session.Self.Y + 400d), "");
+            Check("M15: tap menu", SectorMap().DevTapFree(session.Self.X + 900d, session.Self.Y + 400d), "");
             yield return new WaitForSeconds(0.4f);
             yield return Shot("M15-tippmenue");
-            Map().DevReset();
+            SectorMap().DevReset();
             app.Shell.Close();
             // Starts an event for 10 and waits up to 75 s for it to show up in the event store.
             Console("event-start", "sector.04", "event.rim_raid", "10");

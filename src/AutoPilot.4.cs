@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Selbevan.Client.Deck;
 using Priviria.V1;
 
 namespace Selbevan.Client
@@ -15,14 +14,8 @@ namespace Selbevan.Client
     /// </summary>
     public partial class AutoPilot : MonoBehaviour
     {
-        private int hitsDealt;
-        private int shot;
-        private bool plainPilot;
         /// <summary>Set during the boss fight; the hull and shield refill then runs more often.</summary>
         private bool bossHoldFire;
-        private GameSession session;
-
-        private SelbevanApp app;
 
         /// <summary>
         /// The long course: market, hangar, drones, group, mining, fight, boss and galaxy map,

@@ -9,10 +9,6 @@ namespace Selbevan.Client
 {
     public partial class AutoPilot : MonoBehaviour
     {
-        private SelbevanApp app;
-        private GameSession session;
-        private bool plainPilot;
-
         /// <summary>
         /// Umsetzungsplan Tranche K — away from a station the board answers not_docked;
         /// a docked pilot works the board through the whole lifecycle (offer, accept,
@@ -403,7 +399,7 @@ namespace Selbevan.Client
             {
                 yield return new WaitForSeconds(1f);
                 mailPage.DevWrite(mailTo, "Meldetest " + System.DateTime.UtcNow.ToString("HH:mm:ss"),
-                    "Eine Spieler-Post fuer den Melde-Proof.");
+                    "Eine Spieler-Post fuer den Melde-Proof.", 0);
                 mailPage.DevSend();
                 checks.Add("INFO buddy sent a mail to " + mailTo);
             }

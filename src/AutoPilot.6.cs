@@ -7,14 +7,6 @@ namespace Selbevan.Client
 {
     public partial class AutoPilot : MonoBehaviour
     {
-        bool failed;
-        int hitsDealt;
-        SelbevanApp app;
-        GameSession session;
-
-        bool plainPilot;
-        bool bossHoldFire;
-
         /// <summary>
         /// Die HINWEISKETTE, von Anfang bis Ende gegangen: jeder Schritt wird
         /// erreicht, seine Zeile samt Ziel wird geprüft, und die Karten des Laufs

@@ -16,11 +16,6 @@ namespace Selbevan.Client
     /// </summary>
     public partial class AutoPilot : MonoBehaviour
     {
-        SelbevanApp app;
-        GameSession session;
-        int playDeaths;
-        bool bossHoldFire;
-
         IEnumerator PlateShots()
         {
             string pilot = SelbevanApp.Arg("-pilot") ?? "Nova";

@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Priviria.V1;
-using Selbevan;
 
 namespace Selbevan.Client
 {
@@ -24,22 +23,12 @@ namespace Selbevan.Client
         readonly List<string> refusals = new List<string>();
         readonly List<string> consoleReplies = new List<string>();
         readonly Queue<string> consoleAsked = new Queue<string>();
-        bool failed;
-        int hitsDealt, hitsTaken, destroyed;
-        int shot;
-        string shotDir;
-        string reportPath;
-        SelbevanApp app;
-        GameSession session;
-
         void Check(string name, bool ok, string detail = "")
         {
             checks.Add((ok ? "PASS " : "FAIL ") + name + (detail.Length > 0 ? " — " + detail : ""));
             if (!ok) failed = true;
             Debug.Log("[autopilot] " + checks[checks.Count - 1]);
         }
-
-        bool bossHoldFire;
 
         /// <summary>Exercises the boss encounter the way a pilot meets it: finding the boss,
         /// the life bar, the shield phase with its generators, the rage, the telegraph showing
@@ -267,7 +256,7 @@ namespace Selbevan.Client
         {
             Vector2? best = null;
             float bestD = float.MaxValue;
-            foreach (var sp in session.Welcome.NpcSpawns)
+            foreach (var sp in session.Welcome.NpcAreas)
             {
                 var p = new Vector2((float)sp.X, (float)sp.Y);
                 float d = (p - new Vector2((float)session.Self.X, (float)session.Self.Y)).magnitude;

@@ -162,7 +162,7 @@ namespace Selbevan.Client
 
         static bool Wanted(HashSet<string> only, string scene) => only.Count == 0 || only.Contains(scene);
 
-        IEnumerator Clip(TrailerRecorder recorder, string dir, string ffmpeg, string name, float seconds, Func<IEnumerator> during = null)
+        IEnumerator RunClip(TrailerRecorder recorder, string dir, string ffmpeg, string name, float seconds, Func<IEnumerator> during = null)
         {
             recorder.Begin(Path.Combine(dir, name + ".mp4"), ffmpeg);
             var until = Time.unscaledTime + seconds;

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Selbevan.Net;
-using Selbevan.Sim;
 
 namespace Selbevan.Client
 {
@@ -17,9 +15,7 @@ namespace Selbevan.Client
         bool failed;
         int hitsDealt;
         int hitsTaken;
-        int destroyed;
         int logEntries;
-        int shot;
 
         /// <summary>
         /// Counters for damage on the focused target, split between hits from other ships and this
@@ -41,6 +37,5 @@ namespace Selbevan.Client
 
         bool plainPilot;
         int playDeaths;
-        bool bossHoldFire;
     }
 }

@@ -172,7 +172,7 @@ namespace Selbevan.Client
         {
             if (!IsOpen) return;
             // The dialog does not outlive the game session it reports on.
-            if (session.Phase == SessionPhase.Characters || session.Phase == SessionPhase.Terminated) Close();
+            if (session.Phase == SessionPhase.LoggedOut || session.Phase == SessionPhase.Terminated) Close();
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ namespace Selbevan.Client
             this.session = session;
             session.MessageReceived += OnMessage;
             session.WelcomeReceived += Clear;
-            session.PhaseChanged += () => { if (session.Phase == SessionPhase.Characters) Clear(); };
+            session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) Clear(); };
         }
 
         private void Clear()

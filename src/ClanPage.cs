@@ -199,7 +199,7 @@ namespace Selbevan.Client
             VisualElement motdCard = Ui.In(K.Card("mb-8"), infoCol);
             motdText = Ui.In(K.Box(), motdCard);
             motdEditor = Ui.In(K.Box(), motdCard);
-            motdInput = Ui.In(K.Input().Multiline().Placeholder(I18n.T("clan.motdPlaceholder")), motdEditor);
+            motdInput = Ui.In(K.Input(null).Multiline().Placeholder(I18n.T("clan.motdPlaceholder")), motdEditor);
             motdInput.Value = typedMotd;
             motdInput.Field.RegisterValueChangedCallback(_ => UpdateMotdCount());
             VisualElement motdRow = Ui.In(K.Row(), motdEditor);
@@ -208,7 +208,7 @@ namespace Selbevan.Client
             inviteSection = Ui.In(K.Box(), infoCol);
             Ui.In(K.Section(I18n.T("clan.inviteTitle")), inviteSection);
             VisualElement inviteCard = Ui.In(K.Card("mb-8"), inviteSection);
-            inviteName = K.Input(maxLength: 24).Placeholder(I18n.T("clan.invitePlaceholder")).OnSubmit(Invite);
+            inviteName = K.Input(null, maxLength: 24).Placeholder(I18n.T("clan.invitePlaceholder")).OnSubmit(Invite);
             inviteName.Value = typedInvite;
             Ui.In(SocialActions.NameForm(inviteName, I18n.T("clan.inviteButton"), Invite), inviteCard);
             inviteNote = Ui.In(K.Box(), inviteCard);
@@ -259,7 +259,7 @@ namespace Selbevan.Client
             VisualElement motdCard = Ui.In(K.Card("mb-8"), infoCol);
             motdText = Ui.In(K.Box(), motdCard);
             motdEditor = Ui.In(K.Box(), motdCard);
-            motdInput = Ui.In(K.Input().Multiline().Placeholder(I18n.T("clan.motdPlaceholder")), motdEditor);
+            motdInput = Ui.In(K.Input(null).Multiline().Placeholder(I18n.T("clan.motdPlaceholder")), motdEditor);
             motdInput.Value = typedMotd;
             motdInput.Field.RegisterValueChangedCallback(_ => UpdateMotdCount());
             VisualElement motdRow = Ui.In(K.Row(), motdEditor);
@@ -271,7 +271,7 @@ namespace Selbevan.Client
             inviteSection = Ui.In(K.Box(), manageCol);
             Ui.In(K.Section(I18n.T("clan.inviteTitle"), first: true), inviteSection);
             VisualElement inviteCard = Ui.In(K.Card("mb-8"), inviteSection);
-            inviteName = K.Input(maxLength: 24).Placeholder(I18n.T("clan.invitePlaceholder")).OnSubmit(Invite);
+            inviteName = K.Input(null, maxLength: 24).Placeholder(I18n.T("clan.invitePlaceholder")).OnSubmit(Invite);
             inviteName.Value = typedInvite;
             Ui.In(SocialActions.NameForm(inviteName, I18n.T("clan.inviteButton"), Invite), inviteCard);
             inviteNote = Ui.In(K.Box(), inviteCard);
@@ -344,7 +344,7 @@ namespace Selbevan.Client
                     .Add("storage", I18n.T("ui.clan2.tab.storage"))
                     .Add("level", I18n.T("ui.clan2.tab.level"))
                     .Add("missions", I18n.T("ui.clan2.tab.missions"));
-                tabs.Select(section, animate: false);
+                tabs.Select(section);
                 if (!Narrow) tabs.style.alignSelf = Align.FlexStart;
             }
 
@@ -454,7 +454,7 @@ namespace Selbevan.Client
                 tabs.Add("members", I18n.T("clan.membersTitle"), state.Members.Count.ToString())
                     .Add("about", I18n.T("clan.motdTitle"));
                 if (manager) tabs.Add("manage", I18n.T("ui.social.manage"));
-                tabs.Select(clanTab, animate: false);
+                tabs.Select(clanTab);
                 Ui.Show(pageMembers, clanTab == "members");
                 Ui.Show(pageAbout, clanTab == "about");
                 Ui.Show(pageManage, clanTab == "manage");
@@ -630,7 +630,7 @@ namespace Selbevan.Client
 
             string name = member.DisplayName;
             sheet = PageTouch.Sheet(Root, name, () => { sheetMember = null; Refresh(); },
-                out VisualElement manage, out VisualElement buttons, readable: false);
+                out VisualElement manage, out VisualElement buttons);
             Ui.In(K.Text(RoleLabel(member.Role) + "  ·  "
                 + SocialActions.LastActive(member.LastActiveUnixMs), "c-2", "wrap"), manage);
 

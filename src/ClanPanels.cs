@@ -126,7 +126,7 @@ namespace Selbevan.Client
         // Opening the panel asks the server for the depot and the current log page.
         public void ShowStorage()
         {
-            store.QueryStorage(logPage, resetPage: false);
+            store.QueryStorage(logPage);
         }
 
         // The shared depot: what is in it, what can still be put in, and who may take out of it.
@@ -137,7 +137,7 @@ namespace Selbevan.Client
             ClanStanding standing = store.Standing;
 
             if (store.Notice.Length > 0)
-                K.Notice(store.NoticeIsError ? K.NoticeTone.Error : K.NoticeTone.Info, store.Notice).Cls("mb-8").In(into);
+                K.Notice(store.NoticeIsError ? K.NoticeTone.Danger : K.NoticeTone.Info, store.Notice).Cls("mb-8").In(into);
 
             if (storage == null || player == null)
             {
@@ -371,7 +371,7 @@ namespace Selbevan.Client
 
         public void ShowMissions()
         {
-            store.QueryMissions(resetPage: false);
+            store.QueryMissions();
         }
 
         public void Missions(VisualElement into)

@@ -46,7 +46,7 @@ namespace Selbevan.Client
             Root.Clear();
             // The whole page is rebuilt on every refresh, so nothing from an earlier draw
             // survives.
-            Header("");
+            Header("", Root);
             CodexState codex = store.Codex;
             if (codex == null)
             {
@@ -69,7 +69,7 @@ namespace Selbevan.Client
                 .Set(codex.Percent, 100);
 
             // One tab per category, each with its found and total count.
-            KTabs tabs = new KTabs(id => { category = id; Refresh(); }, withIcon: false);
+            KTabs tabs = new KTabs(id => { category = id; Refresh(); });
             CodexCategoryState current = null;
             foreach (CodexCategoryState cat in codex.Categories)
             {

@@ -56,9 +56,9 @@ namespace Selbevan.Client
             };
             session.PhaseChanged += () =>
             {
-                // Returning to character selection forgets the board and every remembered
+                // Returning to the start screen forgets the board and every remembered
                 // contract.
-                if (session.Phase != SessionPhase.Characters) return;
+                if (session.Phase != SessionPhase.LoggedOut) return;
                 Board = null;
                 known.Clear();
             };

@@ -73,7 +73,7 @@ namespace Selbevan.Client
             // Cleared so the timer never writes to a label from the page that was just thrown
             // away.
             windowClock = null;
-            Header("");
+            Header("", Root);
             PlayerState player = Session.Player;
             ContractBoard board = store.Board;
             if (player == null) return;

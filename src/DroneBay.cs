@@ -46,7 +46,7 @@ namespace Selbevan.Client
             foreach (DroneInfo d in catalogue.Drones)
             {
                 // The cast assumes the wire role values line up with DroneRoleKind.
-                if ((DroneRoleKind)d.Role != DroneRoleKind.DroneRoleNone)
+                if ((DroneRoleKind)d.Role != DroneRoleKind.Unspecified)
                 {
                     any = true;
                 }

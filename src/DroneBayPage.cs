@@ -4,7 +4,6 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Priviria.V1;
-using K = Selbevan.Client.Ui.Part;
 
 namespace Selbevan.Client
 {

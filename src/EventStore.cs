@@ -530,7 +530,7 @@ namespace Selbevan.Client
         {
             // The main menu wipes everything, including the portal requirements and clock estimate
             // that a Welcome keeps.
-            if (session.Phase == Phase.MainMenu)
+            if (session.Phase == SessionPhase.LoggedOut)
             {
                 events.Clear();
                 ordered.Clear();

@@ -130,7 +130,7 @@ namespace Selbevan.Client
         {
             // Without a welcome message the current sector id is the empty string.
             var here = Session.Welcome != null ? Session.Welcome.SectorId : "";
-            Ui.In<Label>(K.Section(I18n.T("ui.faction.here", I18n.P("sector", store.SectorName(here))), first), into);
+            Ui.In<Label>(K.Section(I18n.T("ui.faction.here", ("sector", store.SectorName(here))), first), into);
 
             var s = store.Standings;
             if (s == null)
@@ -145,7 +145,7 @@ namespace Selbevan.Client
                     return;
                 }
                 string was = ContestedNames(here);
-                Ui.In<Label>(K.Empty(was.Length > 0 ? I18n.T("ui.faction.notContestedGo", I18n.P("sectors", was)) : I18n.T("ui.faction.notContested")), into);
+                Ui.In<Label>(K.Empty(was.Length > 0 ? I18n.T("ui.faction.notContestedGo", ("sectors", was)) : I18n.T("ui.faction.notContested")), into);
                 return;
             }
 
@@ -196,7 +196,7 @@ namespace Selbevan.Client
                 var fill = Ui.In<VisualElement>(K.Box("f-fill"), track);
                 fill.style.width = Length.Percent(Mathf.Clamp01((float)entry.Points / max) * 100);
                 fill.style.backgroundColor = FactionColor(entry.FactionId);
-                var points = Ui.In<Label>(K.Text(I18n.T("ui.faction.points", I18n.P("count", entry.Points), I18n.P("points", I18n.Number(entry.Points))), "t-14", "t-medium", "ml-12", "right-text"), row);
+                var points = Ui.In<Label>(K.Text(I18n.T("ui.faction.points", ("count", entry.Points), ("points", I18n.Number(entry.Points))), "t-14", "t-medium", "ml-12", "right-text"), row);
                 points.style.minWidth = 96;
             }
             if (own.Length > 0) Ui.In<Label>(K.Text(I18n.T("ui.faction.leaderNote"), "t-12", "c-muted", "wrap", "mt-4"), into);
@@ -210,7 +210,7 @@ namespace Selbevan.Client
             // does not shift the countdown.
             long ms = weekEndsAtMs - events.ServerNowMs;
             countdown.text = ms > 0
-                ? I18n.T("ui.faction.closesIn", I18n.P("time", SeasonPage.Remaining(ms)))
+                ? I18n.T("ui.faction.closesIn", ("time", SeasonPage.Remaining(ms)))
                 : I18n.T("ui.faction.closing");
         }
 
@@ -224,14 +224,14 @@ namespace Selbevan.Client
             // An empty winning id means nobody won the sector this week; Changed only decides the
             // wording when there is a winner.
             string line = string.IsNullOrEmpty(close.WinningFactionId)
-                ? I18n.T("factionWar.weeklyCloseNone", I18n.P("sector", sectorName))
+                ? I18n.T("factionWar.weeklyCloseNone", ("sector", sectorName))
                 : I18n.T(close.Changed ? "factionWar.weeklyCloseChanged" : "factionWar.weeklyCloseDefended",
-                         I18n.P("faction", store.FactionName(close.WinningFactionId)), I18n.P("sector", sectorName));
+                         ("faction", store.FactionName(close.WinningFactionId)), ("sector", sectorName));
             bool mine = own.Length > 0 && close.WinningFactionId == own;
             string note = mine
                 ? I18n.T(close.Changed ? "ui.faction.closeOwnWon" : "ui.faction.closeOwnKept")
                 : I18n.T("ui.faction.closeNote");
-            Ui.In<VisualElement>(K.Notice(mine ? K.NoticeTone.Success : K.NoticeTone.Neutral, line, note), into);
+            Ui.In<VisualElement>(K.Notice(mine ? K.NoticeTone.Success : K.NoticeTone.Info, line, note), into);
         }
 
         void Sectors(VisualElement into, string own)
@@ -272,7 +272,7 @@ namespace Selbevan.Client
                 // Level 1 or below means no entry requirement, so nothing is shown.
                 if (sector.min_level_to_enter > 1)
                 {
-                    Ui.In<Label>(K.Text(I18n.T("shop.needsLevel", I18n.P("level", sector.min_level_to_enter)), "t-12", "c-muted", "ml-8"), titleLine);
+                    Ui.In<Label>(K.Text(I18n.T("shop.needsLevel", ("level", sector.min_level_to_enter)), "t-12", "c-muted", "ml-8"), titleLine);
                 }
                 var parts = new List<string>();
                 if (sector.faction_standings != null)
@@ -331,7 +331,7 @@ namespace Selbevan.Client
             // holding nothing.
             if (store.Sectors.Count > 0)
             {
-                Ui.In<VisualElement>(Ui.Cls<VisualElement>(K.KeyValue(I18n.T("ui.faction.holds"), I18n.T("ui.faction.holdsOf", I18n.P("held", held), I18n.P("total", contested)), null), "mt-12"), into);
+                Ui.In<VisualElement>(Ui.Cls<VisualElement>(K.KeyValue(I18n.T("ui.faction.holds"), I18n.T("ui.faction.holdsOf", ("held", held), ("total", contested)), null), "mt-12"), into);
                 Ui.In<Label>(K.Text(held > 0 ? string.Join(", ", names) : I18n.T("ui.faction.holdsNothing"), "t-12", "c-muted", "wrap"), into);
             }
         }
@@ -360,11 +360,11 @@ namespace Selbevan.Client
                 var amounts = Ui.In<VisualElement>(K.Row("no-shrink"), row);
                 if (war.WeeklyRewardMoneyPool > 0)
                 {
-                    Ui.In<VisualElement>(K.Price(war.WeeklyRewardMoneyPool, Currency.Money, signed: true), amounts);
+                    Ui.In<VisualElement>(K.Price(war.WeeklyRewardMoneyPool, Currency.Money), amounts);
                 }
                 if (war.WeeklyRewardXpPool > 0)
                 {
-                    Ui.In<Label>(K.Text(I18n.T("quest.rewardXp", I18n.P("amount", I18n.Number(war.WeeklyRewardXpPool))),
+                    Ui.In<Label>(K.Text(I18n.T("quest.rewardXp", ("amount", I18n.Number(war.WeeklyRewardXpPool))),
                         "t-14", "t-medium", "c-2", "ml-12"), amounts);
                 }
             }
@@ -388,7 +388,7 @@ namespace Selbevan.Client
         static void Weight(string label, long points, VisualElement into)
         {
             if (points <= 0) return;
-            Ui.In<VisualElement>(K.KeyValue(label, I18n.T("ui.faction.points", I18n.P("count", points), I18n.P("points", I18n.Number(points))), null), into);
+            Ui.In<VisualElement>(K.KeyValue(label, I18n.T("ui.faction.points", ("count", points), ("points", I18n.Number(points))), null), into);
         }
 
         string BenefitText()
@@ -397,8 +397,8 @@ namespace Selbevan.Client
             // Without a catalogue the benefit is described without percentages.
             if (war == null) return I18n.T("ui.faction.benefitPlain");
             return I18n.T("ui.faction.benefitText",
-                I18n.P("repair", war.ControlRepairDiscountPercent),
-                I18n.P("yield", war.ControlResourceYieldBonusPercent));
+                ("repair", war.ControlRepairDiscountPercent),
+                ("yield", war.ControlResourceYieldBonusPercent));
         }
 
         Label Controller(string factionId, params string[] classes)
@@ -407,7 +407,7 @@ namespace Selbevan.Client
             {
                 return Ui.Cls<Label>(K.Text(I18n.T("sectorOverview.uncontrolled"), classes), "c-2");
             }
-            var text = K.Text(I18n.T("sectorOverview.controlledBy", I18n.P("faction", store.FactionName(factionId))), classes);
+            var text = K.Text(I18n.T("sectorOverview.controlledBy", ("faction", store.FactionName(factionId))), classes);
             text.style.color = FactionColor(factionId);
             return text;
         }

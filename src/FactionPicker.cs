@@ -36,7 +36,7 @@ namespace Selbevan.Client
             session.AccountChanged += Refresh;
             // Going back to the menu hides the prompt but keeps chosen and failed for the next
             // session.
-            session.PhaseChanged += () => { if (session.Phase == SessionPhase.Menu) Ui.Show(Root, false); };
+            session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) Ui.Show(Root, false); };
         }
 
         private void Refresh()
@@ -156,7 +156,7 @@ namespace Selbevan.Client
             session.AccountChanged += Refresh;
             session.PhaseChanged += () =>
             {
-                if (session.Phase == SessionPhase.Menu)
+                if (session.Phase == SessionPhase.LoggedOut)
                 {
                     later = false;
                     // Clearing built makes the next showing reload the current display name and

@@ -115,7 +115,7 @@ namespace Selbevan.Client
 
             session.PhaseChanged += () =>
             {
-                if (session.Phase == Phase.MainMenu)
+                if (session.Phase == SessionPhase.LoggedOut)
                 {
                     // Returning to the main menu drops the draft and any result shown.
                     Close();

@@ -171,7 +171,7 @@ namespace Selbevan.Client
                      .Add("add", I18n.T("ui.mp.friends.add"), null);
                 // refire is false because the tab is already current; firing the callback here
                 // would call Refresh again from inside Refresh.
-                strip.Select(tab, refire: false);
+                strip.Select(tab, notify: false);
 
                 Ui.Show(pageFriends, tab == "friends");
                 Ui.Show(pageRequests, tab == "requests");
@@ -227,7 +227,7 @@ namespace Selbevan.Client
                 foreach (var entry in state.Blocked)
                 {
                     string name = entry.DisplayName;
-                    var row = SocialActions.PersonRow(requests, name);
+                    var row = SocialActions.PersonRow(requests, name, null);
                     Ui.In(K.Button(I18n.T("friends.unblock"), () => actions.UnblockPlayer(name), K.Tone.Secondary, K.Size.S), row);
                 }
                 Ui.In(K.Text(I18n.T("ui.friends.blockedNote"), "c-muted", "t-12", "wrap", "mt-4"), requests);

@@ -193,7 +193,7 @@ namespace Selbevan.Client
                 if (faction != null) MapGlyphs.FactionMark(p, pin, faction.ColorToken, 11f);
                 else MapGlyphs.Draw(p, MapGlyph.Station, pin, 1.1f);
 
-                if (isHere) MapGlyphs.Draw(p, MapGlyph.Self, pin + new Vector2(NodeRadius * 0.9f, -NodeRadius * 0.9f), 0.8f, angle: -Mathf.PI / 4f);
+                if (isHere) MapGlyphs.Draw(p, MapGlyph.Self, pin + new Vector2(NodeRadius * 0.9f, -NodeRadius * 0.9f), 0.8f, rotation: -Mathf.PI / 4f);
                 if (s.boss_alive) MapGlyphs.Draw(p, MapGlyph.Boss, pin - new Vector2(NodeRadius * 0.95f, NodeRadius * 0.95f), 0.7f);
             }
         }

@@ -74,7 +74,7 @@ namespace Selbevan.Client
 
             head = Root.Box();
 
-            ScrollView mainCol = null, sideCol = null;
+            VisualElement mainCol = null, sideCol = null;
             // On the phone invites and members are made here; on the desk they are made later in
             // their columns, so exactly one path assigns each.
             if (Narrow)
@@ -97,7 +97,7 @@ namespace Selbevan.Client
             inviteSection = mainCol.Box();
             inviteSection.Section(I18n.T("group.inviteTitle"), !Narrow);
             var inviteCard = inviteSection.Card("mb-8");
-            nameInput = K.Input().Placeholder(I18n.T("group.invitePlaceholder")).OnSubmit(Invite);
+            nameInput = K.Input(null).Placeholder(I18n.T("group.invitePlaceholder")).OnSubmit(Invite);
             nameInput.Value = name;
             inviteCard.Add(SocialActions.NameForm(nameInput, I18n.T("group.inviteButton"), Invite, K.Tone.Primary));
             inviteNote = inviteCard.Box();

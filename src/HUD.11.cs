@@ -556,12 +556,12 @@ namespace Selbevan.Client
             }
         }
 
-        private readonly List<(DroneBayEntryView, VisualElement)> droneChips = new List<(DroneBayEntryView, VisualElement)>();
+        private readonly List<(DroneBayEntryView Entry, VisualElement Chip)> droneChips = new List<(DroneBayEntryView, VisualElement)>();
         private string dronePicked = "";
         private int droneBarShape = -1;
         private float wheelKeyDownAt = -1f;
         private int wheelChoice = -1;
-        private readonly List<(string, string, string, Action, Vector2, VisualElement)> wheelItems
+        private readonly List<(string Label, string Sub, string Icon, Action Run, Vector2 At, VisualElement Element)> wheelItems
             = new List<(string, string, string, Action, Vector2, VisualElement)>();
 
         // ---------------- drone remote control ----------------
@@ -584,13 +584,6 @@ namespace Selbevan.Client
 
         private readonly List<EventBanner> evBanners = new List<EventBanner>();
         private string evBannerSignature = "";
-
-        private class EventBanner
-        {
-            public string Key;
-            public VisualElement Root, Track, Fill;
-            public Label Name, Detail, Time;
-        }
 
         // ---------------- retry, kill and target ----------------
 
@@ -629,7 +622,7 @@ namespace Selbevan.Client
         private readonly Label[] chipTiers = new Label[2];
         private readonly Label[] chipNames = new Label[2];
         private readonly Label[] chipCounts = new Label[2];
-        private readonly List<(Color, string, string, string)> noticeItems = new List<(Color, string, string, string)>();
+        private readonly List<(Color Dot, string Text, string Detail, string Time)> noticeItems = new List<(Color, string, string, string)>();
         private readonly long[] chipShown = { long.MinValue, long.MinValue };
         private readonly string[] chipAmmo = new string[2];
 
@@ -665,7 +658,7 @@ namespace Selbevan.Client
         private string sectorPillFor = "";
         private int targetDistanceShown = -1;
 
-        private readonly Dictionary<VisualElement, (Label, Label, Color)> pillParts
+        private readonly Dictionary<VisualElement, (Label Name, Label Kind, Color Color)> pillParts
             = new Dictionary<VisualElement, (Label, Label, Color)>();
         private long sectorLabelKey = long.MinValue;
 

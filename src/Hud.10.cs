@@ -251,19 +251,19 @@ namespace Selbevan.Client
 
             var fireButton = Positioned(Ui.In(K.Box("t-btn", "t-fire", "glass"), touchRoot), fire, 0f, true);
             fireGlyph = Ui.In(K.Icon("crosshair", 30f, Theme.TextPrimary), fireButton);
-            touchFire = Target(fireButton, () => app.Input.PressFire());
+            touchFire = Target(fireButton, () => { if (!session.Firing && session.TargetId == 0) session.CycleTarget(); session.SetFiring(!session.Firing); });
 
             // Drones opens the flyout of drone orders.
             var dronesButton = Positioned(Ui.In(K.Box("t-btn", "glass"), touchRoot), side, -8f, false);
             if (phoneHud && droneState != null) Ui.In(droneState, dronesButton);
             else Ui.In(K.Icon("rocket", 20f, Theme.TextPrimary), dronesButton);
-            touchDrones = Target(dronesButton, null, () => app.Input.ToggleDroneFlyout());
+            touchDrones = Target(dronesButton, null, () => droneFlyoutUntil = Time.unscaledTime < droneFlyoutUntil ? 0f : Time.unscaledTime + DroneFlyoutSeconds);
 
             var rocketsButton = Positioned(Ui.In(K.Box("t-btn", "glass"), touchRoot), side, 28f, false);
             rocketGlyph = Ui.In(K.Icon("flame", 22f, Theme.TextPrimary), rocketsButton);
-            touchRockets = Target(rocketsButton, () => app.Input.PressRockets());
+            touchRockets = Target(rocketsButton, () => { if (!session.Firing2 && session.TargetId == 0) session.CycleTarget(); session.SetFiring2(!session.Firing2); });
 
-            // Dash: pressing starts the charge and releasing fires it; a tap toggles the auto-dash.
+            // The ability: a held one boosts while pressed, any other fires on a tap.
             var orb = Positioned(Ui.In(K.Box("t-btn", "t-orb", "glass"), touchRoot), side, 64f, false);
             touchOrb = new OrbView { Orb = orb, Glyph = Ui.In(K.Icon("zap", 22f, Theme.VitalEnergy), orb) };
             var orbRing = side;
@@ -271,11 +271,11 @@ namespace Selbevan.Client
             touchOrb.Effect = Ui.In(Ui.Cls(new RingMeter(orbRing - 12f) { Color = Theme.TextPrimary, Thickness = 2f, Track = new Color(1f, 1f, 1f, 0f) }, "t-orb__effect"), orb);
             Ui.Show(touchOrb.Effect, false);
             touchOrb.Time = Ui.In(K.Text("", "t-orb__time"), orb);
-            Target(orb, down: () => app.Input.BeginDashCharge(), tap: () => app.Input.ToggleAutoDash(), released: () => app.Input.ReleaseDashCharge());
+            Target(orb, down: () => { if (session.HoldAbility != null) session.SetBoost(true); }, tap: AbilityClicked, released: () => session.SetBoost(false));
 
             var targetButton = Positioned(Ui.In(K.Box("t-btn", "glass"), touchRoot), side, 100f, false);
             Ui.In(K.Icon("target", 20f, Theme.TextPrimary), targetButton);
-            Target(targetButton, () => app.Input.CycleTarget());
+            Target(targetButton, () => session.CycleTarget());
 
             // The drone orders open to the left of the Drones button, pinned to its position.
             touchFlyout = HudMotion.Reveals(Ui.In(Ui.Layer("t-flyout"), touchRoot), "m-rev--right");

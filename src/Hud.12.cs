@@ -1,8 +1,6 @@
 using System;
-using Game.Graphics;
 using UnityEngine;
 using UnityEngine.UIElements;
-using V = Selbevan.Sim;
 
 namespace Selbevan.Client
 {

@@ -43,7 +43,7 @@ namespace Selbevan.Client
                         ("parts", pelt),
                         ("saved", I18n.Number(selected.Price - StructureStore.PriceWithParts(selected)))),
                     () => { buildWithParts = !buildWithParts; buildSignature = ""; },
-                    buildWithParts ? K.Tone.Accent : K.Tone.Secondary, K.Size.S,
+                    buildWithParts ? K.Tone.Primary : K.Tone.Secondary, K.Size.S,
                     buildWithParts ? "check" : "plus"), "mt-8"), buildDetail);
             else
                 In(K.Text(I18n.T("ui.struct.partsMissing", ("parts", pelt), ("held", I18n.Number(held))),
@@ -216,7 +216,7 @@ namespace Selbevan.Client
         if (!show) return;
         // The armed removal expires after its deadline. Clearing the signature rebuilds the card
         // back to the plain remove button.
-        if (structRemoveArmed != 0 && Time.unscaledTime > structRemoveArmedUntil)
+        if (structRemoveArmed != 0 && UnityEngine.Time.unscaledTime > structRemoveArmedUntil)
         {
             structRemoveArmed = 0;
             structSignature = "";
@@ -273,7 +273,7 @@ namespace Selbevan.Client
         structHull = null;
         // Both own and clan structures count as "own" here. Either relation unlocks upkeep and the
         // utility actions.
-        bool own = relation != StructureStore.Relation.None && label != null;
+        bool own = relation != StructureStore.Relation.Foreign && label != null;
 
         // Name, owner, type — the emblem marks it as a clan's in the world and here.
         VisualElement head = In(K.Box("row-top"), structBody);
@@ -286,7 +286,7 @@ namespace Selbevan.Client
         string typeName = label != null ? structures.TypeName(label.StructureId) : I18n.T("ui.struct.generic");
         string sub = label != null && label.OwnerName.Length > 0 ? typeName + "  ·  " + label.OwnerName : typeName;
         In(K.Text(sub, "c-2", "t-12", "nowrap", "mt-4"), titles);
-        In(Cls(K.IconButton("x", OnCloseStructure), "t-x"), head);
+        In(Cls(K.IconButton("x", () => { structDismissed = id; structSelected = 0; }), "t-x"), head);
 
         VisualElement badges = In(K.Box("row", "mt-8"), structBody);
         if (wreck)
@@ -354,7 +354,7 @@ namespace Selbevan.Client
         if (!own)
         {
             // Someone else's structure: the one fitting act is to attack it.
-            In(Cls(K.Button(I18n.T("ui.struct.attack"), () => { structDismissed = 0; SetTarget(id); app.World.Menu.Hide(); }, K.Tone.Secondary, K.Size.S, "crosshair"), "mt-12"), structBody);
+            In(Cls(K.Button(I18n.T("ui.struct.attack"), () => { structDismissed = 0; session.SetTarget(id); }, K.Tone.Secondary, K.Size.S, "crosshair"), "mt-12"), structBody);
             return;
         }
 
@@ -376,13 +376,13 @@ namespace Selbevan.Client
         {
             if (primaryUsed) return K.Tone.Secondary;
             primaryUsed = true;
-            return K.Tone.Accent;
+            return K.Tone.Primary;
         }
         VisualElement actions = In(K.Box("mt-12"), structBody);
         if (label.UpkeepDueMoney > 0)
         {
             Button pay = In(Cls(K.Button(I18n.T("ui.struct.payFor", ("amount", I18n.Number(label.UpkeepDueMoney))),
-                OnPayUpkeep, primaryAction(), K.Size.M, K.CurrencyIconName(Currency.Money)), "mb-8"), actions);
+                () => structures.PayUpkeep(id), primaryAction(), K.Size.M, K.CurrencyIconName(Currency.Money)), "mb-8"), actions);
             // Pay still appears when unaffordable, but it is disabled. Whether it is affordable is
             // tracked in the signature.
             pay.SetEnabled(player != null && player.Money >= label.UpkeepDueMoney);
@@ -391,7 +391,7 @@ namespace Selbevan.Client
         {
             bool room = player != null && GameSession.CargoUnits(player) < player.CargoCapacity;
             Button collect = In(Cls(K.Button(I18n.T("ui.struct.collectFor", ("amount", I18n.Number(label.StoreUnits))),
-                OnCollectStore, primaryAction(), K.Size.M, "package"), "mb-8"), actions);
+                () => structures.Collect(id), primaryAction(), K.Size.M, "package"), "mb-8"), actions);
             // Collect needs both reach and free cargo. The cargo-full note appears only when reach
             // is the lesser problem.
             collect.SetEnabled(reach && room);
@@ -405,7 +405,7 @@ namespace Selbevan.Client
             if (loadable > 0)
             {
                 Button load = In(Cls(K.Button(I18n.T("ui.struct.loadFor", ("amount", I18n.Number(loadable))),
-                    OnLoadAmmo, primaryAction(), K.Size.M, "crosshair"), "mb-8"), actions);
+                    () => structures.LoadAmmo(id, loadable), primaryAction(), K.Size.M, "crosshair"), "mb-8"), actions);
                 load.SetEnabled(reach);
             }
             else
@@ -423,7 +423,7 @@ namespace Selbevan.Client
             // the structure was at that rebuild.
             double sx = entity.X, sy = entity.Y;
             In(K.Text(I18n.T("ui.struct.flyCloser"), "c-muted", "t-12", "wrap", "mb-8"), actions);
-            In(Cls(K.Button(I18n.T("ui.map.flyTo"), () => app.World.Menu.FlyTo(sx, sy), K.Tone.Secondary, K.Size.S, "target"), "mb-8"), actions);
+            In(Cls(K.Button(I18n.T("ui.map.flyTo"), () => { session.ReleaseAllFiring(); session.MoveTo(sx, sy); app.World.PulseMoveTarget(new Vector2((float)sx, (float)sy)); }, K.Tone.Secondary, K.Size.S, "target"), "mb-8"), actions);
         }
 
         // Remove: only on a second tap, with a warning shown before the confirm.
@@ -431,13 +431,13 @@ namespace Selbevan.Client
         {
             In(Cls(K.Notice(K.NoticeTone.Warning, I18n.T("ui.struct.removeTitle"), I18n.T("ui.struct.removeText")), "mb-8"), actions);
             VisualElement row = In(K.Box("row"), actions);
-            In(Cls(K.Button(I18n.T("ui.struct.removeConfirm"), OnRemoveStructure, K.Tone.Danger, K.Size.S, "trash-2"), "mr-8"), row);
+            In(Cls(K.Button(I18n.T("ui.struct.removeConfirm"), () => { structRemoveArmed = 0; structSignature = ""; structures.Remove(id); }, K.Tone.Danger, K.Size.S, "trash-2"), "mr-8"), row);
             // Cancelling disarms removal and clears the signature so the card rebuilds without the
             // warning.
             In(K.Button(I18n.T("shop.cancel"), () => { structRemoveArmed = 0; structSignature = ""; }, K.Tone.Ghost, K.Size.S), row);
         }
         else
-            In(K.Button(I18n.T("ui.struct.remove"), ArmStructureRemoval, K.Tone.Ghost, K.Size.S, "trash-2"), actions);
+            In(K.Button(I18n.T("ui.struct.remove"), () => { structRemoveArmed = id; structRemoveArmedUntil = UnityEngine.Time.unscaledTime + 5f; structSignature = ""; }, K.Tone.Ghost, K.Size.S, "trash-2"), actions);
     }
 
     private void StructLine(string key, string value)
@@ -490,7 +490,7 @@ namespace Selbevan.Client
 
     // Where the composer's quick "send" lands when no channel is open: Sector,
     // unless a non-direct channel is already chosen.
-    public ChatChannel QuickChatChannel => chatChannel is ChatChannel.None or ChatChannel.Direct
+    public ChatChannel QuickChatChannel => chatChannel is ChatChannel.Unspecified or ChatChannel.Direct
         ? ChatChannel.Sector : chatChannel;
 
     public bool ChatOpen => HudMotion.Shown(chatPanel);

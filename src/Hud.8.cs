@@ -396,14 +396,14 @@ namespace Selbevan.Client
             holdFill = Ui.In<VisualElement>(Ui.Layer("h-hold__fill"), holdTrack);
             idCard = HudMotion.Reveals(
                 Ui.In<VisualElement>(K.Box("h-idcard", "glass"), Root), "m-rev--top");
-            idXpBar = Ui.In(new KBar(I18n.T("account.experience"), KBar.Tone.Accent, auto: true, variant: 'm'), idCard);
+            idXpBar = Ui.In(new KBar(I18n.T("account.experience"), KBar.Tone.Accent, size: 'm'), idCard);
             idXpHint = Ui.In<Label>(K.Text("", "c-muted", "t-12", "mt-4"), idCard);
             var rankLine = Ui.In<VisualElement>(K.Box("spread", "mt-18", "mb-8"), idCard);
             Ui.In<Label>(K.Text(I18n.T("account.rank"), "c-2"), rankLine);
             idRank = Ui.In<Label>(K.Text("", "t-medium"), rankLine);
             idLadder = Ui.In<VisualElement>(K.Box("h-ladder"), idCard);
             Ui.In(K.Divider(), idCard);
-            idCargoBar = Ui.In(new KBar(I18n.T("hud.cargo"), KBar.Tone.Cargo, auto: true, variant: 'm'), idCard);
+            idCargoBar = Ui.In(new KBar(I18n.T("hud.cargo"), KBar.Tone.Cargo, size: 'm'), idCard);
             idCargoList = Ui.In<VisualElement>(K.Box("wrap-row", "mt-8"), idCard);
         }
     }

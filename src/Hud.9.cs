@@ -337,7 +337,7 @@ namespace Selbevan.Client
             Ui.In(K.Button(I18n.T("ui.player.title"), () =>
             {
                 if (session.Identities.TryGetValue(session.TargetId, out var ident)) app.Players.Open(ident.Name);
-            }, K.Tone.Secondary, SelbevanApp.Touch ? K.Size.Normal : K.Size.Small, "user-round"), targetActions);
+            }, K.Tone.Secondary, SelbevanApp.Touch ? K.Size.M : K.Size.S, "user-round"), targetActions);
         }
 
         private VisualElement Pill(out Label text, out Label time, Color dot)

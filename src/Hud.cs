@@ -291,20 +291,20 @@ namespace Selbevan.Client
 					Time = abilityTime,
 				};
 
-				trayOrb.Effect = abilityOrb.In(new RingMeter(44f)
+				trayOrb.Effect = new RingMeter(44f)
 				{
 					Color = Theme.TextPrimary,
 					Thickness = 2f,
 					Track = new Color(1f, 1f, 1f, 0f),
-				}.Cls("h-orb__effect"));
+				}.Cls("h-orb__effect").In(abilityOrb);
 
 				trayOrb.Effect.Show(false);
 				// The key hint ignores picking so pointer events reach the orb under it.
-				abilityOrb.In(K.Text(AbilityKey, "h-orb__key", "keyhint")).pickingMode = PickingMode.Ignore;
+				K.Text(AbilityKey, "h-orb__key", "keyhint").In(abilityOrb).pickingMode = PickingMode.Ignore;
 
 				// The pad's west button hint, overlaid on the orb. Pointer-transparent — a click still lands on
 				// the orb itself.
-				abilityOrb.In(PadGlyphs.Hint(PadButton.West, "h-orb__pad", false));
+				PadGlyphs.Hint(PadButton.West, "h-orb__pad", false).In(abilityOrb);
 				abilityOrb.RegisterCallback<PointerEnterEvent>(_ => abilityHover = true);
 				abilityOrb.RegisterCallback<PointerLeaveEvent>(_ => abilityHover = false);
 
@@ -332,13 +332,13 @@ namespace Selbevan.Client
 
 			// The tip is placed far off-screen until it has a position, so its first frame cannot
 			// flash at the origin.
-			abilityTip = Root.In(K.Box("h-abtip", "glass")).Reveals("m-rev--fade");
+			abilityTip = K.Box("h-abtip", "glass").In(Root).Reveals("m-rev--fade");
 
 			abilityTip.pickingMode = PickingMode.Ignore;
-			abilityTipName = abilityTip.In(K.Text("", "t-14", "t-medium"));
-			abilityTipEffect = abilityTip.In(K.Text("", "h-abtip__effect"));
-			abilityTipFacts = abilityTip.In(K.Text("", "h-abtip__facts"));
-			abilityTipState = abilityTip.In(K.Text("", "h-abtip__state"));
+			abilityTipName = K.Text("", "t-14", "t-medium").In(abilityTip);
+			abilityTipEffect = K.Text("", "h-abtip__effect").In(abilityTip);
+			abilityTipFacts = K.Text("", "h-abtip__facts").In(abilityTip);
+			abilityTipState = K.Text("", "h-abtip__state").In(abilityTip);
 			abilityTip.style.left = -2000f;
 
 			// Ability fields arrive with the first player state. Until then a stale zero cooldown would paint "READY" over

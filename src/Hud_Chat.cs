@@ -43,7 +43,7 @@ namespace Selbevan.Client
 
             // Tabs across the top. The transcript is one log per channel; an
             // unread count sits on every tab, not just the active one.
-            chatTabs = Ui.Cls(new KTabs(id => SelectChannel((ChatChannel)int.Parse(id)), big: true), "h-chat__tabs");
+            chatTabs = Ui.Cls(new KTabs(id => SelectChannel((ChatChannel)int.Parse(id))), "h-chat__tabs");
             chatTabCounts.Clear();
             foreach (ChatChannel channel in Channels)
             {
@@ -54,7 +54,7 @@ namespace Selbevan.Client
             }
             // announce: false restores the previous channel without firing the tab callback, so a
             // rebuild does not clear that channel's unread count.
-            chatTabs.Select(((int)chatChannel).ToString(), announce: false);
+            chatTabs.Select(((int)chatChannel).ToString(), notify: false);
 
             // Touch gets one header row — tabs plus ✕.
             if (SelbevanApp.Touch)
@@ -79,12 +79,12 @@ namespace Selbevan.Client
 
             if (!phoneHud) Ui.In(chatInputRow, chatPanel);
 
-            chatRecipient = Ui.In(K.Input(maxLength: 48).Small().Placeholder(I18n.T("chat.directRecipientPlaceholder")),
+            chatRecipient = Ui.In(K.Input(null, maxLength: 48).Small().Placeholder(I18n.T("chat.directRecipientPlaceholder")),
                 chatInputRow);
             chatRecipient.style.marginBottom = 6;
             // Restores the recipient captured before the rebuild replaced the field.
             chatRecipient.Value = typedTo;
-            chatInput = K.Input().Small().Placeholder(I18n.T("chat.placeholder")).OnSubmit(SubmitChat);
+            chatInput = K.Input(null).Small().Placeholder(I18n.T("chat.placeholder")).OnSubmit(SubmitChat);
 
             // Touch gets a send button beside the input.
             if (SelbevanApp.Touch)
@@ -223,7 +223,7 @@ namespace Selbevan.Client
             chatChannel = channel;
             // announce: false keeps unread counts intact; callers that open the panel clear them
             // themselves.
-            chatTabs.Select(((int)channel).ToString(), announce: false);
+            chatTabs.Select(((int)channel).ToString(), notify: false);
         }
 
         private void SelectChannel(ChatChannel channel)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Priviria.DynamicElements;
 using Priviria.V1;
 using Google.Protobuf.Collections;
 
@@ -65,7 +64,7 @@ namespace Selbevan.Client
             // not shown to the next.
             session.PhaseChanged += () =>
             {
-                if (session.Phase == SessionPhase.Login)
+                if (session.Phase == SessionPhase.LoggedOut)
                     result = null;
             };
             Root.schedule.Execute(Tick).Every(1000);

@@ -88,7 +88,7 @@ namespace Selbevan.Client
         public override void Refresh()
         {
             Root.Clear();
-            Header("");
+            Header("", Root);
 
             var p = Session.Player;
             // Without a player nothing below the header is drawn, and a pending send stamp stays
@@ -347,13 +347,13 @@ namespace Selbevan.Client
                 .style.alignSelf = Align.FlexStart;
 
             var card = Ui.In<VisualElement>(K.Card("mb-12"), col);
-            recipientInput = Ui.In<KInput>(K.Input(I18n.T("ui.mail.recipient"), maxLen: 32), card);
+            recipientInput = Ui.In<KInput>(K.Input(I18n.T("ui.mail.recipient"), maxLength: 32), card);
             recipientInput.Value = recipient;
             subjectInput = Ui.In<KInput>(Ui.Cls(K.Input(I18n.T("ui.mail.subject"),
-                maxLen: rules.SubjectMaxChars > 0 ? rules.SubjectMaxChars : 80), "mt-8"), card);
+                maxLength: rules.SubjectMaxChars > 0 ? rules.SubjectMaxChars : 80), "mt-8"), card);
             subjectInput.Value = subject;
             bodyInput = Ui.In<KInput>(Ui.Cls(K.Input(I18n.T("ui.mail.body"),
-                maxLen: rules.BodyMaxChars > 0 ? rules.BodyMaxChars : 1000).Multiline(), "mt-8"), card);
+                maxLength: rules.BodyMaxChars > 0 ? rules.BodyMaxChars : 1000).Multiline(), "mt-8"), card);
             bodyInput.Value = body;
 
             Ui.In<Label>(K.Section(I18n.T("ui.mail.attachments")), col);
@@ -363,7 +363,7 @@ namespace Selbevan.Client
             var att = Ui.In<VisualElement>(K.Card("mb-12"), col);
 
             moneyInput = Ui.In<KInput>(K.Input(I18n.T("ui.mail.money",
-                ("max", I18n.Number(rules.MaxAttachedMoney > 0 ? System.Math.Min(rules.MaxAttachedMoney, player.Money) : player.Money))), maxLen: 12), att);
+                ("max", I18n.Number(rules.MaxAttachedMoney > 0 ? System.Math.Min(rules.MaxAttachedMoney, player.Money) : player.Money))), maxLength: 12), att);
             moneyInput.Value = money;
             // Money can be typed only while docked; the stored value is kept but sent as zero away
             // from a station.
@@ -416,7 +416,7 @@ namespace Selbevan.Client
                 var add = Ui.In<VisualElement>(K.Row("mt-4"), att);
                 add.style.alignItems = Align.FlexEnd;
                 quantityInput = Ui.In<KInput>(Ui.Cls(K.Input(I18n.T("ui.mail.quantity",
-                    ("max", I18n.Number(chosen.Held))), maxLen: 9), "grow", "mr-8"), add);
+                    ("max", I18n.Number(chosen.Held))), maxLength: 9), "grow", "mr-8"), add);
                 // The quantity defaults to everything held of the chosen good.
                 quantityInput.Value = chosen.Held.ToString();
                 Ui.In<Button>(K.Button(I18n.T("ui.mail.add"), () =>

@@ -76,7 +76,7 @@ namespace Selbevan.Client
 
             if (store.Notice.Length > 0)
             {
-                K.Notice(store.NoticeIsError ? K.NoticeTone.Danger : K.NoticeTone.Neutral,
+                K.Notice(store.NoticeIsError ? K.NoticeTone.Danger : K.NoticeTone.Info,
                         store.Notice).Cls("mb-12").In(body);
             }
 

@@ -448,10 +448,10 @@ namespace Selbevan.Client
 
         private void OnPhaseChanged()
         {
-            // Leaving Playing drops a pending action. Only Idle wipes the whole store, including
+            // Leaving Playing drops a pending action. Only LoggedOut wipes the whole store, including
             // the overview, and bumps the generation so an in-flight fetch is discarded.
             if (session.Phase != SessionPhase.Playing) pending = MarkerAction.None;
-            if (session.Phase != SessionPhase.Idle) return;
+            if (session.Phase != SessionPhase.LoggedOut) return;
             markers.Clear();
             structures.Clear();
             territoryControls.Clear();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Selbevan.Client.Icons;
 
 namespace Selbevan.Client
 {

@@ -441,7 +441,7 @@ namespace Selbevan.Client
             {
                 row.Add(K.Text(I18n.T("ui.vram.of", ("total", Mb(total))) + "  ·  " + (fraction * 100f).ToString("0.0") + " %", "c-2", "ml-8", "mb-4"));
                 // The bar is clamped because the measured value can exceed the total.
-                new KBar(tone: KBar.Tone.Accent).Cls("mt-8", "mb-8").In(vramBox).Set(Mathf.Clamp01(fraction));
+                new KBar(null, KBar.Tone.Accent, showNumbers: false).Cls("mt-8", "mb-8").In(vramBox).Set(Mathf.Clamp01(fraction), 1);
             }
         }
 

@@ -228,7 +228,7 @@ namespace Selbevan.Client
         {
             var scrim = K.Box("mp-sheet-scrim");
             AudioDirector.Watch(scrim);
-            host.In(scrim);
+            scrim.In(host);
             // Only a click landing on the scrim itself closes the sheet. Clicks that bubble up
             // from inside the sheet do not.
             scrim.RegisterCallback<ClickEvent>(e => { if (e.target == scrim) onClose(); });
@@ -411,7 +411,7 @@ namespace Selbevan.Client
                     // The name is marked only after the report is sent. Reopening the card then
                     // shows "reported" instead of the action.
                     session.Reported.Add("player:" + name);
-                    app.Hud.ShowNotice(I18n.T("ui.report.sent"));
+                    app.Hud.ShowNotice(I18n.T("ui.report.sent"), false);
                 });
             else K.Text(I18n.T("chat.reported"), "c-muted", "t-12", "mt-4")
                 .In(body);

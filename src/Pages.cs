@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Selbevan.Client.Icons;
 using Priviria.V1;
 
 namespace Selbevan.Client

@@ -290,10 +290,10 @@ namespace Selbevan.Client
             {
                 figures++;
                 var col = K.Box("d-figc").In(figureRow);
-                var digits = K.Box("row-end").In(col);
-                K.Text(value, "t-24", "t-light").In(digits);
+                var valueRow = K.Box("row-end").In(col);
+                K.Text(value, "t-24", "t-light").In(valueRow);
                 if (!string.IsNullOrEmpty(unit))
-                    K.Text(unit, "c-2", "t-13", "d-figc__unit").In(digits);
+                    K.Text(unit, "c-2", "t-13", "d-figc__unit").In(valueRow);
                 K.Text(caption, "c-muted", "t-12").In(col);
                 return;
             }

@@ -4,8 +4,8 @@ using Google.Protobuf.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Priviria.V1;
-using static K;
-using static PriceRules;
+using static Selbevan.Client.K;
+using static Selbevan.Client.PriceRules;
 
 namespace Selbevan.Client
 {

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Priviria.V1;
-using static K;
+using static Selbevan.Client.K;
 
 namespace Selbevan.Client
 {
@@ -24,7 +24,7 @@ namespace Selbevan.Client
 			// Store updates while another page is open are ignored here; Show re-renders on
 			// return.
 			store.Changed += () => { if (Visible) Refresh(); };
-			Root.Mark();
+			PageTouch.Mark(Root);
 		}
 
 		bool Visible => App.Shell != null && App.Shell.IsOpen && App.Shell.CurrentId == Id;
@@ -52,12 +52,12 @@ namespace Selbevan.Client
 			var name = Session.Account == null ? ""
 				: string.IsNullOrEmpty(Session.Account.display_name) ? Session.Account.username : Session.Account.display_name;
 			var identityRow = Row().In(card);
-			new LevelEmblem(40).Set(player.Level).Cls("mr-12").In(identityRow);
+			new LevelEmblem(40).Set(player.Level, Theme.Accent).Cls("mr-12").In(identityRow);
 			Text(name, "t-30", "t-light", "wrap").In(identityRow).style.flexShrink = 1f;
 			if (Session.Identities.TryGetValue(Session.SelfId, out var identity) && StaffFrame.Is(identity))
 			{
 				identityRow.AddToClassList("staff-host");
-				StaffFrame.Set(identityRow);
+				StaffFrame.Set(identityRow, true, true);
 				var badgeRank = StaffRanks.Highest(identity.Badges);
 				// The staff badge only counts when no higher rank came from the badges list.
 				if (badgeRank.Length == 0 && StaffRanks.IsStaff(identity.StaffBadge)) badgeRank = identity.StaffBadge;

@@ -63,7 +63,7 @@ namespace Selbevan.Client
             // shown until it is asked for again.
             session.PhaseChanged += () =>
             {
-                if (session.Phase != GameSession.ConnectionPhase.Connected) return;
+                if (session.Phase != SessionPhase.Playing) return;
                 Own = null; Other = null; Codex = null;
             };
         }

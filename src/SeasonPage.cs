@@ -50,7 +50,7 @@ namespace Selbevan.Client
             session.MessageReceived += OnMessage;
             // Dropping the status on disconnect makes the next open show loading rather than a
             // season that may have closed meanwhile.
-            session.PhaseChanged += () => { if (session.Phase == ConnectionPhase.Disconnected) status = null; };
+            session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) status = null; };
             // Runs every second from construction on; Tick returns at once unless the page is
             // open, so the countdown and re-asks only run while visible.
             Root.schedule.Execute(Tick).Every(1000);

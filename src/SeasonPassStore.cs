@@ -26,11 +26,11 @@ namespace Selbevan.Client
             this.session = session;
             session.MessageReceived += OnMessage;
             session.ShopResultReceived += OnShopResult;
-            // Entering the arena drops the pass state and any notice, so the panel shows nothing
+            // Entering play drops the pass state and any notice, so the panel shows nothing
             // until a new state is requested.
             session.PhaseChanged += () =>
             {
-                if (session.Phase != SessionPhase.Arena) return;
+                if (session.Phase != SessionPhase.Playing) return;
                 State = null;
                 Notice = "";
                 Changed?.Invoke();

@@ -677,7 +677,7 @@ namespace Selbevan.Client
                     if (p.magnitude > MarkerHitRadius)
                         continue;
                     var npcInfo = session.NpcTypeByIndex(entity.NpcType);
-                    Picked?.Invoke(new Pick { Kind = "npc", Id = entity.Id.ToString(), X = entity.X, Y = entity.Y, Glyph = entity.NpcRank == 2 ? MapGlyph.BossPirate : MapGlyph.ElitePirate, Name = npcInfo != null ? I18n.Def("npcs", npcInfo.NameKey) : "" });
+                    Picked?.Invoke(new Pick { Kind = "npc", Id = entity.Id.ToString(), X = entity.X, Y = entity.Y, Glyph = entity.NpcRank == 2 ? MapGlyph.Boss : MapGlyph.Elite, Name = npcInfo != null ? I18n.Def("npcs", npcInfo.NameKey) : "" });
                     return;
                 }
             }
@@ -843,7 +843,7 @@ namespace Selbevan.Client
                         if (area.NpcRank > 0)
                             MapGlyphs.Circle(painter,
                                 c, r,
-                                MapGlyphs.WithAlpha(MapGlyphs.ColorOf(area.NpcRank == 2 ? MapGlyph.BossPirate : MapGlyph.ElitePirate), 0.5f),
+                                MapGlyphs.WithAlpha(MapGlyphs.ColorOf(area.NpcRank == 2 ? MapGlyph.Boss : MapGlyph.Elite), 0.5f),
                                 false);
                         continue;
                     }
@@ -895,7 +895,7 @@ namespace Selbevan.Client
                             var info = session.Resource(lm.DemandResourceIds[i]);
                             // Demand dots step 8 px leftward from the station for each resource.
                             // Unknown resource ids leave a gap at their index.
-                            if (info != null) MapGlyphs.Circle(painter, c + new Vector2(-11f - i * 8f, -11f), 2.5f, Theme.Token(info.ColorToken));
+                            if (info != null) MapGlyphs.Circle(painter, c + new Vector2(-11f - i * 8f, -11f), 2.5f, Theme.Token(info.ColorToken), true);
                         }
                         break;
 
@@ -916,7 +916,7 @@ namespace Selbevan.Client
                         MapGlyphs.Circle(painter, c, Mathf.Max(4f, (float)lm.Radius * scale), MapGlyphs.WithAlpha(ore, 0.3f), false);
                         // A deposit gets a centre diamond only when it has a name. Unnamed
                         // deposits show just their ring.
-                        if (!string.IsNullOrEmpty(lm.NameKey)) MapGlyphs.Diamond(painter, c, 3.5f, ore);
+                        if (!string.IsNullOrEmpty(lm.NameKey)) MapGlyphs.Diamond(painter, c, 3.5f, ore, true);
                         break;
 
                     case LandmarkKind.DangerZone:
@@ -991,7 +991,7 @@ namespace Selbevan.Client
             {
                 var p = ToScreen(PendingX, PendingY, scale);
                 MapGlyphs.DashedCircle(painter, p, 8f, MapGlyphs.Of("--text-primary", 1f), 1.5f);
-                MapGlyphs.Circle(painter, p, 2f, MapGlyphs.Of("--text-primary", 1f));
+                MapGlyphs.Circle(painter, p, 2f, MapGlyphs.Of("--text-primary", 1f), true);
             }
 
             // A selected entity or structure (for a quest objective), so the
@@ -1028,7 +1028,7 @@ namespace Selbevan.Client
                         // little smaller than an elite or a boss.
                         MapGlyphs.Draw(
                             painter,
-                            entity.NpcRank == 2 ? MapGlyph.BossPirate : entity.NpcRank == 1 ? MapGlyph.ElitePirate : MapGlyph.Pirate,
+                            entity.NpcRank == 2 ? MapGlyph.Boss : entity.NpcRank == 1 ? MapGlyph.Elite : MapGlyph.Npc,
                             p,
                             entity.NpcRank == 0 ? 0.85f : 1f);
 
@@ -1049,16 +1049,16 @@ namespace Selbevan.Client
                             MapGlyphs.Circle(painter, p, 8.5f, MapGlyphs.ColorOf(MapGlyph.Group), false, 1.5f);
                         break;
                     case EntityKind.Resource:
-                        MapGlyphs.Diamond(painter, p, 2.2f, MapGlyphs.Of("--value-cargo", 1f));
+                        MapGlyphs.Diamond(painter, p, 2.2f, MapGlyphs.Of("--value-cargo", 1f), true);
                         break;
                     case EntityKind.Money:
-                        MapGlyphs.Circle(painter, p, 1.8f, MapGlyphs.Of("--value-credits", 1f));
+                        MapGlyphs.Circle(painter, p, 1.8f, MapGlyphs.Of("--value-credits", 1f), true);
                         break;
                     case EntityKind.Lootbox:
-                        MapGlyphs.Circle(painter, p, 2.6f, MapGlyphs.Of("--warning", 1f));
+                        MapGlyphs.Circle(painter, p, 2.6f, MapGlyphs.Of("--warning", 1f), true);
                         break;
                     case EntityKind.Drone:
-                        MapGlyphs.Circle(painter, p, 1.4f, MapGlyphs.Of("--text-muted", 1f));
+                        MapGlyphs.Circle(painter, p, 1.4f, MapGlyphs.Of("--text-muted", 1f), true);
                         break;
                 }
             }
@@ -1084,7 +1084,7 @@ namespace Selbevan.Client
             {
                 var p = ToScreen(targetX, targetY, scale);
                 MapGlyphs.DashedLine(painter, center, p, MapGlyphs.Of("--text-secondary", 1f));
-                MapGlyphs.Circle(painter, p, 3f, MapGlyphs.Of("--text-primary", 1f));
+                MapGlyphs.Circle(painter, p, 3f, MapGlyphs.Of("--text-primary", 1f), true);
             }
 
             // The player is small on the map at a glance — a filled disc with
@@ -1290,7 +1290,7 @@ namespace Selbevan.Client
                         if (npcInfo == null) continue;
                         Want(I18n.Def("npcs", npcInfo.NameKey) + (npcInfo.Level > 0 ? "  ·  " + I18n.T("ui.map.level", ("level", npcInfo.Level)) : ""),
                             ToScreen(entity.X, entity.Y, scale) + new Vector2(0f, -12f),
-                            MapGlyphs.ColorOf(entity.NpcRank == 2 ? MapGlyph.BossPirate : MapGlyph.ElitePirate),
+                            MapGlyphs.ColorOf(entity.NpcRank == 2 ? MapGlyph.Boss : MapGlyph.Elite),
                             11, Anchor.Above, RankEvent, entity.NpcRank == 2);
                     }
 

@@ -566,7 +566,7 @@ namespace Selbevan.Client
                     bool armed = switchArmedId == shipId;
 
                     Button go = K.Button(I18n.T(overflow && armed ? "ui.shop.switchAnyway" : "shop.switchTo"),
-                        null, overflow && armed ? K.Tone.Warning : K.Tone.Primary, K.Size.S);
+                        null, overflow && armed ? K.Tone.Danger : K.Tone.Primary, K.Size.S);
                     go.SetEnabled(!desk.Busy);
                     go.RegisterCallback<ClickEvent>(evt =>
                     {
@@ -1198,7 +1198,7 @@ namespace Selbevan.Client
                     if (prices.Length > 0)
                     {
                         // Only the first price is shown when several exist.
-                        K.CurrencyIcon(prices[0].Currency).In(cell);
+                        K.CurrencyIcon(prices[0].Currency, 16).In(cell);
                         K.Text(I18n.Number(prices[0].Amount), "t-14").In(cell).style.marginLeft = 6;
                         cell[cell.childCount - 1].style.color = prices[0].Currency == Currency.Premium ? Theme.ValuePremium : Theme.ValueCredits;
                     }

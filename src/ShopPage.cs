@@ -283,10 +283,10 @@ namespace Selbevan.Client
             public VisualElement FootNotice;
             public VisualElement Foot;
             public float Scale = 1f;
-            public Podium Podium() => StageHost.In(new Podium(Scale));
+            public Podium Podium() => new Podium(Scale).In(StageHost);
             public VisualElement Buy()
             {
-                var host = BuyHost.In(K.Box(Flex.D_Buy));
+                var host = K.Box(Flex.D_Buy).In(BuyHost);
                 // The wide layout sets no Foot, so the buy host becomes the foot there. The
                 // docked-bar layouts already set Foot to their action bar, and it is kept.
                 Foot = Foot ?? host;
@@ -304,9 +304,9 @@ namespace Selbevan.Client
                 case Cut.Tablet:
                 {
                     f.List = ListColumn(body);
-                    var col = body.In(K.Col(Flex.Grow));
-                    f.StageHost = f.BuyHost = col.In(K.Scroll(Flex.Grow)).contentContainer;
-                    f.FootNotice = col.In(K.Box(Flex.NoShrink));
+                    var col = K.Col(Flex.Grow).In(body);
+                    f.StageHost = f.BuyHost = K.Scroll(Flex.Grow).In(col).contentContainer;
+                    f.FootNotice = K.Box(Flex.NoShrink).In(col);
                     f.Foot = ActionBar(col);
                     f.Bar = true; f.Scale = 0.62f;
                     break;
@@ -318,10 +318,10 @@ namespace Selbevan.Client
                     break;
                 case Cut.Phone:
                     f.List = new VisualElement();
-                    f.StageHost = f.BuyHost = body.In(K.Scroll(Flex.Grow)).contentContainer;
+                    f.StageHost = f.BuyHost = K.Scroll(Flex.Grow).In(body).contentContainer;
                     // On a phone the notice and the action bar attach to Root, not to the body, so
                     // they dock below the scroll area.
-                    f.FootNotice = Root.In(K.Box(Flex.NoShrink));
+                    f.FootNotice = K.Box(Flex.NoShrink).In(Root);
                     f.Foot = ActionBar(Root);
                     f.Bar = true; f.Scale = 0.5f;
                     break;
@@ -356,7 +356,7 @@ namespace Selbevan.Client
             podium.HideTitle();
             var header = Header(name, Root);
             if (!string.IsNullOrEmpty(sub))
-                header.In(K.Text(sub, Flex.C2, Flex.T13, Flex.Ml12, Flex.Nowrap))
+                K.Text(sub, Flex.C2, Flex.T13, Flex.Ml12, Flex.Nowrap).In(header)
                       .PlaceBehind(header[1]);
         }
 
@@ -370,13 +370,13 @@ namespace Selbevan.Client
             if (frame.Bar)
             {
                 NoticeInto(frame.FootNotice, Flex.Mt8);
-                if (button != null) frame.Foot.In(button);
+                if (button != null) button.In(frame.Foot);
                 else Ui.Show(frame.Foot, false);
                 return;
             }
-            buy.In(K.Spacer());
+            K.Spacer().In(buy);
             NoticeInto(buy, Flex.Mb12);
-            if (button != null) buy.In(button);
+            if (button != null) button.In(buy);
         }
 
         // ------------------------------------------------------------------ //
@@ -532,7 +532,7 @@ namespace Selbevan.Client
             if (cats.Count == 0)
             {
                 Header(I18n.T("ui.page.shop"), Root);
-                Root.In(K.Empty(I18n.T("ui.shop.noCategories")));
+                K.Empty(I18n.T("ui.shop.noCategories")).In(Root);
                 return;
             }
             // A category that disappeared, or the initial empty id, falls back to the first tab in
@@ -553,11 +553,11 @@ namespace Selbevan.Client
             }
             else
             {
-                var head = Root.In(K.Box(Flex.D_Head));
+                var head = K.Box(Flex.D_Head).In(Root);
                 TabStrip(tabs, head);
             }
 
-            var body = Root.In(K.Box(Flex.D_Show));
+            var body = K.Box(Flex.D_Show).In(Root);
             // The Find cannot miss, because the line above guarantees the current category is in
             // the list.
             switch (cats.Find(c => c.Id == category).Kind)
@@ -577,18 +577,18 @@ namespace Selbevan.Client
                 // The exchange tab draws the premium pane with packages closed, so only the
                 // exchange shows.
                 case "exchange": Premium(body, false); break;
-                default: body.In(K.Empty(I18n.T("shop.comingSoon"))); break;
+                default: K.Empty(I18n.T("shop.comingSoon")).In(body); break;
             }
         }
 
         private VisualElement ListColumn(VisualElement body) =>
-            body.In(K.Scroll(Flex.D_List)).contentContainer;
+            K.Scroll(Flex.D_List).In(body).contentContainer;
 
         private Button ListRow(VisualElement list, bool isSelected, Action onClick)
         {
             var b = new Button(onClick);
             b.RemoveFromClassList("unity-button");
-            list.In(b.Cls(Flex.D_Li));
+            b.Cls(Flex.D_Li).In(list);
             if (isSelected) b.AddToClassList(Flex.D_Li__On);
             return b;
         }
@@ -596,7 +596,7 @@ namespace Selbevan.Client
         private static VisualElement Orb(string icon)
         {
             var orb = K.Box(Flex.D_Li__Orb);
-            orb.In(K.Icon(icon, 22, Theme.TextPrimary));
+            K.Icon(icon, 22, Theme.TextPrimary).In(orb);
             return orb;
         }
 
@@ -604,17 +604,17 @@ namespace Selbevan.Client
         /// preferred coin first, and a second one when the offer has one.</summary>
         private void RowPrice(VisualElement row, Deal deal)
         {
-            var box = row.In(K.Box(Flex.Row, Flex.NoShrink));
+            var box = K.Box(Flex.Row, Flex.NoShrink).In(row);
             for (int i = 0; i < deal.Prices.Length; i++)
             {
                 var price = deal.Prices[i];
                 var q = QuoteFor(deal, price);
                 var color = Affordable(q.Lowest, price.Currency) ? CurrencyColor(price.Currency) : Theme.TextSecondary;
                 if (i == 0 && q.Discounted)
-                    box.In(K.Badge(q.Label, K.BadgeTone.Success).Cls(Flex.Mr8));
-                var icon = box.In(K.Icon(CurrencyIcon(price.Currency), 14f, color));
+                    K.Badge(q.Label, K.BadgeTone.Success).Cls(Flex.Mr8).In(box);
+                var icon = K.Icon(CurrencyIcon(price.Currency), 14f, color).In(box);
                 if (i > 0) icon.style.marginLeft = 12f;
-                var amount = box.In(K.Text(I18n.Number(q.Now), Flex.T14, Flex.T_Medium));
+                var amount = K.Text(I18n.Number(q.Now), Flex.T14, Flex.T_Medium).In(box);
                 amount.style.color = color; amount.style.marginLeft = 5f;
             }
         }
@@ -627,8 +627,8 @@ namespace Selbevan.Client
         private void NoticeInto(VisualElement into, params string[] classes)
         {
             if (!NoticeVisible) return;
-            into.In(K.Notice(noticeError ? K.NoticeTone.Danger : K.NoticeTone.Success, notice)
-                .Cls(classes));
+            K.Notice(noticeError ? K.NoticeTone.Danger : K.NoticeTone.Success, notice)
+                .Cls(classes).In(into);
         }
 
         private Button ActionButton(string label, Action run, bool primary = false)
@@ -653,49 +653,49 @@ namespace Selbevan.Client
             var q = deal.Quote;
             var currency = deal.Chosen.Currency;
             var buy = frame.Foot;
-            buy.In(K.Spacer());
+            K.Spacer().In(buy);
             NoticeInto(buy, Flex.Mb12);
             if (deal.Two)
             {
-                buy.In(K.Text(I18n.T("ui.prices.payWith"), Flex.CMuted, Flex.T12, Flex.Mb4));
-                buy.In(CurrencyToggle(deal).Cls(Flex.Mb12));
+                K.Text(I18n.T("ui.prices.payWith"), Flex.CMuted, Flex.T12, Flex.Mb4).In(buy);
+                CurrencyToggle(deal).Cls(Flex.Mb12).In(buy);
             }
             if (q.Discounted)
             {
-                var list = buy.In(K.Box(Flex.Row, Flex.Mb4));
-                list.In(K.Text($"<s>{I18n.Number(q.List)}</s>", Flex.CMuted, Flex.T14, Flex.Mr8));
-                list.In(K.Badge(q.Label, K.BadgeTone.Success));
+                var list = K.Box(Flex.Row, Flex.Mb4).In(buy);
+                K.Text($"<s>{I18n.Number(q.List)}</s>", Flex.CMuted, Flex.T14, Flex.Mr8).In(list);
+                K.Badge(q.Label, K.BadgeTone.Success).In(list);
                 string until = q.Boundary;
                 if (until.Length > 0)
-                    list.In(K.Text(I18n.T("ui.shop.discountUntil", ("date", until)), Flex.CMuted, Flex.T12, Flex.Ml8));
+                    K.Text(I18n.T("ui.shop.discountUntil", ("date", until)), Flex.CMuted, Flex.T12, Flex.Ml8).In(list);
             }
             else if (q.Upcoming)
             {
                 string from = q.Boundary;
-                buy.In(K.Text(from.Length > 0
+                K.Text(from.Length > 0
                     ? I18n.T("ui.shop.discountFrom", ("label", q.Label), ("date", from)) : q.Label,
-                    Flex.CMuted, Flex.T12, Flex.Mb4));
+                    Flex.CMuted, Flex.T12, Flex.Mb4).In(buy);
             }
-            var totalRow = buy.In(K.Box(Flex.RowEnd, Flex.Mb12));
-            var totalBox = totalRow.In(K.Box());
-            totalBox.In(K.Text(I18n.T("ui.price"), Flex.CMuted, Flex.T12));
-            var priceLine = totalBox.In(K.Box(Flex.Row));
-            priceLine.In(K.Icon(CurrencyIcon(currency), 22f, CurrencyColor(currency)).Cls(Flex.Mr8));
-            priceLine.In(K.Text(I18n.Number(q.Now), Flex.D_Price)).style.color = CurrencyColor(currency);
-            totalRow.In(K.Spacer());
+            var totalRow = K.Box(Flex.RowEnd, Flex.Mb12).In(buy);
+            var totalBox = K.Box().In(totalRow);
+            K.Text(I18n.T("ui.price"), Flex.CMuted, Flex.T12).In(totalBox);
+            var priceLine = K.Box(Flex.Row).In(totalBox);
+            K.Icon(CurrencyIcon(currency), 22f, CurrencyColor(currency)).Cls(Flex.Mr8).In(priceLine);
+            K.Text(I18n.Number(q.Now), Flex.D_Price).In(priceLine).style.color = CurrencyColor(currency);
+            K.Spacer().In(totalRow);
             // The balance after purchase and the shortfall use the current price, q.Now.
             if (Affordable(q.Now, currency))
-                totalRow.In(K.Text(I18n.T("ui.afterwards", ("amount", I18n.Number(Balance(currency) - q.Now))),
-                    Flex.CMuted, Flex.T12, Flex.Mb8));
+                K.Text(I18n.T("ui.afterwards", ("amount", I18n.Number(Balance(currency) - q.Now))),
+                    Flex.CMuted, Flex.T12, Flex.Mb8).In(totalRow);
             else
-                totalRow.In(K.Text(ShortText(q.Now, currency), Flex.CDanger, Flex.T12, Flex.Mb8, Flex.Wrap))
+                K.Text(ShortText(q.Now, currency), Flex.CDanger, Flex.T12, Flex.Mb8, Flex.Wrap).In(totalRow)
                         .style.flexShrink = 1f;
             // Offers the other coin when the chosen one cannot pay but the other can reach the
             // price.
             var other = PriceUi.Alternative(deal.Prices, deal.Chosen, p => Reachable(deal, p));
             if (other.HasValue)
-                buy.In(PriceUi.SwitchHint(other.Value, c => ChooseCurrency(deal, c)).Cls(Flex.Mb8));
-            buy.In(BuyButton(deal, minLevel, label, onBuy));
+                PriceUi.SwitchHint(other.Value, c => ChooseCurrency(deal, c)).Cls(Flex.Mb8).In(buy);
+            BuyButton(deal, minLevel, label, onBuy).In(buy);
         }
 
         /// <summary>A purchase that cannot go ahead is disabled with its
@@ -731,45 +731,45 @@ namespace Selbevan.Client
             var currency = deal.Chosen.Currency;
             var buy = frame.Foot;
 
-            var info = buy.In(K.Box(Flex.NoShrink, Flex.Mr8));
+            var info = K.Box(Flex.NoShrink, Flex.Mr8).In(buy);
             if (q.Discounted)
             {
-                var listRow = info.In(K.Box(Flex.Row));
-                listRow.In(K.Text($"<s>{I18n.Number(q.List)}</s>", Flex.CMuted, Flex.T12, Flex.Mr8));
-                listRow.In(K.Badge(q.Label, K.BadgeTone.Success));
+                var listRow = K.Box(Flex.Row).In(info);
+                K.Text($"<s>{I18n.Number(q.List)}</s>", Flex.CMuted, Flex.T12, Flex.Mr8).In(listRow);
+                K.Badge(q.Label, K.BadgeTone.Success).In(listRow);
             }
             // With two coins the toggle replaces the single price line, since it already shows
             // each coin's amount.
-            if (deal.Two) info.In(CurrencyToggle(deal));
+            if (deal.Two) CurrencyToggle(deal).In(info);
             else
             {
-                var priceLine = info.In(K.Box(Flex.Row));
-                priceLine.In(K.Icon(CurrencyIcon(currency), 18f, CurrencyColor(currency)).Cls(Flex.Mr8));
-                priceLine.In(K.Text(I18n.Number(q.Now), Flex.T24, Flex.T_Light))
+                var priceLine = K.Box(Flex.Row).In(info);
+                K.Icon(CurrencyIcon(currency), 18f, CurrencyColor(currency)).Cls(Flex.Mr8).In(priceLine);
+                K.Text(I18n.Number(q.Now), Flex.T24, Flex.T_Light).In(priceLine)
                          .style.color = CurrencyColor(currency);
             }
 
-            var state = buy.In(K.Col(Flex.Grow, Flex.Mr8));
+            var state = K.Col(Flex.Grow, Flex.Mr8).In(buy);
             var other = PriceUi.Alternative(deal.Prices, deal.Chosen, p => Reachable(deal, p));
             if (Affordable(q.Now, currency))
-                state.In(K.Text(I18n.T("ui.afterwards", ("amount", I18n.Number(Balance(currency) - q.Now))),
-                    Flex.CMuted, Flex.T12, Flex.Nowrap));
+                K.Text(I18n.T("ui.afterwards", ("amount", I18n.Number(Balance(currency) - q.Now))),
+                    Flex.CMuted, Flex.T12, Flex.Nowrap).In(state);
             else
-                state.In(K.Text(ShortText(q.Now, currency), Flex.CDanger, Flex.T12, Flex.Nowrap));
+                K.Text(ShortText(q.Now, currency), Flex.CDanger, Flex.T12, Flex.Nowrap).In(state);
             if (other.HasValue)
-                state.In(K.Text(I18n.T("ui.prices.payableWith", ("currency", PriceUi.Name(other.Value.Currency))),
-                    Flex.CSuccess, Flex.T12, Flex.Nowrap));
+                K.Text(I18n.T("ui.prices.payableWith", ("currency", PriceUi.Name(other.Value.Currency))),
+                    Flex.CSuccess, Flex.T12, Flex.Nowrap).In(state);
             string until = q.Boundary;
             // An active discount shows its end date. Otherwise an upcoming one shows its start, or
             // just its label when there is no date.
             if (q.Discounted && until.Length > 0)
-                state.In(K.Text(I18n.T("ui.shop.discountUntil", ("date", until)), Flex.CMuted, Flex.T12, Flex.Nowrap));
+                K.Text(I18n.T("ui.shop.discountUntil", ("date", until)), Flex.CMuted, Flex.T12, Flex.Nowrap).In(state);
             else if (q.Upcoming)
-                state.In(K.Text(until.Length > 0
+                K.Text(until.Length > 0
                     ? I18n.T("ui.shop.discountFrom", ("label", q.Label), ("date", until)) : q.Label,
-                    Flex.CMuted, Flex.T12, Flex.Nowrap));
+                    Flex.CMuted, Flex.T12, Flex.Nowrap).In(state);
 
-            buy.In(BuyButton(deal, minLevel, label, onBuy, K.Size.M));
+            BuyButton(deal, minLevel, label, onBuy, K.Size.M).In(buy);
         }
 
         // ------------------------------------------------------------------ //
@@ -781,7 +781,7 @@ namespace Selbevan.Client
             var catalogue = Session.Catalogue;
             if (catalogue.Ships.Count == 0)
             {
-                body.In(K.Empty(I18n.T("shop.comingSoon")));
+                K.Empty(I18n.T("shop.comingSoon")).In(body);
                 return;
             }
 
@@ -805,17 +805,17 @@ namespace Selbevan.Client
                 bool owned = player.OwnedShipIds.Contains(s.Id);
                 bool isActive = s.Id == player.ActiveShipId;
                 var row = ListRow(list, s.Id == ship.Id && !win.ListOnly, () => Pick("ships", info.Id));
-                ShipArt.Show(row.In(K.Box(Flex.D_Li__Img)), s.Id);
-                var mid = row.In(K.Col(Flex.Grow));
-                mid.In(K.Text(I18n.Def("ships", s.NameKey), Flex.D_Li__Name));
+                ShipArt.Show(K.Box(Flex.D_Li__Img).In(row), s.Id, null);
+                var mid = K.Col(Flex.Grow).In(row);
+                K.Text(I18n.Def("ships", s.NameKey), Flex.D_Li__Name).In(mid);
                 // The slot count in the row covers module slots only; drone slots are shown
                 // separately on the stage.
                 int slots = s.LaserSlots + s.ShieldSlots + s.EngineSlots + s.RepairSlots;
-                mid.In(K.Text(I18n.T("shop.coreCargo", ("value", s.CargoCapacity)) + "  ·  "
-                              + I18n.T("ui.places", ("count", slots)), Flex.D_Li__Sub));
-                if (isActive) row.In(K.Badge(I18n.T("ui.active"), K.BadgeTone.Neutral));
-                else if (owned) row.In(K.Badge(I18n.T("ui.owned"), K.BadgeTone.Neutral));
-                else if (player.Level < s.MinLevel) row.In(K.Badge(I18n.T("shop.levelBadge", ("level", s.MinLevel)), K.BadgeTone.Warning));
+                K.Text(I18n.T("shop.coreCargo", ("value", s.CargoCapacity)) + "  ·  "
+                              + I18n.T("ui.places", ("count", slots)), Flex.D_Li__Sub).In(mid);
+                if (isActive) K.Badge(I18n.T("ui.active"), K.BadgeTone.Neutral).In(row);
+                else if (owned) K.Badge(I18n.T("ui.owned"), K.BadgeTone.Neutral).In(row);
+                else if (player.Level < s.MinLevel) K.Badge(I18n.T("shop.levelBadge", ("level", s.MinLevel)), K.BadgeTone.Warning).In(row);
                 else if (PriceRules.ForSale(PriceRules.Of(s))) RowPrice(row, DealOf("ship:" + s.Id, PriceRules.Of(s), s.Discount));
             }
             if (win.ListOnly) return;
@@ -824,8 +824,8 @@ namespace Selbevan.Client
             var stage = win.Podium();
             stage.SetTitle(shipName, ship.MinLevel > 1 ? I18n.T("ui.fromLevel", ("level", ship.MinLevel)) : "");
             Titled(stage, shipName, stage.Sub.text);
-            stage.SetShip(ship.Id);
-            var statRow = stage.Footer.In(K.Box(Flex.Row));
+            stage.SetShip(ship.Id, null, 230f, 0.36f);
+            var statRow = K.Box(Flex.Row).In(stage.Footer);
             statRow.style.justifyContent = Justify.Center;
             statRow.style.flexWrap = Wrap.Wrap;
             SlotChip(statRow, I18n.T("shop.statLaserSlots"), ship.LaserSlots);
@@ -838,8 +838,8 @@ namespace Selbevan.Client
             var buy = win.Buy();
             // The comparison note appears only when the shown ship is not the active one.
             if (active != null && active.Id != ship.Id)
-                buy.In(K.Text(I18n.T("ui.compareTo", ("name", I18n.Def("ships", active.NameKey))),
-                    Flex.CMuted, Flex.T12, Flex.Mb12));
+                K.Text(I18n.T("ui.compareTo", ("name", I18n.Def("ships", active.NameKey))),
+                    Flex.CMuted, Flex.T12, Flex.Mb12).In(buy);
 
             // The maxima start at 1 so the bar fractions in Compare never divide by zero on an
             // empty or all-zero stat.
@@ -881,7 +881,7 @@ namespace Selbevan.Client
                     EnergyRules.ShipEnergyRegen(ship), EnergyRules.ShipEnergyRegen(reference), maxRegen);
             Compare(buy, I18n.T("ui.moduleSlots"), slotsNow, slotsHad, maxSlots);
             if (ship.MaxExtraModuleSlots > 0)
-                buy.In(K.KeyValue(I18n.T("ui.shop.extraSlotsMax"), "+" + ship.MaxExtraModuleSlots));
+                K.KeyValue(I18n.T("ui.shop.extraSlotsMax"), "+" + ship.MaxExtraModuleSlots).In(buy);
 
             string id = ship.Id;
             PriceTag[] prices = PriceRules.Of(ship);
@@ -898,20 +898,20 @@ namespace Selbevan.Client
             {
                 // In the column layout the spacer pushes the notice and switch button to the
                 // bottom.
-                if (!win.Bar) buy.In(K.Spacer());
+                if (!win.Bar) K.Spacer().In(buy);
                 var switchButton = SwitchButton(buy, ship, shipName, size);
                 if (win.Bar) Finish(win, buy, switchButton);
-                else { NoticeInto(buy, Flex.Mb12); buy.In(switchButton); }
+                else { NoticeInto(buy, Flex.Mb12); switchButton.In(buy); }
             }
             else if (!PriceRules.ForSale(prices))
             {
-                if (!win.Bar) buy.In(K.Spacer());
-                buy.In(K.Text(I18n.T("shop.notForSale"), Flex.CMuted, Flex.Wrap));
+                if (!win.Bar) K.Spacer().In(buy);
+                K.Text(I18n.T("shop.notForSale"), Flex.CMuted, Flex.Wrap).In(buy);
                 if (win.Bar) Finish(win, buy, null);
             }
             else
             {
-                buy.In(K.Text(I18n.T("ui.shop.buyShipNote"), Flex.CMuted, Flex.T12, Flex.Wrap, Flex.Mt8));
+                K.Text(I18n.T("ui.shop.buyShipNote"), Flex.CMuted, Flex.T12, Flex.Wrap, Flex.Mt8).In(buy);
                 PriceBlock(win, DealOf("ship:" + id, prices, ship.Discount), ship.MinLevel, I18n.T("shop.buy"),
                     price => Purchase(new ShopAction
                     {
@@ -936,37 +936,37 @@ namespace Selbevan.Client
 
         private static void SlotChip(VisualElement into, string label, int count)
         {
-            var chip = into.In(K.Box(Flex.D_Chip));
-            if (count <= 0) chip.In(K.Box(Flex.D_Chip__Dot));
+            var chip = K.Box(Flex.D_Chip).In(into);
+            if (count <= 0) K.Box(Flex.D_Chip__Dot).In(chip);
             // A count of zero or below still draws one unlit dot, so the chip never shows only its
             // label.
-            for (int i = 0; i < count; i++) chip.In(K.Box(Flex.D_Chip__Dot, Flex.D_Chip__Dot__On));
-            chip.In(K.Text(label));
+            for (int i = 0; i < count; i++) K.Box(Flex.D_Chip__Dot, Flex.D_Chip__Dot__On).In(chip);
+            K.Text(label).In(chip);
         }
 
         /// <summary>Bay occupancy: one pip per slot, filled for the ones
         /// already in use.</summary>
         private static void UsageChip(VisualElement into, string label, int used, int total)
         {
-            var chip = into.In(K.Box(Flex.D_Chip));
+            var chip = K.Box(Flex.D_Chip).In(into);
             // A bay with no slots shows one unlit dot. Otherwise the first `used` dots are lit.
-            if (total <= 0) chip.In(K.Box(Flex.D_Chip__Dot));
+            if (total <= 0) K.Box(Flex.D_Chip__Dot).In(chip);
             for (int i = 0; i < total; i++)
             {
-                var dot = chip.In(K.Box(Flex.D_Chip__Dot));
+                var dot = K.Box(Flex.D_Chip__Dot).In(chip);
                 if (i < used) dot.AddToClassList(Flex.D_Chip__Dot__On);
             }
-            chip.In(K.Text(label));
+            K.Text(label).In(chip);
         }
 
         /// <summary>Respawn and the like have no slot picture; they sit in
         /// the same row as plain text.</summary>
         private static void TextChip(VisualElement into, string label)
-            => into.In(K.Box(Flex.D_Chip)).In(K.Text(label));
+            => K.Text(label).In(K.Box(Flex.D_Chip).In(into));
 
         private static VisualElement ChipRow(VisualElement footer)
         {
-            var row = footer.In(K.Box(Flex.Row));
+            var row = K.Box(Flex.Row).In(footer);
             row.style.justifyContent = Justify.Center;
             row.style.flexWrap = Wrap.Wrap;
             return row;
@@ -979,8 +979,8 @@ namespace Selbevan.Client
         {
             // The bars are fractions of the catalogue maximum, and the delta is against the
             // reference ship.
-            into.In(new CompareRow(label, value.ToString("0.##"), value - current,
-                (float)(value / max), (float)(current / max)));
+            new CompareRow(label, value.ToString("0.##"), value - current,
+                (float)(value / max), (float)(current / max)).In(into);
         }
 
         /// <summary>The family's icon, with the slot's as the fallback.</summary>
@@ -1099,9 +1099,9 @@ namespace Selbevan.Client
                     if (Narrow) detail = true;
                     Refresh();
                 });
-                row.In(Orb(K.DefIcon(tiers[0].Id, tiers[0].ArtKey, KindIcon(kind))));
-                var mid = row.In(K.Col(Flex.Grow));
-                mid.In(K.Text(I18n.Def("modules", tiers[0].NameKey), Flex.D_Li__Name));
+                Orb(K.DefIcon(tiers[0].Id, tiers[0].ArtKey, KindIcon(kind))).In(row);
+                var mid = K.Col(Flex.Grow).In(row);
+                K.Text(I18n.Def("modules", tiers[0].NameKey), Flex.D_Li__Name).In(mid);
 
                 int slots = SlotsFor(active, kind);
                 int fittedTier = 0, ownedTier = 0;
@@ -1111,29 +1111,29 @@ namespace Selbevan.Client
                     if (Fitted(t.Id, true) > 0) fittedTier = Math.Max(fittedTier, t.Level);
                     if (Owned(t.Id) > 0) ownedTier = Math.Max(ownedTier, t.Level);
                 }
-                int used = SlotsUsed(kind);
+                int usedHere = SlotsUsed(kind);
                 // The note shows, in order: no slot, the fitted tier, a free slot, and finally how
                 // full the slots are.
                 string note = slots <= 0 ? I18n.T("ui.noSlot")
                     : fittedTier > 0 ? I18n.T("ui.tierFitted", ("level", fittedTier))
-                    : used < slots ? I18n.T("ui.slotFree")
-                    : I18n.T("shop.slotsUsed", ("used", used), ("total", slots));
+                    : usedHere < slots ? I18n.T("ui.slotFree")
+                    : I18n.T("shop.slotsUsed", ("used", usedHere), ("total", slots));
                 // The owned tier is added only when it is above the fitted one.
                 if (ownedTier > fittedTier) note += "  ·  " + I18n.T("ui.tierOwned", ("level", ownedTier));
-                mid.In(K.Text(note, Flex.D_Li__Sub));
+                K.Text(note, Flex.D_Li__Sub).In(mid);
 
                 if (slots <= 0)
                 {
                     row.AddToClassList(Flex.D_Li__Off);
-                    row.In(K.Icon("lock", 14f, Theme.TextMuted));
+                    K.Icon("lock", 14f, Theme.TextMuted).In(row);
                 }
                 else
                 {
                     // One pip per tier: full when fitted, half when only owned.
-                    var pips = row.In(K.Box(Flex.D_Pips));
+                    var pips = K.Box(Flex.D_Pips).In(row);
                     foreach (var t in tiers)
                     {
-                        var pip = pips.In(K.Box(Flex.D_Pip));
+                        var pip = K.Box(Flex.D_Pip).In(pips);
                         if (Fitted(t.Id, true) > 0) pip.AddToClassList(Flex.D_Pip__Full);
                         else if (Owned(t.Id) > 0) pip.AddToClassList(Flex.D_Pip__Half);
                     }
@@ -1146,7 +1146,7 @@ namespace Selbevan.Client
             {
                 // A family with no catalogue tiers yet: saying so is better
                 // than an empty right column.
-                win.StageHost.In(K.Empty(I18n.T("shop.comingSoon")));
+                K.Empty(I18n.T("shop.comingSoon")).In(win.StageHost);
                 // Foot may be null in the wide layout before Buy is called, hence the check.
                 if (win.Foot != null) Ui.Show(win.Foot, false);
                 return;
@@ -1180,8 +1180,6 @@ namespace Selbevan.Client
                 [ModuleKind.Shield] = (new Vector2(238f, 150f), new Vector2(110f, 112f)),
                 [ModuleKind.Repair] = (new Vector2(322f, 158f), new Vector2(450f, 150f)),
                 [ModuleKind.Engine] = (new Vector2(280f, 232f), new Vector2(120f, 248f)),
-                [ModuleKind.Ability] = (new Vector2(250f, 176f), new Vector2(110f, 180f)),
-                [ModuleKind.Special] = (new Vector2(304f, 228f), new Vector2(450f, 248f)),
             };
             foreach (var kind in kinds)
             {
@@ -1211,7 +1209,7 @@ namespace Selbevan.Client
             // a ladder of nodes under the stage.
             if (win.Bar) TierCards(win.StageHost, tiersOfKind, tier);
 
-            var switchRow = stage.Footer.In(K.Box(Flex.RowTop));
+            var switchRow = K.Box(Flex.RowTop).In(stage.Footer);
             switchRow.style.justifyContent = Justify.Center;
             // The ladder is only built outside the bar layouts, which show TierCards instead.
             for (int i = 0; i < tiersOfKind.Count && !win.Bar; i++)
@@ -1219,7 +1217,7 @@ namespace Selbevan.Client
                 var t = tiersOfKind[i];
                 if (i > 0)
                 {
-                    var link = switchRow.In(K.Box());
+                    var link = K.Box().In(switchRow);
                     link.style.width = 40f; link.style.height = 2f; link.style.marginTop = 17f;
                     // A link is solid once the tier it leads to is owned, and faint otherwise.
                     link.style.backgroundColor = Owned(t.Id) > 0 ? Color.white : new Color(1, 1, 1, 0.22f);
@@ -1228,9 +1226,9 @@ namespace Selbevan.Client
                 bool locked = player.Level < t.MinLevel;
                 var node = new Button(() => { selected["module:" + selectedKind] = t.Id; Refresh(); });
                 node.RemoveFromClassList("unity-button");
-                switchRow.In(node.Cls(Flex.D_Node));
+                node.Cls(Flex.D_Node).In(switchRow);
                 node.style.position = Position.Relative; node.style.marginLeft = 0;
-                var dot = node.In(K.Box(Flex.D_Node__Dot));
+                var dot = K.Box(Flex.D_Node__Dot).In(node);
                 bool onNow = t.Id == tier.Id;
                 if (onNow) node.AddToClassList(Flex.D_Node__Sel);
                 else if (got) node.AddToClassList(Flex.D_Node__Done);
@@ -1238,29 +1236,29 @@ namespace Selbevan.Client
 
                 // The selected node always shows its level number, even when it is owned or
                 // locked.
-                if (got && !onNow) dot.In(K.Icon("check", 15f, Theme.TextInverse));
-                else if (locked && !onNow) dot.In(K.Icon("lock", 14f, Theme.TextMuted));
-                else dot.In(K.Text(t.Level.ToString(), Flex.D_Node__Num));
+                if (got && !onNow) K.Icon("check", 15f, Theme.TextInverse).In(dot);
+                else if (locked && !onNow) K.Icon("lock", 14f, Theme.TextMuted).In(dot);
+                else K.Text(t.Level.ToString(), Flex.D_Node__Num).In(dot);
 
-                node.In(K.Text(I18n.T("shop.moduleLevel", ("level", t.Level)), Flex.D_Node__Title));
-                node.In(K.Text(locked ? I18n.T("ui.fromLevel", ("level", t.MinLevel))
-                               : Effect(t), Flex.D_Node__Sub));
+                K.Text(I18n.T("shop.moduleLevel", ("level", t.Level)), Flex.D_Node__Title).In(node);
+                K.Text(locked ? I18n.T("ui.fromLevel", ("level", t.MinLevel))
+                               : Effect(t), Flex.D_Node__Sub).In(node);
             }
 
             string tierName = I18n.Def("modules", tier.NameKey) + " "
                               + I18n.T("shop.moduleLevel", ("level", tier.Level));
             var buy = win.Buy();
-            buy.In(K.Text(I18n.T("ui.selected"), Flex.CMuted, Flex.T12, Flex.Mb4));
+            K.Text(I18n.T("ui.selected"), Flex.CMuted, Flex.T12, Flex.Mb4).In(buy);
             string tierIcon = K.DefIcon(tier.Id, tier.ArtKey);
             if (tierIcon.Length > 0)
             {
                 // The tier's own glyph ahead of its name.
-                var head = buy.In(K.Row());
-                head.In(K.Icon(tierIcon, 56f, Theme.TextPrimary).Cls(Flex.Mr12));
-                head.In(K.Text(tierName, Flex.D_H2, Flex.Grow));
+                var head = K.Row().In(buy);
+                K.Icon(tierIcon, 56f, Theme.TextPrimary).Cls(Flex.Mr12).In(head);
+                K.Text(tierName, Flex.D_H2, Flex.Grow).In(head);
             }
-            else buy.In(K.Text(tierName, Flex.D_H2));
-            buy.In(K.Text(Effect(tier), Flex.C2, Flex.Mb18));
+            else K.Text(tierName, Flex.D_H2).In(buy);
+            K.Text(Effect(tier), Flex.C2, Flex.Mb18).In(buy);
 
             // This floor on the maximum keeps tier.Bonus / max defined when every tier's bonus is
             // zero.
@@ -1271,21 +1269,21 @@ namespace Selbevan.Client
             // difference against the fitted tier is scaled the same way.
             double unit = tier.BonusUnit == BonusUnit.Fraction ? 100 : 1;
             string suffix = tier.BonusUnit == BonusUnit.Fraction ? " %" : "";
-            buy.In(new CompareRow(I18n.Def("modules", tier.NameKey),
+            new CompareRow(I18n.Def("modules", tier.NameKey),
                 "+" + (tier.Bonus * unit).ToString("0.##") + suffix,
                 (tier.Bonus - fitted) * unit,
-                (float)(tier.Bonus / max), (float)(fitted / max)));
+                (float)(tier.Bonus / max), (float)(fitted / max)).In(buy);
 
             int ownedCount = Owned(tier.Id);
-            buy.In(K.KeyValue(I18n.T("shop.ownedBadge"), ownedCount.ToString()));
-            buy.In(K.KeyValue(I18n.T("shop.moduleSlots"), I18n.T("shop.slotsUsed", ("used", used), ("total", total))));
+            K.KeyValue(I18n.T("shop.ownedBadge"), ownedCount.ToString()).In(buy);
+            K.KeyValue(I18n.T("shop.moduleSlots"), I18n.T("shop.slotsUsed", ("used", used), ("total", total))).In(buy);
 
             string id = tier.Id;
-            var actions = buy.In(K.Box(Flex.Row, Flex.WrapRow, Flex.Mt12));
+            var actions = K.Box(Flex.Row, Flex.WrapRow, Flex.Mt12).In(buy);
             // The loadout shortcut appears only once at least one of the tier is owned.
             if (ownedCount > 0)
-                actions.In(ActionButton(I18n.T("ui.shop.toLoadout"),
-                    () => App.Shell.Open("ship.fit"), false));
+                ActionButton(I18n.T("ui.shop.toLoadout"),
+                    () => App.Shell.Open("ship.fit"), false).In(actions);
 
             PriceBlock(win, DealOf("module:" + id, PriceRules.Of(tier), tier.Discount), tier.MinLevel, I18n.T("shop.buy"),
                 price => Purchase(new ShopAction
@@ -1309,30 +1307,30 @@ namespace Selbevan.Client
                 bool locked = player.Level < t.MinLevel;
                 var card = new Button(() => { selected["module:" + selectedKind] = tier.Id; Refresh(); });
                 card.RemoveFromClassList("unity-button");
-                cards.In(card.Cls(Flex.D_Tier));
+                card.Cls(Flex.D_Tier).In(cards);
                 if (t.Id == chosen.Id) card.AddToClassList(Flex.D_Tier__On);
 
                 string glyph = K.DefIcon(t.Id, t.ArtKey);
                 if (glyph.Length > 0)
-                    card.In(K.Icon(glyph, 44f, locked ? Theme.TextMuted : Theme.TextPrimary)
-                        .Cls(Flex.D_Tier__Art));
+                    K.Icon(glyph, 44f, locked ? Theme.TextMuted : Theme.TextPrimary)
+                        .Cls(Flex.D_Tier__Art).In(card);
                 string tierName = I18n.T("shop.moduleLevel", ("level", t.Level));
-                var name = card.In(K.Box(Flex.Row));
-                name.In(K.Text(tierName, Flex.T16, Flex.T_Medium).Cls(Flex.Grow));
-                if (got) name.In(K.Icon("check", 16f, Theme.Success));
-                else if (locked) name.In(K.Icon("lock", 14f, Theme.TextMuted));
-                card.In(K.Text(locked ? I18n.T("ui.fromLevel", ("level", t.MinLevel))
-                               : Effect(t), locked ? Flex.CMuted : Flex.C2, Flex.T12, Flex.Wrap, Flex.Mt4));
-                card.In(K.Spacer());
-                var foot = card.In(K.Box(Flex.Row, Flex.Mt4));
-                if (got) foot.In(K.Text(I18n.T("shop.ownedBadge") + " " + Owned(t.Id),
-                        Flex.CMuted, Flex.T12, Flex.Grow));
-                else foot.In(K.Spacer());
+                var name = K.Box(Flex.Row).In(card);
+                K.Text(tierName, Flex.T16, Flex.T_Medium).Cls(Flex.Grow).In(name);
+                if (got) K.Icon("check", 16f, Theme.Success).In(name);
+                else if (locked) K.Icon("lock", 14f, Theme.TextMuted).In(name);
+                K.Text(locked ? I18n.T("ui.fromLevel", ("level", t.MinLevel))
+                               : Effect(t), locked ? Flex.CMuted : Flex.C2, Flex.T12, Flex.Wrap, Flex.Mt4).In(card);
+                K.Spacer().In(card);
+                var foot = K.Box(Flex.Row, Flex.Mt4).In(card);
+                if (got) K.Text(I18n.T("shop.ownedBadge") + " " + Owned(t.Id),
+                        Flex.CMuted, Flex.T12, Flex.Grow).In(foot);
+                else K.Spacer().In(foot);
                 // Each card has its own deal, keyed per tier, so its coin choice matches the
                 // detail's.
                 var cardDeal = DealOf("module:" + t.Id, PriceRules.Of(t), t.Discount);
-                foot.In(PriceUi.Inline(cardDeal.Prices, p => Reachable(cardDeal, p),
-                    p => QuoteFor(cardDeal, p).Now));
+                PriceUi.Inline(cardDeal.Prices, p => Reachable(cardDeal, p),
+                    p => QuoteFor(cardDeal, p).Now).In(foot);
             }
         }
 
@@ -1369,7 +1367,7 @@ namespace Selbevan.Client
             var player = Session.Player;
             if (items.Count == 0)
             {
-                body.In(K.Empty(empty));
+                K.Empty(empty).In(body);
                 return;
             }
 
@@ -1391,17 +1389,17 @@ namespace Selbevan.Client
                 {
                     group = it.Group;
                     if (!string.IsNullOrEmpty(group))
-                        list.In(K.Section(group, list.childCount == 0));
+                        K.Section(group, list.childCount == 0).In(list);
                 }
                 var row = ListRow(list, it.Id == item.Id && !win.ListOnly, () => Pick(key, entry.Id));
                 if (it.Sprite != null)
                 {
-                    var img = row.In(K.Box(Flex.D_Li__Img));
+                    var img = K.Box(Flex.D_Li__Img).In(row);
                     if (it.Design != null) ShipArt.Show(img, it.ShipTypeId, it.Design);
                     else img.style.backgroundImage = new StyleBackground(it.Sprite);
                 }
-                else row.In(Orb(it.Icon));
-                var mid = row.In(K.Col(Flex.Grow));
+                else Orb(it.Icon).In(row);
+                var mid = K.Col(Flex.Grow).In(row);
                 mid.style.flexShrink = 1f;
                 mid.style.minWidth = 0f;
                 mid.style.overflow = Overflow.Hidden;
@@ -1409,17 +1407,17 @@ namespace Selbevan.Client
                 // Inside a group the group's name is not repeated in the row.
                 string rowName = !string.IsNullOrEmpty(it.Group) && it.Name.StartsWith(it.Group + " — ")
                     ? it.Name.Substring(it.Group.Length + 3) : it.Name;
-                var nameLabel = mid.In(K.Text(rowName, Flex.D_Li__Name));
+                var nameLabel = K.Text(rowName, Flex.D_Li__Name).In(mid);
                 nameLabel.style.overflow = Overflow.Hidden;
                 nameLabel.style.textOverflow = TextOverflow.Ellipsis;
                 if (!string.IsNullOrEmpty(it.Sub))
-                    mid.In(K.Text(it.Sub, Flex.D_Li__Sub));
+                    K.Text(it.Sub, Flex.D_Li__Sub).In(mid);
                 // A status badge wins over the level badge, and the level badge wins over the
                 // price. Items with no Buy show none of the last two.
                 if (!string.IsNullOrEmpty(it.Badge))
-                    row.In(K.Badge(it.Badge, K.BadgeTone.Neutral));
+                    K.Badge(it.Badge, K.BadgeTone.Neutral).In(row);
                 else if (it.Buy != null && player.Level < it.MinLevel)
-                    row.In(K.Badge(I18n.T("shop.levelBadge", ("level", it.MinLevel)), K.BadgeTone.Warning));
+                    K.Badge(I18n.T("shop.levelBadge", ("level", it.MinLevel)), K.BadgeTone.Warning).In(row);
                 else if (it.Buy != null)
                     RowPrice(row, it.Deal);
             }
@@ -1438,25 +1436,25 @@ namespace Selbevan.Client
             // On a phone the name is already the title line, so the selected heading is skipped.
             if (!Narrow)
             {
-                buy.In(K.Text(I18n.T("ui.selected"), Flex.CMuted, Flex.T12, Flex.Mb4));
+                K.Text(I18n.T("ui.selected"), Flex.CMuted, Flex.T12, Flex.Mb4).In(buy);
                 string glyph = K.DefIcon(item.Id, "");
                 if (glyph.Length > 0)
                 {
-                    var head = buy.In(K.Row(Flex.Mb12));
-                    head.In(K.Icon(glyph, 56f, Theme.TextPrimary).Cls(Flex.Mr12));
-                    head.In(K.Text(item.Name, Flex.D_H2, Flex.Grow));
+                    var head = K.Row(Flex.Mb12).In(buy);
+                    K.Icon(glyph, 56f, Theme.TextPrimary).Cls(Flex.Mr12).In(head);
+                    K.Text(item.Name, Flex.D_H2, Flex.Grow).In(head);
                 }
-                else buy.In(K.Text(item.Name, Flex.D_H2, Flex.Mb12));
+                else K.Text(item.Name, Flex.D_H2, Flex.Mb12).In(buy);
             }
             foreach (var (label, value) in item.Facts)
-                buy.In(K.KeyValue(label, value));
+                K.KeyValue(label, value).In(buy);
             foreach (var note in item.Notes)
-                buy.In(K.Text(note, Flex.CMuted, Flex.T12, Flex.Wrap, Flex.Mt8));
+                K.Text(note, Flex.CMuted, Flex.T12, Flex.Wrap, Flex.Mt8).In(buy);
             if (item.Actions.Count > 0)
             {
-                var actions = buy.In(K.Box(Flex.Row, Flex.WrapRow, Flex.Mt12));
+                var actions = K.Box(Flex.Row, Flex.WrapRow, Flex.Mt12).In(buy);
                 foreach (var (label, run, primary) in item.Actions)
-                    actions.In(ActionButton(label, run, primary).Cls(Flex.Mr8));
+                    ActionButton(label, run, primary).Cls(Flex.Mr8).In(actions);
             }
             item.Controls?.Invoke(buy);
             // Items with a buy action end in the price block. The others end with Finish and no
@@ -1649,7 +1647,7 @@ namespace Selbevan.Client
                     item.Stage = podium =>
                     {
                         // The ship in its paint, with both accent colours.
-                        podium.SetShip(design.ShipTypeId, design);
+                        podium.SetShip(design.ShipTypeId, design, 230f, 0.36f);
                         // A colour that fails to parse draws no accent or swatch. A missing detail
                         // colour reuses the main colour for the accent.
                         bool hasColour = ColorUtility.TryParseHtmlString(design.Color, out var colour);
@@ -1694,9 +1692,9 @@ namespace Selbevan.Client
 
         private static void Swatch(VisualElement into, Color color, string label)
         {
-            var chip = into.In(K.Box(Flex.D_Chip));
-            chip.In(K.Box(Flex.D_Swatch)).style.backgroundColor = color;
-            chip.In(K.Text(label));
+            var chip = K.Box(Flex.D_Chip).In(into);
+            K.Box(Flex.D_Swatch).In(chip).style.backgroundColor = color;
+            K.Text(label).In(chip);
         }
 
         // ------------------------------------------------------------------ //
@@ -1794,21 +1792,21 @@ namespace Selbevan.Client
             // The step is a tenth of the stack and never less than 1. A stack of 250 steps by 25,
             // and a stack of 7 steps by 1.
             long step = Math.Max(1, max / 10);
-            var row = buy.In(K.Box(Flex.Row, Flex.Mt12));
-            row.In(K.Text(I18n.T("ui.shop.ammo.amount"), Flex.C2, Flex.T14, Flex.Grow))
+            var row = K.Box(Flex.Row, Flex.Mt12).In(buy);
+            K.Text(I18n.T("ui.shop.ammo.amount"), Flex.C2, Flex.T14, Flex.Grow).In(row)
                 .style.flexShrink = 1f;
             // Steps down to the next multiple of the step. With a stack of 250 the step is 25:
             // from 60 the count goes to 50, and from 50 it goes to 25. Set clamps the result to at
             // least 1, so stepping down from a count below the step lands on 1.
-            row.In(K.Button("", () => Set(count % step == 0 ? count - step : count - count % step),
-                       K.Tone.Secondary, K.Size.S, "minus")).SetEnabled(count > 1);
-            row.In(K.Text(I18n.Number(count), Flex.D_Amount));
+            K.Button("", () => Set(count % step == 0 ? count - step : count - count % step),
+                       K.Tone.Secondary, K.Size.S, "minus").In(row).SetEnabled(count > 1);
+            K.Text(I18n.Number(count), Flex.D_Amount).In(row);
             // Steps up to the next multiple of the step, so 60 becomes 75 and 50 becomes 75 with a
             // step of 25. Set caps the result at the stack size.
-            row.In(K.Button("", () => Set(count - count % step + step),
-                       K.Tone.Secondary, K.Size.S, "plus")).SetEnabled(count < max);
-            row.In(K.Button(I18n.T("ui.shop.ammo.max"), () => Set(max),
-                       K.Tone.Ghost, K.Size.S).Cls(Flex.Ml8)).SetEnabled(count < max);
+            K.Button("", () => Set(count - count % step + step),
+                       K.Tone.Secondary, K.Size.S, "plus").In(row).SetEnabled(count < max);
+            K.Button(I18n.T("ui.shop.ammo.max"), () => Set(max),
+                       K.Tone.Ghost, K.Size.S).Cls(Flex.Ml8).In(row).SetEnabled(count < max);
         }
 
         // ------------------------------------------------------------------ //
@@ -1927,35 +1925,35 @@ namespace Selbevan.Client
         private void Premium(VisualElement body, bool packagesOpen)
         {
             bool store = purchases.Channel == PurchaseChannel.Store;
-            var column = body.In(K.Scroll()).contentContainer;
+            var column = K.Scroll().In(body).contentContainer;
             bool exchangeOpen = PriceRules.Exchange(Session.Catalogue, Session.Player) != null;
 
             if (!packagesOpen)
             {
                 // The store build announces the packages as coming soon.
                 if (SelbevanApp.Channel == "windows_store")
-                    column.In(K.Notice(K.NoticeTone.Info, I18n.T("shop.comingSoon"))
-                        .Cls(Flex.Mb12));
+                    K.Notice(K.NoticeTone.Info, I18n.T("shop.comingSoon"))
+                        .Cls(Flex.Mb12).In(column);
                 // The exchange stands without the packages.
                 if (exchangeOpen) Exchange(column, false);
-                else column.In(K.Empty(I18n.T("ui.shop.premium.none")));
+                else K.Empty(I18n.T("ui.shop.premium.none")).In(column);
                 return;
             }
 
-            column.In(K.Text(I18n.T("shop.premiumPageIntro"),
-                Flex.C2, Flex.Wrap, Flex.Mb18));
+            K.Text(I18n.T("shop.premiumPageIntro"),
+                Flex.C2, Flex.Wrap, Flex.Mb18).In(column);
             if (store && !purchases.StoreAvailable)
-                column.In(K.Notice(K.NoticeTone.Warning,
+                K.Notice(K.NoticeTone.Warning,
                     I18n.T("ui.shop.premium.noStoreTitle"),
-                    I18n.T("ui.shop.premium.noStore")).Cls(Flex.Mb12));
+                    I18n.T("ui.shop.premium.noStore")).Cls(Flex.Mb12).In(column);
             PurchaseStatus(column);
             bool blocked = PriceRules.PurchasesBlocked(Session.Player);
             long debt = Session.Player.PremiumDebt;
             if (blocked || debt > 0)
-                column.In(K.Notice(K.NoticeTone.Warning,
+                K.Notice(K.NoticeTone.Warning,
                     I18n.T("ui.shop.premium.blockedTitle"),
                     (debt > 0 ? I18n.T("ui.shop.premium.debt", ("count", I18n.Number(debt))) + " " : "")
-                    + I18n.T("ui.shop.premium.blockedHint")).Cls(Flex.Mb12));
+                    + I18n.T("ui.shop.premium.blockedHint")).Cls(Flex.Mb12).In(column);
 
             // Only the packages the purchase flow offers on this build.
             var packages = new List<PremiumPackage>();
@@ -1964,26 +1962,26 @@ namespace Selbevan.Client
             packages.Sort((a, b) => a.Order.CompareTo(b.Order));
             if (packages.Count == 0)
             {
-                column.In(K.Empty(I18n.T("ui.shop.premium.none")));
+                K.Empty(I18n.T("ui.shop.premium.none")).In(column);
                 if (exchangeOpen) Exchange(column, true);
                 return;
             }
 
             bool waiting = purchases.Phase == PurchasePhase.AwaitingConfirmation;
-            var grid = column.In(K.Box(Flex.D_Grid));
+            var grid = K.Box(Flex.D_Grid).In(column);
             foreach (var pkg in packages)
             {
                 var package = pkg;
-                var card = grid.In(K.Card());
-                card.In(K.CurrencyIcon(Currency.Premium, 30f));
-                card.In(K.Text(I18n.Def("premiumPackages", pkg.NameKey),
-                    Flex.T18, Flex.T_Medium, Flex.Mt12));
-                card.In(K.Text(I18n.T("shop.pricePremium", ("amount", I18n.Number(pkg.Amount))),
-                    Flex.CPremium, Flex.Mt4));
+                var card = K.Card().In(grid);
+                K.CurrencyIcon(Currency.Premium, 30f).In(card);
+                K.Text(I18n.Def("premiumPackages", pkg.NameKey),
+                    Flex.T18, Flex.T_Medium, Flex.Mt12).In(card);
+                K.Text(I18n.T("shop.pricePremium", ("amount", I18n.Number(pkg.Amount))),
+                    Flex.CPremium, Flex.Mt4).In(card);
                 // A store price that hasn't loaded, or an empty label, shows a dash.
                 string price = store ? purchases.StorePrice(pkg) : PriceLabel(pkg);
-                card.In(K.Text(price.Length > 0 ? price : "–", Flex.T24, Flex.T_Light,
-                    Flex.Mt12, Flex.Mb12));
+                K.Text(price.Length > 0 ? price : "–", Flex.T24, Flex.T_Light,
+                    Flex.Mt12, Flex.Mb12).In(card);
 
                 // Only the package being bought reflects the purchase phase. Other packages stay
                 // enabled unless the flow is busy or waiting.
@@ -2006,7 +2004,7 @@ namespace Selbevan.Client
                     buyButton = K.Button(I18n.T("shop.buyPackage"), () => purchases.Buy(package));
                     buyButton.SetEnabled(!purchases.Busy && !waiting);
                 }
-                card.In(buyButton);
+                buyButton.In(card);
             }
 
             // The restore row exists only for store purchases and needs the store and its products
@@ -2014,11 +2012,11 @@ namespace Selbevan.Client
             if (store)
             {
                 // Store purchases can be restored through the store account.
-                var restoreRow = column.In(K.Box(Flex.Row, Flex.Mt12));
-                restoreRow.In(K.Text(I18n.T("ui.shop.premium.restoreHint"),
-                        Flex.CMuted, Flex.T12, Flex.Wrap, Flex.Grow, Flex.Mr8));
-                restoreRow.In(K.Button(I18n.T("ui.shop.premium.restore"),
-                        () => purchases.Restore(true), K.Tone.Secondary, K.Size.S))
+                var restoreRow = K.Box(Flex.Row, Flex.Mt12).In(column);
+                K.Text(I18n.T("ui.shop.premium.restoreHint"),
+                        Flex.CMuted, Flex.T12, Flex.Wrap, Flex.Grow, Flex.Mr8).In(restoreRow);
+                K.Button(I18n.T("ui.shop.premium.restore"),
+                        () => purchases.Restore(true), K.Tone.Secondary, K.Size.S).In(restoreRow)
                     .SetEnabled(purchases.StoreAvailable && purchases.ProductsReady && !purchases.Busy);
             }
             if (exchangeOpen) Exchange(column, true);
@@ -2029,11 +2027,11 @@ namespace Selbevan.Client
         private void Exchange(VisualElement column, bool heading)
         {
             if (heading)
-                column.In(K.Section(I18n.T("ui.prices.exchange.section"), false));
+                K.Section(I18n.T("ui.prices.exchange.section"), false).In(column);
             // The form is refreshed before it is attached. It is one shared instance and survives
             // page rebuilds.
             exchange.Refresh();
-            column.In(exchange.Root);
+            exchange.Root.In(column);
         }
 
         private static Button Disabled(string label)
@@ -2061,13 +2059,13 @@ namespace Selbevan.Client
                         body += "\n" + I18n.T("ui.shop.premium.waitingLong");
                     notice = K.Notice(K.NoticeTone.Info,
                         I18n.T("ui.shop.premium.waitingTitle", ("name", name)), body);
-                    var actions = notice.In(K.Box(Flex.Row, Flex.NoShrink, Flex.Ml12));
+                    var actions = K.Box(Flex.Row, Flex.NoShrink, Flex.Ml12).In(notice);
                     if (purchases.OpenedUrl.Length > 0)
-                        actions.In(K.Button(I18n.T("ui.shop.premium.reopen"),
-                                purchases.ReopenBrowser, K.Tone.Secondary, K.Size.S))
+                        K.Button(I18n.T("ui.shop.premium.reopen"),
+                                purchases.ReopenBrowser, K.Tone.Secondary, K.Size.S).In(actions)
                             .Cls(Flex.Mr8);
-                    actions.In(K.Button(I18n.T("ui.shop.premium.dismiss"),
-                        purchases.Dismiss, K.Tone.Ghost, K.Size.S));
+                    K.Button(I18n.T("ui.shop.premium.dismiss"),
+                        purchases.Dismiss, K.Tone.Ghost, K.Size.S).In(actions);
                     break;
                 }
                 case PurchasePhase.StoreDialog:
@@ -2094,8 +2092,8 @@ namespace Selbevan.Client
                     notice = K.Notice(K.NoticeTone.Info,
                         I18n.T("ui.shop.premium.deferredTitle"),
                         I18n.T("ui.shop.premium.deferred"));
-                    notice.In(K.Button(I18n.T("ui.shop.premium.dismiss"),
-                        purchases.Dismiss, K.Tone.Ghost, K.Size.S)).Cls(Flex.NoShrink, Flex.Ml12);
+                    K.Button(I18n.T("ui.shop.premium.dismiss"),
+                        purchases.Dismiss, K.Tone.Ghost, K.Size.S).In(notice).Cls(Flex.NoShrink, Flex.Ml12);
                     break;
                 case PurchasePhase.Credited:
                 {
@@ -2107,8 +2105,8 @@ namespace Selbevan.Client
                             ("balance", I18n.Number(Session.Player.PremiumCurrency)));
                     notice = K.Notice(K.NoticeTone.Success,
                         I18n.T("ui.shop.premium.creditedTitle"), body);
-                    notice.In(K.Button(I18n.T("ui.shop.premium.dismiss"),
-                        purchases.Dismiss, K.Tone.Ghost, K.Size.S)).Cls(Flex.NoShrink, Flex.Ml12);
+                    K.Button(I18n.T("ui.shop.premium.dismiss"),
+                        purchases.Dismiss, K.Tone.Ghost, K.Size.S).In(notice).Cls(Flex.NoShrink, Flex.Ml12);
                     break;
                 }
                 case PurchasePhase.Failed:
@@ -2122,19 +2120,19 @@ namespace Selbevan.Client
                         body += "\n" + I18n.T("ui.shop.premium.receiptKept");
                     notice = K.Notice(K.NoticeTone.Danger,
                         I18n.T("ui.shop.premium.failedTitle"), body);
-                    var actions = notice.In(K.Box(Flex.Row, Flex.NoShrink, Flex.Ml12));
+                    var actions = K.Box(Flex.Row, Flex.NoShrink, Flex.Ml12).In(notice);
                     // An unverified email gets a shortcut to the account page.
                     if (purchases.ErrorCode == "EMAIL_NOT_VERIFIED")
-                        actions.In(K.Button(I18n.T("ui.shop.premium.toAccount"),
+                        K.Button(I18n.T("ui.shop.premium.toAccount"),
                                 () => App.Shell.Open("system.account"),
-                                K.Tone.Secondary, K.Size.S))
+                                K.Tone.Secondary, K.Size.S).In(actions)
                             .Cls(Flex.Mr8);
-                    actions.In(K.Button(I18n.T("ui.shop.premium.dismiss"),
-                        purchases.Dismiss, K.Tone.Ghost, K.Size.S));
+                    K.Button(I18n.T("ui.shop.premium.dismiss"),
+                        purchases.Dismiss, K.Tone.Ghost, K.Size.S).In(actions);
                     break;
                 }
             }
-            if (notice != null) into.In(notice.Cls(Flex.Mb12));
+            if (notice != null) notice.Cls(Flex.Mb12).In(into);
         }
 
         /// <summary>Store and network failures are the client's words; every

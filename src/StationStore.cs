@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Priviria.V1;
-using K = Selbevan.Ui.Kai;
 
 namespace Selbevan.Client
 {
@@ -470,12 +469,12 @@ namespace Selbevan.Client
                 if (result.Reason == "too_many_refine_jobs" && session.Player != null)
                     queueFullAt = System.Math.Max(1, session.Player.RefineJobs.Count);
                 // Not ready or already ready gives Info. Limits and missing items give Warning.
-                // Everything else gives Error.
+                // Everything else gives Danger.
                 K.NoticeTone tone = result.Reason == "refine_not_ready" || result.Reason == "refine_already_ready"
                     ? K.NoticeTone.Info
                     : result.Reason == "too_many_refine_jobs" || result.Reason == "cargo_full" || result.Reason == "missing_inputs" || result.Reason == "level_too_low" || result.Reason == "service_cap_reached"
                         ? K.NoticeTone.Warning
-                        : K.NoticeTone.Error;
+                        : K.NoticeTone.Danger;
                 // Service kinds take their text from PriceRules with the currency that was sent.
                 // Other kinds use ReasonText.
                 string text = IsRefineryService(result.Kind) ? PriceRules.ReasonText(result.Reason, sentCurrency) : ReasonText(result.Kind, result.Reason);

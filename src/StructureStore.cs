@@ -93,7 +93,7 @@ namespace Selbevan.Client
             this.session = session;
             session.MessageReceived += OnMessage;
             // No subscription may outlive its owner: see MapsView's note.
-            session.PhaseChanged += () => { if (session.Phase == GameSession.SessionPhase.Disconnected) Reset(); };
+            session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) Reset(); };
         }
 
         void Reset()

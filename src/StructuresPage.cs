@@ -160,14 +160,14 @@ namespace Selbevan.Client
             float scrolled = narrowScroll != null ? narrowScroll.scrollOffset.y : 0f;
             int own = 0;
             foreach (var label in store.Labels)
-                if (store.RelationOf(label) != StructureStore.Relation.None) own++;
-            var tabs = Ui.In<KTabs>(Ui.Cls(new KTabs(id => { tab = id; narrowScroll = null; Refresh(); }, grow: true), "mb-12"), Root);
+                if (store.RelationOf(label) != StructureStore.Relation.Foreign) own++;
+            var tabs = Ui.In<KTabs>(Ui.Cls(new KTabs(id => { tab = id; narrowScroll = null; Refresh(); }, block: true), "mb-12"), Root);
             tabs.Add(Built, I18n.T("ui.mp.struct.mine"), own > 0 ? own.ToString() : null);
             tabs.Add(ToBuild, I18n.T("ui.struct.build"), null);
             tabs.Add(Territory, I18n.T("ui.mp.struct.territories"), store.Territories.Count > 0 ? store.Territories.Count.ToString() : null);
             // With fire: false, selecting the remembered tab does not call the callback, which
             // would itself call Refresh and rebuild endlessly.
-            tabs.Select(tab, fire: false);
+            tabs.Select(tab, notify: false);
             narrowScroll = Ui.In<ScrollView>(K.Scroll("grow"), Root);
             var into = narrowScroll.contentContainer;
             if (tab == ToBuild) Build(into, player, catalogue);
@@ -208,7 +208,7 @@ namespace Selbevan.Client
             if (label.StoreCapacity > 0)
             {
                 string resource = label.StoreResourceId.Length > 0 ? Session.NameOf(label.StoreResourceId) : "";
-                var bar = Ui.In<KBar>(Ui.Cls(new KBar(I18n.T("ui.struct.store") + (resource.Length > 0 ? "  ·  " + resource : ""), KBar.Tone.Cargo, wide: true), "mt-12"), card);
+                var bar = Ui.In<KBar>(Ui.Cls(new KBar(I18n.T("ui.struct.store") + (resource.Length > 0 ? "  ·  " + resource : ""), KBar.Tone.Cargo), "mt-12"), card);
                 bar.Set(label.StoreUnits, label.StoreCapacity);
                 bar.SetText(I18n.Number(label.StoreUnits) + " / " + I18n.Number(label.StoreCapacity));
                 double rate = store.HarvestUnitsPerHour(info, label.StoreResourceId);
@@ -224,7 +224,7 @@ namespace Selbevan.Client
             if (label.AmmoCapacity > 0)
             {
                 // Tinted apart from the store bar above.
-                var ammo = Ui.In<KBar>(Ui.Cls(new KBar(I18n.T("ui.struct.magazine") + "  ·  " + Session.NameOf(label.AmmoId), KBar.Tone.Accent, wide: true), "mt-12"), card);
+                var ammo = Ui.In<KBar>(Ui.Cls(new KBar(I18n.T("ui.struct.magazine") + "  ·  " + Session.NameOf(label.AmmoId), KBar.Tone.Accent), "mt-12"), card);
                 ammo.Set(label.AmmoCount, label.AmmoCapacity);
                 ammo.SetText(I18n.Number(label.AmmoCount) + " / " + I18n.Number(label.AmmoCapacity));
                 // A count of zero or below adds the empty-magazine warning under the bar.

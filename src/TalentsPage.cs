@@ -117,7 +117,7 @@ namespace Selbevan.Client
             // A jump in the total is a level-up; another free point lands in the log, so it cannot
             // be missed because this page is closed.
             if (lastTotal >= 0 && player.TalentPointsTotal > lastTotal && player.TalentPointsFree > lastFree)
-                Session.Notify(I18n.T("ui.talents.newPoint", ("count", player.TalentPointsFree - lastFree)), toast: false);
+                Session.Notify(I18n.T("ui.talents.newPoint", ("count", player.TalentPointsFree - lastFree)));
             lastFree = player.TalentPointsFree;
             lastTotal = player.TalentPointsTotal;
         }
@@ -616,7 +616,7 @@ namespace Selbevan.Client
             // A swipe across the tree would be read as a tap once the finger has moved; its own
             // scroll still rides the page swipe, which carries vertical travel too.
             tree = Ui.In(new TalentTreeView(inBranch, sheetOpen ? selectedId : "",
-                id => { if (PageTouch.JustSwiped) return; selectedId = id; sheetOpen = true; Refresh(); }, narrow: true), screen);
+                id => { if (PageTouch.JustSwiped) return; selectedId = id; sheetOpen = true; Refresh(); }, single: true), screen);
             if (scroll > 0f)
             {
                 var keep = tree;

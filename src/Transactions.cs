@@ -14,7 +14,7 @@ namespace Selbevan.Client
         public PriceTag(Currency currency, long amount)
         {
             // Any currency other than Premium is treated as Credits.
-            Currency = currency == Currency.Premium ? Currency.Premium : Currency.Credits;
+            Currency = currency == Currency.Premium ? Currency.Premium : Currency.Money;
             Amount = amount;
         }
 

@@ -1765,7 +1765,7 @@ namespace Selbevan.Client
             };
             // Returning to the menu drops all world visuals. Landmarks are rebuilt on the next
             // Welcome.
-            session.PhaseChanged += () => { if (session.Phase == SessionPhase.Menu) Clear(); };
+            session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) Clear(); };
         }
 
         Transform NewRoot(string name)
@@ -2144,7 +2144,7 @@ namespace Selbevan.Client
             foreach (var e in session.Frame)
             {
                 // Stations, portals and structures are drawn elsewhere.
-                if (e.Kind == EntityKind.Station || e.Kind == EntityKind.Portal || e.Kind == EntityKind.Unspecified
+                if (e.Kind == EntityKind.Station || e.Kind == EntityKind.Portal || e.Kind == EntityKind.Unknown
                     || e.Kind == EntityKind.Structure) continue;
                 if (!visuals.TryGetValue(e.Id, out var v))
                 {
@@ -2509,12 +2509,12 @@ namespace Selbevan.Client
             if (e.Id != session.SelfId) plateDistances.Add(distance);
             Nameplate.Cut cut;
             // A targeted entity always gets the fullest cut. Own side, group, clan and ranked NPCs
-            // get it inside 90% of view. Otherwise the cut drops from Full or Compact (under 40%
-            // of view) to Line (under 80%) to Dot.
+            // get it inside 90% of view. Otherwise the cut drops from Plate (Line for plain NPCs,
+            // under 40% of view) to Line (under 80%) to Dot.
             if (targeted || important && distance < view * 0.9f)
-                cut = npc && e.NpcRank == 0 ? Nameplate.Cut.Compact : Nameplate.Cut.Full;
+                cut = npc && e.NpcRank == 0 ? Nameplate.Cut.Line : Nameplate.Cut.Plate;
             else if (platesLastFrame > 8 && distance > crowdCut) cut = Nameplate.Cut.Dot;
-            else if (distance < view * 0.4f) cut = npc ? Nameplate.Cut.Compact : Nameplate.Cut.Full;
+            else if (distance < view * 0.4f) cut = npc ? Nameplate.Cut.Line : Nameplate.Cut.Plate;
             else if (distance < view * 0.8f) cut = Nameplate.Cut.Line;
             else cut = Nameplate.Cut.Dot;
             if (ProofOwnLineCut && e.Id == session.SelfId) cut = Nameplate.Cut.Line;

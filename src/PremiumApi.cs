@@ -1,0 +1,147 @@
+using System;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using UnityEngine;
+
+namespace Selbevan.Client
+{
+    /// <summary>
+    /// The premium calls of the purchase flow, answered with callbacks on the main thread. The
+    /// checkout goes through ApiClient; receipt verification and the Microsoft Store ticket are
+    /// posted here with the same session. Only the server credits anything.
+    /// </summary>
+    public class PremiumApi
+    {
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+
+        private readonly Func<ApiClient> api;
+
+        /// <summary>The server's verdict on a store receipt.</summary>
+        public class VerifyResult
+        {
+            /// <summary>"credited", "already_credited" or "nothing_pending".</summary>
+            public string Status = "";
+            /// <summary>Gems credited; zero when the answer names none.</summary>
+            public long Amount;
+        }
+
+        [Serializable] private class VerifyAnswer { public string status; public long amount; }
+        [Serializable] private class TicketAnswer { public string ticket; public string publisher_user_id; }
+        [Serializable] private class ErrorAnswer { public string code; }
+
+        /// <summary>The client is read on every call, so a new login is picked up.</summary>
+        public PremiumApi(Func<ApiClient> api)
+        {
+            this.api = api;
+        }
+
+        /// <summary>
+        /// Asks for a hosted checkout page for the package; the URL is null when none came. The build
+        /// channel is not part of the checkout request.
+        /// </summary>
+        public async void StartCheckout(string packageId, string build, Action<PremiumResponse, string> done)
+        {
+            PremiumResponse res;
+            string url = null;
+            try
+            {
+                url = await api().StartPremiumCheckout(packageId);
+                res = PremiumResponse.Success(200);
+            }
+            catch (ApiException e) { res = PremiumResponse.Of(e); }
+            catch (Exception) { res = PremiumResponse.Failure(0, "NETWORK_ERROR", 0f); }
+            await Awaiters.MainThread;
+            done(res, url);
+        }
+
+        /// <summary>Sends a store receipt for verification; the result is null unless the answer was OK.</summary>
+        public async void Verify(string provider, string packageId, string receipt, Action<PremiumResponse, VerifyResult> done)
+        {
+            string json = "{\"provider\":" + ApiClient.JsonString(provider ?? "")
+                        + ",\"package_id\":" + ApiClient.JsonString(packageId ?? "")
+                        + ",\"receipt\":" + ApiClient.JsonString(receipt ?? "") + "}";
+            var (res, body) = await Post("/api/premium/verify", json);
+            VerifyResult result = null;
+            if (res.Ok)
+            {
+                VerifyAnswer answer = Read<VerifyAnswer>(body);
+                if (answer != null) result = new VerifyResult { Status = answer.status ?? "", Amount = answer.amount };
+            }
+            await Awaiters.MainThread;
+            done(res, result);
+        }
+
+        /// <summary>
+        /// The server's ticket for the Microsoft Store collections call, and the publisher user id it
+        /// belongs to; both empty unless the answer was OK.
+        /// </summary>
+        public async void MicrosoftTicket(Action<PremiumResponse, string, string> done)
+        {
+            var (res, body) = await Post("/api/premium/microsoft/ticket", "{}");
+            TicketAnswer answer = res.Ok ? Read<TicketAnswer>(body) : null;
+            await Awaiters.MainThread;
+            done(res, answer?.ticket ?? "", answer?.publisher_user_id ?? "");
+        }
+
+        private async Task<(PremiumResponse, string)> Post(string path, string json)
+        {
+            ApiClient client = api();
+            if (client == null) return (PremiumResponse.Failure(0, "NOT_AUTHENTICATED", 0f), "");
+            try
+            {
+                using (var request = new HttpRequestMessage(HttpMethod.Post, client.BaseUrl + path))
+                {
+                    request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                    if (client.SessionToken.Length > 0)
+                        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", client.SessionToken);
+                    request.Headers.TryAddWithoutValidation("Accept-Language", ApiClient.Lang);
+                    using (HttpResponseMessage response = await Http.SendAsync(request))
+                    {
+                        string body = await response.Content.ReadAsStringAsync();
+                        int status = (int)response.StatusCode;
+                        if (response.IsSuccessStatusCode) return (PremiumResponse.Success(status), body);
+                        string code = Read<ErrorAnswer>(body)?.code;
+                        return (PremiumResponse.Failure(status, string.IsNullOrEmpty(code) ? CodeFor(status) : code,
+                            RetryAfter(response)), body);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return (PremiumResponse.Failure(0, "NETWORK_ERROR", 0f), "");
+            }
+        }
+
+        /// <summary>The code ApiClient gives an answer whose body names none.</summary>
+        private static string CodeFor(int status)
+        {
+            switch (status)
+            {
+                case 401: return "NOT_AUTHENTICATED";
+                case 403: return "FORBIDDEN";
+                case 404: return "NOT_FOUND";
+                case 429: return "RATE_LIMITED";
+                case 503: return "SERVER_BUSY";
+                default: return "SERVER_ERROR";
+            }
+        }
+
+        private static float RetryAfter(HttpResponseMessage response)
+        {
+            RetryConditionHeaderValue hint = response.Headers.RetryAfter;
+            if (hint == null) return 0f;
+            double seconds = hint.Delta.HasValue ? hint.Delta.Value.TotalSeconds
+                : hint.Date.HasValue ? (hint.Date.Value - DateTimeOffset.UtcNow).TotalSeconds : 0;
+            return seconds > 0 ? (float)seconds : 0f;
+        }
+
+        private static T Read<T>(string body) where T : class
+        {
+            if (string.IsNullOrEmpty(body)) return null;
+            try { return JsonUtility.FromJson<T>(body); }
+            catch (Exception) { return null; }
+        }
+    }
+}

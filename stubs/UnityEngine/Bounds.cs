@@ -1,0 +1,20 @@
+// Stand-in for the Unity engine: Bounds.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Bounds
+    {
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            this.center = center;
+            this.size = size;
+        }
+
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; }
+
+        public override string ToString() => "Center: " + center + ", Size: " + size;
+    }
+}
