@@ -365,12 +365,14 @@ namespace Selbevan.Client
                 yield break;
             }
 
+#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-sshots"))
             {
                 yield return SoundShots();
                 yield return Finish();
                 yield break;
             }
+#endif
 
             if (SelbevanApp.HasArg("-fshots"))
             {
@@ -407,6 +409,7 @@ namespace Selbevan.Client
                 yield break;
             }
 
+#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-staffshots"))
             {
                 yield return StaffPlateShots();
@@ -420,6 +423,7 @@ namespace Selbevan.Client
                 yield return Finish();
                 yield break;
             }
+#endif
 
             if (SelbevanApp.HasArg("-reportshots"))
             {
@@ -428,6 +432,7 @@ namespace Selbevan.Client
                 yield break;
             }
 
+#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-nameshots"))
             {
                 yield return NameShots();
@@ -441,6 +446,7 @@ namespace Selbevan.Client
                 yield return Finish();
                 yield break;
             }
+#endif
 
             if (SelbevanApp.HasArg("-perf"))
             {
@@ -456,6 +462,7 @@ namespace Selbevan.Client
                 yield break;
             }
 
+#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-inputtest"))
             {
                 yield return InputTest();
@@ -469,6 +476,7 @@ namespace Selbevan.Client
                 yield return Finish();
                 yield break;
             }
+#endif
 
             if (SelbevanApp.HasArg("-portaltest"))
             {
@@ -502,12 +510,14 @@ namespace Selbevan.Client
                 yield break;
             }
 
+#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-storeshots"))
             {
                 yield return StoreShots();
                 yield return Finish();
                 yield break;
             }
+#endif
 
             if (SelbevanApp.HasArg("-arunavail"))
             {
@@ -605,12 +615,14 @@ namespace Selbevan.Client
                 yield break;
             }
 
+#if AUTOPILOT_PROOF_WORLD // ProofShots drives parts (Universe, PlayerAction, session.Options...) that this client does not have
             if (SelbevanApp.HasArg("-pshots"))
             {
                 yield return ProofShots();
                 yield return Finish();
                 yield break;
             }
+#endif
 
             if (SelbevanApp.HasArg("-split"))
             {

@@ -504,6 +504,7 @@ namespace Selbevan.Client
                 Check("buddy: saw the storage as a member who may not take out", shots > 0 && seen.Contains("False"), seen);
         }
 
+#if AUTOPILOT_PROOF_WORLD // drives parts (Universe, PlayerAction, session.Options...) that this client does not have
         private IEnumerator ProofShots()
         {
             var w = session.Welcome;
@@ -812,5 +813,6 @@ namespace Selbevan.Client
             if (working || session.RemoteActor != null) notes.Add(PilotAudit(w, "work"));
             if (notes.Count > 0) checks.Add("WARN " + string.Join("; ", notes));
         }
+#endif
     }
 }
