@@ -6,7 +6,6 @@ namespace UnityEngine.UIElements
 {
     public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
     public enum LengthUnit { Pixel, Percent }
-    public enum AngleUnit { Degree, Gradian, Radian, Turn }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
     public enum Position { Relative, Absolute }
@@ -42,20 +41,19 @@ namespace UnityEngine.UIElements
 
     public struct Angle : IEquatable<Angle>
     {
-        public Angle(float value) : this(value, AngleUnit.Degree) { }
-        public Angle(float value, AngleUnit unit) { this.value = value; this.unit = unit; }
+        public Angle(float value) { this.value = value; }
 
+        // In degrees.
         public float value { get; set; }
-        public AngleUnit unit { get; set; }
 
-        public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
+        public static Angle Degrees(float value) => new Angle(value);
 
         public static implicit operator Angle(float value) => new Angle(value);
         public static bool operator ==(Angle a, Angle b) => a.Equals(b);
         public static bool operator !=(Angle a, Angle b) => !a.Equals(b);
-        public bool Equals(Angle o) => value == o.value && unit == o.unit;
+        public bool Equals(Angle o) => value == o.value;
         public override bool Equals(object obj) => obj is Angle a && Equals(a);
-        public override int GetHashCode() => HashCode.Combine(value, unit);
+        public override int GetHashCode() => value.GetHashCode();
     }
 
     public struct Translate : IEquatable<Translate>
