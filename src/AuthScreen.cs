@@ -311,7 +311,8 @@ namespace Selbevan.Client
             profile.schedule.Execute(() => profile.RemoveFromClassList("a-enter")).StartingIn(40);
             // The arming is spent here, so a Rebuild such as a language switch does not restart
             // the countdown.
-            autoResumeAt = autoResumeArmed ? AutoResumeImplicit : -1f;
+            // A countdown not yet started (the start builds the card twice before a frame) stays armed.
+            autoResumeAt = autoResumeArmed || autoResumeAt == AutoResumeImplicit ? AutoResumeImplicit : -1f;
             autoResumeArmed = false;
 
             // Sits under the card; the stale-session message is painted here (below).

@@ -243,8 +243,8 @@ namespace Selbevan.Client
         {
             leaving = LeaveGoal.None;
             Teardown();
-            SetPhase(SessionPhase.LoggedOut);
             RememberedLogin.ForgetSession();
+            SetPhase(SessionPhase.LoggedOut);
             await Api.Logout();
         }
 

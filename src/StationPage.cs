@@ -85,7 +85,6 @@ namespace Selbevan.Client
             if (tab == "market") { VisualElement s = Ui.In(K.Box("st-section"), content); Market(s, player, docked); return; }
             if (tab == "crafting")
             {
-                if (store.NoticeText.Length > 0 && store.NoticeForRefinery) Ui.In(Ui.Cls(K.Notice(store.NoticeTone, store.NoticeText, null), "mb-12"), content);
                 VisualElement section = Ui.In(K.Box("st-section"), content);
                 refinery.Build(section);
                 // The refinery is still built while the player is away but is disabled, so its

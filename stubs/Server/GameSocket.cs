@@ -6,7 +6,7 @@ using Priviria.V1;
 
 namespace Selbevan.Server;
 
-public sealed class GameSocket
+public sealed partial class GameSocket
 {
     // A client that has acknowledged nothing for this many ticks gets a full snapshot again.
     private const int AckSlackTicks = 20;
@@ -44,6 +44,7 @@ public sealed class GameSocket
             context.Response.StatusCode = 400;
             return;
         }
+        if (Down(context)) return;
         string ticket = context.Request.Query["ticket"];
         string offered = context.Request.Query["catalogue_version"];
         var socket = await context.WebSockets.AcceptWebSocketAsync();
@@ -73,7 +74,9 @@ public sealed class GameSocket
             lock (World.Gate)
             {
                 live.Remove(game);
+                game.CancelLogout();
                 World.Leave(game.pilot);
+                game.LeaveSocial();
             }
         }
     }
@@ -105,8 +108,7 @@ public sealed class GameSocket
     /// <summary>Welcome, the catalogue (or its confirmation), the player's state and the identities in view.</summary>
     private void Greet(string offeredCatalogue)
     {
-        var account = session.Account;
-        Send(new ServerMessage { Welcome = Sample.Welcome(account, pilot.EntityId) });
+        Send(new ServerMessage { Welcome = SectorWelcome() });
         if (!string.IsNullOrEmpty(offeredCatalogue) && offeredCatalogue == Sample.Catalogue.Version)
             Send(new ServerMessage { CatalogueUnchanged = new CatalogueUnchanged { Version = Sample.Catalogue.Version } });
         else
@@ -119,12 +121,17 @@ public sealed class GameSocket
             identitiesSent[other.EntityId] = other.IdentityVersion;
         }
         Send(new ServerMessage { Identities = batch });
+        OfferHandbook();
+        GreetSocial();
     }
 
     private void SendState()
     {
         stateSent = pilot.StateVersion;
         pilot.State.NameChoicePending = session.Account.NameChoicePending;
+        QuoteRename(pilot.State, session.Account);
+        QuoteStation(pilot.State);
+        ShipState(pilot.State);
         Send(new ServerMessage { PlayerState = pilot.State.Clone() });
     }
 
@@ -190,6 +197,96 @@ public sealed class GameSocket
                 var intent = message.HeadingIntent;
                 pilot.Steer(intent.HasHeading ? intent.Heading : null, intent.Thrust);
                 break;
+            case ClientMessage.PayloadOneofCase.SelectAmmoSlot:
+                SelectAmmo(message.SelectAmmoSlot);
+                break;
+            case ClientMessage.PayloadOneofCase.ShopAction when message.ShopAction.Kind == ShopActionKind.RenamePilot:
+                Send(new ServerMessage { ShopResult = RenamePilot(message.ShopAction) });
+                break;
+            case ClientMessage.PayloadOneofCase.ShopAction when message.ShopAction.Kind == ShopActionKind.SetAmmoSlots:
+                Send(new ServerMessage { ShopResult = SetAmmoSlots(message.ShopAction) });
+                break;
+            case ClientMessage.PayloadOneofCase.ShopAction when ShopKind(message.ShopAction.Kind):
+                Send(new ServerMessage { ShopResult = Shop(message.ShopAction) });
+                break;
+            case ClientMessage.PayloadOneofCase.DroneCommand:
+                DroneOrder(message.DroneCommand);
+                break;
+            case ClientMessage.PayloadOneofCase.DroneAction:
+                DroneUse(message.DroneAction);
+                break;
+            case ClientMessage.PayloadOneofCase.ActivateAbilityIntent:
+                Ability();
+                break;
+            case ClientMessage.PayloadOneofCase.CollectIntent:
+                Collect(message.CollectIntent);
+                break;
+            case ClientMessage.PayloadOneofCase.EnterPortal:
+                Portal(message.EnterPortal);
+                break;
+            case ClientMessage.PayloadOneofCase.RequestLogout:
+                RequestLogout();
+                break;
+            case ClientMessage.PayloadOneofCase.CancelLogout:
+                CancelLogout();
+                break;
+            case ClientMessage.PayloadOneofCase.HandbookAck:
+                Handbook.Ack(session.Account, message.HandbookAck);
+                break;
+            case ClientMessage.PayloadOneofCase.SendChatMessage:
+            case ClientMessage.PayloadOneofCase.ReportChatMessage:
+            case ClientMessage.PayloadOneofCase.FriendAction:
+            case ClientMessage.PayloadOneofCase.GroupAction:
+            case ClientMessage.PayloadOneofCase.ClanAction:
+            case ClientMessage.PayloadOneofCase.TradeAction:
+            case ClientMessage.PayloadOneofCase.RequestProfile:
+                HandleSocial(message);
+                break;
+            case ClientMessage.PayloadOneofCase.ShopAction when IsStationKind(message.ShopAction.Kind):
+                StationShop(message.ShopAction);
+                break;
+            case ClientMessage.PayloadOneofCase.RequestStationMarket:
+                StationMarket();
+                break;
+            case ClientMessage.PayloadOneofCase.RequestContractBoard:
+                ContractBoard();
+                break;
+            case ClientMessage.PayloadOneofCase.AcceptQuest when message.AcceptQuest.QuestId.StartsWith("contract."):
+                AcceptContract(message.AcceptQuest.QuestId);
+                break;
+            case ClientMessage.PayloadOneofCase.AbandonQuest when message.AbandonQuest.QuestId.StartsWith("contract."):
+                AbandonContract(message.AbandonQuest.QuestId);
+                break;
+            case ClientMessage.PayloadOneofCase.TrackQuest when message.TrackQuest.QuestId.StartsWith("contract."):
+                TrackContract(message.TrackQuest.QuestId);
+                break;
+            case ClientMessage.PayloadOneofCase.MailboxQuery:
+                MailboxState();
+                break;
+            case ClientMessage.PayloadOneofCase.MailboxCollect:
+                MailboxCollect(message.MailboxCollect);
+                break;
+            case ClientMessage.PayloadOneofCase.AuctionQuery:
+                AuctionQuery(message.AuctionQuery);
+                break;
+            case ClientMessage.PayloadOneofCase.AuctionAction:
+                AuctionAction(message.AuctionAction);
+                break;
+            case ClientMessage.PayloadOneofCase.MailInboxRequest:
+                MailInbox();
+                break;
+            case ClientMessage.PayloadOneofCase.MailReadRequest:
+                MailRead(message.MailReadRequest.MailId);
+                break;
+            case ClientMessage.PayloadOneofCase.MailSend:
+                MailSend(message.MailSend);
+                break;
+            case ClientMessage.PayloadOneofCase.MailCollectAttachments:
+                MailCollect(message.MailCollectAttachments.MailId);
+                break;
+            case ClientMessage.PayloadOneofCase.MailDelete:
+                MailDelete(message.MailDelete.MailId);
+                break;
         }
     }
 
@@ -208,6 +305,7 @@ public sealed class GameSocket
                         Close(4012, "demo_expired");
                         return;
                     }
+                    if (TickLogout()) return;
                     if (pilot.StateVersion != stateSent) SendState();
                     Send(new ServerMessage { Delta = Delta(tick) });
                 }

@@ -9,6 +9,7 @@ public static class Program
     //   --admin NAME                    that account's Welcome says IsAdmin
     //   --account NAME:PASSWORD[,...]   accounts that exist from the start
     //   --payment-mode MODE             what /api/version reports (default "sandbox")
+    //   --published-build N             the build /download/VERSION.txt names for every platform (default 0)
     public static void Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -22,6 +23,7 @@ public static class Program
         var config = builder.Configuration;
         Accounts.AdminName = config["admin"] ?? "";
         Rest.PaymentMode = config["payment-mode"] ?? "sandbox";
+        Rest.PublishedBuild = long.TryParse(config["published-build"], out var build) ? build : 0;
         foreach (var pair in (config["account"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             var colon = pair.IndexOf(':');
@@ -31,9 +33,12 @@ public static class Program
         var app = builder.Build();
         app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
         Rest.Map(app);
+        AccountPages.Map(app);
         app.Map("/ws", GameSocket.Accept);
 
         _ = World.Run(app.Lifetime.ApplicationStopping);
+        Operator.Run();
+        app.Lifetime.ApplicationStopping.Register(GameSocket.Stopping);
         app.Lifetime.ApplicationStarted.Register(() =>
             Console.WriteLine("[server] stand-in listening on " + string.Join(", ", app.Urls)));
         app.Run();

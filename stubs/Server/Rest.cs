@@ -6,6 +6,7 @@ namespace Selbevan.Server;
 public static class Rest
 {
     public static string PaymentMode = "sandbox";
+    public static long PublishedBuild;
 
     private static readonly Regex UsernamePattern = new("^[A-Za-z0-9_]{3,20}$");
     private static readonly Regex EmailPattern = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
@@ -44,8 +45,9 @@ public static class Rest
 
         app.MapGet("/api/sectors", () => Results.Json(Sample.Sectors()));
 
-        // Nothing is published here, so no build is newer than the one installed.
-        app.MapGet("/download/VERSION.txt", () => Results.Text("build-linux: 0\nbuild-windows: 0\nbuild-macos: 0\nbuild-android: 0\n"));
+        // Nothing is published unless --published-build names a build; no archive is ever served.
+        app.MapGet("/download/VERSION.txt", () => Results.Text(string.Concat(
+            new[] { "linux", "windows", "macos", "android" }.Select(p => "build-" + p + ": " + PublishedBuild + "\n"))));
 
         // ----- account
 
@@ -140,7 +142,10 @@ public static class Rest
             if (!Sample.Catalogue.Factions.Any(f => f.Id == body.FactionId && !f.Npc))
                 return Error(http, 400, "INVALID_FACTION", "Unknown faction.");
             a.FactionId = body.FactionId;
-            World.PilotOf(a)?.IdentityChanged();
+            // The faction is part of the pilot's state: a fresh PlayerState goes out.
+            var pilot = World.PilotOf(a);
+            pilot?.StateChanged();
+            pilot?.IdentityChanged();
             return Ok();
         }));
 

@@ -67,6 +67,12 @@ public static class Sample
 
         c.PremiumPackages.Add(new PremiumPackage { Id = "gems_small", NameKey = "gems_small", Order = 1, Amount = 100, PriceAmount = 199, PriceCurrency = "EUR" });
         c.PremiumPackages.Add(new PremiumPackage { Id = "gems_large", NameKey = "gems_large", Order = 2, Amount = 600, PriceAmount = 999, PriceCurrency = "EUR" });
+        Handbook.AddTo(c);
+        GameSocket.AddSocialTo(c);
+        StationSample.AddTo(c);
+        ShopSample.AddTo(c);
+        // The version follows the content, so a cached catalogue is replaced when sample content changes.
+        c.Version = "sample-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Google.Protobuf.MessageExtensions.ToByteArray(c)))[..8].ToLowerInvariant();
         return c;
     }
 
@@ -179,10 +185,16 @@ public static class Sample
         state.OwnedShipIds.Add(ship.Id);
         state.FittedModules.Add(new FittedModule { ShipTypeId = ship.Id, ModuleId = "laser_mk1", Count = 1 });
         state.FittedModules.Add(new FittedModule { ShipTypeId = ship.Id, ModuleId = "shield_mk1", Count = 1 });
+        // Owned counts include the fitted ones.
+        state.OwnedModules.Add(new OwnedModule { ModuleId = "laser_mk1", Count = 1 });
+        state.OwnedModules.Add(new OwnedModule { ModuleId = "shield_mk1", Count = 1 });
+        state.PremiumExchangeEnabled = true;
         state.Ammo.Add(new AmmoHolding { ItemId = "laser_x1", Count = 1000 });
         state.Ammo.Add(new AmmoHolding { ItemId = "rocket_r1", Count = 20 });
-        state.AmmoSlots1.Add("laser_x1");
-        state.AmmoSlots2.Add("rocket_r1");
+        state.Ammo.Add(new AmmoHolding { ItemId = "laser_x2", Count = 200 });
+        // Ten slots a group, as keys 1-0 pick them; empty ones are "".
+        state.AmmoSlots1.Add(new[] { "laser_x1", "laser_x2" }.Concat(Enumerable.Repeat("", 8)));
+        state.AmmoSlots2.Add(new[] { "rocket_r1" }.Concat(Enumerable.Repeat("", 9)));
         return state;
     }
 

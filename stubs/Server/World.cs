@@ -14,6 +14,7 @@ public sealed class Pilot
     public double TargetX, TargetY;
     public bool HasHeading;
     public double Heading, Thrust;
+    public string Sector = Sample.SectorId;
     public int Hull, MaxHull, Shield, MaxShield;
     public int Online;
     // Raised on every change, so each socket knows when to send PlayerState or the identity again.
@@ -149,7 +150,7 @@ public static class World
     /// <summary>Every entity in the sector now, with all their fields set.</summary>
     public static List<EntityDelta> Entities()
     {
-        var list = Sample.Entities().ToList();
+        var list = Sample.Entities().Where(GameSocket.Present).ToList();
         foreach (var pilot in Online) list.Add(pilot.Entity());
         return list;
     }

@@ -93,6 +93,13 @@ public sealed class Server : RunningProgram
         server.Dispose();
         throw new TimeoutException("the server stand-in did not start");
     }
+
+    // A line for the stand-in's operator console (close NAME CODE [REASON], down SECONDS).
+    public void Command(string line)
+    {
+        process.StandardInput.WriteLine(line);
+        process.StandardInput.Flush();
+    }
 }
 
 public sealed class Game : RunningProgram

@@ -362,6 +362,15 @@ namespace UnityEngine.InputSystem
         static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         static Vector2? tapAt;
         static bool tapDown;
+        // The UI hears this frame's keys and taps after the scripts' Update, as in the engine.
+        static readonly List<Action> toUi = new List<Action>();
+
+        static InputFeed() => EngineHost.AfterUpdate += () =>
+        {
+            var due = toUi.ToArray();
+            toUi.Clear();
+            foreach (var send in due) send();
+        };
 
         static double Now => clock.Elapsed.TotalSeconds;
 
@@ -394,7 +403,8 @@ namespace UnityEngine.InputSystem
                         h.until = Now + h.seconds;
                         keyboard[h.key].value = 1f;
                         keyboard.wasUpdatedThisFrame = true;
-                        ToPanels(keyboard, h.key);
+                        var pressed = h.key;
+                        toUi.Add(() => ToPanels(keyboard, pressed));
                     }
                     else if (Now >= h.until)
                     {
@@ -415,13 +425,15 @@ namespace UnityEngine.InputSystem
                     mouse.position.value = tapAt.Value;
                     mouse.leftButton.value = mouse.press.value = 1f;
                     mouse.wasUpdatedThisFrame = true;
-                    ToPanels<UnityEngine.UIElements.PointerDownEvent>(tapAt.Value);
+                    var down = tapAt.Value;
+                    toUi.Add(() => ToPanels<UnityEngine.UIElements.PointerDownEvent>(down));
                 }
                 else
                 {
                     mouse.leftButton.value = mouse.press.value = 0f;
                     mouse.wasUpdatedThisFrame = true;
-                    ToPanels<UnityEngine.UIElements.PointerUpEvent>(tapAt.Value);
+                    var up = tapAt.Value;
+                    toUi.Add(() => ToPanels<UnityEngine.UIElements.PointerUpEvent>(up));
                     tapAt = null;
                 }
             }
