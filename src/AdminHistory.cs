@@ -111,7 +111,7 @@ namespace Selbevan.Client
             for (var a = 0; a <= last && a < def.Args.Count; a++)
             {
                 var arg = def.Args[a];
-                entry.Values.Add(AdminRules.Unstored(arg) ? "" : Clean(values[a]));
+                entry.Values.Add(AdminRules.Unstored(arg) || arg.Type == AdminArgType.Password || arg.Type == AdminArgType.Repeat ? "" : Clean(values[a]));
                 entry.Names.Add(Clean(arg.Name));
                 entry.Types.Add(arg.Type);
             }

@@ -132,15 +132,32 @@ namespace Player
             return Same(t.text, words) || Same(Tags.Replace(t.text, ""), words);
         }
 
+        static bool Within(VisualElement e, VisualElement outer)
+        {
+            for (; e != null; e = e.parent) if (e == outer) return true;
+            return false;
+        }
+
         static bool Same(string a, string b) => string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
 
         // A click lands on the element, or on the nearest one around it that takes the pointer
         // (a panel's or document's root does not count).
         static void Click(string words)
         {
-            VisualElement found = null;
+            // Text and names first; an icon button is found by its tooltip when nothing says the words.
+            // Inside an open modal scrim, its own element wins over one beneath it.
+            VisualElement found = null, modal = null;
             foreach (var (e, _) in Visible())
-                if (e.enabledInHierarchy && Says(e, words)) { found = e; break; }
+                if (e.ClassListContains("k-scrim")) modal = e;
+            foreach (var (e, _) in Visible())
+                if (e.enabledInHierarchy && Says(e, words))
+                {
+                    if (found == null) found = e;
+                    if (modal == null || Within(e, modal)) { found = e; break; }
+                }
+            if (found == null)
+                foreach (var (e, _) in Visible())
+                    if (e.enabledInHierarchy && !string.IsNullOrEmpty(e.tooltip) && Same(e.tooltip, words)) { found = e; break; }
             if (found == null)
             {
                 Console.Out.WriteLine("nothing to click: " + words);

@@ -109,6 +109,7 @@ public sealed partial class GameSocket
         pilot.X = Sample.SectorWidth / 2;
         pilot.Y = Sample.SectorHeight / 2;
         Send(new ServerMessage { Welcome = SectorWelcome() });
+        GreetMap();
         needFull = true;
     }
 
@@ -122,6 +123,7 @@ public sealed partial class GameSocket
         welcome.PvpEnabled = true;
         welcome.Landmarks.Clear();
         welcome.NpcAreas.Clear();
+        welcome.Territories.Clear();
         return welcome;
     }
 

@@ -44,7 +44,6 @@ public sealed partial class GameSocket
 
     // All guarded by World.Gate, like the rest of the in-memory state.
     private static readonly List<ChatEntry> chatLog = new();
-    private static readonly List<(long from, ReportChatMessage report)> reports = new();
     private static readonly Dictionary<long, FriendBook> friendBooks = new();
     private static readonly List<Group> groups = new();
     private static readonly Dictionary<long, List<long>> groupInvites = new();
@@ -87,7 +86,7 @@ public sealed partial class GameSocket
         switch (message.PayloadCase)
         {
             case ClientMessage.PayloadOneofCase.SendChatMessage: Chat(message.SendChatMessage); break;
-            case ClientMessage.PayloadOneofCase.ReportChatMessage: reports.Add((Me.Id, message.ReportChatMessage)); break;
+            case ClientMessage.PayloadOneofCase.ReportChatMessage: Report(message.ReportChatMessage); break;
             case ClientMessage.PayloadOneofCase.FriendAction:
                 Send(new ServerMessage { FriendActionResult = new FriendActionResult { Reason = Friend(message.FriendAction) } });
                 break;
@@ -186,6 +185,16 @@ public sealed partial class GameSocket
         foreach (var game in live)
             if (to != null ? game.session.Account == to || game.session.Account == Me : game.ScopeOf(request.Channel) == scope)
                 game.Send(message);
+    }
+
+    /// <summary>A report goes to the operator's console, where moderation would pick it up.</summary>
+    private void Report(ReportChatMessage report)
+    {
+        var what = report.ClanMotd ? "clan motd of " + (ClanOf(Me.Id)?.Name ?? "")
+            : report.MailId != 0 ? "mail " + report.MailId
+            : report.PlayerName.Length > 0 ? "player " + report.PlayerName
+            : "chat line " + report.MessageId + ": " + chatLog.FirstOrDefault(e => e.Message.MessageId == report.MessageId)?.Message.Body;
+        Console.WriteLine("[report] " + NameOf(Me) + " reports " + what);
     }
 
     // ---- friends ----
@@ -386,6 +395,7 @@ public sealed partial class GameSocket
             state.Motd = clan.Motd;
             state.CrestShape = clan.CrestShape;
             state.CrestColor = clan.CrestColor;
+            state.Standing = ClanStandingOf(account);
             foreach (var (id, role) in clan.Roles)
             {
                 var member = ById(id);

@@ -272,7 +272,8 @@ public sealed partial class GameSocket
             log.Entries.Add(new LogEntry { Code = code, ItemId = itemId ?? "", Amount = amount });
             game.Send(new ServerMessage { Log = log });
         }
-        World.PilotOf(Accounts.All.FirstOrDefault(a => a.Id == accountId))?.StateChanged();
+        var account = Accounts.All.FirstOrDefault(a => a.Id == accountId);
+        if (account != null) World.PilotOf(account)?.StateChanged();
     }
 
     // ---- market and contracts -------------------------------------------------------------------
@@ -498,7 +499,6 @@ public sealed partial class GameSocket
         if (listing == null) return "auction_not_found";
         var info = listing.Info;
         if (listing.SellerId == session.Account.Id) return "auction_own_listing";
-        if (info.StartBid <= 0) return "auction_no_bidding";
         if (listing.BidderId == session.Account.Id) return "auction_already_highest";
         if (amount < info.MinNextBid) return "auction_bid_too_low";
         if (pilot.State.Money < amount) return "insufficient_funds";
@@ -639,5 +639,112 @@ public sealed partial class GameSocket
         else if (letter.Summary.Attachments.Count > 0) result.Reason = "mail_has_attachments";
         else StationSample.Letters.Remove(letter);
         Send(new ServerMessage { MailResult = result });
+    }
+
+    // ---- clan storage and missions --------------------------------------------------------------
+
+    /// <summary>The clan's standing for its ClanState.</summary>
+    public static ClanStanding ClanStandingOf(Account account) =>
+        ClanOf(account.Id) is { } clan ? StationSample.Standing(clan.Id) : null;
+
+    private static long StackLimit(AuctionItemKind kind)
+    {
+        var rules = Sample.Catalogue.ClanProgressRules;
+        return kind switch
+        {
+            AuctionItemKind.Ammo => rules.SlotCapacityAmmo,
+            AuctionItemKind.Module => rules.SlotCapacityModule,
+            _ => rules.SlotCapacityResource,
+        };
+    }
+
+    private void ClanStorage(bool withLog, int logPage)
+    {
+        var clan = ClanOf(session.Account.Id);
+        if (clan == null)
+        {
+            Send(new ServerMessage { ClanStorageResult = new ClanStorageResult { Reason = "not_in_clan" } });
+            return;
+        }
+        var state = new ClanStorageState
+        {
+            SlotsTotal = StationSample.Standing(clan.Id).StorageSlots,
+            WithdrawRole = ClanRole.Member,
+            CanWithdraw = true,
+        };
+        state.Stacks.Add(StationSample.ClanStacks.GetValueOrDefault(clan.Id) ?? new List<ClanStorageStackInfo>());
+        Send(new ServerMessage { ClanStorageState = state });
+        if (!withLog) return;
+        var entries = StationSample.ClanLogs.GetValueOrDefault(clan.Id) ?? new List<ClanStorageLogEntry>();
+        int size = Sample.Catalogue.ClanProgressRules.LogPageSize;
+        var log = new ClanStorageLog { Page = Math.Max(0, logPage), PageSize = size, Total = entries.Count };
+        log.Entries.Add(entries.Skip(log.Page * size).Take(size));
+        Send(new ServerMessage { ClanStorageLog = log });
+    }
+
+    /// <summary>A deposit leaves the hold into the clan's stacks; a withdrawal goes to the pilot's mailbox.</summary>
+    private void ClanStorageAction(ClanStorageAction action)
+    {
+        var clan = ClanOf(session.Account.Id);
+        var result = new ClanStorageResult { Kind = action.Kind, ItemId = action.ItemId ?? "", Quantity = action.Quantity };
+        if (clan == null) result.Reason = "not_in_clan";
+        else if (!pilot.State.AtStation) result.Reason = "not_at_station";
+        else if (action.Quantity <= 0) result.Reason = "invalid_quantity";
+        else
+        {
+            if (!StationSample.ClanStacks.TryGetValue(clan.Id, out var stacks)) StationSample.ClanStacks[clan.Id] = stacks = new();
+            var stack = stacks.FirstOrDefault(s => s.Kind == action.ItemKind && s.ItemId == action.ItemId);
+            if (action.Kind == ClanStorageActionKind.Deposit)
+            {
+                if (Held(action.ItemKind, action.ItemId) < action.Quantity) result.Reason = "not_enough_items";
+                else if (stack == null && stacks.Count >= StationSample.Standing(clan.Id).StorageSlots) result.Reason = "storage_full";
+                else if ((stack?.Quantity ?? 0) + action.Quantity > StackLimit(action.ItemKind)) result.Reason = "stack_full";
+                else
+                {
+                    Take(action.ItemKind, action.ItemId, action.Quantity);
+                    if (stack == null) stacks.Add(new ClanStorageStackInfo { Kind = action.ItemKind, ItemId = action.ItemId, Quantity = action.Quantity });
+                    else stack.Quantity += action.Quantity;
+                    pilot.StateChanged();
+                }
+            }
+            else if (action.Kind == ClanStorageActionKind.Withdraw)
+            {
+                if (stack == null || stack.Quantity < action.Quantity) result.Reason = "not_enough_items";
+                else
+                {
+                    stack.Quantity -= action.Quantity;
+                    if (stack.Quantity == 0) stacks.Remove(stack);
+                    StationSample.Deliver(session.Account.Id, EntryKind(action.ItemKind), action.ItemId, action.Quantity, "clan_storage_withdraw");
+                    Tell(session.Account.Id, "clan_storage_withdraw", action.ItemId, action.Quantity);
+                }
+            }
+            else result.Reason = "invalid_action";
+            if (result.Reason.Length == 0)
+            {
+                if (!StationSample.ClanLogs.TryGetValue(clan.Id, out var log)) StationSample.ClanLogs[clan.Id] = log = new();
+                log.Insert(0, new ClanStorageLogEntry
+                {
+                    AtUnixMs = Now, CharacterName = pilot.Identity().Name,
+                    Action = action.Kind == ClanStorageActionKind.Deposit ? "deposit" : "withdraw",
+                    ItemId = action.ItemId, Quantity = action.Quantity,
+                });
+            }
+        }
+        Send(new ServerMessage { ClanStorageResult = result });
+    }
+
+    /// <summary>This week's clan missions from the catalogue, none of them started.</summary>
+    private void ClanMissions()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var weekStart = now.Date.AddDays(-(((int)now.DayOfWeek + 6) % 7));
+        var state = new ClanMissionsState
+        {
+            WeekStartUnixMs = new DateTimeOffset(weekStart, TimeSpan.Zero).ToUnixTimeMilliseconds(),
+            WeekEndUnixMs = new DateTimeOffset(weekStart.AddDays(7), TimeSpan.Zero).ToUnixTimeMilliseconds(),
+        };
+        foreach (var mission in Sample.Catalogue.ClanProgressRules.Missions)
+            state.Missions.Add(new ClanMissionState { MissionId = mission.Id, Goal = 500 });
+        Send(new ServerMessage { ClanMissionsState = state });
     }
 }

@@ -77,6 +77,7 @@ public sealed partial class GameSocket
                 game.CancelLogout();
                 World.Leave(game.pilot);
                 game.LeaveSocial();
+                game.LeaveArena();
             }
         }
     }
@@ -123,6 +124,8 @@ public sealed partial class GameSocket
         Send(new ServerMessage { Identities = batch });
         OfferHandbook();
         GreetSocial();
+        GreetPilot();
+        GreetMap();
     }
 
     private void SendState()
@@ -233,6 +236,9 @@ public sealed partial class GameSocket
             case ClientMessage.PayloadOneofCase.HandbookAck:
                 Handbook.Ack(session.Account, message.HandbookAck);
                 break;
+            case ClientMessage.PayloadOneofCase.RequestProfile when OwnProfile(message.RequestProfile.Name):
+                HandlePilot(message);
+                break;
             case ClientMessage.PayloadOneofCase.SendChatMessage:
             case ClientMessage.PayloadOneofCase.ReportChatMessage:
             case ClientMessage.PayloadOneofCase.FriendAction:
@@ -286,6 +292,44 @@ public sealed partial class GameSocket
                 break;
             case ClientMessage.PayloadOneofCase.MailDelete:
                 MailDelete(message.MailDelete.MailId);
+                break;
+            case ClientMessage.PayloadOneofCase.ClanStorageQuery:
+                ClanStorage(message.ClanStorageQuery.IncludeLog, message.ClanStorageQuery.LogPage);
+                break;
+            case ClientMessage.PayloadOneofCase.ClanStorageAction:
+                ClanStorageAction(message.ClanStorageAction);
+                break;
+            case ClientMessage.PayloadOneofCase.ClanMissionsQuery:
+                ClanMissions();
+                break;
+            case ClientMessage.PayloadOneofCase.UpdateProfileSettings:
+            case ClientMessage.PayloadOneofCase.RequestCodex:
+            case ClientMessage.PayloadOneofCase.SetActiveTitle:
+            case ClientMessage.PayloadOneofCase.AcceptQuest:
+            case ClientMessage.PayloadOneofCase.TrackQuest:
+            case ClientMessage.PayloadOneofCase.AbandonQuest:
+            case ClientMessage.PayloadOneofCase.RequestSeasonStatus:
+            case ClientMessage.PayloadOneofCase.RequestSeasonPass:
+            case ClientMessage.PayloadOneofCase.ClaimSeasonPassReward:
+            case ClientMessage.PayloadOneofCase.ShopAction when PilotKind(message.ShopAction.Kind):
+            case ClientMessage.PayloadOneofCase.ArenaQueue:
+            case ClientMessage.PayloadOneofCase.RequestLeaderboard:
+            case ClientMessage.PayloadOneofCase.RequestFactionStandings:
+                HandlePilot(message);
+                break;
+            case ClientMessage.PayloadOneofCase.SetMapMarker:
+            case ClientMessage.PayloadOneofCase.DeleteMapMarker:
+            case ClientMessage.PayloadOneofCase.ShareMapMarker:
+            case ClientMessage.PayloadOneofCase.LoadStructureAmmo:
+            case ClientMessage.PayloadOneofCase.RemoveStructure:
+            case ClientMessage.PayloadOneofCase.ShopAction when IsMapKind(message.ShopAction.Kind):
+                HandleMap(message);
+                break;
+            case ClientMessage.PayloadOneofCase.AdminCommand:
+                AnswerAdminCommand(message.AdminCommand);
+                break;
+            case ClientMessage.PayloadOneofCase.AdminComplete:
+                AnswerAdminComplete(message.AdminComplete);
                 break;
         }
     }

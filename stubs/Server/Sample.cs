@@ -71,6 +71,8 @@ public static class Sample
         GameSocket.AddSocialTo(c);
         StationSample.AddTo(c);
         ShopSample.AddTo(c);
+        PilotSample.AddTo(c);
+        GameSocket.AddMapTo(c);
         // The version follows the content, so a cached catalogue is replaced when sample content changes.
         c.Version = "sample-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Google.Protobuf.MessageExtensions.ToByteArray(c)))[..8].ToLowerInvariant();
         return c;
@@ -131,6 +133,7 @@ public static class Sample
             IsAdmin = account.IsAdmin,
             StaffRole = account.IsAdmin ? "admin" : "",
         };
+        if (account.IsAdmin) GameSocket.AddAdminTo(welcome);
         welcome.Landmarks.Add(new Landmark
         {
             Id = StationId, Kind = LandmarkKind.Station, NameKey = StationId, X = StationX, Y = StationY,
@@ -142,6 +145,7 @@ public static class Sample
             DestinationSectorId = "frontier",
         });
         welcome.NpcAreas.Add(new NpcArea { Shape = NpcAreaShape.Circle, X = 2500, Y = 3000, Radius = 600, NpcType = 1, NpcRank = 1, Level = 1 });
+        GameSocket.AddMapTo(welcome);
         return welcome;
     }
 
@@ -195,6 +199,7 @@ public static class Sample
         // Ten slots a group, as keys 1-0 pick them; empty ones are "".
         state.AmmoSlots1.Add(new[] { "laser_x1", "laser_x2" }.Concat(Enumerable.Repeat("", 8)));
         state.AmmoSlots2.Add(new[] { "rocket_r1" }.Concat(Enumerable.Repeat("", 9)));
+        PilotSample.Start(state);
         return state;
     }
 
@@ -217,7 +222,7 @@ public static class Sample
                 portals = Array.Empty<object>(),
                 contested = false, faction_standings = Array.Empty<object>(), controlling_faction_id = "",
                 price_index = 1.2, demand = new[] { "crystal" }, galaxy_x = 0.6, galaxy_y = 0.45,
-                boss_alive = false, boss_respawn_at_unix_ms = 0L, active_events = Array.Empty<object>(),
+                boss_alive = true, boss_respawn_at_unix_ms = 0L, active_events = PilotSample.SectorEvents("frontier"),
             },
         },
     };

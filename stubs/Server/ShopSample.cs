@@ -44,7 +44,7 @@ public static class ShopSample
         c.Designs.Add(new DesignInfo { Id = "scout_ember", NameKey = "scout_ember", ShipTypeId = "scout", Variant = "ember", Color = "#d0603a", DetailColor = "#302020", MinLevel = 1, Price = 1500, Currency = Currency.Money });
         c.Designs.Add(new DesignInfo { Id = "hauler_gold", NameKey = "hauler_gold", ShipTypeId = "hauler", Variant = "gold", Color = "#c8a040", DetailColor = "#303030", MinLevel = 3, Price = 50, Currency = Currency.Premium });
 
-        c.Abilities.Add(new AbilityInfo { Id = "speed_boost", NameKey = "speed_boost", Kind = "speed_boost", MinLevel = 1, Price = 3000, Currency = Currency.Money, CooldownSeconds = 30, DurationSeconds = 5, EnergyCost = 20, Magnitude = 0.5 });
+        c.Abilities.Add(new AbilityInfo { Id = "speed_boost", NameKey = "speed_boost", Kind = "speed_boost", MinLevel = 1, Price = 3000, Currency = Currency.Money, CooldownSeconds = 30, DurationSeconds = 5, EnergyCost = 20, Magnitude = 1.5 });
         c.Abilities.Add(new AbilityInfo { Id = "shield_buildup", NameKey = "shield_buildup", Kind = "shield_buildup", MinLevel = 4, Price = 12000, Currency = Currency.Money, CooldownSeconds = 60, DurationSeconds = 8, EnergyCost = 40, Magnitude = 200 });
     }
 

@@ -51,6 +51,19 @@ public static class StationSample
             MinBidIncrementBp = 500, MinBidIncrementAbs = 10, PageSize = 20, HistoryMaxDays = 7,
         };
         c.AuctionRules.DurationsHours.Add(new[] { 12, 24, 48 });
+        var clan = new ClanProgressRulesInfo
+        {
+            SlotCapacityResource = 1000, SlotCapacityAmmo = 5000, SlotCapacityModule = 10,
+            LogPageSize = 20, LogRetentionDays = 14,
+        };
+        clan.Levels.Add(new ClanLevelInfo { Level = 1, Xp = 0, StorageSlots = 4 });
+        clan.Levels.Add(new ClanLevelInfo { Level = 2, Xp = 1000, BonusMembers = 5, StorageSlots = 8, TerritorySellBonusBp = 100 });
+        clan.Levels.Add(new ClanLevelInfo { Level = 3, Xp = 5000, BonusMembers = 10, StorageSlots = 12, TerritorySellBonusBp = 250 });
+        var mining = new ClanMissionInfo { Id = "clan_mining", NameKey = "clan_mining", DescriptionKey = "clan_mining", RewardXp = 200 };
+        mining.Rewards.Add(new ClanMissionRewardInfo { ResourceId = "crystal", Quantity = 20 });
+        clan.Missions.Add(mining);
+        clan.Missions.Add(new ClanMissionInfo { Id = "clan_hunt", NameKey = "clan_hunt", DescriptionKey = "clan_hunt", RewardXp = 300 });
+        c.ClanProgressRules = clan;
         c.MailRules = new MailRulesInfo
         {
             MinLevelToSend = 1, InboxCapacity = 50, SubjectMaxChars = 60, BodyMaxChars = 1000,
@@ -69,6 +82,26 @@ public static class StationSample
         };
         foreach (var (resource, n) in inputs) recipe.Inputs.Add(new RecipeInput { ResourceId = resource, Count = n });
         return recipe;
+    }
+
+    // Clan storage by clan id: its stacks, its log (newest first) and the clan's XP.
+    public static readonly Dictionary<long, List<ClanStorageStackInfo>> ClanStacks = new();
+    public static readonly Dictionary<long, List<ClanStorageLogEntry>> ClanLogs = new();
+    public static readonly Dictionary<long, long> ClanXp = new();
+
+    /// <summary>The clan's level from its XP by the catalogue's levels.</summary>
+    public static ClanStanding Standing(long clanId)
+    {
+        var rules = Sample.Catalogue.ClanProgressRules;
+        var xp = ClanXp.GetValueOrDefault(clanId);
+        var level = rules.Levels.Last(l => l.Xp <= xp);
+        var next = rules.Levels.FirstOrDefault(l => l.Xp > xp);
+        return new ClanStanding
+        {
+            Level = level.Level, Xp = xp, NextLevelXp = next?.Xp ?? 0,
+            MemberLimit = Sample.Catalogue.ClanMaxMembers + level.BonusMembers, StorageSlots = level.StorageSlots,
+            TerritorySellBonusBp = level.TerritorySellBonusBp,
+        };
     }
 
     public static RecipeInfo RecipeOf(string id) => Sample.Catalogue.Recipes.FirstOrDefault(r => r.Id == id);

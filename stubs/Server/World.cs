@@ -151,6 +151,7 @@ public static class World
     public static List<EntityDelta> Entities()
     {
         var list = Sample.Entities().Where(GameSocket.Present).ToList();
+        list.AddRange(GameSocket.StructureEntities());
         foreach (var pilot in Online) list.Add(pilot.Entity());
         return list;
     }

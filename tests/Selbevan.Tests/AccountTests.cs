@@ -7,6 +7,7 @@ namespace Selbevan.Tests;
 // The account jobs from the title screen and the account pages: register, resume, forgotten password,
 // demo, server address, language and legal links, the pickers, account card, devices, privacy,
 // feedback, support and the update check.
+[Collection("engine")]
 public class AccountTests
 {
     // The in-process engine stand-in (PlayerPrefs) keeps its files in a folder of its own.
@@ -72,6 +73,27 @@ public class AccountTests
         game.ShowUntil(20, "ui.demo.logoutWarn");
         game.Send("click ui.demo.logoutAnyway");
         game.ShowUntil(20, "auth.login");
+    }
+
+    [Fact]
+    public void TheDemoIsClaimedAsAnAccountThatLogsInAgain()
+    {
+        using var server = Server.Start();
+        using var game = Game.Start(server.Url);
+        game.ShowUntil(30, "ui.demo.play");
+        game.Send("click ui.privacy.save", "click ui.demo.play");
+        game.ShowUntil(40, "ui.demo.badge");
+        game.Send("click lumen", "click factionPicker.confirm", "wait 1", "click ui.demo.claim", "wait 1",
+            "type auth.username kept_pilot", "type auth.password longpass123", "click auth.acceptTerms", "click auth.ageConfirm",
+            "click ui.demo.claim");
+        game.ShowUntil(40, "h-name", "kept_pilot");
+        // The rejoin's Welcome no longer says demo.
+        game.Send("wait 3");
+        Assert.DoesNotContain("ui.demo.badge", game.ShowUntil(20, "h-name", "kept_pilot"));
+        using var http = new HttpClient();
+        var login = http.PostAsync(server.Url + "/api/auth/login", new StringContent(
+            "{\"username\":\"kept_pilot\",\"password\":\"longpass123\"}", System.Text.Encoding.UTF8, "application/json")).Result;
+        Assert.True(login.IsSuccessStatusCode);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Xunit;
 
 namespace Selbevan.Tests;
 
@@ -142,3 +143,8 @@ public sealed class Game : RunningProgram
         Send("click ui.privacy.save", "type auth.username " + user, "type auth.password " + password, "click auth.login");
     }
 }
+
+// Tests that run the game's code in this process share the engine stand-in's one frame loop, clock
+// and PlayerPrefs: they run in this collection, one at a time.
+[CollectionDefinition("engine", DisableParallelization = true)]
+public class EngineCollection { }

@@ -10,6 +10,7 @@ namespace Selbevan.Tests;
 
 // The rules the start rests on: how GameSession reads a socket close, its reconnect backoff, the
 // catalogue cache offer, and how DeltaView applies full and partial deltas.
+[Collection("engine")]
 public class SessionRuleTests
 {
     static SessionRuleTests()

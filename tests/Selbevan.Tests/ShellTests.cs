@@ -7,6 +7,7 @@ using Xunit;
 namespace Selbevan.Tests;
 
 // The command shell, the options and the handbook, played through the game; then the rules they rest on.
+[Collection("engine")]
 public class ShellTests
 {
     static string Title(string key) => "n-head__title .nowrap \"" + key + "\"";

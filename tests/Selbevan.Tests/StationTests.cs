@@ -1,0 +1,294 @@
+using System.Reflection;
+using Priviria.V1;
+using Selbevan.Client;
+using UnityEngine;
+using Xunit;
+
+namespace Selbevan.Tests;
+
+// The station (services, market, crafting, contracts, auction, mailbox) and mail, played through
+// the game against the server stand-in; then the rules they rest on.
+[Collection("engine")]
+public class StationTests
+{
+    const string Accounts = "pilot:secret123,mate:secret123";
+
+    static StationTests()
+    {
+        if (Environment.GetEnvironmentVariable("SELBEVAN_DATA") == null) Environment.SetEnvironmentVariable("SELBEVAN_DATA", Repo.TempDir());
+    }
+
+    // Past the faction and name pickers onto the HUD; the ship starts docked at the sample station.
+    static Game Play(Server server, string user)
+    {
+        var game = Game.Start(server.Url);
+        game.LogIn(user, "secret123");
+        game.ShowUntil(40, "factionPicker.confirm");
+        game.Send("click ember", "click factionPicker.confirm");
+        game.ShowUntil(20, "namePicker.later");
+        game.Send("click namePicker.later");
+        game.ShowUntil(20, "h-hold__num", "0 / 200");
+        return game;
+    }
+
+    // Like ShowUntil, and the screen must no longer hold the word that the step removes.
+    static string ShowWithout(Game game, string gone, params string[] words)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        string screen;
+        do screen = game.ShowUntil(15, words);
+        while (screen.Contains(gone) && clock.Elapsed.TotalSeconds < 15);
+        return screen;
+    }
+
+    static string Money(long amount) => "<mspace=0.6em>" + amount.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + "</mspace>";
+
+    [Fact]
+    public void TheMailboxDeliveryFillsTheHoldAndSellingItPaysTheStationPrice()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var game = Play(server, "pilot");
+        game.Send("key V", "wait 1", "click ui.nav.station.mailbox");
+        game.ShowUntil(15, "\"20 × ore\"", "ui.mailbox.collectAll");
+        game.Send("click ui.mailbox.collect");
+        game.ShowUntil(15, "ui.mailbox.collected", "auctionResult.mailbox_empty");
+
+        // 20 ore at this station's 12 a unit.
+        game.Send("click ui.nav.station.services");
+        game.ShowUntil(15, "ui.docked", "c-credits \"240\"", "hud.cargo 20 / 200");
+        game.Send("click actions.sellFor");
+        string sold = game.ShowUntil(15, "shopResult.sold", Money(10240));
+        Assert.Contains("\"ui.sellAll\" (disabled)", sold);
+    }
+
+    [Fact]
+    public void TheMarketListsBothStationsAndAwayFromTheStationItOffersTheWaypoint()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var game = Play(server, "pilot");
+        game.Send("key V", "wait 1", "click ui.nav.station.market");
+        // Here: crystal 38 (base 40), ore 12 (base 10); the other station wants crystal at 52.
+        string market = game.ShowUntil(15, "c-credits \"38\"", "\"−5 %\"", "\"+20 %\"", "ui.station.otherStation", "stationServices.demandBadge", "\"52\"");
+        Assert.True(market.IndexOf("\"crystal\"") < market.IndexOf("\"ore\""));
+
+        // Out to the sample ore, beyond the docking ring.
+        game.Send("key Tab", "wait 1", "tap 1260 1020");
+        game.ShowUntil(20, "h-hold__num", "5 / 200");
+        game.Send("key V", "wait 1", "click ui.nav.station.services");
+        string away = game.ShowUntil(15, "ui.station.away.title", "ui.station.away.nearest", "ui.station.away.waypoint");
+        Assert.Contains("\"actions.sellFor\" (disabled)", away);
+        game.Send("click ui.nav.station.mailbox");
+        game.ShowUntil(15, "ui.mailbox.away", "\"ui.mailbox.collect\" (disabled)");
+        game.Send("click ui.nav.station.services", "wait 1", "click ui.station.away.waypoint", "wait 1");
+        Assert.DoesNotContain("n-shell", ShowWithout(game, "n-shell", "h-name"));
+        game.Send("key V", "wait 1");
+        game.ShowUntil(10, "ui.station.away.waypointSet");
+    }
+
+    [Fact]
+    public void RefineStartATimedJobBuyASlotFinishItEarlyAndCollect()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var game = Play(server, "pilot");
+        game.Send("key V", "wait 1", "click ui.nav.station.mailbox", "wait 1", "click ui.mailbox.collect", "wait 1", "click ui.nav.station.crafting");
+        game.ShowUntil(15, "\"refine_ore\"", "\"cast_slugs\"", "ui.station.queueEmpty", "st-recipe--locked");
+
+        game.Send("click stationServices.refine");
+        game.ShowUntil(15, "log.refined");
+        game.Send("click ui.station.startJob");
+        string running = game.ShowUntil(15, "ui.station.jobStarted", "ui.station.queueFull", "ui.station.reason.running", "ui.prices.refine.finishNow");
+        Assert.Matches("st-job__time .t-light \"0:5\\d\"", running);
+        Assert.Contains("\"stationServices.collect\" (disabled)", running);
+        Assert.Contains("shopResult.too_many_refine_jobs", running);
+
+        // A second slot lifts the full queue.
+        game.Send("click ui.prices.markers.buy");
+        game.ShowUntil(10, "ui.prices.confirmFor");
+        game.Send("click ui.prices.confirmFor");
+        Assert.DoesNotContain("ui.station.queueFull", ShowWithout(game, "ui.station.queueFull", "ui.prices.done.service", Money(4850)));
+
+        // Finishing early takes two presses, then the job is ready to collect.
+        game.Send("click ui.prices.refine.finishNow");
+        game.ShowUntil(10, "ui.prices.confirmFor");
+        game.Send("click ui.prices.confirmFor");
+        game.ShowUntil(15, "ui.station.ready", "st-job--ready", Money(4350));
+        game.Send("click stationServices.collect");
+        game.ShowUntil(15, "log.refined", "ui.station.queueEmpty");
+        game.Send("click ui.nav.station.services");
+        game.ShowUntil(15, "k-kv__k \"laser_x2\"", "k-kv__v \"300\"");
+    }
+
+    [Fact]
+    public void AContractIsAcceptedTrackedAndAbandoned()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var game = Play(server, "pilot");
+        game.Send("key V", "wait 1", "click ui.nav.station.contracts");
+        string board = game.ShowUntil(15, "\"20 × ore\"", "\"5 × raider\"", "\"shop.needsLevel\" (disabled)");
+        Assert.Equal(2, board.Split("\"quest.accept\"").Length - 1);
+
+        game.Send("click quest.accept");
+        game.ShowUntil(15, "ui.contracts.track", "\"0 / 20\"", "quest.abandon");
+        game.Send("click ui.contracts.track");
+        game.ShowUntil(15, "\"ui.contracts.track\" (disabled)");
+        game.Send("click quest.abandon");
+        string after = ShowWithout(game, "quest.abandon", "\"20 × ore\"", "\"quest.accept\"");
+        Assert.DoesNotContain("quest.abandon", after);
+        Assert.Equal(2, after.Split("\"quest.accept\"").Length - 1);
+    }
+
+    [Fact]
+    public void AListingWithItsFeeAndBandIsBoughtByAnotherPilotAndTheMoneyArrivesInTheMailbox()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var pilot = Play(server, "pilot");
+        pilot.Send("key V", "wait 1", "click ui.nav.station.auction");
+        pilot.ShowUntil(15, "\"10 × crystal\"", "\"100 × laser_x2\"", "\"1 × engine_mk1\"");
+
+        // The first sellable is 20 rockets at 50: fee 2 % (at least 10), sale fee 5 %, band 50-300 %.
+        pilot.Send("click ui.auction.create");
+        pilot.ShowUntil(15, "ui.auction.fee", "k-kv__v \"20\"", "k-kv__v \"950\"", "k-kv__v \"500 – 3,000\"");
+        pilot.Send("type ui.auction.quantity 10", "type ui.auction.buyoutPrice 5000");
+        pilot.ShowUntil(10, "k-kv__v \"100\"", "k-kv__v \"4,750\"", "k-kv__v .c-danger \"250 – 1,500\"");
+        pilot.Send("type ui.auction.buyoutPrice 400");
+        pilot.ShowUntil(10, "k-kv__v \"10\"", "k-kv__v \"380\"", "k-kv__v \"250 – 1,500\"");
+        pilot.Send("click ui.auction.put");
+        pilot.ShowUntil(15, "ui.auction.done.create", "\"10 × rocket_r1\"", "ui.auction.cancel", Money(9990));
+
+        // A bid on the trader's ammo holds the money and puts the pilot on top.
+        pilot.Send("click ui.auction.market", "wait 1", "click ui.auction.sort.cheapest", "wait 1", "click ui.auction.bid", "wait 1", "click ui.auction.placeBid", "wait 1", "click ui.auction.bids");
+        pilot.ShowUntil(15, "ui.auction.done.bid", "\"100 × laser_x2\"", "ui.auction.highest", Money(9190));
+
+        using var mate = Play(server, "mate");
+        mate.Send("key V", "wait 1", "click ui.nav.station.auction", "wait 1", "click ui.auction.sort.newest");
+        mate.ShowUntil(15, "\"10 × rocket_r1\"");
+        mate.Send("click ui.auction.buyNow");
+        mate.ShowUntil(15, "ui.auction.done.buyout", Money(9600));
+        mate.Send("click ui.nav.station.mailbox");
+        mate.ShowUntil(15, "\"10 × rocket_r1\"");
+
+        // A listing without bids is withdrawn after a confirmation; its items go to the mailbox.
+        pilot.Send("click ui.auction.create", "wait 1", "click ui.auction.put");
+        pilot.ShowUntil(15, "ui.auction.done.create", "ui.auction.cancel", Money(9180));
+        pilot.Send("click ui.auction.cancel", "wait 0.3", "click ui.social.really");
+        pilot.ShowUntil(15, "ui.auction.done.cancel", "ui.auction.emptyMine");
+
+        pilot.Send("click ui.nav.station.mailbox");
+        pilot.ShowUntil(15, "ui.mailbox.money", "\"10 × rocket_r1\"");
+        pilot.Send("click ui.mailbox.collectAll");
+        pilot.ShowUntil(15, "ui.mailbox.collected", Money(9560));
+    }
+
+    [Fact]
+    public void ALetterWithMoneyAndAnItemReachesTheOtherPilotWhoTakesTheAttachmentsAndDeletesIt()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var mate = Play(server, "mate");
+        using var pilot = Play(server, "pilot");
+        pilot.Send("key G", "wait 1", "click ui.nav.social.mail");
+        pilot.ShowUntil(15, "\"welcome\"", "ui.mail.write");
+        pilot.Send("click ui.mail.write", "wait 1", "type ui.mail.recipient mate", "type ui.mail.subject Supplies",
+            "type ui.mail.body For the run", "type ui.mail.money 1000", "type ui.mail.quantity 5", "click ui.mail.add");
+        // Postage: 20, and 10 a line for the money and the rockets, and 0.25 % of the money (at least 1).
+        pilot.ShowUntil(15, "\"5 × rocket_r1\"", "k-kv__v \"42\"");
+        pilot.Send("click ui.mail.send");
+        pilot.ShowUntil(15, "ui.mail.sent", Money(8958));
+
+        mate.Send("key G", "wait 1", "click ui.nav.social.mail");
+        mate.ShowUntil(15, "\"Supplies\"", "\"pilot  ·  ui.mail.expires\"");
+        mate.Send("click Supplies");
+        mate.ShowUntil(15, "\"For the run\"", "ui.mailbox.money", "\"5 × rocket_r1\"");
+        mate.Send("click ui.mail.collect");
+        mate.ShowUntil(15, "mail.attachmentTaken", Money(11000));
+        mate.Send("click ui.mail.delete");
+        Assert.DoesNotContain("Supplies", ShowWithout(mate, "Supplies", "ui.mail.deleted", "\"welcome\""));
+    }
+
+    // ---- the rules --------------------------------------------------------------------------------
+
+    static readonly MethodInfo handle = typeof(GameSession).GetMethod("Handle", BindingFlags.Instance | BindingFlags.NonPublic);
+
+    static GameSession Session() => new GameObject("session").AddComponent<GameSession>();
+
+    // The session leaves the engine's frames, which other tests run, once a rule test is done.
+    static void Done(GameSession session) => UnityEngine.Object.DestroyImmediate(session.gameObject);
+
+    static void Receive(GameSession session, ServerMessage message) => handle.Invoke(session, new object[] { message });
+
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    [Fact]
+    public void TheStationClockTakesTheOffsetOfThePongWithTheShortestRoundTripAndJobsCountDownByIt()
+    {
+        var session = Session();
+        var store = new StationStore(session);
+        Assert.False(store.ClockSynced);
+        var job = new RefineJobInfo { Id = 1, RecipeId = "r", ReadyAtUnixMs = Now + 40_000 };
+        Assert.InRange(store.RemainingSeconds(job), 38, 40);
+
+        // Sent 400 ms ago, the server a minute ahead: offset = server + half the round trip - now.
+        Receive(session, new ServerMessage { Pong = new Pong { ClientTimeUnixMs = Now - 400, ServerTimeUnixMs = Now + 60_000 } });
+        Assert.True(store.ClockSynced);
+        Assert.InRange(store.ServerNowMs() - Now, 59_200, 60_400);
+        Assert.True(store.IsReady(job));
+        Assert.Equal(0, store.RemainingSeconds(job));
+
+        // A quicker round trip wins; a slower one after it does not.
+        Receive(session, new ServerMessage { Pong = new Pong { ClientTimeUnixMs = Now - 20, ServerTimeUnixMs = Now + 30_000 } });
+        Receive(session, new ServerMessage { Pong = new Pong { ClientTimeUnixMs = Now - 900, ServerTimeUnixMs = Now - 90_000 } });
+        Assert.InRange(store.ServerNowMs() - Now, 29_000, 30_500);
+        Assert.False(store.IsReady(job));
+        Assert.InRange(store.RemainingSeconds(job), 9, 11);
+        Done(session);
+    }
+
+    [Fact]
+    public void TheRefineQueueIsFullAtTheJobLimitOrWithoutOneFromTheCountTheServerRefusedAt()
+    {
+        var session = Session();
+        var store = new StationStore(session);
+        var state = new PlayerState { RefineJobLimit = 2, AtStation = false };
+        state.RefineJobs.Add(new RefineJobInfo { Id = 1, RecipeId = "r", ReadyAtUnixMs = Now + 60_000 });
+        Receive(session, new ServerMessage { PlayerState = state });
+        Assert.False(store.QueueFull);
+        state = state.Clone();
+        state.RefineJobLimit = 1;
+        Receive(session, new ServerMessage { PlayerState = state });
+        Assert.True(store.QueueFull);
+
+        // No limit known: only a refusal for too many jobs fills the queue, until a job is gone.
+        state = state.Clone();
+        state.RefineJobLimit = 0;
+        Receive(session, new ServerMessage { PlayerState = state });
+        Assert.False(store.QueueFull);
+        Receive(session, new ServerMessage { ShopResult = new ShopResult { Kind = ShopActionKind.StartRefine, Reason = "too_many_refine_jobs" } });
+        Assert.True(store.QueueFull);
+        Assert.Equal("shopResult.too_many_refine_jobs", store.NoticeText);
+        Assert.Equal(K.NoticeTone.Warning, store.NoticeTone);
+        state = state.Clone();
+        state.RefineJobs.Clear();
+        Receive(session, new ServerMessage { PlayerState = state });
+        state = state.Clone();
+        state.RefineJobs.Add(new RefineJobInfo { Id = 2, RecipeId = "r", ReadyAtUnixMs = Now + 60_000 });
+        Receive(session, new ServerMessage { PlayerState = state });
+        Assert.False(store.QueueFull);
+        Done(session);
+    }
+
+    [Fact]
+    public void PostageIsTheBaseALineEachWithMoneyAsOneAndAShareOfTheMoneyOfAtLeastOne()
+    {
+        var session = Session();
+        var store = MailStore.For(session);
+        Assert.Equal(0, store.Postage(2, 1000));
+        var rules = new MailRulesInfo { PostageBase = 20, PostagePerAttachmentLine = 10, PostageMoneyBp = 25 };
+        Receive(session, new ServerMessage { MailInbox = new MailInbox { Rules = rules } });
+        Assert.Equal(20, store.Postage(0, 0));
+        Assert.Equal(20 + 30 + 125, store.Postage(2, 50_000));
+        Assert.Equal(20 + 10 + 1, store.Postage(0, 100));
+        // An inbox without rules keeps the ones known.
+        Receive(session, new ServerMessage { MailInbox = new MailInbox() });
+        Assert.Equal(30, store.Postage(1, 0));
+        Done(session);
+    }
+}
