@@ -291,7 +291,8 @@ namespace Selbevan.Client
             }
         }
 
-        private static string CodeFor(int status)
+        /// <summary>The code an error answer whose body names none gets.</summary>
+        internal static string CodeFor(int status)
         {
             switch (status)
             {
@@ -304,13 +305,16 @@ namespace Selbevan.Client
             }
         }
 
-        private static int RetryAfter(HttpResponseMessage response)
+        private static int RetryAfter(HttpResponseMessage response) => (int)Math.Ceiling(RetrySeconds(response));
+
+        /// <summary>The wait a Retry-After header asks, in seconds; 0 without one.</summary>
+        internal static double RetrySeconds(HttpResponseMessage response)
         {
             var hint = response.Headers.RetryAfter;
             if (hint == null) return 0;
             double seconds = hint.Delta.HasValue ? hint.Delta.Value.TotalSeconds
                 : hint.Date.HasValue ? (hint.Date.Value - DateTimeOffset.UtcNow).TotalSeconds : 0;
-            return seconds > 0 ? (int)Math.Ceiling(seconds) : 0;
+            return seconds > 0 ? seconds : 0;
         }
 
         private static T Parse<T>(string body) where T : class

@@ -103,8 +103,8 @@ namespace Selbevan.Client
                         int status = (int)response.StatusCode;
                         if (response.IsSuccessStatusCode) return (PremiumResponse.Success(status), body);
                         string code = Read<ErrorAnswer>(body)?.code;
-                        return (PremiumResponse.Failure(status, string.IsNullOrEmpty(code) ? CodeFor(status) : code,
-                            RetryAfter(response)), body);
+                        return (PremiumResponse.Failure(status, string.IsNullOrEmpty(code) ? ApiClient.CodeFor(status) : code,
+                            (float)ApiClient.RetrySeconds(response)), body);
                     }
                 }
             }
@@ -112,29 +112,6 @@ namespace Selbevan.Client
             {
                 return (PremiumResponse.Failure(0, "NETWORK_ERROR", 0f), "");
             }
-        }
-
-        /// <summary>The code ApiClient gives an answer whose body names none.</summary>
-        private static string CodeFor(int status)
-        {
-            switch (status)
-            {
-                case 401: return "NOT_AUTHENTICATED";
-                case 403: return "FORBIDDEN";
-                case 404: return "NOT_FOUND";
-                case 429: return "RATE_LIMITED";
-                case 503: return "SERVER_BUSY";
-                default: return "SERVER_ERROR";
-            }
-        }
-
-        private static float RetryAfter(HttpResponseMessage response)
-        {
-            RetryConditionHeaderValue hint = response.Headers.RetryAfter;
-            if (hint == null) return 0f;
-            double seconds = hint.Delta.HasValue ? hint.Delta.Value.TotalSeconds
-                : hint.Date.HasValue ? (hint.Date.Value - DateTimeOffset.UtcNow).TotalSeconds : 0;
-            return seconds > 0 ? (float)seconds : 0f;
         }
 
         private static T Read<T>(string body) where T : class
