@@ -17,6 +17,8 @@ namespace Selbevan.Client
         private readonly RefineryPanel refinery;
         private VisualElement head;
         private VisualElement content;
+        // The ship's hull and shield that the repair bars show.
+        private int drawnHull = -1, drawnShield = -1;
         public override string Id => "station";
         public override string Icon => "anchor";
         private string tab = "services";
@@ -47,6 +49,9 @@ namespace Selbevan.Client
             store.Tick();
             // The refinery panel updates live while the crafting tab is shown.
             if (tab == "crafting" && refinery.Tick()) Refresh();
+            // A repair reaches the bars through the ship's entity, which renders after the state
+            // that redrew the page.
+            else if (tab == "services" && Session.HasSelf && (Session.Self.Hull != drawnHull || Session.Self.Shield != drawnShield)) Refresh();
         }
         private VisualElement Tile(VisualElement into, string icon, string title, Color tint)
         {
@@ -137,6 +142,8 @@ namespace Selbevan.Client
             if (Session.HasSelf)
             {
                 EntityState self = Session.Self;
+                drawnHull = self.Hull;
+                drawnShield = self.Shield;
                 Repair(repairTile, I18n.T("stationServices.hull"), KBar.Tone.Hull, self.Hull, self.MaxHull, ShopActionKind.RepairHull);
                 Repair(repairTile, I18n.T("stationServices.shield"), KBar.Tone.Shield, self.Shield, self.MaxShield, ShopActionKind.RepairShield);
             }

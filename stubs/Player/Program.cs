@@ -140,22 +140,27 @@ namespace Player
 
         static bool Same(string a, string b) => string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
 
+        static readonly Regex Ordinal = new Regex(@"^(.*\S)\s+@([1-9][0-9]*)$");
+
         // A click lands on the element, or on the nearest one around it that takes the pointer
-        // (a panel's or document's root does not count).
+        // (a panel's or document's root does not count). "click WORDS @N" takes the N-th element
+        // that says the words, where several on one screen do (a row's button and the form it opens).
         static void Click(string words)
         {
+            int nth = 1;
+            var ordinal = Ordinal.Match(words);
+            if (ordinal.Success) { words = ordinal.Groups[1].Value; nth = int.Parse(ordinal.Groups[2].Value); }
             // Text and names first; an icon button is found by its tooltip when nothing says the words.
-            // Inside an open modal scrim, its own element wins over one beneath it.
-            VisualElement found = null, modal = null;
+            // Inside an open modal scrim, its own elements win over those beneath it.
+            VisualElement modal = null;
             foreach (var (e, _) in Visible())
                 if (e.ClassListContains("k-scrim")) modal = e;
+            var matches = new List<VisualElement>();
             foreach (var (e, _) in Visible())
-                if (e.enabledInHierarchy && Says(e, words))
-                {
-                    if (found == null) found = e;
-                    if (modal == null || Within(e, modal)) { found = e; break; }
-                }
-            if (found == null)
+                if (e.enabledInHierarchy && Says(e, words)) matches.Add(e);
+            if (modal != null && matches.Exists(e => Within(e, modal))) matches.RemoveAll(e => !Within(e, modal));
+            VisualElement found = matches.Count >= nth ? matches[nth - 1] : null;
+            if (matches.Count == 0)
                 foreach (var (e, _) in Visible())
                     if (e.enabledInHierarchy && !string.IsNullOrEmpty(e.tooltip) && Same(e.tooltip, words)) { found = e; break; }
             if (found == null)

@@ -25,6 +25,8 @@ public sealed partial class GameSocket
                 player, AdminArgSpec("amount", AdminArgKind.Number)),
             AdminCommandSpec("hull", "ships", 1, "Sets the hull of a pilot's ship, up to its maximum.", false, "hull Pilot 500",
                 player, AdminArgSpec("hull", AdminArgKind.Number)),
+            AdminCommandSpec("shield", "ships", 3, "Sets the shield of a pilot's ship, up to its maximum.", false, "shield Pilot 50",
+                player, AdminArgSpec("shield", AdminArgKind.Number)),
             AdminCommandSpec("give-ship", "ships", 2, "Gives a pilot a ship of the catalogue.", false, "give-ship Pilot hauler",
                 player, AdminArgSpec("ship", AdminArgKind.ShipId)),
             AdminCommandSpec("kick", "accounts", 1, "Disconnects a pilot who is online.", true, "kick Pilot spamming",
@@ -32,7 +34,7 @@ public sealed partial class GameSocket
                 new AdminArgInfo { Name = "reason", Type = AdminArgKind.Reason, Variadic = true }),
             AdminCommandSpec("temp-password", "accounts", 2, "Replaces an account's password with a one-time code.", true, "temp-password pilot",
                 AdminArgSpec("account", AdminArgKind.Account)),
-        };
+        }.Concat(EventAdminCommands()).ToArray();
     }
 
     private static AdminCommandInfo AdminCommandSpec(string name, string topic, int order, string description,
@@ -52,6 +54,7 @@ public sealed partial class GameSocket
         welcome.AdminTopics.Add(new AdminTopicInfo { Id = "players", Order = 1, NameKey = "adminTopic.players" });
         welcome.AdminTopics.Add(new AdminTopicInfo { Id = "ships", Order = 2, NameKey = "adminTopic.ships" });
         welcome.AdminTopics.Add(new AdminTopicInfo { Id = "accounts", Order = 3, NameKey = "adminTopic.accounts" });
+        welcome.AdminTopics.Add(new AdminTopicInfo { Id = "events", Order = 4, NameKey = "adminTopic.events" });
         welcome.AdminCommands.Add(AdminCommands.Select(c => c.Clone()));
     }
 
@@ -75,6 +78,7 @@ public sealed partial class GameSocket
         if (name == "players") return AdminPlayers();
         if (name == "temp-password") return AdminTempPassword(args[0]);
         if (name == "kick") return AdminKick(args[0], string.Join(" ", args.Skip(1)));
+        if (IsEventCommand(name)) return AdminEvents(name, args);
 
         var target = AdminPilot(args[0]);
         if (target == null) return AdminRefused("player_not_found", "No such pilot: " + args[0]);
@@ -98,6 +102,9 @@ public sealed partial class GameSocket
             case "hull":
                 target.Hull = (int)Math.Clamp(long.Parse(args[1]), 0, target.MaxHull);
                 return AdminDone(who + "'s hull is now " + target.Hull + " of " + target.MaxHull + ".");
+            case "shield":
+                target.Shield = (int)Math.Clamp(long.Parse(args[1]), 0, target.MaxShield);
+                return AdminDone(who + "'s shield is now " + target.Shield + " of " + target.MaxShield + ".");
             case "give-ship":
                 var ship = Sample.ShipType(args[1]);
                 if (ship == null) return AdminRefused("ship_not_found", "No such ship: " + args[1]);
@@ -200,6 +207,10 @@ public sealed partial class GameSocket
                 break;
             case AdminArgKind.Account:
                 foreach (var account in Accounts.All.OrderBy(a => a.Id)) yield return (account.Username, "");
+                break;
+            case AdminArgKind.SectorId:
+                yield return (Sample.SectorId, "");
+                yield return ("frontier", "");
                 break;
             case AdminArgKind.ShipId:
                 foreach (var ship in Sample.Catalogue.Ships) yield return (ship.Id, "level " + ship.MinLevel);

@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the flight intents (ammo slots, ability, collect, portal); fire, target and boost change nothing here.
+// Stand-in for the game's server: the flight intents (ammo slots, ability, boost, collect, portal) and the respawn; fire and target change nothing here.
 using Priviria.V1;
 
 namespace Selbevan.Server;
@@ -11,8 +11,29 @@ public sealed partial class GameSocket
     // As /api/sectors lists the sector behind the sample portal.
     private const int FrontierMinLevel = 3;
 
+    // The held ability every pilot starts with, for the boost key.
+    public const string AfterburnerId = "afterburner";
+
     // Collected sample resources, gone from the sector until the time kept here.
     private static readonly Dictionary<ulong, DateTimeOffset> collected = new();
+    // Pilots at 0 hull and when they come back.
+    private static readonly Dictionary<Pilot, DateTimeOffset> respawnAt = new();
+    // When each pilot's energy was last brought up to date.
+    private static readonly Dictionary<Pilot, DateTimeOffset> energyAt = new();
+    // The equipped ability's cooldown and effect, until these times.
+    private static readonly Dictionary<Pilot, (DateTimeOffset cooldown, DateTimeOffset effect)> abilityUntil = new();
+
+    // While this client holds the boost: when the energy was last drained.
+    private DateTimeOffset? boostDrainedAt;
+
+    public static void AddFlightTo(Catalogue c)
+    {
+        c.Abilities.Add(new AbilityInfo
+        {
+            Id = AfterburnerId, NameKey = AfterburnerId, Kind = "speed_boost", MinLevel = 1, Price = 5000, Currency = Currency.Money,
+            Held = true, DrainPerSecond = 25, Magnitude = 1.6,
+        });
+    }
 
     /// <summary>False for a sample entity that was collected and has not come back yet; call under World.Gate.</summary>
     public static bool Present(EntityDelta entity) =>
@@ -49,10 +70,96 @@ public sealed partial class GameSocket
         return result;
     }
 
+    private AbilityInfo Equipped() => Sample.Catalogue.Abilities.FirstOrDefault(a => a.Id == pilot.State.EquippedAbilityId);
+
+    /// <summary>The equipped ability is used: its energy cost paid, its cooldown and effect started; an empty reason is success.</summary>
     private void Ability()
     {
-        var reason = string.IsNullOrEmpty(pilot.State.EquippedAbilityId) ? "no_ability" : "ok";
+        var ability = Equipped();
+        var now = DateTimeOffset.UtcNow;
+        Regen();
+        string reason = "";
+        if (ability == null || ability.Held) reason = "no_ability";
+        else if (abilityUntil.TryGetValue(pilot, out var until) && until.cooldown > now) reason = "ability_cooldown";
+        else if (pilot.State.Energy < ability.EnergyCost) reason = "ability_insufficient_energy";
+        else
+        {
+            pilot.State.Energy -= ability.EnergyCost;
+            abilityUntil[pilot] = (now.AddSeconds(ability.CooldownSeconds), now.AddSeconds(ability.DurationSeconds));
+            pilot.StateChanged();
+        }
         Send(new ServerMessage { AbilityActivationResult = new AbilityActivationResult { Reason = reason } });
+    }
+
+    /// <summary>The energy and the ability's cooldown and effect left, as of this PlayerState.</summary>
+    private void FlightState(PlayerState state)
+    {
+        var now = DateTimeOffset.UtcNow;
+        Regen();
+        abilityUntil.TryGetValue(pilot, out var until);
+        state.AbilityCooldownRemaining = Math.Max(0, (until.cooldown - now).TotalSeconds);
+        state.AbilityEffectRemaining = Math.Max(0, (until.effect - now).TotalSeconds);
+    }
+
+    /// <summary>The boost key, held or let go; only with the held ability equipped and energy left.</summary>
+    private void Boost(BoostIntent intent)
+    {
+        Regen();
+        var on = intent.Boosting && Equipped()?.Held == true && pilot.Hull > 0;
+        if (on && pilot.State.Energy <= 0)
+        {
+            Send(new ServerMessage { EnergyNotice = new EnergyNotice { Reason = "boost_insufficient_energy" } });
+            on = false;
+        }
+        boostDrainedAt = on ? DateTimeOffset.UtcNow : null;
+        if (pilot.State.BoostActive == on) return;
+        pilot.State.BoostActive = on;
+        pilot.StateChanged();
+    }
+
+    /// <summary>The energy regenerated since it was last brought up to date, as the client's gauge counts it; none while boosting.</summary>
+    private void Regen()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var state = pilot.State;
+        if (energyAt.TryGetValue(pilot, out var since) && !state.BoostActive)
+            state.Energy = Math.Min(state.MaxEnergy, state.Energy + state.EnergyRegenPerSecond * (now - since).TotalSeconds);
+        energyAt[pilot] = now;
+    }
+
+    /// <summary>Once a tick: the held boost drains energy until none is left; a ship at 0 hull comes back at its sector's start after the respawn time.</summary>
+    private void TickFlight()
+    {
+        var now = DateTimeOffset.UtcNow;
+        if (boostDrainedAt is { } since)
+        {
+            var state = pilot.State;
+            state.Energy = Math.Max(0, state.Energy - (Equipped()?.DrainPerSecond ?? 0) * (now - since).TotalSeconds);
+            boostDrainedAt = energyAt[pilot] = now;
+            if (state.Energy <= 0 || pilot.Hull <= 0)
+            {
+                if (state.Energy <= 0) Send(new ServerMessage { EnergyNotice = new EnergyNotice { Reason = "boost_insufficient_energy" } });
+                boostDrainedAt = null;
+                state.BoostActive = false;
+                pilot.StateChanged();
+            }
+        }
+
+        if (pilot.Hull > 0) return;
+        if (!respawnAt.TryGetValue(pilot, out var at))
+        {
+            respawnAt[pilot] = now.AddSeconds(Sample.RespawnSeconds);
+            pilot.HasTarget = pilot.HasHeading = false;
+            pilot.Vx = pilot.Vy = 0;
+            return;
+        }
+        if (at > now) return;
+        // Back in the same sector: a Welcome here would leave the client's death overlay up.
+        respawnAt.Remove(pilot);
+        pilot.Hull = pilot.MaxHull;
+        pilot.Shield = pilot.MaxShield;
+        pilot.Rotation = -Math.PI / 2;
+        PlaceAtStart();
     }
 
     /// <summary>A sample resource within the collect radius goes into the hold, as far as it fits.</summary>
@@ -104,13 +211,21 @@ public sealed partial class GameSocket
         if (result.Reason != "ok") return;
 
         pilot.Sector = portal.DestinationSectorId;
-        pilot.HasTarget = pilot.HasHeading = false;
-        pilot.Vx = pilot.Vy = 0;
-        pilot.X = Sample.SectorWidth / 2;
-        pilot.Y = Sample.SectorHeight / 2;
+        PlaceAtStart();
         Send(new ServerMessage { Welcome = SectorWelcome() });
         GreetMap();
         needFull = true;
+    }
+
+    /// <summary>Where a ship appears in its sector: beside the station at home, else at the west edge, away from
+    /// the middle where the home station stands (World docks by position alone).</summary>
+    private void PlaceAtStart()
+    {
+        var home = pilot.Sector == Sample.SectorId;
+        pilot.HasTarget = pilot.HasHeading = false;
+        pilot.Vx = pilot.Vy = 0;
+        pilot.X = home ? Sample.StationX + 150 : 1000;
+        pilot.Y = home ? Sample.StationY + 100 : Sample.SectorHeight / 2;
     }
 
     /// <summary>The Welcome of the pilot's sector: the sample one, or the bare sector behind its portal.</summary>

@@ -31,13 +31,12 @@ public sealed partial class GameSocket
     private static int arenaMatches;
     private ArenaMatch arenaMatch;
 
-    private PilotRecord Record
+    private PilotRecord Record => RecordOf(session.Account.Id);
+
+    private static PilotRecord RecordOf(long accountId)
     {
-        get
-        {
-            if (!records.TryGetValue(session.Account.Id, out var record)) records[session.Account.Id] = record = new PilotRecord();
-            return record;
-        }
+        if (!records.TryGetValue(accountId, out var record)) records[accountId] = record = new PilotRecord();
+        return record;
     }
 
     private static long NowMs => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -60,7 +59,8 @@ public sealed partial class GameSocket
         switch (message.PayloadCase)
         {
             case ClientMessage.PayloadOneofCase.RequestProfile:
-                Send(new ServerMessage { ProfileView = OwnView() });
+                var name = message.RequestProfile.Name;
+                Send(new ServerMessage { ProfileView = OwnProfile(name) ? OwnView() : OtherView(name) });
                 break;
             case ClientMessage.PayloadOneofCase.UpdateProfileSettings:
                 Send(new ServerMessage { ProfileSettingsResult = new ProfileSettingsResult { Reason = ProfileSettings(message.UpdateProfileSettings) } });
@@ -117,9 +117,10 @@ public sealed partial class GameSocket
 
     // ---- profile and codex
 
-    private IEnumerable<StatEntry> AllStats()
+    private IEnumerable<StatEntry> AllStats() => StatsOf(pilot.State);
+
+    private static IEnumerable<StatEntry> StatsOf(PlayerState state)
     {
-        var state = pilot.State;
         long Count(string id) => state.AchievementProgress.FirstOrDefault(a => a.AchievementId == id)?.Count ?? 0;
         yield return new StatEntry { Key = "npcs_destroyed", Value = Count("first_blood") };
         yield return new StatEntry { Key = "kills:raider", Value = Count("first_blood") };
@@ -147,6 +148,32 @@ public sealed partial class GameSocket
         view.MaxShowcaseAchievements = PilotSample.MaxShowcaseAchievements;
         view.MaxShowcaseStats = PilotSample.MaxShowcaseStats;
         view.CodexPercent = Codex().Percent;
+        return view;
+    }
+
+    /// <summary>
+    /// Another pilot's card as that pilot's privacy allows: a private one, or a friends-only one to a
+    /// stranger, gives only the reason; otherwise the chosen showcase and stats, without the owner's own lists.
+    /// </summary>
+    private ProfileView OtherView(string name)
+    {
+        var view = Profile(name);
+        var account = ByName(name);
+        if (account == null || view.Reason.Length > 0) return view;
+        var record = RecordOf(account.Id);
+        bool friend = friendBooks.TryGetValue(account.Id, out var book) && book.Friends.Contains(Me.Id);
+        if (record.Privacy == ProfilePrivacy.Private || record.Privacy == ProfilePrivacy.Friends && !friend)
+            return new ProfileView { Reason = "profile_private", Name = view.Name };
+        view.Privacy = ProfilePrivacy.Unspecified;
+        var state = World.PilotOf(account)?.State;
+        if (state == null) return view;
+        view.TitleId = state.ActiveTitleId;
+        view.Stats.Add(StatsOf(state).Where(s => record.ShowcaseStats.Contains(s.Key)));
+        foreach (var id in record.ShowcaseAchievements)
+            view.Showcase.Add(new ProfileAchievement
+            {
+                AchievementId = id, StagesCompleted = state.AchievementProgress.FirstOrDefault(a => a.AchievementId == id)?.StagesCompleted ?? 0,
+            });
         return view;
     }
 

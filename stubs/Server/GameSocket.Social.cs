@@ -97,7 +97,6 @@ public sealed partial class GameSocket
                 Send(new ServerMessage { ClanActionResult = new ClanActionResult { Reason = ClanAct(message.ClanAction) } });
                 break;
             case ClientMessage.PayloadOneofCase.TradeAction: TradeAct(message.TradeAction); break;
-            case ClientMessage.PayloadOneofCase.RequestProfile: Send(new ServerMessage { ProfileView = Profile(message.RequestProfile.Name) }); break;
         }
     }
 

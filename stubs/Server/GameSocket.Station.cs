@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the station (sell, repairs, resupply, market, refinery, contracts), the mailbox, the auction and mail.
+// Stand-in for the game's server: the station (sell, repairs, resupply, market, refinery, contracts), the mailbox, the auction, mail and clan storage.
 using Priviria.V1;
 
 namespace Selbevan.Server;
@@ -84,9 +84,12 @@ public sealed partial class GameSocket
         var c = Sample.Catalogue;
         var state = pilot.State;
         bool all = kind == ShopActionKind.RepairOverhaul;
+        // Where ships have an energy pool it refills by itself: no energy repair, none in the overhaul.
+        bool energyFree = c.Ships.Any(s => s.MaxEnergy > 0);
+        if (energyFree && kind == ShopActionKind.RepairEnergy) { result.Reason = "repair_energy_free"; return; }
         long hull = all || kind == ShopActionKind.RepairHull ? (long)(pilot.MaxHull - pilot.Hull) * c.RepairHullPricePerPoint : 0;
         long shield = all || kind == ShopActionKind.RepairShield ? (long)(pilot.MaxShield - pilot.Shield) * c.RepairShieldPricePerPoint : 0;
-        long energy = all || kind == ShopActionKind.RepairEnergy ? (long)Math.Ceiling(state.MaxEnergy - state.Energy) * c.RepairEnergyPricePerPoint : 0;
+        long energy = !energyFree && (all || kind == ShopActionKind.RepairEnergy) ? (long)Math.Ceiling(state.MaxEnergy - state.Energy) * c.RepairEnergyPricePerPoint : 0;
         long price = hull + shield + energy;
         if (price <= 0) { result.Reason = all ? "nothing_to_overhaul" : "ok"; return; }
         if (all) price = (long)Math.Floor(price * c.OverhaulDiscountFraction + 1e-9);

@@ -126,6 +126,7 @@ public sealed partial class GameSocket
         GreetSocial();
         GreetPilot();
         GreetMap();
+        GreetEvents();
     }
 
     private void SendState()
@@ -135,6 +136,7 @@ public sealed partial class GameSocket
         QuoteRename(pilot.State, session.Account);
         QuoteStation(pilot.State);
         ShipState(pilot.State);
+        FlightState(pilot.State);
         Send(new ServerMessage { PlayerState = pilot.State.Clone() });
     }
 
@@ -221,8 +223,14 @@ public sealed partial class GameSocket
             case ClientMessage.PayloadOneofCase.ActivateAbilityIntent:
                 Ability();
                 break;
+            case ClientMessage.PayloadOneofCase.BoostIntent:
+                Boost(message.BoostIntent);
+                break;
             case ClientMessage.PayloadOneofCase.CollectIntent:
                 Collect(message.CollectIntent);
+                break;
+            case ClientMessage.PayloadOneofCase.EnterPortal when IsRiftPortal(message.EnterPortal.PortalId):
+                RiftPortal(message.EnterPortal);
                 break;
             case ClientMessage.PayloadOneofCase.EnterPortal:
                 Portal(message.EnterPortal);
@@ -236,7 +244,7 @@ public sealed partial class GameSocket
             case ClientMessage.PayloadOneofCase.HandbookAck:
                 Handbook.Ack(session.Account, message.HandbookAck);
                 break;
-            case ClientMessage.PayloadOneofCase.RequestProfile when OwnProfile(message.RequestProfile.Name):
+            case ClientMessage.PayloadOneofCase.RequestProfile:
                 HandlePilot(message);
                 break;
             case ClientMessage.PayloadOneofCase.SendChatMessage:
@@ -245,7 +253,6 @@ public sealed partial class GameSocket
             case ClientMessage.PayloadOneofCase.GroupAction:
             case ClientMessage.PayloadOneofCase.ClanAction:
             case ClientMessage.PayloadOneofCase.TradeAction:
-            case ClientMessage.PayloadOneofCase.RequestProfile:
                 HandleSocial(message);
                 break;
             case ClientMessage.PayloadOneofCase.ShopAction when IsStationKind(message.ShopAction.Kind):
@@ -350,8 +357,10 @@ public sealed partial class GameSocket
                         return;
                     }
                     if (TickLogout()) return;
+                    TickFlight();
                     if (pilot.StateVersion != stateSent) SendState();
                     Send(new ServerMessage { Delta = Delta(tick) });
+                    TickEvents(tick);
                 }
             }
         }

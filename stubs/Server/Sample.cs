@@ -13,6 +13,7 @@ public static class Sample
     public const double SectorHeight = 8000;
     public const double StationX = 4000, StationY = 4000, StationRadius = 300;
     public const double ArrivalRadius = 10;
+    public const double RespawnSeconds = 5;
     public const string LegalVersion = "2025-01";
 
     public static readonly Catalogue Catalogue = BuildCatalogue();
@@ -71,8 +72,10 @@ public static class Sample
         GameSocket.AddSocialTo(c);
         StationSample.AddTo(c);
         ShopSample.AddTo(c);
+        GameSocket.AddFlightTo(c);
         PilotSample.AddTo(c);
         GameSocket.AddMapTo(c);
+        GameSocket.AddEventsTo(c);
         // The version follows the content, so a cached catalogue is replaced when sample content changes.
         c.Version = "sample-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Google.Protobuf.MessageExtensions.ToByteArray(c)))[..8].ToLowerInvariant();
         return c;
@@ -124,9 +127,10 @@ public static class Sample
             ArrivalRadius = ArrivalRadius,
             SectorWidth = SectorWidth,
             SectorHeight = SectorHeight,
+            DangerZoneWidth = 400,
             ViewRadius = 1500,
             CameraZoom = 1,
-            RespawnSeconds = 5,
+            RespawnSeconds = RespawnSeconds,
             SafeSector = true,
             IsDemo = account.IsDemo,
             DemoSecondsLeft = account.IsDemo ? (float)Math.Max(0, (account.DemoEndsAt - DateTimeOffset.UtcNow).TotalSeconds) : 0,
@@ -146,6 +150,7 @@ public static class Sample
         });
         welcome.NpcAreas.Add(new NpcArea { Shape = NpcAreaShape.Circle, X = 2500, Y = 3000, Radius = 600, NpcType = 1, NpcRank = 1, Level = 1 });
         GameSocket.AddMapTo(welcome);
+        GameSocket.AddEventsTo(welcome);
         return welcome;
     }
 
@@ -159,6 +164,7 @@ public static class Sample
             Shield = 100, MaxShield = 100, NpcType = 1, NpcRank = 1,
         };
         yield return new EntityDelta { EntityId = 3, Kind = EntityKind.Resource, X = 4400, Y = 3700, Amount = 5, ResourceType = 1 };
+        foreach (var boss in GameSocket.BossEntities()) yield return boss;
     }
 
     public static PlayerState StartingState(Account account)
@@ -193,6 +199,7 @@ public static class Sample
         state.OwnedModules.Add(new OwnedModule { ModuleId = "laser_mk1", Count = 1 });
         state.OwnedModules.Add(new OwnedModule { ModuleId = "shield_mk1", Count = 1 });
         state.PremiumExchangeEnabled = true;
+        state.OwnedAbilityIds.Add(GameSocket.AfterburnerId);
         state.Ammo.Add(new AmmoHolding { ItemId = "laser_x1", Count = 1000 });
         state.Ammo.Add(new AmmoHolding { ItemId = "rocket_r1", Count = 20 });
         state.Ammo.Add(new AmmoHolding { ItemId = "laser_x2", Count = 200 });
@@ -214,7 +221,7 @@ public static class Sample
                 portals = new[] { new { id = PortalId, name_key = PortalId, destination_sector_id = "frontier", window_active = false, window_closes_at_unix_ms = 0L, window_available = false } },
                 contested = false, faction_standings = Array.Empty<object>(), controlling_faction_id = "",
                 price_index = 1.0, demand = Array.Empty<string>(), galaxy_x = 0.4, galaxy_y = 0.5,
-                boss_alive = false, boss_respawn_at_unix_ms = 0L, active_events = Array.Empty<object>(),
+                boss_alive = GameSocket.BossOf(SectorId).alive, boss_respawn_at_unix_ms = GameSocket.BossOf(SectorId).respawnAtMs, active_events = GameSocket.SectorEvents(SectorId),
             },
             new
             {

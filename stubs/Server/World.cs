@@ -93,7 +93,7 @@ public sealed class Pilot
         Y = Math.Clamp(Y + Vy * dt, 0, Sample.SectorHeight);
 
         double sx = X - Sample.StationX, sy = Y - Sample.StationY;
-        var docked = sx * sx + sy * sy <= Sample.StationRadius * Sample.StationRadius;
+        var docked = Sector == Sample.SectorId && sx * sx + sy * sy <= Sample.StationRadius * Sample.StationRadius;
         if (State.AtStation != docked)
         {
             State.AtStation = docked;

@@ -21,10 +21,11 @@ public class MapTests
         game.ShowUntil(20, "h-hold__num", "0 / 200");
     }
 
-    // The map's place list picks the ore deposit at 4600/5000; its card flies there.
+    // The map's place list picks the ore deposit at 4600/5000; its card flies there. The names in
+    // the lists come second to the same names drawn on the map (@2).
     static void FlyToTheOre(Game game)
     {
-        game.Send("key M", "wait 1", "click ui.nav.map.sector", "wait 1", "click haven_ore");
+        game.Send("key M", "wait 1", "click ui.nav.map.sector", "wait 1", "click haven_ore @2");
         game.ShowUntil(10, "map-card", "ui.map.flyTo");
         game.Send("click ui.map.flyTo");
         game.ShowUntil(20, "map-foot", "4600 / 5000");
@@ -55,7 +56,7 @@ public class MapTests
         game.Send("click ui.map.filter.deposits", "wait 0.5");
         game.ShowUntil(10, "Button .k-btn .k-btn--s .mr-4 .mb-4", "\"haven_ore\"");
         Assert.DoesNotContain("\"haven_station\"", game.ShowUntil(10, "\"haven_ore\""));
-        game.Send("click haven_ore");
+        game.Send("click haven_ore @2");
         game.ShowUntil(10, "map-card", "ui.map.waypointSet");
         game.Send("click ui.map.waypointSet");
         game.ShowUntil(10, "\"ui.map.waypoint\"", "ui.map.waypointClear");
@@ -64,7 +65,7 @@ public class MapTests
         Assert.DoesNotContain("\"ui.map.waypoint\"", game.ShowUntil(10, "ui.map.waypointSet"));
 
         // The sample marker: the first delete press only arms, the second deletes.
-        game.Send("click ui.nav.map.markers", "wait 1", "click rally");
+        game.Send("click ui.nav.map.markers", "wait 1", "click rally @2");
         game.ShowUntil(10, "map-card", "sectorMap.delete");
         game.Send("click sectorMap.delete");
         game.ShowUntil(10, "ui.social.really");
@@ -90,7 +91,7 @@ public class MapTests
         Play(wing, "wing");
 
         // Sharing wants a group: outside one the card's share button is off.
-        pilot.Send("key M", "wait 1", "click ui.nav.map.markers", "wait 1", "click rally");
+        pilot.Send("key M", "wait 1", "click ui.nav.map.markers", "wait 1", "click rally @2");
         pilot.ShowUntil(10, "map-card", "\"sectorMap.share\" (disabled)");
         pilot.Send("key Escape", "wait 1", "key Tab", "wait 1", "click ui.nav.social", "wait 1", "click ui.nav.social.group", "wait 1",
             "type group.invitePlaceholder wing", "click group.inviteButton");
@@ -99,7 +100,7 @@ public class MapTests
         wing.Send("click group.accept", "wait 1", "key M", "wait 1", "click ui.nav.map.markers");
         wing.ShowUntil(10, "sectorMap.markersTitle");
 
-        pilot.Send("key M", "wait 1", "click ui.nav.map.markers", "wait 1", "click rally");
+        pilot.Send("key M", "wait 1", "click ui.nav.map.markers", "wait 1", "click rally @2");
         pilot.ShowUntil(20, "map-card", "\"sectorMap.share\"\n");
         pilot.Send("click sectorMap.share");
         pilot.ShowUntil(10, "ui.map.shared");
@@ -120,8 +121,32 @@ public class MapTests
         Assert.Contains("k-iconbtn .k-btn--active", map);
     }
 
+    // Taps on the sector map of the 1920x1080 screen (origin bottom left): with the drawer open
+    // the 8000-unit sector fits at 0.131 px a unit around x 1126, y 540.
     [Fact]
-    public void TheGalaxyListsTheSectorsOfTheOverview()
+    public void ATapOnTheSectorMapFliesOnlyInsideTheSectorAndWithThePinPlacesANamedMarker()
+    {
+        using var server = Server.Start("--account", "pilot:secret123");
+        using var game = Game.Start(server.Url);
+        Play(game, "pilot");
+        game.Send("key M", "wait 1", "click ui.nav.map.sector", "wait 1");
+        game.ShowUntil(10, "map-foot", "4150 / 4100");
+
+        // Past the sector's east edge, and in the danger band within 400 units of it, the tap is
+        // refused: the ship stays by the station.
+        game.Send("tap 1800 540", "tap 1640 540", "wait 2");
+        Assert.Contains("4150 / 4100", game.ShowUntil(10, "map-foot"));
+        game.Send("tap 1200 540");
+        game.ShowUntil(20, "map-foot", "4565 / 4000");
+
+        game.Send("click sectorMap.placeMarker", "tap 900 700", "wait 1");
+        game.ShowUntil(10, "sectorMap.markerNamePlaceholder", "2275 / 2779");
+        game.Send("type sectorMap.markerNamePlaceholder Beacon", "key Enter", "wait 1", "click ui.nav.map.markers");
+        game.ShowUntil(10, "sectorMap.markersTitle", "\"Beacon\"");
+    }
+
+    [Fact]
+    public void TheGalaxyListsTheSectorsOfTheOverviewAndATappedPinShowsItsCard()
     {
         using var server = Server.Start("--account", "pilot:secret123");
         using var game = Game.Start(server.Url);
@@ -131,6 +156,10 @@ public class MapTests
         Assert.Contains("\"haven\"", galaxy);
         Assert.Contains("sectorOverview.pvpOff", galaxy);
         Assert.Contains("\"haven_gate\"", galaxy);
+
+        // The frontier's pin (0.6, 0.45 of the field right of the drawer) picks its card, which has no portals.
+        game.Send("tap 1261 584", "wait 1");
+        game.ShowUntil(10, "sectorOverview.noPortals");
     }
 
     [Fact]
@@ -186,7 +215,7 @@ public class MapTests
         using var game = Game.Start(server.Url, null, "-phone");
         Play(game, "pilot");
         // The phone's map keeps its place list in a sheet that the bar raises.
-        game.Send("key M", "wait 1", "click ui.map.places", "wait 1", "click haven_ore");
+        game.Send("key M", "wait 1", "click ui.map.places", "wait 1", "click haven_ore @2");
         game.ShowUntil(10, "map-card", "ui.map.flyTo");
         game.Send("click ui.map.flyTo");
         game.ShowUntil(20, "map-foot", "4600 / 5000");

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Selbevan.Tests;
 
-// The station (services, market, crafting, contracts, auction, mailbox) and mail, played through
-// the game against the server stand-in; then the rules they rest on.
+// The station (services, market, crafting, contracts, auction, mailbox, clan storage), the HUD's
+// station bar and mail, played through the game against the server stand-in; then the rules they rest on.
 [Collection("engine")]
 public class StationTests
 {
@@ -204,6 +204,107 @@ public class StationTests
         Assert.DoesNotContain("Supplies", ShowWithout(mate, "Supplies", "ui.mail.deleted", "\"welcome\""));
     }
 
+    // The game master's console in its command-line mode (key P, then Ctrl+Shift+K), one command a line.
+    static void GameMaster(Game game, params string[] commands)
+    {
+        game.Send("key P", "wait 1", "key Ctrl+Shift+K");
+        game.ShowUntil(10, "adm-inrow--cli");
+        foreach (var command in commands) game.Send("type ui.admin.cli.placeholder " + command, "key Enter", "wait 0.5");
+        game.ShowUntil(15, "adm-entry__cmd \"" + commands[^1] + "\"", "adm-entry--ok");
+        game.Send("key Escape", "wait 1");
+    }
+
+    [Fact]
+    public void ClanStorageTakesADepositSendsAWithdrawalToTheMailboxAndShowsTheClansLevelAndMissions()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var game = Play(server, "pilot");
+        game.Send("key V", "wait 1");
+        Assert.DoesNotContain("ui.nav.station.clanstore", game.ShowUntil(15, "ui.nav.station.mailbox"));
+
+        // Founding a clan (all of the 10,000) offers the station's clan storage tab.
+        game.Send("key G", "wait 1", "click ui.nav.social.clan", "wait 1", "type clan.createNamePlaceholder Star Guild",
+            "type clan.createTagPlaceholder SG", "click clan.createButton");
+        game.ShowUntil(15, "[SG] Star Guild");
+        game.Send("key Escape", "wait 1", "key V", "wait 1", "click ui.nav.station.clanstore");
+        // What may go in: neither the infinite laser_x1 nor the fitted modules.
+        string storage = game.ShowUntil(15, "ui.clan2.storage.empty", "\"rocket_r1  ·  20\"", "\"laser_x2  ·  200\"");
+        Assert.DoesNotContain("laser_x1  ·", storage);
+        Assert.DoesNotContain("_mk1  ·", storage);
+        game.Send("type ui.clan2.storage.amountOf 5", "click ui.clan2.storage.put");
+        game.ShowUntil(15, "ui.clan2.done.deposit", "\"5 / 5,000\"", "\"rocket_r1  ·  15\"", "\"deposit\"");
+
+        // The row's take opens the amount form below the rows, whose own take button is the second.
+        game.Send("click ui.clan2.storage.take", "wait 1", "type ui.clan2.storage.amountOf 3", "click ui.clan2.storage.take @2");
+        game.ShowUntil(15, "ui.clan2.done.withdraw", "\"2 / 5,000\"", "\"withdraw\"", "\"3 × rocket_r1\"");
+        game.Send("click ui.clan2.tab.level");
+        game.ShowUntil(15, "ui.clan2.level.title", "t-72 .t-light \"1\"", "k-bar__value \"0 / 1000\"", "k-kv__v \"1 / 20\"", "ui.clan2.level.current");
+        game.Send("click ui.clan2.tab.missions");
+        game.ShowUntil(15, "\"clan_mining\"", "\"clan_hunt\"", "\"0 / 500\"", "\"20 × crystal\"", "ui.clan2.missions.endsIn");
+        game.Send("click ui.nav.station.mailbox");
+        game.ShowUntil(15, "\"3 × rocket_r1\"", "\"20 × ore\"");
+
+        // Away from the station nothing goes in.
+        game.Send("key Tab", "wait 1", "tap 1260 1020");
+        game.ShowUntil(20, "h-hold__num", "5 / 200");
+        game.Send("key V", "wait 1", "click ui.nav.station.clanstore");
+        game.ShowUntil(15, "ui.clan2.storage.dockFirst", "\"ui.clan2.storage.put\" (disabled)");
+    }
+
+    [Fact]
+    public void RepairsAndResupplyPayForWhatTheGameMasterTookFromTheShip()
+    {
+        using var server = Server.Start("--account", Accounts, "--admin", "pilot");
+        using var game = Play(server, "pilot");
+        game.Send("key V", "wait 1", "click ui.nav.station.services");
+        game.ShowUntil(15, "ui.base.repairDone", "\"ui.repairAll\" (disabled)");
+        game.Send("key Escape", "wait 1");
+        GameMaster(game, "money pilot 100000", "hull pilot 400", "shield pilot 50");
+
+        // Hull 600 at 2, shield 100 at 1, both at once 20 % off; energy repairs are free in this economy.
+        game.Send("key V", "wait 1", "click ui.nav.station.services");
+        game.ShowUntil(15, "\"400 / 1000\"", "k-btn__label \"1,200\"", "\"50 / 150\"", "k-btn__label \"100\"",
+            "t-light \"1,040\"", "shopResult.repair_energy_free");
+        game.Send("click 1,200");
+        game.ShowUntil(15, "\"1000 / 1000\"", "t-light \"80\"", Money(98800));
+        game.Send("click ui.repairAll @2");
+        game.ShowUntil(15, "\"150 / 150\"", "ui.base.repairDone", Money(98720));
+
+        // Up to the stack of 1,000: 800 laser_x2 at 10 and 980 rockets at 50.
+        game.Send("click stationServices.resupply");
+        string full = game.ShowUntil(15, Money(41720));
+        Assert.Equal(2, full.Split("k-kv__v \"1,000\"").Length - 1);
+    }
+
+    [Fact]
+    public void TheHudStationBarSellsTheHoldAndOverhaulsTheShipAndTheDockOfferOpensTheStation()
+    {
+        using var server = Server.Start("--account", Accounts, "--admin", "pilot");
+        using var game = Play(server, "pilot");
+        string docked = game.ShowUntil(15, "ui.docked", "h-ctx__title .nowrap \"ui.nav.dock.station\"", "h-ctx__detail .nowrap \"haven_station\"");
+        Assert.DoesNotContain("actions.sellFor", docked);
+        Assert.DoesNotContain("stationServices.overhaulFor", docked);
+        game.Send("click ui.nav.dock.station");
+        game.ShowUntil(15, "n-head__title .nowrap \"ui.nav.station\"");
+
+        game.Send("click ui.nav.station.mailbox", "wait 1", "click ui.mailbox.collect", "wait 1", "key Escape");
+        game.ShowUntil(15, "h-hold__num \"20 / 200\"", "actions.sellFor");
+        game.Send("click actions.sellFor");
+        game.ShowUntil(15, "h-toast .glass \"shopResult.sold\"", "h-hold__num \"0 / 200\"", Money(10240));
+
+        // Hull 300 short: 600, 20 % off.
+        GameMaster(game, "hull pilot 700");
+        game.ShowUntil(15, "h-side__num \"700\"", "stationServices.overhaulFor");
+        game.Send("click stationServices.overhaulFor");
+        Assert.DoesNotContain("stationServices.overhaulFor", ShowWithout(game, "stationServices.overhaulFor", "h-side__num--4 \"1000\"", Money(9760)));
+
+        // Out to the sample ore: no station bar and no dock offer.
+        game.Send("tap 1260 1020");
+        string away = ShowWithout(game, "ui.nav.dock.station", "h-hold__num \"5 / 200\"");
+        Assert.DoesNotContain("ui.nav.dock.station", away);
+        Assert.DoesNotContain("ui.docked", away);
+    }
+
     // ---- the rules --------------------------------------------------------------------------------
 
     static readonly MethodInfo handle = typeof(GameSession).GetMethod("Handle", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -272,6 +373,47 @@ public class StationTests
         state.RefineJobs.Add(new RefineJobInfo { Id = 2, RecipeId = "r", ReadyAtUnixMs = Now + 60_000 });
         Receive(session, new ServerMessage { PlayerState = state });
         Assert.False(store.QueueFull);
+        Done(session);
+    }
+
+    [Fact]
+    public void TheOverhaulIsTheDiscountedRepairsFlooredWithoutEnergyInALiveEconomyPlusTheFirstOpenDroneRebuild()
+    {
+        var session = Session();
+        var catalogue = new Catalogue { Version = "o1", RepairHullPricePerPoint = 2, RepairShieldPricePerPoint = 1, RepairEnergyPricePerPoint = 3, OverhaulDiscountFraction = 0.7 };
+        catalogue.Ships.Add(new ShipTypeInfo { Id = "scout" });
+        var delta = new DeltaSnapshot { Tick = 1, Full = true };
+        delta.Entities.Add(new EntityDelta { EntityId = 7, Kind = EntityKind.Ship, X = 10, Y = 10, Hull = 920, MaxHull = 1000, Shield = 140, MaxShield = 150 });
+        var state = new PlayerState { Energy = 96.5, MaxEnergy = 100, ActiveShipId = "scout" };
+        Receive(session, new ServerMessage { Welcome = new Welcome { SectorId = "s1", EntityId = 7, TickRateHz = 10, SnapshotRateHz = 10, SectorWidth = 1000, SectorHeight = 1000 } });
+        Receive(session, new ServerMessage { Catalogue = catalogue });
+        Receive(session, new ServerMessage { PlayerState = state });
+        Receive(session, new ServerMessage { Delta = delta });
+        for (int i = 0; i < 100 && !session.HasSelf; i++) { EngineHost.RunFrame(); Thread.Sleep(10); }
+
+        // No energy pool on any ship: 3.5 missing points cost 4; (160 + 10 + 12) × 0.7 = 127.4.
+        Assert.Equal(12, session.RepairPrice(ShopActionKind.RepairEnergy));
+        Assert.Equal(127, session.OverhaulPrice());
+        // With a pool energy is repaired free; 170 × 0.7 comes out a hair under 119 and still counts as 119.
+        catalogue = catalogue.Clone();
+        catalogue.Version = "o2";
+        catalogue.Ships[0].MaxEnergy = 100;
+        Receive(session, new ServerMessage { Catalogue = catalogue });
+        Assert.Equal(0, session.RepairPrice(ShopActionKind.RepairEnergy));
+        Assert.Equal(119, session.OverhaulPrice());
+
+        // The first rebuild quote on offer adds its money prices.
+        state = state.Clone();
+        var closed = new ServiceQuote { Service = "drone_rebuild", Grants = 5, Unavailable = true };
+        closed.Prices.Add(new Price { Currency = Currency.Money, Amount = 900 });
+        var open = new ServiceQuote { Service = "drone_rebuild", Grants = 2 };
+        open.Prices.Add(new Price { Currency = Currency.Money, Amount = 300 });
+        open.Prices.Add(new Price { Currency = Currency.Premium, Amount = 5 });
+        state.ServiceQuotes.Add(new[] { closed, open });
+        Receive(session, new ServerMessage { PlayerState = state });
+        Assert.Equal(419, session.OverhaulPrice());
+        Assert.Equal(300, session.DroneRebuildPrice(out int drones));
+        Assert.Equal(2, drones);
         Done(session);
     }
 

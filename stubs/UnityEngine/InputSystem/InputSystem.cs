@@ -38,6 +38,7 @@ namespace UnityEngine.InputSystem
             if (hooked) return;
             hooked = true;
             EngineHost.BeforeUpdate += Update;
+            EngineHost.AfterUpdate += UI.PadNavigation.AfterUpdate;
             AddDevice<Keyboard>("Keyboard");
             AddDevice<Mouse>("Mouse");
         }

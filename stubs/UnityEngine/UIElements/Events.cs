@@ -49,6 +49,7 @@ namespace UnityEngine.UIElements
         int pointerId { get; }
         Vector3 position { get; }
         int button { get; }
+        Vector3 localPosition { get; set; }
     }
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
@@ -59,6 +60,7 @@ namespace UnityEngine.UIElements
         public int button { get; internal set; }
         public Vector3 position { get; internal set; }
         public Vector3 localPosition { get; internal set; }
+        Vector3 IPointerEvent.localPosition { get => localPosition; set => localPosition = value; }
 
         // From an IMGUI event, as a pointer press or release of the mouse.
         public static T GetPooled(Event systemEvent) => At(0, systemEvent.mousePosition, systemEvent.button);
@@ -208,6 +210,8 @@ namespace UnityEngine.UIElements
         static void Invoke(VisualElement element, EventBase e, bool trickle)
         {
             if (e.skipDisabledElements && !element.enabledInHierarchy) return;
+            // A pointer's local position is in the space of the element that hears it.
+            if (e is IPointerEvent pointer) pointer.localPosition = element.WorldToLocal(pointer.position);
             element.InvokeCallbacks(e, trickle);
         }
     }

@@ -478,7 +478,7 @@ namespace UnityEngine.UIElements
     }
 
     // Resolved values: the inline value where one is set, else the inherited or initial value;
-    // sizes fall back to the layout, which stays zero.
+    // sizes fall back to the layout (zero but for the screen and absolutely placed elements).
     internal sealed class ResolvedStyle : IResolvedStyle
     {
         readonly VisualElement owner;

@@ -63,8 +63,48 @@ namespace UnityEngine.UIElements
         public IResolvedStyle resolvedStyle => m_Resolved ??= new ResolvedStyle(this);
         public VisualElementStyleSheetSet styleSheets => m_StyleSheets ??= new VisualElementStyleSheetSet();
 
-        // No layout engine: the rectangle stays as it was set (zero for ordinary elements).
-        public Rect layout { get; internal set; }
+        // No layout engine and no style sheets: the panel's root covers the screen, and an element
+        // that its inline style places absolutely (insets, width, height in px or percent) is laid
+        // out against the nearest ancestor that has a size. Every other rectangle stays zero.
+        Rect m_Layout;
+        bool m_LayoutSet;
+
+        public Rect layout
+        {
+            get => m_LayoutSet ? m_Layout : resolvedStyle.position == Position.Absolute ? Placed() : default;
+            internal set { m_Layout = value; m_LayoutSet = true; }
+        }
+
+        Rect Placed()
+        {
+            var area = default(Rect);
+            for (var a = m_Parent; a != null; a = a.m_Parent)
+            {
+                var bound = a.worldBound;
+                if (bound.width > 0f || bound.height > 0f) { area = bound; break; }
+            }
+            var s = style;
+            Span(s.left, s.right, s.width, area.x, area.width, out float x, out float w);
+            Span(s.top, s.bottom, s.height, area.y, area.height, out float y, out float h);
+            var origin = m_Parent != null ? m_Parent.worldBound.position : Vector2.zero;
+            return new Rect(new Vector2(x, y) - origin, new Vector2(w, h));
+        }
+
+        // One axis: where it starts and how long it is; an inset or a size not set is auto.
+        static void Span(StyleLength start, StyleLength end, StyleLength size, float from, float length, out float at, out float extent)
+        {
+            bool hasStart = Given(start, length, out float a), hasEnd = Given(end, length, out float b);
+            extent = Given(size, length, out float c) ? c : hasStart && hasEnd ? Math.Max(0f, length - a - b) : 0f;
+            at = from + (hasStart ? a : hasEnd ? length - b - extent : 0f);
+        }
+
+        static bool Given(StyleLength l, float length, out float pixels)
+        {
+            bool set = l.keyword == StyleKeyword.Undefined;
+            pixels = !set ? 0f : l.value.unit == LengthUnit.Percent ? l.value.value * length / 100f : l.value.value;
+            return set;
+        }
+
         public Rect contentRect => new Rect(0f, 0f, layout.width, layout.height);
         public Rect worldBound
         {
