@@ -17,7 +17,8 @@ namespace Selbevan.Client
     /// </summary>
     public class ApiClient
     {
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        // Each call sets its own time limit (see Call).
+        private static readonly HttpClient Http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         private static readonly HttpMethod Patch = new HttpMethod("PATCH");
 
         /// <summary>The server origin, without a trailing slash.</summary>
@@ -249,15 +250,26 @@ namespace Selbevan.Client
             }
         }
 
+        /// <summary>
+        /// Posts a JSON body and hands back the answer's body; a refusal throws ApiException. A 401
+        /// here is the caller's to handle, not a lost session.
+        /// </summary>
+        internal Task<string> PostForBody(string path, string json, int timeoutSeconds)
+        {
+            return Call(HttpMethod.Post, path, json, false, timeoutSeconds);
+        }
+
         // ----- plumbing
 
-        private async Task<string> Call(HttpMethod method, string path, string json, bool flagUnauthorized = true)
+        private async Task<string> Call(HttpMethod method, string path, string json, bool flagUnauthorized = true,
+            int timeoutSeconds = 15)
         {
             HttpResponseMessage response;
             string body;
             try
             {
                 using (var request = new HttpRequestMessage(method, BaseUrl + path))
+                using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)))
                 {
                     if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                     if (sessionToken.Length > 0)
@@ -265,7 +277,7 @@ namespace Selbevan.Client
                     request.Headers.TryAddWithoutValidation("Accept-Language", Lang);
                     request.Headers.TryAddWithoutValidation("User-Agent",
                         "Selbevan/" + Application.version + " Unity (" + Application.platform + ")");
-                    response = await Http.SendAsync(request);
+                    response = await Http.SendAsync(request, timeout.Token);
                     body = await response.Content.ReadAsStringAsync();
                 }
             }
@@ -292,7 +304,7 @@ namespace Selbevan.Client
         }
 
         /// <summary>The code an error answer whose body names none gets.</summary>
-        internal static string CodeFor(int status)
+        private static string CodeFor(int status)
         {
             switch (status)
             {
@@ -305,16 +317,14 @@ namespace Selbevan.Client
             }
         }
 
-        private static int RetryAfter(HttpResponseMessage response) => (int)Math.Ceiling(RetrySeconds(response));
-
-        /// <summary>The wait a Retry-After header asks, in seconds; 0 without one.</summary>
-        internal static double RetrySeconds(HttpResponseMessage response)
+        /// <summary>The wait a Retry-After header asks, in whole seconds rounded up; 0 without one.</summary>
+        private static int RetryAfter(HttpResponseMessage response)
         {
             var hint = response.Headers.RetryAfter;
             if (hint == null) return 0;
             double seconds = hint.Delta.HasValue ? hint.Delta.Value.TotalSeconds
                 : hint.Date.HasValue ? (hint.Date.Value - DateTimeOffset.UtcNow).TotalSeconds : 0;
-            return seconds > 0 ? seconds : 0;
+            return seconds > 0 ? (int)Math.Ceiling(seconds) : 0;
         }
 
         private static T Parse<T>(string body) where T : class
@@ -340,7 +350,7 @@ namespace Selbevan.Client
         }
 
         /// <summary>A JSON object from name and value pairs (strings, booleans and whole numbers).</summary>
-        private static string Json(params object[] pairs)
+        internal static string Json(params object[] pairs)
         {
             var json = new StringBuilder("{");
             for (int i = 0; i + 1 < pairs.Length; i += 2)

@@ -30,11 +30,8 @@ namespace Selbevan.Client
             if (type != LogType.Exception && type != LogType.Error && type != LogType.Assert) return;
             if (api == null || !Telemetry.Crash || sent >= MaxReports || !seen.Add(message ?? "")) return;
             sent++;
-            _ = api.PostJson("/api/client-errors", "{\"type\":" + ApiClient.JsonString(type.ToString())
-                + ",\"message\":" + ApiClient.JsonString(message)
-                + ",\"stack\":" + ApiClient.JsonString(stack)
-                + ",\"version\":" + ApiClient.JsonString(Application.version)
-                + ",\"platform\":" + ApiClient.JsonString(Application.platform.ToString()) + "}");
+            _ = api.PostJson("/api/client-errors", ApiClient.Json("type", type.ToString(), "message", message ?? "",
+                "stack", stack ?? "", "version", Application.version ?? "", "platform", Application.platform.ToString()));
         }
     }
 }

@@ -1,21 +1,16 @@
 using System;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
 
 namespace Selbevan.Client
 {
     /// <summary>
-    /// The premium calls of the purchase flow, answered with callbacks on the main thread. The
-    /// checkout goes through ApiClient; receipt verification and the Microsoft Store ticket are
-    /// posted here with the same session. Only the server credits anything.
+    /// The premium calls of the purchase flow, answered with callbacks on the main thread. All go
+    /// through ApiClient's session; receipt verification and the Microsoft Store ticket are given
+    /// 20 s. Only the server credits anything.
     /// </summary>
     public class PremiumApi
     {
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-
         private readonly Func<ApiClient> api;
 
         /// <summary>The server's verdict on a store receipt.</summary>
@@ -29,7 +24,6 @@ namespace Selbevan.Client
 
         [Serializable] private class VerifyAnswer { public string status; public long amount; }
         [Serializable] private class TicketAnswer { public string ticket; public string publisher_user_id; }
-        [Serializable] private class ErrorAnswer { public string code; }
 
         /// <summary>The client is read on every call, so a new login is picked up.</summary>
         public PremiumApi(Func<ApiClient> api)
@@ -59,10 +53,8 @@ namespace Selbevan.Client
         /// <summary>Sends a store receipt for verification; the result is null unless the answer was OK.</summary>
         public async void Verify(string provider, string packageId, string receipt, Action<PremiumResponse, VerifyResult> done)
         {
-            string json = "{\"provider\":" + ApiClient.JsonString(provider ?? "")
-                        + ",\"package_id\":" + ApiClient.JsonString(packageId ?? "")
-                        + ",\"receipt\":" + ApiClient.JsonString(receipt ?? "") + "}";
-            var (res, body) = await Post("/api/premium/verify", json);
+            var (res, body) = await Post("/api/premium/verify", ApiClient.Json(
+                "provider", provider ?? "", "package_id", packageId ?? "", "receipt", receipt ?? ""));
             VerifyResult result = null;
             if (res.Ok)
             {
@@ -89,29 +81,8 @@ namespace Selbevan.Client
         {
             ApiClient client = api();
             if (client == null) return (PremiumResponse.Failure(0, "NOT_AUTHENTICATED", 0f), "");
-            try
-            {
-                using (var request = new HttpRequestMessage(HttpMethod.Post, client.BaseUrl + path))
-                {
-                    request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-                    if (client.SessionToken.Length > 0)
-                        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", client.SessionToken);
-                    request.Headers.TryAddWithoutValidation("Accept-Language", ApiClient.Lang);
-                    using (HttpResponseMessage response = await Http.SendAsync(request))
-                    {
-                        string body = await response.Content.ReadAsStringAsync();
-                        int status = (int)response.StatusCode;
-                        if (response.IsSuccessStatusCode) return (PremiumResponse.Success(status), body);
-                        string code = Read<ErrorAnswer>(body)?.code;
-                        return (PremiumResponse.Failure(status, string.IsNullOrEmpty(code) ? ApiClient.CodeFor(status) : code,
-                            (float)ApiClient.RetrySeconds(response)), body);
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                return (PremiumResponse.Failure(0, "NETWORK_ERROR", 0f), "");
-            }
+            try { return (PremiumResponse.Success(200), await client.PostForBody(path, json, 20)); }
+            catch (ApiException e) { return (PremiumResponse.Of(e), ""); }
         }
 
         private static T Read<T>(string body) where T : class
