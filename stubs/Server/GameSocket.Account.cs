@@ -32,16 +32,12 @@ public sealed partial class GameSocket
         }
         var state = pilot.State;
         long price = account.NameChoicePending ? 0 : RenamePrice;
-        if (state.Money < price) { result.Reason = "insufficient_funds"; return result; }
-        state.Money -= price;
+        if (!Spend(result, Currency.Money, price)) return result;
         account.DisplayName = name;
         account.NameChoicePending = false;
         QuoteRename(state, account);
         pilot.StateChanged();
         pilot.IdentityChanged();
-        result.Reason = "ok";
-        result.Price = price;
-        result.Currency = Currency.Money;
         return result;
     }
 }

@@ -82,7 +82,7 @@ public sealed partial class GameSocket
 
         var target = AdminPilot(args[0]);
         if (target == null) return AdminRefused("player_not_found", "No such pilot: " + args[0]);
-        var who = AdminName(target.Account);
+        var who = NameOf(target.Account);
         var state = target.State;
         switch (name)
         {
@@ -126,7 +126,7 @@ public sealed partial class GameSocket
             var p = World.PilotOf(account);
             if (p == null) continue;
             var row = new AdminTableRow();
-            row.Cells.Add(new[] { AdminName(account), p.State.Level.ToString(), p.State.Money.ToString(), p.State.ActiveShipId, p.Sector, p.Online > 0 ? "yes" : "no" });
+            row.Cells.Add(new[] { NameOf(account), p.State.Level.ToString(), p.State.Money.ToString(), p.State.ActiveShipId, p.Sector, p.Online > 0 ? "yes" : "no" });
             table.Rows.Add(row);
         }
         table.Caption = table.Rows.Count + " pilots";
@@ -156,17 +156,15 @@ public sealed partial class GameSocket
         var target = AdminPilot(name);
         if (target == null || target.Online == 0) return AdminRefused("player_offline", "Not online: " + name);
         Kick(s => s.Account == target.Account, 4003, reason);
-        return AdminDone(AdminName(target.Account) + " was disconnected" + (reason.Length > 0 ? " (" + reason + ")." : "."));
+        return AdminDone(NameOf(target.Account) + " was disconnected" + (reason.Length > 0 ? " (" + reason + ")." : "."));
     }
 
     private static Pilot AdminPilot(string name)
     {
-        var account = Accounts.All.FirstOrDefault(a => string.Equals(AdminName(a), name, StringComparison.OrdinalIgnoreCase))
+        var account = Accounts.All.FirstOrDefault(a => string.Equals(NameOf(a), name, StringComparison.OrdinalIgnoreCase))
                       ?? Accounts.Find(name);
         return account == null ? null : World.PilotOf(account);
     }
-
-    private static string AdminName(Account account) => account.DisplayName.Length > 0 ? account.DisplayName : account.Username;
 
     private static AdminCommandResult AdminDone(string message) => new() { Ok = true, Message = message };
 
@@ -202,7 +200,7 @@ public sealed partial class GameSocket
                 {
                     var p = World.PilotOf(account);
                     if (p != null && (kind == AdminArgKind.Character || p.Online > 0))
-                        yield return (AdminName(account), "level " + p.State.Level);
+                        yield return (NameOf(account), "level " + p.State.Level);
                 }
                 break;
             case AdminArgKind.Account:

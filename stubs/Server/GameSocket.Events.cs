@@ -334,10 +334,7 @@ public sealed partial class GameSocket
     private void Jump(string sector, double x, double y)
     {
         pilot.Sector = sector;
-        pilot.HasTarget = pilot.HasHeading = false;
-        pilot.Vx = pilot.Vy = 0;
-        pilot.X = x;
-        pilot.Y = y;
+        PlaceAt(x, y);
         var welcome = SectorWelcome();
         if (sector == RiftSector)
         {

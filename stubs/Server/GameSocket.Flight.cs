@@ -179,9 +179,7 @@ public sealed partial class GameSocket
             {
                 var resource = Sample.Catalogue.Resources[(int)entity.ResourceType - 1].Id;
                 var count = Math.Min(room, (long)entity.Amount);
-                var holding = state.Cargo.FirstOrDefault(c => c.ResourceId == resource);
-                if (holding == null) state.Cargo.Add(new CargoHolding { ResourceId = resource, Count = count });
-                else holding.Count += count;
+                Give(AuctionItemKind.Resource, resource, count);
                 collected[entity.EntityId] = DateTimeOffset.UtcNow.AddSeconds(ResourceRespawnSeconds);
                 pilot.StateChanged();
                 result.Reason = "ok";
@@ -222,10 +220,16 @@ public sealed partial class GameSocket
     private void PlaceAtStart()
     {
         var home = pilot.Sector == Sample.SectorId;
+        PlaceAt(home ? Sample.StationX + 150 : 1000, home ? Sample.StationY + 100 : Sample.SectorHeight / 2);
+    }
+
+    /// <summary>The ship stops and stands at the point.</summary>
+    private void PlaceAt(double x, double y)
+    {
         pilot.HasTarget = pilot.HasHeading = false;
         pilot.Vx = pilot.Vy = 0;
-        pilot.X = home ? Sample.StationX + 150 : 1000;
-        pilot.Y = home ? Sample.StationY + 100 : Sample.SectorHeight / 2;
+        pilot.X = x;
+        pilot.Y = y;
     }
 
     /// <summary>The Welcome of the pilot's sector: the sample one, or the bare sector behind its portal.</summary>

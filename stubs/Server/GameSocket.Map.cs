@@ -187,18 +187,6 @@ public sealed partial class GameSocket
         Send(new ServerMessage { ShopResult = result });
     }
 
-    private bool Spend(ShopResult result, Currency currency, long amount)
-    {
-        var state = pilot.State;
-        if ((currency == Currency.Premium ? state.PremiumCurrency : state.Money) < amount) { result.Reason = "insufficient_funds"; return false; }
-        if (currency == Currency.Premium) state.PremiumCurrency -= amount;
-        else state.Money -= amount;
-        result.Price = amount;
-        result.Currency = currency;
-        result.Reason = "ok";
-        return true;
-    }
-
     private void Place(ShopAction action, ShopResult result)
     {
         var info = Sample.Catalogue.Structures.FirstOrDefault(s => s.Id == action.StructureId);
@@ -245,10 +233,7 @@ public sealed partial class GameSocket
         long room = Math.Max(0, state.CargoCapacity - state.Cargo.Sum(c => c.Count));
         long units = Math.Min(Stored(s), room);
         if (units <= 0) { result.Reason = Stored(s) > 0 ? "cargo_full" : "structure_store_empty"; return; }
-        var resource = StoreResource(s);
-        var held = state.Cargo.FirstOrDefault(c => c.ResourceId == resource);
-        if (held == null) state.Cargo.Add(held = new CargoHolding { ResourceId = resource });
-        held.Count += units;
+        Give(AuctionItemKind.Resource, StoreResource(s), units);
         s.Stored = Stored(s) - units;
         s.HarvestSince = DateTimeOffset.UtcNow;
         result.Units = units;

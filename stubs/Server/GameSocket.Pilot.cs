@@ -244,10 +244,7 @@ public sealed partial class GameSocket
         var state = pilot.State;
         if (state.Talents.Count == 0) return "talent_nothing_to_reset";
         if (!state.AtStation) return "not_docked";
-        if (state.Money < state.TalentRespecCost) return "insufficient_funds";
-        state.Money -= state.TalentRespecCost;
-        result.Price = state.TalentRespecCost;
-        result.Currency = Currency.Money;
+        if (!Spend(result, Currency.Money, state.TalentRespecCost)) return result.Reason;
         state.Talents.Clear();
         state.TalentPointsFree = state.TalentPointsTotal;
         pilot.StateChanged();
@@ -398,11 +395,7 @@ public sealed partial class GameSocket
     private string UnlockPass(ShopResult result)
     {
         if (Record.PassUnlocked) return "already_owned";
-        var state = pilot.State;
-        if (state.PremiumCurrency < PilotSample.SeasonPassPremiumPrice) return "insufficient_funds";
-        state.PremiumCurrency -= PilotSample.SeasonPassPremiumPrice;
-        result.Price = PilotSample.SeasonPassPremiumPrice;
-        result.Currency = Currency.Premium;
+        if (!Spend(result, Currency.Premium, PilotSample.SeasonPassPremiumPrice)) return result.Reason;
         Record.PassUnlocked = true;
         pilot.StateChanged();
         return "ok";

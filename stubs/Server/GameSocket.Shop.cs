@@ -60,15 +60,22 @@ public sealed partial class GameSocket
     /// <summary>Checks the level and the balance and pays; the reason, "ok" once paid.</summary>
     private string Pay(int minLevel, Price price, ShopResult result)
     {
+        if (pilot.State.Level < minLevel) return "level_too_low";
+        Spend(result, price.Currency, price.Amount);
+        return result.Reason;
+    }
+
+    /// <summary>Pays the amount when the balance allows, into the result's price, currency and reason.</summary>
+    private bool Spend(ShopResult result, Currency currency, long amount)
+    {
         var state = pilot.State;
-        if (state.Level < minLevel) return "level_too_low";
-        var balance = price.Currency == Currency.Premium ? state.PremiumCurrency : state.Money;
-        if (balance < price.Amount) return "insufficient_funds";
-        if (price.Currency == Currency.Premium) state.PremiumCurrency -= price.Amount;
-        else state.Money -= price.Amount;
-        result.Price = price.Amount;
-        result.Currency = price.Currency;
-        return "ok";
+        if ((currency == Currency.Premium ? state.PremiumCurrency : state.Money) < amount) { result.Reason = "insufficient_funds"; return false; }
+        if (currency == Currency.Premium) state.PremiumCurrency -= amount;
+        else state.Money -= amount;
+        result.Price = amount;
+        result.Currency = currency;
+        result.Reason = "ok";
+        return true;
     }
 
     private string BuyShip(ShopAction action, ShopResult result)

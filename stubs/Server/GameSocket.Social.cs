@@ -655,17 +655,9 @@ public sealed partial class GameSocket
     private static bool Holds(PlayerState state, TradeOffer offer)
     {
         if (offer.Money < 0 || offer.Money > state.Money) return false;
-        foreach (var item in offer.Resources)
-            if (item.Amount <= 0 || item.Amount > state.Cargo.Where(h => h.ResourceId == item.ItemId).Sum(h => h.Count)) return false;
-        foreach (var item in offer.Ammo)
-            if (item.Amount <= 0 || item.Amount > state.Ammo.Where(h => h.ItemId == item.ItemId).Sum(h => h.Count)) return false;
-        foreach (var item in offer.Modules)
-        {
-            long spare = state.OwnedModules.Where(m => m.ModuleId == item.ItemId).Sum(m => (long)m.Count)
-                - state.FittedModules.Where(m => m.ModuleId == item.ItemId).Sum(m => (long)m.Count);
-            if (item.Amount <= 0 || item.Amount > spare) return false;
-        }
-        return true;
+        bool Has(IEnumerable<TradeOfferItem> items, AuctionItemKind kind) =>
+            items.All(item => item.Amount > 0 && item.Amount <= HeldBy(state, kind, item.ItemId));
+        return Has(offer.Resources, AuctionItemKind.Resource) && Has(offer.Ammo, AuctionItemKind.Ammo) && Has(offer.Modules, AuctionItemKind.Module);
     }
 
     private static void Move(Pilot from, Pilot to, TradeOffer offer)
@@ -675,23 +667,17 @@ public sealed partial class GameSocket
         foreach (var item in offer.Resources)
         {
             from.State.Cargo.First(h => h.ResourceId == item.ItemId).Count -= item.Amount;
-            var held = to.State.Cargo.FirstOrDefault(h => h.ResourceId == item.ItemId);
-            if (held == null) to.State.Cargo.Add(new CargoHolding { ResourceId = item.ItemId, Count = item.Amount });
-            else held.Count += item.Amount;
+            GiveTo(to.State, AuctionItemKind.Resource, item.ItemId, item.Amount);
         }
         foreach (var item in offer.Ammo)
         {
             from.State.Ammo.First(h => h.ItemId == item.ItemId).Count -= item.Amount;
-            var held = to.State.Ammo.FirstOrDefault(h => h.ItemId == item.ItemId);
-            if (held == null) to.State.Ammo.Add(new AmmoHolding { ItemId = item.ItemId, Count = item.Amount });
-            else held.Count += item.Amount;
+            GiveTo(to.State, AuctionItemKind.Ammo, item.ItemId, item.Amount);
         }
         foreach (var item in offer.Modules)
         {
             from.State.OwnedModules.First(m => m.ModuleId == item.ItemId).Count -= (int)item.Amount;
-            var held = to.State.OwnedModules.FirstOrDefault(m => m.ModuleId == item.ItemId);
-            if (held == null) to.State.OwnedModules.Add(new OwnedModule { ModuleId = item.ItemId, Count = (int)item.Amount });
-            else held.Count += (int)item.Amount;
+            GiveTo(to.State, AuctionItemKind.Module, item.ItemId, item.Amount);
         }
         from.StateChanged();
         to.StateChanged();

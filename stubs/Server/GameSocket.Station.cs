@@ -5,8 +5,6 @@ namespace Selbevan.Server;
 
 public sealed partial class GameSocket
 {
-    private static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-
     public static bool IsStationKind(ShopActionKind kind) => kind is ShopActionKind.Sell or ShopActionKind.RepairHull
         or ShopActionKind.RepairShield or ShopActionKind.RepairEnergy or ShopActionKind.RepairOverhaul
         or ShopActionKind.ResupplyAmmo or ShopActionKind.Refine or ShopActionKind.StartRefine
@@ -23,7 +21,7 @@ public sealed partial class GameSocket
         state.ServiceQuotes.Add(slot);
         foreach (var job in state.RefineJobs)
         {
-            if (job.ReadyAtUnixMs <= Now) continue;
+            if (job.ReadyAtUnixMs <= NowMs) continue;
             var finish = new ServiceQuote { Service = "refine_finish", Subject = job.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) };
             finish.Prices.Add(new Price { Currency = Currency.Money, Amount = StationSample.RefineFinishPrice });
             finish.Prices.Add(new Price { Currency = Currency.Premium, Amount = StationSample.RefineFinishPremium });
@@ -59,12 +57,7 @@ public sealed partial class GameSocket
 
     private void Pay(ShopResult result, long price, Action done)
     {
-        if (pilot.State.Money < price) { result.Reason = "insufficient_funds"; return; }
-        pilot.State.Money -= price;
-        done();
-        result.Price = price;
-        result.Currency = Currency.Money;
-        result.Reason = "ok";
+        if (Spend(result, Currency.Money, price)) done();
     }
 
     private void Sell(ShopResult result)
@@ -133,7 +126,7 @@ public sealed partial class GameSocket
             if (timed)
                 state.RefineJobs.Add(new RefineJobInfo
                 {
-                    Id = StationSample.NextId(), RecipeId = recipe.Id, ReadyAtUnixMs = Now + (long)(recipe.DurationSeconds * 1000),
+                    Id = StationSample.NextId(), RecipeId = recipe.Id, ReadyAtUnixMs = NowMs + (long)(recipe.DurationSeconds * 1000),
                 });
             else Produce(recipe);
         });
@@ -143,17 +136,10 @@ public sealed partial class GameSocket
     {
         var job = pilot.State.RefineJobs.FirstOrDefault(j => j.Id == action.RefineJobId);
         if (job == null) { result.Reason = "refine_job_not_found"; return; }
-        if (job.ReadyAtUnixMs <= Now) { result.Reason = "refine_already_ready"; return; }
-        if (action.Currency == "premium")
-        {
-            if (pilot.State.PremiumCurrency < StationSample.RefineFinishPremium) { result.Reason = "insufficient_funds"; return; }
-            pilot.State.PremiumCurrency -= StationSample.RefineFinishPremium;
-            job.ReadyAtUnixMs = Now;
-            result.Price = StationSample.RefineFinishPremium;
-            result.Currency = Currency.Premium;
-            result.Reason = "ok";
-        }
-        else Pay(result, StationSample.RefineFinishPrice, () => job.ReadyAtUnixMs = Now);
+        if (job.ReadyAtUnixMs <= NowMs) { result.Reason = "refine_already_ready"; return; }
+        bool premium = action.Currency == "premium";
+        if (Spend(result, premium ? Currency.Premium : Currency.Money, premium ? StationSample.RefineFinishPremium : StationSample.RefineFinishPrice))
+            job.ReadyAtUnixMs = NowMs;
     }
 
     private void CollectRefine(ShopAction action, ShopResult result)
@@ -162,7 +148,7 @@ public sealed partial class GameSocket
         var job = state.RefineJobs.FirstOrDefault(j => j.Id == action.RefineJobId);
         var recipe = job == null ? null : StationSample.RecipeOf(job.RecipeId);
         if (job == null || recipe == null) { result.Reason = "refine_job_not_found"; return; }
-        if (job.ReadyAtUnixMs > Now) { result.Reason = "refine_not_ready"; return; }
+        if (job.ReadyAtUnixMs > NowMs) { result.Reason = "refine_not_ready"; return; }
         if (recipe.OutputKind == "resource" && recipe.Delivery != "mailbox"
             && state.CargoCapacity - state.Cargo.Sum(c => c.Count) < recipe.OutputCount) { result.Reason = "cargo_full"; return; }
         state.RefineJobs.Remove(job);
@@ -275,7 +261,7 @@ public sealed partial class GameSocket
             log.Entries.Add(new LogEntry { Code = code, ItemId = itemId ?? "", Amount = amount });
             game.Send(new ServerMessage { Log = log });
         }
-        var account = Accounts.All.FirstOrDefault(a => a.Id == accountId);
+        var account = ById(accountId);
         if (account != null) World.PilotOf(account)?.StateChanged();
     }
 
@@ -590,7 +576,7 @@ public sealed partial class GameSocket
             return;
         }
         state.Money -= result.Postage + request.Money;
-        var now = Now;
+        var now = NowMs;
         var letter = new Letter
         {
             OwnerId = to.Id,
@@ -727,7 +713,7 @@ public sealed partial class GameSocket
                 if (!StationSample.ClanLogs.TryGetValue(clan.Id, out var log)) StationSample.ClanLogs[clan.Id] = log = new();
                 log.Insert(0, new ClanStorageLogEntry
                 {
-                    AtUnixMs = Now, CharacterName = pilot.Identity().Name,
+                    AtUnixMs = NowMs, CharacterName = pilot.Identity().Name,
                     Action = action.Kind == ClanStorageActionKind.Deposit ? "deposit" : "withdraw",
                     ItemId = action.ItemId, Quantity = action.Quantity,
                 });
