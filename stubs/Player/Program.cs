@@ -153,11 +153,12 @@ namespace Player
             // Text and names first; an icon button is found by its tooltip when nothing says the words.
             // Inside an open modal scrim, its own elements win over those beneath it.
             VisualElement modal = null;
-            foreach (var (e, _) in Visible())
-                if (e.ClassListContains("k-scrim")) modal = e;
             var matches = new List<VisualElement>();
             foreach (var (e, _) in Visible())
+            {
+                if (e.ClassListContains("k-scrim")) modal = e;
                 if (e.enabledInHierarchy && Says(e, words)) matches.Add(e);
+            }
             if (modal != null && matches.Exists(e => Within(e, modal))) matches.RemoveAll(e => !Within(e, modal));
             VisualElement found = matches.Count >= nth ? matches[nth - 1] : null;
             if (matches.Count == 0)

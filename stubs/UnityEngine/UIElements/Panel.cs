@@ -49,7 +49,6 @@ namespace UnityEngine.UIElements
     sealed class RuntimePanel : IPanel
     {
         internal static readonly List<RuntimePanel> all = new List<RuntimePanel>();
-        static bool hooked;
 
         readonly Dictionary<int, VisualElement> captures = new Dictionary<int, VisualElement>();
         readonly Dictionary<int, VisualElement> pressed = new Dictionary<int, VisualElement>();
@@ -60,20 +59,11 @@ namespace UnityEngine.UIElements
             visualTree = new VisualElement { name = "PanelRoot", pickingMode = PickingMode.Ignore };
             visualTree.elementPanel = this;
             all.Add(this);
-            FitScreen();
-            if (!hooked)
-            {
-                hooked = true;
-                EngineHost.BeforeUpdate += () => { foreach (var p in all) p.FitScreen(); };
-            }
         }
 
         public VisualElement visualTree { get; }
         public FocusController focusController { get; }
         internal VisualElement hovered;
-
-        // The panel covers the screen; the elements in it get no layout.
-        void FitScreen() => visualTree.layout = new Rect(0f, 0f, Screen.width, Screen.height);
 
         public VisualElement Pick(Vector2 point) => Pick(visualTree, point);
 

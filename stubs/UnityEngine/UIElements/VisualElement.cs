@@ -66,27 +66,23 @@ namespace UnityEngine.UIElements
         // No layout engine and no style sheets: the panel's root covers the screen, and an element
         // that its inline style places absolutely (insets, width, height in px or percent) is laid
         // out against the nearest ancestor that has a size. Every other rectangle stays zero.
-        Rect m_Layout;
-        bool m_LayoutSet;
-
-        public Rect layout
-        {
-            get => m_LayoutSet ? m_Layout : resolvedStyle.position == Position.Absolute ? Placed() : default;
-            internal set { m_Layout = value; m_LayoutSet = true; }
-        }
+        public Rect layout =>
+            elementPanel != null && elementPanel.visualTree == this ? new Rect(0f, 0f, Screen.width, Screen.height)
+            : resolvedStyle.position == Position.Absolute ? Placed() : default;
 
         Rect Placed()
         {
             var area = default(Rect);
+            var origin = Vector2.zero;
             for (var a = m_Parent; a != null; a = a.m_Parent)
             {
                 var bound = a.worldBound;
+                if (a == m_Parent) origin = bound.position;
                 if (bound.width > 0f || bound.height > 0f) { area = bound; break; }
             }
             var s = style;
             Span(s.left, s.right, s.width, area.x, area.width, out float x, out float w);
             Span(s.top, s.bottom, s.height, area.y, area.height, out float y, out float h);
-            var origin = m_Parent != null ? m_Parent.worldBound.position : Vector2.zero;
             return new Rect(new Vector2(x, y) - origin, new Vector2(w, h));
         }
 
@@ -111,7 +107,8 @@ namespace UnityEngine.UIElements
             get
             {
                 var origin = m_Parent != null ? m_Parent.worldBound.position : Vector2.zero;
-                return new Rect(origin + layout.position, layout.size);
+                var l = layout;
+                return new Rect(origin + l.position, l.size);
             }
         }
 
