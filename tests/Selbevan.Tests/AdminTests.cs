@@ -371,43 +371,19 @@ public class AdminEngineTests
 
 // A game server for AdminBackend: a Welcome that offers the console, then answers echo, twice,
 // hold and release in the order they came, and completion asks, the first one rate_limited.
-sealed class AdminScript : IDisposable
+sealed class AdminScript : LocalServer
 {
-    public readonly string Url = "http://127.0.0.1:" + Repo.FreePort();
-    readonly HttpListener listener = new HttpListener();
     int completes;
-
-    public AdminScript()
-    {
-        listener.Prefixes.Add(Url + "/");
-        listener.Start();
-        _ = Serve();
-    }
 
     public int Completes => Volatile.Read(ref completes);
 
-    async Task Serve()
-    {
-        try
-        {
-            while (true)
-            {
-                var context = await listener.GetContextAsync();
-                _ = Answer(context);
-            }
-        }
-        catch (Exception) { }
-    }
-
-    async Task Answer(HttpListenerContext context)
+    protected override async Task Answer(HttpListenerContext context)
     {
         try
         {
             if (!context.Request.IsWebSocketRequest)
             {
-                var body = System.Text.Encoding.UTF8.GetBytes("{\"ticket\":\"t1\"}");
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
+                await Ticket(context.Response);
                 context.Response.Close();
                 return;
             }
@@ -468,6 +444,4 @@ sealed class AdminScript : IDisposable
 
     static async Task Send(WebSocket socket, ServerMessage message) =>
         await socket.SendAsync(message.ToByteArray(), WebSocketMessageType.Binary, true, CancellationToken.None);
-
-    public void Dispose() => listener.Close();
 }

@@ -18,24 +18,8 @@ public class ConnectionTests
         // The faction picker comes on the account's first play.
         if (game.ShowUntil(40, Playing, "h-name", "pilot").Contains("factionPicker.confirm"))
             game.Send("click ember", "click factionPicker.confirm");
-        ShowWithout(game, 20, new[] { "factionPicker.confirm" }, Playing);
+        game.ShowWithout(20, new[] { "factionPicker.confirm" }, Playing);
         return game;
-    }
-
-    // Shows until every one of the words is on screen and none of the gone ones.
-    static string ShowWithout(Game game, int seconds, string[] gone, params string[] words)
-    {
-        var clock = Stopwatch.StartNew();
-        string screen = "";
-        while (clock.Elapsed.TotalSeconds < seconds)
-        {
-            int mark = game.Output.Length;
-            game.Send("show");
-            Thread.Sleep(700);
-            screen = game.Output.Substring(mark);
-            if (words.All(screen.Contains) && !gone.Any(screen.Contains)) return screen;
-        }
-        throw new TimeoutException("not shown: " + string.Join(", ", words) + " without " + string.Join(", ", gone) + "\n--- last screen ---\n" + screen);
     }
 
     static string SessionToken(Game game) =>
@@ -63,7 +47,7 @@ public class ConnectionTests
         Thread.Sleep(Math.Max(0, 10000 - (int)clock.ElapsedMilliseconds));
         game.ShowUntil(2, "closeReason.disconnectTitle");
         game.Send("click closeReason.retry");
-        ShowWithout(game, 4, new[] { "closeReason.disconnectTitle" }, Playing, "h-name", "pilot");
+        game.ShowWithout(4, new[] { "closeReason.disconnectTitle" }, Playing, "h-name", "pilot");
     }
 
     [Fact]
@@ -84,13 +68,13 @@ public class ConnectionTests
             server.Command("close pilot " + close);
             game.ShowUntil(15, shown, "closeReason.retry", "auth.backToLogin");
             game.Send("click closeReason.retry");
-            ShowWithout(game, 30, new[] { shown }, Playing);
+            game.ShowWithout(30, new[] { shown }, Playing);
         }
 
         // A full sector is only a reason to reconnect.
         server.Command("close pilot 4008 sector_full");
         game.ShowUntil(15, "closeReason.disconnectTitle");
-        ShowWithout(game, 30, new[] { "closeReason.disconnectTitle" }, Playing);
+        game.ShowWithout(30, new[] { "closeReason.disconnectTitle" }, Playing);
 
         // An ended demo offers a new demo or an account, neither Retry nor Back to login.
         server.Command("close pilot 4012 demo_expired");
@@ -159,13 +143,13 @@ public class ConnectionTests
         game.Send("click ui.pause.windowed");
         game.ShowUntil(10, "ui.pause.fullscreen");
         game.Send("click ui.pause.resume");
-        ShowWithout(game, 10, new[] { "ui.pause.resume" }, Playing);
+        game.ShowWithout(10, new[] { "ui.pause.resume" }, Playing);
 
         // The countdown can be cancelled, and the game goes on after it would have ended.
         game.Send("key Escape", "wait 0.5", "click ui.toStart");
         game.ShowUntil(10, "logout.countdown", "logout.cancel");
         game.Send("click logout.cancel");
-        ShowWithout(game, 10, new[] { "logout.countdown" }, Playing);
+        game.ShowWithout(10, new[] { "logout.countdown" }, Playing);
         Thread.Sleep(6000);
         game.ShowUntil(2, Playing);
 

@@ -10,15 +10,7 @@ namespace Selbevan.Tests;
 public class FlightTests
 {
     // Past the faction and name pickers that a new account meets, onto the flight HUD.
-    static void FlyFromTheStation(Game game)
-    {
-        game.LogIn("pilot", "secret123");
-        game.ShowUntil(40, "factionPicker.confirm");
-        game.Send("click ember", "click factionPicker.confirm");
-        game.ShowUntil(20, "namePicker.later");
-        game.Send("click namePicker.later");
-        game.ShowUntil(20, "h-hold__num", "0 / 200");
-    }
+    static void FlyFromTheStation(Game game) => Pilots.Fly(game, "pilot", "h-hold__num", "0 / 200");
 
     [Fact]
     public void ClickingTheResourceFliesThereAndFillsTheHold()

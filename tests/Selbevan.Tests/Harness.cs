@@ -121,7 +121,10 @@ public sealed class Game : RunningProgram
     }
 
     // Waits until a `show` prints a line that holds every one of the words; returns that screen.
-    public string ShowUntil(int seconds, params string[] words)
+    public string ShowUntil(int seconds, params string[] words) => ShowWithout(seconds, Array.Empty<string>(), words);
+
+    // Like ShowUntil, and the screen must hold none of the gone words.
+    public string ShowWithout(int seconds, string[] gone, params string[] words)
     {
         var clock = Stopwatch.StartNew();
         string screen = "";
@@ -131,9 +134,10 @@ public sealed class Game : RunningProgram
             Send("show");
             Thread.Sleep(700);
             screen = Output.Substring(mark);
-            if (words.All(w => screen.Contains(w))) return screen;
+            if (words.All(screen.Contains) && !gone.Any(screen.Contains)) return screen;
         }
-        throw new TimeoutException("not shown: " + string.Join(", ", words) + "\n--- last screen ---\n" + screen + "\n--- output ---\n" + Output);
+        throw new TimeoutException("not shown: " + string.Join(", ", words) + (gone.Length > 0 ? " without " + string.Join(", ", gone) : "")
+            + "\n--- last screen ---\n" + screen + "\n--- output ---\n" + Output);
     }
 
     // From the title screen to the HUD with an account that the server knows.
@@ -142,6 +146,46 @@ public sealed class Game : RunningProgram
         ShowUntil(30, "auth.login");
         Send("click ui.privacy.save", "type auth.username " + user, "type auth.password " + password, "click auth.login");
     }
+}
+
+// A server on this machine for the tests that run the game's code in this process: each request
+// is answered as it comes.
+abstract class LocalServer : IDisposable
+{
+    public readonly string Url = "http://127.0.0.1:" + Repo.FreePort();
+    readonly HttpListener listener = new HttpListener();
+
+    protected LocalServer()
+    {
+        listener.Prefixes.Add(Url + "/");
+        listener.Start();
+        _ = Serve();
+    }
+
+    async Task Serve()
+    {
+        try
+        {
+            while (true)
+            {
+                var context = await listener.GetContextAsync();
+                _ = Answer(context);
+            }
+        }
+        catch (Exception) { }
+    }
+
+    protected abstract Task Answer(HttpListenerContext context);
+
+    // The ticket that the session asks for before it opens its socket.
+    protected static async Task Ticket(HttpListenerResponse response)
+    {
+        var body = Encoding.UTF8.GetBytes("{\"ticket\":\"t1\"}");
+        response.ContentType = "application/json";
+        await response.OutputStream.WriteAsync(body);
+    }
+
+    public void Dispose() => listener.Close();
 }
 
 // Tests that run the game's code in this process share the engine stand-in's one frame loop, clock

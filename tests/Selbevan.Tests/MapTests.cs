@@ -11,15 +11,7 @@ namespace Selbevan.Tests;
 public class MapTests
 {
     // Past the faction and name pickers that a new account meets, onto the flight HUD.
-    static void Play(Game game, string user)
-    {
-        game.LogIn(user, "secret123");
-        game.ShowUntil(40, "factionPicker.confirm");
-        game.Send("click ember", "click factionPicker.confirm");
-        game.ShowUntil(20, "namePicker.later");
-        game.Send("click namePicker.later");
-        game.ShowUntil(20, "h-hold__num", "0 / 200");
-    }
+    static void Play(Game game, string user) => Pilots.Fly(game, user, "h-hold__num", "0 / 200");
 
     // The map's place list picks the ore deposit at 4600/5000; its card flies there. The names in
     // the lists come second to the same names drawn on the map (@2).
@@ -413,48 +405,33 @@ public class MapRuleTests
 }
 
 // Answers /api/sectors with two sectors, or 500 while failing, and counts the requests.
-sealed class SectorsServer : IDisposable
+sealed class SectorsServer : LocalServer
 {
-    public readonly string Url = "http://127.0.0.1:" + Repo.FreePort();
-    readonly HttpListener listener = new HttpListener();
     int requests;
     public volatile bool Failing;
 
     public int Requests => Volatile.Read(ref requests);
 
-    public SectorsServer()
-    {
-        listener.Prefixes.Add(Url + "/");
-        listener.Start();
-        _ = Serve();
-    }
-
-    async Task Serve()
+    protected override async Task Answer(HttpListenerContext context)
     {
         try
         {
-            while (true)
+            if (context.Request.Url.AbsolutePath == "/api/sectors")
             {
-                var context = await listener.GetContextAsync();
-                if (context.Request.Url.AbsolutePath == "/api/sectors")
+                Interlocked.Increment(ref requests);
+                if (Failing) context.Response.StatusCode = 500;
+                else
                 {
-                    Interlocked.Increment(ref requests);
-                    if (Failing) context.Response.StatusCode = 500;
-                    else
-                    {
-                        var body = System.Text.Encoding.UTF8.GetBytes("{\"sectors\":[" +
-                            "{\"id\":\"haven\",\"name_key\":\"haven\",\"portals\":[{\"id\":\"g\",\"destination_sector_id\":\"frontier\"}]}," +
-                            "{\"id\":\"frontier\",\"name_key\":\"frontier\",\"portals\":[]}]}");
-                        context.Response.ContentType = "application/json";
-                        await context.Response.OutputStream.WriteAsync(body);
-                    }
+                    var body = System.Text.Encoding.UTF8.GetBytes("{\"sectors\":[" +
+                        "{\"id\":\"haven\",\"name_key\":\"haven\",\"portals\":[{\"id\":\"g\",\"destination_sector_id\":\"frontier\"}]}," +
+                        "{\"id\":\"frontier\",\"name_key\":\"frontier\",\"portals\":[]}]}");
+                    context.Response.ContentType = "application/json";
+                    await context.Response.OutputStream.WriteAsync(body);
                 }
-                else context.Response.StatusCode = 404;
-                context.Response.Close();
             }
+            else context.Response.StatusCode = 404;
+            context.Response.Close();
         }
         catch (Exception) { }
     }
-
-    public void Dispose() => listener.Close();
 }

@@ -226,37 +226,16 @@ sealed class SessionClient : IDisposable
 // A game server that answers the ticket request and, per socket, sends what the script gives for
 // that connection (numbered from 0, with the catalogue version offered) and closes with its code
 // (0 keeps the socket open).
-sealed class SocketScript : IDisposable
+sealed class SocketScript : LocalServer
 {
-    public readonly string Url = "http://127.0.0.1:" + Repo.FreePort();
     readonly List<string> offered = new List<string>();
-    readonly HttpListener listener = new HttpListener();
     readonly Func<int, string, (ServerMessage[] send, int close, string reason)> script;
 
-    public SocketScript(Func<int, string, (ServerMessage[], int, string)> script)
-    {
-        this.script = script;
-        listener.Prefixes.Add(Url + "/");
-        listener.Start();
-        _ = Serve();
-    }
+    public SocketScript(Func<int, string, (ServerMessage[], int, string)> script) => this.script = script;
 
     public string[] Offered { get { lock (offered) return offered.ToArray(); } }
 
-    async Task Serve()
-    {
-        try
-        {
-            while (true)
-            {
-                var context = await listener.GetContextAsync();
-                _ = Answer(context);
-            }
-        }
-        catch (Exception) { }
-    }
-
-    async Task Answer(HttpListenerContext context)
+    protected override async Task Answer(HttpListenerContext context)
     {
         try
         {
@@ -278,17 +257,10 @@ sealed class SocketScript : IDisposable
                 }
                 return;
             }
-            if (context.Request.Url.AbsolutePath == "/api/ws-ticket")
-            {
-                var body = System.Text.Encoding.UTF8.GetBytes("{\"ticket\":\"t1\"}");
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
-            }
+            if (context.Request.Url.AbsolutePath == "/api/ws-ticket") await Ticket(context.Response);
             else context.Response.StatusCode = 404;
             context.Response.Close();
         }
         catch (Exception) { }
     }
-
-    public void Dispose() => listener.Close();
 }

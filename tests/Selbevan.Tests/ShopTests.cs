@@ -21,17 +21,7 @@ public class ShopTests
     static string Notice(string key) => "k-notice__title \"" + key + "\"";
 
     // Past the faction and name pickers onto the HUD, then the shell on one area's tab.
-    static Game Docked(Server server, params string[] flags)
-    {
-        var game = Game.Start(server.Url, null, flags);
-        game.LogIn("pilot", "secret123");
-        game.ShowUntil(40, "factionPicker.confirm");
-        game.Send("click ember", "click factionPicker.confirm");
-        game.ShowUntil(20, "namePicker.later");
-        game.Send("click namePicker.later");
-        game.ShowUntil(20, "h-hold__num");
-        return game;
-    }
+    static Game Docked(Server server, params string[] flags) => Pilots.Fly(Game.Start(server.Url, null, flags), "pilot", "h-hold__num");
 
     static void Open(Game game, string area, string tab)
     {

@@ -13,10 +13,19 @@ static class Pilots
 {
     public const string Accounts = "alice:secret123,bob:secret123,carol:secret123";
 
-    // Each game from its start past the faction and name pickers onto the flight HUD.
+    // Each game from its start past the faction and name pickers onto the flight HUD, the handbook's card put away.
     public static Game[] Play(Server server, params string[] users)
     {
         var games = users.Select(_ => Game.Start(server.Url)).ToArray();
+        Fly(games, users, "h-hold__num");
+        foreach (var game in games) game.Send("click ui.handbook.gotIt");
+        return games;
+    }
+
+    // Each started game logged in as its user, past the faction and name pickers that a new account
+    // meets, until the flight HUD shows the words.
+    public static void Fly(Game[] games, string[] users, params string[] hud)
+    {
         for (int i = 0; i < games.Length; i++) games[i].LogIn(users[i], "secret123");
         foreach (var game in games)
         {
@@ -28,12 +37,13 @@ static class Pilots
             game.ShowUntil(20, "namePicker.later");
             game.Send("click namePicker.later");
         }
-        foreach (var game in games)
-        {
-            game.ShowUntil(20, "h-hold__num");
-            game.Send("click ui.handbook.gotIt");
-        }
-        return games;
+        foreach (var game in games) game.ShowUntil(20, hud);
+    }
+
+    public static Game Fly(Game game, string user, params string[] hud)
+    {
+        Fly(new[] { game }, new[] { user }, hud);
+        return game;
     }
 
     // The open chat's line from SENDER that says BODY, as the player's click names it (no markup).

@@ -19,27 +19,10 @@ public class StationTests
     }
 
     // Past the faction and name pickers onto the HUD; the ship starts docked at the sample station.
-    static Game Play(Server server, string user)
-    {
-        var game = Game.Start(server.Url);
-        game.LogIn(user, "secret123");
-        game.ShowUntil(40, "factionPicker.confirm");
-        game.Send("click ember", "click factionPicker.confirm");
-        game.ShowUntil(20, "namePicker.later");
-        game.Send("click namePicker.later");
-        game.ShowUntil(20, "h-hold__num", "0 / 200");
-        return game;
-    }
+    static Game Play(Server server, string user) => Pilots.Fly(Game.Start(server.Url), user, "h-hold__num", "0 / 200");
 
     // Like ShowUntil, and the screen must no longer hold the word that the step removes.
-    static string ShowWithout(Game game, string gone, params string[] words)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        string screen;
-        do screen = game.ShowUntil(15, words);
-        while (screen.Contains(gone) && clock.Elapsed.TotalSeconds < 15);
-        return screen;
-    }
+    static string ShowWithout(Game game, string gone, params string[] words) => game.ShowWithout(15, new[] { gone }, words);
 
     static string Money(long amount) => "<mspace=0.6em>" + amount.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + "</mspace>";
 
