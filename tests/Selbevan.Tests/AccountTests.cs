@@ -88,8 +88,7 @@ public class AccountTests
             "click ui.demo.claim");
         game.ShowUntil(40, "h-name", "kept_pilot");
         // The rejoin's Welcome no longer says demo.
-        game.Send("wait 3");
-        Assert.DoesNotContain("ui.demo.badge", game.ShowUntil(20, "h-name", "kept_pilot"));
+        game.ShowWithout(20, new[] { "ui.demo.badge" }, "h-name", "kept_pilot");
         using var http = new HttpClient();
         var login = http.PostAsync(server.Url + "/api/auth/login", new StringContent(
             "{\"username\":\"kept_pilot\",\"password\":\"longpass123\"}", System.Text.Encoding.UTF8, "application/json")).Result;
@@ -126,9 +125,7 @@ public class AccountTests
         game.ShowUntil(20, "k-input__error");
         game.Send("type options.displayNameLabel Nova_Ace", "click namePicker.confirm");
         game.ShowUntil(20, "h-name", "Nova_Ace");
-        Thread.Sleep(1500);
-        string hud = game.ShowUntil(10, "h-name", "Nova_Ace");
-        Assert.DoesNotContain("namePicker.title", hud);
+        string hud = game.ShowWithout(10, new[] { "namePicker.title" }, "h-name", "Nova_Ace");
         Assert.Contains("faction-mark--tide", hud);
     }
 
@@ -176,8 +173,7 @@ public class AccountTests
         game.Send("key Tab", "click ui.nav.system", "click ui.nav.system.account");
         game.ShowUntil(20, "ui.devices.revokeOthers", "ui.devices.lastSeen");
         game.Send("click ui.devices.revokeOthers");
-        string page = game.ShowUntil(20, "ui.devices.revoked");
-        Assert.DoesNotContain("ui.devices.lastSeen", page);
+        game.ShowWithout(20, new[] { "ui.devices.lastSeen" }, "ui.devices.revoked");
         game.Send("click ui.export.open");
         game.ShowUntil(10, "ui.export.title");
         Assert.Contains("[OpenURL] " + server.Url + "/account/export", game.Output);

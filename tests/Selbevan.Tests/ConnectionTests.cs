@@ -41,8 +41,7 @@ public class ConnectionTests
         using var game = Play(server);
         server.Command("down 9");
         var clock = Stopwatch.StartNew();
-        string lost = game.ShowUntil(10, "closeReason.disconnectTitle", "closeReason.retry", "hud.connectionLost");
-        Assert.DoesNotContain(Playing, lost);
+        game.ShowWithout(10, new[] { Playing }, "closeReason.disconnectTitle", "closeReason.retry", "hud.connectionLost");
         // Attempts 1, 3 and 7 s after the drop are refused; the next would wait 8 s more, Retry goes now.
         Thread.Sleep(Math.Max(0, 10000 - (int)clock.ElapsedMilliseconds));
         game.ShowUntil(2, "closeReason.disconnectTitle");

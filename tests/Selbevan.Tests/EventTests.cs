@@ -47,7 +47,7 @@ public class EventTests
 
         game.Send("key Tab", "wait 0.5");
         Console(game, "event-end " + key);
-        Assert.DoesNotContain("t-13 .t-medium \"rim_raid\"", game.ShowUntil(10, "center-text \"worldEvent.ended\"", "\"Ended " + key + ".\""));
+        game.ShowWithout(10, new[] { "t-13 .t-medium \"rim_raid\"" }, "center-text \"worldEvent.ended\"", "\"Ended " + key + ".\"");
         EventsPage(game);
         game.ShowUntil(10, "\"ui.eventsPage.here\"", "\"ui.eventsPage.none\"");
     }
@@ -90,7 +90,7 @@ public class EventTests
         Assert.DoesNotContain("bossFight.rankingTitle", result);
 
         game.Send("key Escape", "wait 0.5", "click hud.close", "wait 0.5", "key F");
-        Assert.DoesNotContain("hudModule.instanceWithName", game.ShowUntil(15, "h-sector .shadow \"haven"));
+        game.ShowWithout(15, new[] { "hudModule.instanceWithName" }, "h-sector .shadow \"haven");
     }
 
     [Fact]

@@ -27,8 +27,7 @@ public class FlightHudTests
         Admin(game, "hull pilot 0", "pilot's hull is now 0 of 1000.");
         game.ShowUntil(10, "\"death.title\"", "\"death.noCargoLost\"", "h-side__num \"0\"");
         // The sample sector's five seconds later the ship is whole and the overlay gone.
-        var back = game.ShowUntil(15, "h-side__num .h-side__num--4 \"1000\"");
-        Assert.DoesNotContain("death.title", back);
+        game.ShowWithout(15, new[] { "death.title" }, "h-side__num .h-side__num--4 \"1000\"");
     }
 
     [Fact]

@@ -52,9 +52,8 @@ public class FlightTests
         Thread.Sleep(3000);
         game.Send("key E");
         game.ShowUntil(10, "h-target__name", "raider  1");
-        game.Send("key Escape", "wait 1");
-        Thread.Sleep(1000);
-        Assert.DoesNotContain("h-target__name", game.ShowUntil(10, "h-hold__num"));
+        game.Send("key Escape");
+        game.ShowWithout(10, new[] { "h-target__name" }, "h-hold__num");
     }
 
     [Fact]

@@ -47,14 +47,14 @@ public class MapTests
         game.ShowUntil(10, "\"haven_station\"", "\"haven_ore\"");
         game.Send("click ui.map.filter.deposits", "wait 0.5");
         game.ShowUntil(10, "Button .k-btn .k-btn--s .mr-4 .mb-4", "\"haven_ore\"");
-        Assert.DoesNotContain("\"haven_station\"", game.ShowUntil(10, "\"haven_ore\""));
+        game.ShowWithout(10, new[] { "\"haven_station\"" }, "\"haven_ore\"");
         game.Send("click haven_ore @2");
         game.ShowUntil(10, "map-card", "ui.map.waypointSet");
         game.Send("click ui.map.waypointSet");
         game.ShowUntil(10, "\"ui.map.waypoint\"", "ui.map.waypointClear");
         game.Send("click ui.map.flyTo");
         string there = game.ShowUntil(20, "map-foot", "4600 / 5000");
-        Assert.DoesNotContain("\"ui.map.waypoint\"", game.ShowUntil(10, "ui.map.waypointSet"));
+        game.ShowWithout(10, new[] { "\"ui.map.waypoint\"" }, "ui.map.waypointSet");
 
         // The sample marker: the first delete press only arms, the second deletes.
         game.Send("click ui.nav.map.markers", "wait 1", "click rally @2");
@@ -196,8 +196,7 @@ public class MapTests
         game.Send("wait 2", "click ui.struct.collectFor");
         game.ShowUntil(10, "0 / 500");
         // The hold's figure follows with the next player state.
-        game.Send("wait 1");
-        Assert.DoesNotContain("\"0 / 200\"", game.ShowUntil(10, "h-hold__num"));
+        game.ShowWithout(10, new[] { "\"0 / 200\"" }, "h-hold__num");
     }
 
     [Fact]

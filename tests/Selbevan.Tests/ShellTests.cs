@@ -50,9 +50,9 @@ public class ShellTests
 
         // Back closes one step at a time: the search first, then the shell.
         game.Send("key Ctrl+K", "wait 1", "key Escape", "wait 1");
-        Assert.DoesNotContain("n-search__field", game.ShowUntil(10, Title("ui.nav.compete")));
+        game.ShowWithout(10, new[] { "n-search__field" }, Title("ui.nav.compete"));
         game.Send("key Escape", "wait 1");
-        Assert.DoesNotContain("n-shell", game.ShowUntil(10, "h-name"));
+        game.ShowWithout(10, new[] { "n-shell" }, "h-name");
     }
 
     [Fact]

@@ -100,8 +100,7 @@ public class ShopTests
         game.Send("click shop.switchTo", "wait 1.5", "click skiff", "wait 0.5", "click ui.ship.sell", "wait 0.5");
         game.ShowUntil(10, "ui.ship.sellConfirm", Money("4,500"));
         game.Send("click ui.ship.sellConfirm", "wait 1.5");
-        var sold = game.ShowUntil(10, Notice("ui.ship.sold"), Money("6,500"));
-        Assert.DoesNotContain("\"skiff\"", sold);
+        game.ShowWithout(10, new[] { "\"skiff\"" }, Notice("ui.ship.sold"), Money("6,500"));
     }
 
     [Fact]

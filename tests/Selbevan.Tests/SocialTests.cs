@@ -194,7 +194,7 @@ public class SocialTests
         bob.ShowUntil(10, "ui.social.founderLeaveHint");
         alice.Send("click clan.leave", "wait 0.3", "click ui.social.really");
         alice.ShowUntil(10, "clan.createTitle");
-        Assert.DoesNotContain("\"alice\"", bob.ShowUntil(10, "ui.social.founderLeaveHint"));
+        bob.ShowWithout(10, new[] { "\"alice\"" }, "ui.social.founderLeaveHint");
     }
 
     [Fact]
@@ -249,7 +249,7 @@ public class TradeTests
         alice.Send("click trade.confirmButton");
         bob.ShowUntil(10, "ui.trade.partnerConfirmed");
         bob.Send("click trade.confirmButton");
-        Assert.DoesNotContain("trade.yourOffer", alice.ShowUntil(15, "0 / 200", "12,500</mspace>"));
+        alice.ShowWithout(15, new[] { "trade.yourOffer" }, "0 / 200", "12,500</mspace>");
         bob.ShowUntil(15, "5 / 200", "7,500</mspace>");
     }
 }
