@@ -109,6 +109,12 @@ namespace Selbevan.Client
                 Refusal = "";
                 Changed?.Invoke();
             }
+            else if (msg.PayloadCase == ServerMessage.PayloadOneofCase.ShopResult
+                && (msg.ShopResult.Kind == ShopActionKind.FitDrone || msg.ShopResult.Kind == ShopActionKind.UnfitDrone))
+            {
+                string reason = msg.ShopResult.Reason ?? "";
+                if (reason.Length > 0 && reason != "ok") Refuse(reason);
+            }
         }
 
         private void Rebuild()

@@ -453,6 +453,7 @@ namespace Selbevan.Client
                 return label;
             }
             label.AddToClassList("k-namelink");
+            label.pickingMode = PickingMode.Position;
             label.RegisterCallback<ClickEvent>(evt =>
             {
                 // This stops the tap from also reaching a tappable row around the name, so only

@@ -201,6 +201,17 @@ public class PilotTests
         pilot.ShowUntil(10, "\"1016\"", "k-btn__label \"arena.join\"\n");
     }
 
+    // A name on the board is a link to that pilot's card, as a name in the chat is.
+    [Fact]
+    public void LeaderboardNameOpensThePlayerCard()
+    {
+        using var server = Server.Start("--account", "pilot:secret123");
+        using var game = Open(server, "pilot", "L", 3);
+        game.ShowUntil(20, "k-namelink \"ace_01\"");
+        game.Send("click ace_01");
+        game.ShowUntil(10, "k-dialog__title \"ui.player.title\"", "t-20 .t-medium .nowrap \"ace_01\"");
+    }
+
     [Fact]
     public void LeaderboardsListKindsAndPeriodsPickABossAndAnArenaModeAndLoadMoreRows()
     {

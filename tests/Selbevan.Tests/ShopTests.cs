@@ -151,6 +151,21 @@ public class ShopTests
         game.ShowUntil(10, "ui.droneBay.ready");
     }
 
+    // The scout has one drone slot: a second fit is refused by the server, and the bay says so.
+    [Fact]
+    public void DroneBayShowsTheServersRefusalOfAFit()
+    {
+        using var server = Server.Start("--account", "pilot:secret123");
+        using var game = Docked(server);
+        Open(game, "trade", "shop");
+        game.Send("click drones", "wait 1", "click drone_laser", "wait 1", "click shop.buy", "wait 1.5", "click shop.buy", "wait 1.5", "click ui.shop.toLoadout", "wait 1");
+        game.ShowUntil(10, "ui.droneBay.fit", Money("2,000"));
+        game.Send("click ui.droneBay.fit");
+        game.ShowUntil(10, "ui.droneBay.unfit");
+        game.Send("click ui.droneBay.fit");
+        game.ShowUntil(10, "k-notice--warning", "k-notice__title \"apiError.UNKNOWN_ERROR\"");
+    }
+
     [Fact]
     public void DroneBoxOrdersTheFittedDronesHomeAndWantsATargetForAnAttack()
     {
