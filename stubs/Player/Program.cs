@@ -5,11 +5,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
 
 namespace Player
@@ -51,6 +53,7 @@ namespace Player
         // Commands run between frames; all but show let at least one frame pass before the next.
         static void RunCommands()
         {
+            if (padPressed) { InputSystem.QueueStateEvent(pad, default(GamepadState)); padPressed = false; }
             while (resumeFrames == 0 && clock.Elapsed.TotalSeconds >= resumeAt && typed.TryDequeue(out var line))
             {
                 line = line.Trim();
@@ -68,9 +71,10 @@ namespace Player
                     case "key": PressKeys(rest, 0); resumeFrames = 2; break;
                     case "hold": Hold(rest); break;
                     case "tap": Tap(rest); resumeFrames = 2; break;
+                    case "pad": Pad(rest); resumeFrames = 2; break;
                     case "wait": Wait(rest); break;
                     case "quit": Application.Quit(0); return;
-                    default: Console.Out.WriteLine("unknown command: " + verb + " (show, click, type, key, hold, tap, wait, quit)"); resumeFrames = 0; break;
+                    default: Console.Out.WriteLine("unknown command: " + verb + " (show, click, type, key, hold, tap, pad, wait, quit)"); resumeFrames = 0; break;
                 }
             }
         }
@@ -96,10 +100,18 @@ namespace Player
                     yield return item;
         }
 
+        // The elements of the last show, by the index it printed.
+        static readonly List<VisualElement> shown = new List<VisualElement>();
+
         static void Show()
         {
             var sb = new StringBuilder();
-            foreach (var (e, depth) in Visible()) sb.Append(' ', depth * 2).Append(Describe(e)).Append('\n');
+            shown.Clear();
+            foreach (var (e, depth) in Visible())
+            {
+                sb.Append(("[" + shown.Count + "]").PadRight(7)).Append(' ', depth * 2).Append(Describe(e)).Append('\n');
+                shown.Add(e);
+            }
             Console.Out.Write(sb.Length > 0 ? sb.ToString() : "(no visible elements)\n");
         }
 
@@ -141,10 +153,21 @@ namespace Player
         static bool Same(string a, string b) => string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
 
         static readonly Regex Ordinal = new Regex(@"^(.*\S)\s+@([1-9][0-9]*)$");
+        static readonly Regex Index = new Regex(@"^\[([0-9]{1,9})\]\s*");
+
+        // "[N]": the element that the last show printed with index N; where a redraw has replaced
+        // it since, the element now in its place.
+        static VisualElement Pointed(Match index)
+        {
+            int n = int.Parse(index.Groups[1].Value);
+            if (n < shown.Count && shown[n].panel != null) return shown[n];
+            return Visible().Select(v => v.element).ElementAtOrDefault(n);
+        }
 
         // A click lands on the element, or on the nearest one around it that takes the pointer
         // (a panel's or document's root does not count). "click WORDS @N" takes the N-th element
-        // that says the words, where several on one screen do (a row's button and the form it opens).
+        // that says the words, where several on one screen do (a row's button and the form it opens);
+        // "click [N]" the element that the last show printed with index N.
         static void Click(string words)
         {
             int nth = 1;
@@ -159,11 +182,12 @@ namespace Player
                 if (e.ClassListContains("k-scrim")) modal = e;
                 if (e.enabledInHierarchy && Says(e, words)) matches.Add(e);
             }
-            if (modal != null && matches.Exists(e => Within(e, modal))) matches.RemoveAll(e => !Within(e, modal));
-            VisualElement found = matches.Count >= nth ? matches[nth - 1] : null;
             if (matches.Count == 0)
                 foreach (var (e, _) in Visible())
-                    if (e.enabledInHierarchy && !string.IsNullOrEmpty(e.tooltip) && Same(e.tooltip, words)) { found = e; break; }
+                    if (e.enabledInHierarchy && !string.IsNullOrEmpty(e.tooltip) && Same(e.tooltip, words)) matches.Add(e);
+            if (modal != null && matches.Exists(e => Within(e, modal))) matches.RemoveAll(e => !Within(e, modal));
+            var index = Index.Match(words);
+            VisualElement found = index.Success ? Pointed(index) : matches.Count >= nth ? matches[nth - 1] : null;
             if (found == null)
             {
                 Console.Out.WriteLine("nothing to click: " + words);
@@ -177,9 +201,12 @@ namespace Player
         }
 
         // type FIELD WORDS: the field by its label, placeholder or #name; a label of several
-        // words can be quoted, else the shortest leading words that name a field are taken.
+        // words can be quoted, else the shortest leading words that name a field are taken; "[N]"
+        // the field that the last show printed with index N.
         static void Type(string rest)
         {
+            var index = Index.Match(rest);
+            if (index.Success && Pointed(index) is TextField pointed) { Fill(pointed, rest.Substring(index.Length)); return; }
             if (rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0)
             {
                 int end = rest.IndexOf('"', 1);
@@ -276,6 +303,24 @@ namespace Player
                 return;
             }
             InputFeed.Tap(new Vector2(x, y));
+        }
+
+        static Gamepad pad;
+        static bool padPressed;
+
+        // pad CONTROL: a gamepad control by its Input System name (buttonSouth, start, dpad/up,
+        // leftTrigger, leftStickPress...), pressed for a frame; the first one plugs the gamepad in.
+        static void Pad(string name)
+        {
+            var member = Regex.Replace(name, "^button|/|Press$", "", RegexOptions.IgnoreCase);
+            if (!Enum.TryParse(member, true, out GamepadButton button) || int.TryParse(member, out _))
+            {
+                Console.Out.WriteLine("no such pad control: " + name);
+                return;
+            }
+            pad ??= InputSystem.AddDevice<Gamepad>();
+            InputSystem.QueueStateEvent(pad, default(GamepadState).WithButton(button));
+            padPressed = true;
         }
 
         static void Wait(string rest)

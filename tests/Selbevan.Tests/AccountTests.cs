@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Selbevan.Client;
 using UnityEngine;
 using Xunit;
@@ -54,7 +55,11 @@ public class AccountTests
         game.ShowUntil(20, "k-notice--success", "auth.forgotSentNotice");
         game.Send("click auth.backToLogin", "click ui.inviteRequest.link", "type ui.inviteRequest.email me@example.org",
             "click ui.inviteRequest.submit");
-        game.ShowUntil(20, "k-notice--danger");
+        string form = game.ShowUntil(20, "k-notice--danger");
+        // The consent box says nothing: it is clicked by the index that show prints before it.
+        string box = Regex.Match(form, @"(\[\d+\]) +Button \.unity-text-element\n.*""ui.inviteRequest.consent""").Groups[1].Value;
+        game.Send("click " + box, "click ui.inviteRequest.submit");
+        game.ShowUntil(20, "ui.inviteRequest.thanks");
     }
 
     [Fact]

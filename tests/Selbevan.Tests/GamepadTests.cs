@@ -24,6 +24,18 @@ public class GamepadTests
         Assert.Contains(lines, l => l.StartsWith("PASS P10: a PlayStation pad shows its own signs") && l.EndsWith("pad-ps-r2"));
     }
 
+    // The first pad command plugs a pad in: its D-pad moves the focus from the password field to the
+    // login button and South presses it.
+    [Fact]
+    public void ThePlayersPadMovesTheFocusAndPresses()
+    {
+        using var server = Server.Start("--account", "pilot:secret123");
+        using var game = Game.Start(server.Url);
+        game.ShowUntil(30, "auth.login");
+        game.Send("click ui.privacy.save", "type auth.username pilot", "type auth.password secret123", "pad dpad/down", "pad buttonSouth");
+        game.ShowUntil(40, "h-name", "pilot");
+    }
+
     // The tablet keeps the desktop HUD and adds the touch stick and buttons (the phone builds its own HUD).
     [Fact]
     public void TabletBuildsTheDesktopHudWithTheTouchStickAndButtons()
