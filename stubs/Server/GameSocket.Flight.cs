@@ -185,6 +185,18 @@ public sealed partial class GameSocket
                 result.Reason = "ok";
                 var log = new LogBatch();
                 log.Entries.Add(new LogEntry { Code = "resource_collected", ItemId = resource, Amount = count });
+                // Accepted collect quests and mining contracts of this resource count it, up to their goal.
+                foreach (var active in state.ActiveQuests)
+                {
+                    var contract = state.ActiveContracts.FirstOrDefault(c => c.Quest.Id == active.QuestId);
+                    var quest = contract?.Quest ?? Sample.Catalogue.Quests.FirstOrDefault(q => q.Id == active.QuestId);
+                    if (quest?.ConditionKind is not (QuestConditionKind.CollectResource or QuestConditionKind.DeliverResource)
+                        || quest.ConditionTarget != resource || active.Progress >= quest.ConditionCount) continue;
+                    var step = Math.Min(count, quest.ConditionCount - active.Progress);
+                    active.Progress += step;
+                    if (contract != null) contract.Progress = active.Progress;
+                    log.Entries.Add(new LogEntry { Code = "quest_progress", ItemId = quest.Id, Amount = step });
+                }
                 Send(new ServerMessage { Log = log });
             }
         }

@@ -192,7 +192,7 @@ public sealed partial class GameSocket
         return "";
     }
 
-    /// <summary>What the pilot has met: the sector's NPCs, the owned hulls and the resources in the cargo or sold.</summary>
+    /// <summary>What the pilot has met: the sector's NPCs, the resources in the cargo or sold and the owned designs, in the lists CodexPage draws.</summary>
     private CodexState Codex()
     {
         var c = Sample.Catalogue;
@@ -208,8 +208,8 @@ public sealed partial class GameSocket
             codex.Categories.Add(category);
         }
         Category("npcs_seen", c.Npcs.Select(n => (n.Id, n.Id == "raider", n.Id == "raider" ? 1L : 0L)));
-        Category("ships_flown", c.Ships.Select(s => (s.Id, state.OwnedShipIds.Contains(s.Id), state.OwnedShipIds.Contains(s.Id) ? 1L : 0L)));
-        Category("resources_found", c.Resources.Select(r => (r.Id, r.Id == "ore", r.Id == "ore" ? 12L : 0L)));
+        Category("resources", c.Resources.Select(r => (r.Id, r.Id == "ore", r.Id == "ore" ? 12L : 0L)));
+        Category("designs", c.Designs.Select(d => (d.Id, state.OwnedDesignIds.Contains(d.Id), 0L)));
         int total = codex.Categories.Sum(x => x.Total);
         codex.Percent = total == 0 ? 0 : codex.Categories.Sum(x => x.Found) * 100 / total;
         return codex;

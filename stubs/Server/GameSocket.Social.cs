@@ -30,6 +30,7 @@ public sealed partial class GameSocket
     {
         public long Id;
         public string Name, Tag, Motd = "", CrestShape = "", CrestColor = "";
+        public ClanRole WithdrawRole = ClanRole.Member;
         public readonly Dictionary<long, ClanRole> Roles = new();
     }
 
@@ -528,6 +529,12 @@ public sealed partial class GameSocket
                 clan.Motd = motd;
                 break;
             }
+            case ClanActionKind.SetStorageWithdrawRole:
+                if (clan == null) return "NOT_IN_CLAN";
+                if (!staff) return "NOT_OFFICER";
+                clan.WithdrawRole = action.Role;
+                foreach (var game in live.Where(g => clan.Roles.ContainsKey(g.pilot.Account.Id))) game.ClanStorage(false, 0);
+                break;
             default:
                 return "INVALID_ACTION";
         }

@@ -658,8 +658,8 @@ public sealed partial class GameSocket
         var state = new ClanStorageState
         {
             SlotsTotal = StationSample.Standing(clan.Id).StorageSlots,
-            WithdrawRole = ClanRole.Member,
-            CanWithdraw = true,
+            WithdrawRole = clan.WithdrawRole,
+            CanWithdraw = clan.Roles[session.Account.Id] <= clan.WithdrawRole,
         };
         state.Stacks.Add(StationSample.ClanStacks.GetValueOrDefault(clan.Id) ?? new List<ClanStorageStackInfo>());
         Send(new ServerMessage { ClanStorageState = state });

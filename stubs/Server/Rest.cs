@@ -8,7 +8,7 @@ public static class Rest
     public static string PaymentMode = "sandbox";
     public static long PublishedBuild;
 
-    private static readonly Regex UsernamePattern = new("^[A-Za-z0-9_]{3,20}$");
+    private static readonly Regex UsernamePattern = new("^[A-Za-z0-9_-]{3,20}$");
     private static readonly Regex EmailPattern = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
 
     public static void Map(WebApplication app)
@@ -319,7 +319,7 @@ public static class Rest
     private static IResult CheckNewAccount(HttpContext http, string username, string password, string termsVersion, bool age)
     {
         var name = (username ?? "").Trim();
-        if (!UsernamePattern.IsMatch(name)) return Error(http, 400, "INVALID_USERNAME", "3 to 20 letters, digits or _.");
+        if (!UsernamePattern.IsMatch(name)) return Error(http, 400, "INVALID_USERNAME", "3 to 20 letters, digits, _ or -.");
         if ((password ?? "").Length < 8) return Error(http, 400, "INVALID_PASSWORD", "At least 8 characters.");
         if (string.IsNullOrEmpty(termsVersion)) return Error(http, 400, "TERMS_NOT_ACCEPTED", "The terms must be accepted.");
         if (termsVersion != Sample.LegalVersion) return Error(http, 409, "TERMS_VERSION_OUTDATED", "The terms have changed.");

@@ -33,4 +33,15 @@ public class AutoPilotTests
         Assert.StartsWith("{\"shot\":\"01-auth\"", audit[0]);
         Assert.Contains(audit, l => l.StartsWith("{\"shot\":") && l.Contains("-final\""));
     }
+
+    // -consentshots registers a fresh account named m47-NUMBER once both ticks are set.
+    [Fact]
+    public void ConsentShotsRegisterTheirDashedNameOnceBothTicksAreSet()
+    {
+        using var server = Server.Start();
+        string report = Path.Combine(Repo.TempDir(), "report.txt");
+        using var game = Game.Start(server.Url, null, "-autopilot", "-consentshots", "-report", report);
+        game.WaitExit(120);
+        Assert.Contains(File.ReadAllLines(report), l => l.StartsWith("PASS C04: with both ticks the account is made and signed in — m47-"));
+    }
 }

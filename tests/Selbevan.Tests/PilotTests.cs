@@ -62,8 +62,11 @@ public class PilotTests
         Assert.Contains("pf-pick--on", hidden);
 
         game.Send("key 2", "wait 1");
-        string codex = game.ShowUntil(10, "\"npcs_seen  ·  1 / ", "\"ships_flown  ·  1 / ", "\"raider\"");
+        string codex = game.ShowUntil(10, "\"npcs_seen  ·  1 / ", "\"raider\"", "ui.codex.defeated");
         Assert.Contains("\"" + percent + " %\"", codex);
+        // The ore in the hold reads as collected, not defeated.
+        game.Send("click resources  ·  1 / 2");
+        game.ShowUntil(10, "\"ore\"", "ui.codex.collected");
     }
 
     [Fact]

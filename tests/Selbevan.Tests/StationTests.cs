@@ -120,6 +120,30 @@ public class StationTests
         Assert.Equal(2, after.Split("\"quest.accept\"").Length - 1);
     }
 
+    // Ore collected counts toward the accepted mining contract and ore quest.
+    [Fact]
+    public void CollectedOreMovesTheMiningContractAndTheOreQuestOnTheHudTheQuestsPageAndTheBoard()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var game = Play(server, "pilot");
+        game.Send("key V", "wait 1", "click ui.nav.station.contracts");
+        game.ShowUntil(15, "\"20 × ore\"", "quest.accept");
+        game.Send("click quest.accept");
+        game.ShowUntil(15, "\"0 / 20\"", "quest.abandon");
+        // The quests page offers the two dailies, the raider hunt, then the ore run.
+        game.Send("key Escape", "wait 1", "key J", "wait 1");
+        game.ShowUntil(15, "\"q_ore_run\"", "quest.accept");
+        game.Send("click quest.accept @4");
+        game.ShowUntil(15, "\"0 / 10\"", "\"0 / 20\"");
+
+        game.Send("key Tab", "wait 1", "tap 1260 1020");
+        game.ShowUntil(20, "h-hold__num \"5 / 200\"", "h-quest__num .shadow \"5 / 20\"", "h-quest__num .shadow \"5 / 10\"");
+        game.Send("key J", "wait 1");
+        game.ShowUntil(15, "k-bar__value \"5 / 20\"", "k-bar__value \"5 / 10\"");
+        game.Send("key Escape", "wait 1", "key V", "wait 1", "click ui.nav.station.contracts");
+        game.ShowUntil(15, "ui.contracts.yours", "k-bar__value \"5 / 20\"");
+    }
+
     [Fact]
     public void AListingWithItsFeeAndBandIsBoughtByAnotherPilotAndTheMoneyArrivesInTheMailbox()
     {
@@ -232,6 +256,29 @@ public class StationTests
         game.ShowUntil(20, "h-hold__num", "5 / 200");
         game.Send("key V", "wait 1", "click ui.nav.station.clanstore");
         game.ShowUntil(15, "ui.clan2.storage.dockFirst", "\"ui.clan2.storage.put\" (disabled)");
+    }
+
+    // The founder lets only officers take out; a member's storage then names the rank it needs.
+    [Fact]
+    public void TheFounderLeavesWithdrawalsToOfficersAndAMemberReadsTheRankNeeded()
+    {
+        using var server = Server.Start("--account", Accounts);
+        using var pilot = Play(server, "pilot");
+        using var mate = Play(server, "mate");
+        pilot.Send("key G", "wait 1", "click ui.nav.social.clan", "wait 1", "type clan.createNamePlaceholder Star Guild",
+            "type clan.createTagPlaceholder SG", "click clan.createButton");
+        pilot.ShowUntil(15, "[SG] Star Guild");
+        pilot.Send("type clan.invitePlaceholder mate", "click clan.inviteButton");
+        mate.Send("key G", "wait 1", "click ui.nav.social.clan");
+        mate.ShowUntil(15, "clan.accept");
+        mate.Send("click clan.accept", "wait 1", "key Escape", "wait 1", "key V", "wait 1", "click ui.nav.station.clanstore");
+        mate.ShowUntil(15, "k-kv__v \"clan.role_member\"", "ui.clan2.storage.put");
+
+        pilot.Send("key Escape", "wait 1", "key V", "wait 1", "click ui.nav.station.clanstore");
+        pilot.ShowUntil(15, "k-tab .k-tab--active \"clan.role_member\"");
+        pilot.Send("click clan.role_officer");
+        pilot.ShowUntil(15, "k-kv__v \"clan.role_officer\"", "k-tab .k-tab--active \"clan.role_officer\"");
+        mate.ShowUntil(15, "ui.clan2.storage.rankNeeded", "k-kv__v \"clan.role_officer\"");
     }
 
     [Fact]
