@@ -432,7 +432,6 @@ namespace Selbevan.Client
                 yield break;
             }
 
-#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-nameshots"))
             {
                 yield return NameShots();
@@ -446,7 +445,6 @@ namespace Selbevan.Client
                 yield return Finish();
                 yield break;
             }
-#endif
 
             if (SelbevanApp.HasArg("-perf"))
             {
@@ -462,7 +460,6 @@ namespace Selbevan.Client
                 yield break;
             }
 
-#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-inputtest"))
             {
                 yield return InputTest();
@@ -476,7 +473,6 @@ namespace Selbevan.Client
                 yield return Finish();
                 yield break;
             }
-#endif
 
             if (SelbevanApp.HasArg("-portaltest"))
             {

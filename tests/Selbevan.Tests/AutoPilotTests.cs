@@ -33,4 +33,19 @@ public class AutoPilotTests
         Assert.StartsWith("{\"shot\":\"01-auth\"", audit[0]);
         Assert.Contains(audit, l => l.StartsWith("{\"shot\":") && l.Contains("-final\""));
     }
+
+    // -inputtest: the pointer through InputController's own path: click, hold to follow, let go.
+    [Fact]
+    public void InputTestFliesTheShipByClickHoldAndRelease()
+    {
+        using var server = Server.Start("--account", "pilot:secret123");
+        string report = Path.Combine(Repo.TempDir(), "report.txt");
+        using var game = Game.Start(server.Url, null, "-autopilot", "-inputtest", "-user", "pilot", "-pass", "secret123", "-report", report);
+        game.WaitExit(120);
+
+        string[] lines = File.ReadAllLines(report);
+        Assert.Contains(lines, l => l.StartsWith("PASS IN2: a click on open space flies the ship toward it"));
+        Assert.Contains(lines, l => l.StartsWith("PASS IN3: a held press flies the ship after the cursor"));
+        Assert.Contains(lines, l => l.StartsWith("PASS IN4: letting go flies the ship to the point under the cursor"));
+    }
 }
