@@ -365,14 +365,12 @@ namespace Selbevan.Client
                 yield break;
             }
 
-#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-sshots"))
             {
                 yield return SoundShots();
                 yield return Finish();
                 yield break;
             }
-#endif
 
             if (SelbevanApp.HasArg("-fshots"))
             {
@@ -409,7 +407,6 @@ namespace Selbevan.Client
                 yield break;
             }
 
-#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-staffshots"))
             {
                 yield return StaffPlateShots();
@@ -423,7 +420,6 @@ namespace Selbevan.Client
                 yield return Finish();
                 yield break;
             }
-#endif
 
             if (SelbevanApp.HasArg("-reportshots"))
             {
@@ -510,14 +506,12 @@ namespace Selbevan.Client
                 yield break;
             }
 
-#if AUTOPILOT_UNWRITTEN // the routines of these switches are not in the project
             if (SelbevanApp.HasArg("-storeshots"))
             {
                 yield return StoreShots();
                 yield return Finish();
                 yield break;
             }
-#endif
 
             if (SelbevanApp.HasArg("-arunavail"))
             {
