@@ -36,7 +36,7 @@ namespace Selbevan.Client
             // The tick count varies the name from run to run, so a second run finds it free.
             string name = "Pilot" + (System.DateTime.UtcNow.Ticks % 100000).ToString();
             app.Names.DevChoose(name);
-            yield return WaitFor(() => !app.Names.DevBusy && session.Account?.display_name == name, 10f);
+            yield return WaitFor(() => !app.Names.DevBusy && session.Account?.display_name == name && !session.Player.NameChoicePending, 10f);
             yield return Shot("NM03-name-gewaehlt");
             Check("NM03: a free name is taken and the dialog closes", !app.Names.IsOpen && session.Account?.display_name == name,
                 session.Account?.display_name + (app.Names.DevError.Length > 0 ? ", " + app.Names.DevError : ""));
