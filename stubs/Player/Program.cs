@@ -170,6 +170,22 @@ namespace Player
         // "click [N]" the element that the last show printed with index N.
         static void Click(string words)
         {
+            var index = Index.Match(words);
+            VisualElement found = index.Success ? Pointed(index) : Find(words);
+            if (found == null)
+            {
+                Console.Out.WriteLine("nothing to click: " + words);
+                return;
+            }
+            var target = found;
+            while (target != null && target.pickingMode == PickingMode.Ignore) target = target.parent;
+            if (target == null || target.parent == null || target.parent.parent == null) target = found;
+            Console.Out.WriteLine("clicked " + Describe(target));
+            PanelHost.Click(target);
+        }
+
+        static VisualElement Find(string words)
+        {
             int nth = 1;
             var ordinal = Ordinal.Match(words);
             if (ordinal.Success) { words = ordinal.Groups[1].Value; nth = int.Parse(ordinal.Groups[2].Value); }
@@ -186,18 +202,7 @@ namespace Player
                 foreach (var (e, _) in Visible())
                     if (e.enabledInHierarchy && !string.IsNullOrEmpty(e.tooltip) && Same(e.tooltip, words)) matches.Add(e);
             if (modal != null && matches.Exists(e => Within(e, modal))) matches.RemoveAll(e => !Within(e, modal));
-            var index = Index.Match(words);
-            VisualElement found = index.Success ? Pointed(index) : matches.Count >= nth ? matches[nth - 1] : null;
-            if (found == null)
-            {
-                Console.Out.WriteLine("nothing to click: " + words);
-                return;
-            }
-            var target = found;
-            while (target != null && target.pickingMode == PickingMode.Ignore) target = target.parent;
-            if (target == null || target.parent == null || target.parent.parent == null) target = found;
-            Console.Out.WriteLine("clicked " + Describe(target));
-            PanelHost.Click(target);
+            return matches.Count >= nth ? matches[nth - 1] : null;
         }
 
         // type FIELD WORDS: the field by its label, placeholder or #name; a label of several
