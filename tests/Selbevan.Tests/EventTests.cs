@@ -68,9 +68,9 @@ public class EventTests
         game.ShowUntil(15, "c-danger \"bossFight.enraged  ×1.5\"", "\"ui.boss.shield  ·  ui.boss.ring\"", "center-text \"bossFight.enraged\"");
 
         Console(game, "boss-kill haven", confirm: true);
-        string report = game.ShowUntil(10, "k-dialog__title \"bossFight.rankingTitle\"", "\"bossFight.rankingSurvived\"", "\"dreadnought  ·  bossFight.respawnIn\"");
+        // The HUD hides the fight's panel in its own update, which may come after the report opens.
+        string report = game.ShowWithout(10, new[] { "\"bossFight.enraged  ×1.5\"" }, "k-dialog__title \"bossFight.rankingTitle\"", "\"bossFight.rankingSurvived\"", "\"dreadnought  ·  bossFight.respawnIn\"");
         Assert.Matches("t-14 .grow .nowrap \"pilot\"", report);
-        Assert.DoesNotContain("\"bossFight.enraged  ×1.5\"", report);
     }
 
     [Fact]

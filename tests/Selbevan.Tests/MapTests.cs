@@ -63,8 +63,7 @@ public class MapTests
         game.ShowUntil(10, "ui.social.really");
         Assert.Contains("\"rally\"", game.ShowUntil(10, "ui.social.really"));
         game.Send("click ui.social.really");
-        string empty = game.ShowUntil(10, "ui.map.noMarkersHint");
-        Assert.DoesNotContain("\"rally\"", empty);
+        game.ShowWithout(10, new[] { "\"rally\"" }, "ui.map.noMarkersHint");
 
         // Five more slots for 2,000 credits, after the price is confirmed.
         game.Send("click ui.prices.markers.buy");
