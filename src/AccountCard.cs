@@ -453,7 +453,7 @@ namespace Selbevan.Client
                     // Erst beim Senden ist das Passwort geprüft, die Zuordnung zum Feld bleibt.
                     await Awaiters.MainThread;
                     emailPassword.SetError(I18n.T("ui.account.deleteWrongPassword"));
-                    return;
+                    throw;
                 }
                 await Awaiters.MainThread;
                 // Nach Erfolg sind die Eingaben aus dem Spiel raus.

@@ -151,8 +151,11 @@ public class AccountTests
         game.Send("click ui.prices.confirmFor");
         game.ShowUntil(20, "\"Nova_Ace\"", "5,000");
 
+        // A wrong password keeps the address and says so, with no "saved" notice.
         game.Send("click ui.nav.system", "click ui.nav.system.account",
-            "type auth.email ace@example.org", "type ui.account.emailPassword secret123", "click options.saveEmail");
+            "type auth.email ace@example.org", "type ui.account.emailPassword wrong", "click options.saveEmail");
+        Assert.DoesNotContain("ui.net.email.saved", game.ShowUntil(20, "ui.account.deleteWrongPassword", "apiError."));
+        game.Send("type ui.account.emailPassword secret123", "click options.saveEmail");
         game.ShowUntil(20, "ui.net.email.pending", "ui.net.email.saved");
 
         game.Send("click ui.account.delete", "type auth.password secret123", "click ui.account.deleteConfirm");
