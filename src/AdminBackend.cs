@@ -311,7 +311,7 @@ namespace Selbevan.Client
         {
             // Unscaled time keeps timeouts running when Time.timeScale changes.
             float now = UnityEngine.Time.unscaledTime;
-            foreach (Pending p in pending)
+            foreach (Pending p in pending.ToArray())
             {
                 // A timed-out command stays in pending so that its late answer still lines up with
                 // it. Late makes the Timeout event fire only once, and the real result can still
