@@ -538,7 +538,7 @@ namespace Selbevan.Client
 
         // ----- the console's tables, read back into what they hold -----
 
-        private static readonly Regex CodeMark = new Regex(@"^([a-z][a-z0-9_]+): ", RegexOptions.Compiled);
+        private static readonly Regex CodeMark = new Regex(@"^([a-z][A-Za-z0-9_]+): ", RegexOptions.Compiled);
         /// <summary>
         /// Single spaces stay inside a cell, so cell text may contain words separated by one space.
         /// </summary>

@@ -209,6 +209,7 @@ public class AdminTests
         Assert.Null(AdminRules.DetectTable("name  level\npilot  5\nother  1"));
         Assert.Null(AdminRules.DetectTable("name  level  money\npilot  5  10"));
         Assert.Equal("in_use", AdminRules.TextCode(new AdminResult { Kind = AdminResultKind.Text, Ok = false, Text = "in_use: the ship is flying" }));
+        Assert.Equal("inUseByShip", AdminRules.TextCode(new AdminResult { Kind = AdminResultKind.Text, Ok = true, Text = "done\ninUseByShip: the ship is flying" }));
     }
 
     [Fact]
