@@ -64,6 +64,7 @@ namespace Selbevan.Client
             // A rebuild would blur the bid field mid-type; the once-a-second
             // countdown refresh is the offender.
             if (App.TextFocused && Root.childCount > 0) return;
+            var kept = Root.Q<ScrollView>()?.scrollOffset;
             Root.Clear();
             Header("", Root);
 
@@ -86,6 +87,10 @@ namespace Selbevan.Client
             if (!Narrow) tabs.style.alignSelf = Align.FlexStart;
 
             var scroll = In(K.Scroll("grow"), Root).contentContainer;
+            // The offset is put back on the next scheduler tick, once the fresh view has content
+            // to scroll into.
+            var view = Root.Q<ScrollView>();
+            if (kept.HasValue) view.schedule.Execute(() => view.scrollOffset = kept.Value);
             if (store.Notice.Length > 0)
                 In(K.Notice(store.NoticeIsError ? K.NoticeTone.Danger : K.NoticeTone.Success,
                     store.Notice).Cls("mb-12"), scroll);
@@ -217,15 +222,16 @@ namespace Selbevan.Client
             if (bidOn != id)
             {
                 In(K.Button(I18n.T("ui.auction.bid"),
-                    () => { bidOn = id; Refresh(); }, K.Tone.Secondary, K.Size.S).Cls("mr-8", "mb-4"), actionRow).SetEnabled(!store.Busy);
+                    () => { bidOn = id; bidInput = null; Refresh(); }, K.Tone.Secondary, K.Size.S).Cls("mr-8", "mb-4"), actionRow).SetEnabled(!store.Busy);
                 return;
             }
 
+            var typed = bidInput != null ? bidInput.Value.Trim() : "";
             bidInput = In(K.Input(I18n.T("ui.auction.yourBid", ("min", I18n.Number(listing.MinNextBid))), false, 12)
                 .Small().Cls("mr-8"), actionRow);
-            // The box is refilled on every rebuild, but rebuilds are held off while the field has
-            // focus, so typing survives the countdown tick.
-            bidInput.Value = listing.MinNextBid.ToString();
+            // The box keeps the typed amount across rebuilds and starts at the minimum when
+            // nothing was typed.
+            bidInput.Value = typed.Length > 0 ? typed : listing.MinNextBid.ToString();
             bidInput.style.width = 220;
             // The minimum is captured at build time. A newer server minimum only applies after the
             // next rebuild, and the server still decides.
