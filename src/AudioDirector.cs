@@ -261,6 +261,8 @@ namespace Selbevan.Client
                 cargoKnown = false;
                 SetLoop(ref musicCue, null, true);
                 SetLoop(ref ambientCue, null, false);
+                musicA.Stop();
+                musicB.Stop();
             };
             BossStore.For(session).Happened += delegate(BossEvent ev)
             {
