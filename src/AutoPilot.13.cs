@@ -170,6 +170,7 @@ namespace Selbevan.Client
             // -trailer-only=t3,t5 names the takes to record.
             var only = new HashSet<string>((SelbevanApp.Arg("-trailer-only") ?? "").Split(',',
                 StringSplitOptions.RemoveEmptyEntries));
+            if (only.Count == 0) only.UnionWith(new[] { "t1", "t2", "t3", "t4", "t5", "t6" });
             bool mining = false, fighting = false, framing = false;
             int startHits;
 
