@@ -39,7 +39,7 @@ namespace Selbevan.Client
                 session.Send(new ClientMessage { GroupAction = new GroupAction { Kind = GroupActionKind.Invite, TargetName = buddy } });
                 // This waits only on InGroup; the check below also needs at least two members, so
                 // a one-member group still fails M03.
-                yield return WaitFor(() => session.Group.InGroup, 12f);
+                yield return WaitFor(() => session.Group != null && session.Group.InGroup, 12f);
                 Check("M03: the two pilots are a group", session.Group != null && session.Group.InGroup && session.Group.Members.Count >= 2, session.Group == null ? "no group state" : session.Group.Members.Count + " members");
                 // The offsets scale with the server's view radius, with 600 used when the welcome
                 // gives none. With radius 600 the buddy lands at (+240, +132), well inside the
