@@ -114,10 +114,10 @@ namespace Selbevan.Client
                             focusId = 0;
                             continue;
                         }
-                        // destroyed rises when the own ship dies or when the focus is the source
-                        // of a destruction. The fight loop stops as soon as destroyed moves, so
+                        // destroyed rises when the own ship dies or when the own ship destroys
+                        // the focus. The fight loop stops as soon as destroyed moves, so
                         // either outcome ends the fight.
-                        if (e.SourceEntityId != session.SelfId && (e.TargetEntityId == session.SelfId || e.SourceEntityId == focusId))
+                        if (e.TargetEntityId == session.SelfId || (e.SourceEntityId == session.SelfId && focusId != 0 && e.TargetEntityId == focusId))
                         {
                             destroyed++;
                         }
