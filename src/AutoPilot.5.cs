@@ -709,13 +709,14 @@ namespace Selbevan.Client
                     notes.Add(Universe.SectorSnap.PointsLine("close"));
                     yield return Shot("R3-ereignisse");
                     session.Select(w.EntityId);
+                    int noted = notes.Count;
                     for (int i = 0; i < 90; i++)
                     {
                         yield return new WaitForSeconds(1f);
                         string why = FitReason();
                         if (why != null) { notes.Add(why); break; }
                     }
-                    Check("optimal fit over 90 s deep flight", notes.Count == 0, string.Join("; ", notes.Distinct().Take(3)));
+                    Check("optimal fit over 90 s deep flight", notes.Count == noted, string.Join("; ", notes.Skip(noted).Distinct().Take(3)));
                     // The visible fights: one boss session (walk, intercept, work the
                     // bar, welcome, like, fleeing) whose lifecycle both the boss events
                     // and the web feed keep — one proof, two pictures.
