@@ -300,6 +300,7 @@ namespace Selbevan.Client
             // Raising the generation invalidates any Connect still waiting on its ticket, so it
             // returns without opening a socket.
             connectGeneration++;
+            connecting = false;
             connection?.Close();
             connection = null;
             reconnectAt = -1f;
@@ -349,7 +350,7 @@ namespace Selbevan.Client
         private async System.Threading.Tasks.Task Connect()
         {
             // Only one attempt runs at a time. Further calls return at once until the finally
-            // block clears the flag.
+            // block of the current attempt or a Teardown clears the flag.
             if (connecting) return;
             connecting = true;
             // Each attempt captures its own generation. After every await it checks that no
@@ -400,7 +401,7 @@ namespace Selbevan.Client
                     ? "" : I18n.ApiError(e.Code);
                 ScheduleReconnect(e.RetryAfterSeconds);
             }
-            finally { connecting = false; }
+            finally { if (generation == connectGeneration) connecting = false; }
         }
 
         private void ScheduleReconnect(float atLeastSeconds = 0f)
