@@ -25,6 +25,8 @@ namespace Selbevan.Client
         float lastHeading = float.NaN;
         bool triggerTab;
         float lastSentAt;
+        float lastThrust;
+        bool firing, firing2; // pad triggers currently holding the guns
         bool dialogFocused;
         bool padInUse;
         Gamepad lastPad; // the pad whose glyphs the HUD is showing
@@ -198,20 +200,22 @@ namespace Selbevan.Client
             if (dir.magnitude > 0.25f)
             {
                 float heading = Mathf.Atan2(-dir.y, dir.x);
-                if (!steering || Mathf.Abs(Mathf.DeltaAngle(heading * Mathf.Rad2Deg, lastHeading * Mathf.Rad2Deg)) > 2f && Time.unscaledTime - lastSentAt >= 0.08f)
+                float thrust = Mathf.Clamp01(dir.magnitude);
+                if (!steering || (Mathf.Abs(Mathf.DeltaAngle(heading * Mathf.Rad2Deg, lastHeading * Mathf.Rad2Deg)) > 2f || !Mathf.Approximately(thrust, lastThrust)) && Time.unscaledTime - lastSentAt >= 0.08f)
                 {
                     steering = true;
                     lastHeading = heading;
+                    lastThrust = thrust;
                     lastSentAt = Time.unscaledTime;
-                    session.SetHeading(heading, Mathf.Clamp01(dir.magnitude));
+                    session.SetHeading(heading, thrust);
                 }
             }
             else ReleaseSteering();
 
-            if (pad.rightTrigger.wasPressedThisFrame) { if (session.TargetId == 0) session.CycleTarget(); session.SetFiring(true); }
-            else if (pad.rightTrigger.wasReleasedThisFrame) session.SetFiring(false);
-            if (pad.leftTrigger.wasPressedThisFrame) { if (session.TargetId == 0) session.CycleTarget(); session.SetFiring2(true); }
-            else if (pad.leftTrigger.wasReleasedThisFrame) session.SetFiring2(false);
+            if (pad.rightTrigger.wasPressedThisFrame) { if (session.TargetId == 0) session.CycleTarget(); session.SetFiring(true); firing = true; }
+            else if (firing && !pad.rightTrigger.isPressed) { firing = false; session.SetFiring(false); }
+            if (pad.leftTrigger.wasPressedThisFrame) { if (session.TargetId == 0) session.CycleTarget(); session.SetFiring2(true); firing2 = true; }
+            else if (firing2 && !pad.leftTrigger.isPressed) { firing2 = false; session.SetFiring2(false); }
             if (pad.buttonSouth.wasPressedThisFrame) session.CycleTarget();
 
             // A held ability follows its button; otherwise West activates one.
