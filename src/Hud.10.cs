@@ -238,8 +238,8 @@ namespace Selbevan.Client
                 // CSS right and bottom grow leftward and upward, so adding cos and sin fans
                 // buttons up and to the left. At 90° on the desktop layout a 60 px button ends
                 // with its centre 112 px above fire.
-                button.style.right = right + ring * Mathf.Cos(radians) - size / 2f;
-                button.style.bottom = bottom + ring * Mathf.Sin(radians) - size / 2f;
+                button.style.right = right + (fire ? 0f : ring) * Mathf.Cos(radians) - size / 2f;
+                button.style.bottom = bottom + (fire ? 0f : ring) * Mathf.Sin(radians) - size / 2f;
                 if (fire)
                 {
                     button.style.width = size;
