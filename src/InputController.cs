@@ -90,7 +90,7 @@ namespace Selbevan.Client
             // next session phase.
             if (session == null || session.Phase != SessionPhase.Playing)
             {
-                steering = stickSteering = false;
+                steering = stickSteering = mouseSteering = false;
                 session?.SetBoost(false);
                 if (session != null && SelbevanApp.Touch) ResetTouches();
                 return;
