@@ -66,7 +66,7 @@ namespace Selbevan.Client
             {
                 if (Picked != null && session.Welcome != null
                     && Picked.SectorId != session.Welcome.SectorId)
-                    Picked = null;
+                    ClearWaypoint();
                 // A welcome can change sector and landmarks, so the next Update must recompute.
                 resolvedAt = -1f;
             };
