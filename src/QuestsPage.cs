@@ -13,7 +13,7 @@ namespace Selbevan.Client {
         private string pendingId = "";
         private float pendingUntil;
         private string tab = "active";
-        private static readonly string[] TabIds = { "active", "today", "available" };
+        private static readonly string[] TabIds = { "active", "available" };
         private MapStore mapStore;
 
         public QuestsPage(GameSession session, SelbevanApp app) : base(session, app) {
