@@ -327,7 +327,7 @@ namespace Selbevan.Client
             // until <= 0 means the row has a start but no end (the Sale config waits for
             // its first run); reducing unconditionally was charging a sale that was not
             // running (GD-60).
-            if (discount.ValidUntil > 0 && serverNowUnixSeconds > discount.ValidUntil)
+            if ((discount.ValidUntil > 0 && serverNowUnixSeconds > discount.ValidUntil) || (discount.ValidUntil <= 0 && discount.ValidFrom > 0 && !upcoming))
                 return new Quote(price, price, reduced, false, false, null);
             // The Discount is kept so Boundary can show the start time.
             if (upcoming) return new Quote(price, price, reduced, false, true, discount);

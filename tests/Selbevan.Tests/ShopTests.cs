@@ -230,6 +230,8 @@ public class ShopTests
         var over = Quote.Of(1_000, new Discount { Kind = DiscountKind.Percent, Amount = 20, ValidUntil = now - 1 }, now);
         Assert.Equal(1_000, over.Now);
         Assert.Null(over.Discount);
+        // A start with no end is a sale that has not run yet.
+        Assert.Equal(1_000, Quote.Of(1_000, new Discount { Kind = DiscountKind.Percent, Amount = 20, ValidFrom = now - 60 }, now).Now);
 
         // A live-ops row charges list unless its check says it runs.
         var liveops = new Discount { Kind = DiscountKind.Percent, Amount = 50, LiveopsKind = "sale" };
