@@ -31,6 +31,7 @@ namespace Selbevan.Client
             spare.Push(b.Entities);
         }
         private readonly Dictionary<ulong, (double dx, double dy)> corrections = new Dictionary<ulong, (double, double)>();
+        private readonly Dictionary<ulong, (double x, double y)> extrapolated = new Dictionary<ulong, (double, double)>();
         private readonly List<EntityState> result = new List<EntityState>();
 
         private ulong latestTick;
@@ -96,6 +97,7 @@ namespace Selbevan.Client
             playbackTick = 0;
             lastSampleAt = -1;
             corrections.Clear();
+            extrapolated.Clear();
             IsExtrapolating = false;
         }
 
@@ -180,9 +182,16 @@ namespace Selbevan.Client
                 e.Y = a.Y + (b.Y - a.Y) * alpha;
                 // Turns the short way round: from 350° to 10° it turns +20°, not −340°.
                 e.Rotation = a.Rotation + NormalizeAngle(b.Rotation - a.Rotation) * alpha;
+                if (extrapolated.TryGetValue(kv.Key, out var p))
+                {
+                    corrections[kv.Key] = (p.x - e.X, p.y - e.Y);
+                    extrapolated.Remove(kv.Key);
+                }
                 ApplyCorrection(ref e);
                 result.Add(e);
             }
+            // An extrapolated entity that left with the newer snapshot keeps no error for later.
+            extrapolated.Clear();
 
             foreach (var kv in newer.Entities)
                 if (!older.Entities.ContainsKey(kv.Key)) result.Add(kv.Value);
@@ -205,9 +214,9 @@ namespace Selbevan.Client
                 e.X += predX;
                 e.Y += predY;
                 // Snapshot is authoritative but arrives off the frame timeline:
-                // record the predicted offset so it can be folded back in over the
-                // next frames instead of a step.
-                corrections[kv.Key] = (predX, predY);
+                // record the shown position so the error against the resumed interpolation
+                // can be folded back in over the next frames instead of a step.
+                extrapolated[kv.Key] = (e.X, e.Y);
                 result.Add(e);
             }
         }

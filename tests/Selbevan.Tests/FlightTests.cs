@@ -141,5 +141,17 @@ public class FlightTests
         // Long after, the reckoning stops one snapshot interval past the newest.
         var stalled = buffer.Sample(1.2).Single();
         Assert.Equal(300, stalled.X, 6);
+
+        // A snapshot that comes in during the reckoning takes over where the ship was shown,
+        // without a jump ahead.
+        var resumed = new SnapshotBuffer();
+        resumed.Configure(10, 10, 1.5);
+        resumed.Push(Ship(0, 0, 1000), 10);
+        resumed.Push(Ship(100, 0, 1000), 11);
+        resumed.Push(Ship(200, 0, 1000), 12);
+        resumed.Sample(0);
+        Assert.Equal(250, resumed.Sample(0.2).Single().X, 6);
+        resumed.Push(Ship(300, 0, 1000), 13);
+        Assert.Equal(250, resumed.Sample(0.2).Single().X, 6);
     }
 }
