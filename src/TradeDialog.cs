@@ -337,12 +337,13 @@ namespace Selbevan.Client
                     // The partner name is used only when the end is for this session, or when no
                     // session id was ever recorded (a refused proposal); a stale end from another
                     // session gets an empty name.
-                    var ended = msg.TradeEnded.SessionId == sessionId || sessionId == 0 ? partnerName : "";
+                    var current = msg.TradeEnded.SessionId == sessionId || sessionId == 0;
+                    var ended = current ? partnerName : "";
                     var end = msg.TradeEnded.Reason;
-                    // Hide runs before the toast, so the notice comes after the window is gone. A
-                    // reason of "completed" shows as a normal toast, and any other reason shows as
-                    // an error.
-                    Hide();
+                    // For the current session, Hide runs before the toast, so the notice comes after
+                    // the window is gone. A reason of "completed" shows as a normal toast, and any
+                    // other reason shows as an error.
+                    if (current) Hide();
                     session.Notify(EndedMessage(end, ended), end != "completed");
                     break;
                 case ServerMessage.PayloadOneofCase.TradeActionResult:
