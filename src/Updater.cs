@@ -276,7 +276,7 @@ namespace Selbevan.Client
         {
             switch (Current)
             {
-                case State.Available: StartUpdate(); break;
+                case State.Available: if (Platform == "android") OpenDownloadPage(); else StartUpdate(); break;
                 case State.Ready: InstallAndRestart(); break;
                 case State.Failed: OpenDownloadPage(); break;
             }
