@@ -6,7 +6,7 @@ namespace Selbevan.Client
 {
     public partial class AutoPilot : MonoBehaviour
     {
-        private sealed partial class nm : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed partial class DroneWireSteps : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             /// <summary>
             /// Each case runs one step of the drone test, sets cit to what the caller should wait
@@ -27,7 +27,7 @@ namespace Selbevan.Client
                         return false;
                     case 0:
                         cis = -1;
-                        civ = new AutoPilot.lk();
+                        civ = new AutoPilot.DroneWireScope();
                         civ.bwj = ciu;
                         // Without a "-pilot" argument, the run drives the pilot named Nova; every
                         // console command below is aimed at this name.
@@ -571,7 +571,7 @@ namespace Selbevan.Client
                             owner.checks.Add("FAIL W23: no converter with two profiles in the catalogue (" + (prism != null ? prism.Profiles.Length : 0) + ")");
                             return RemoveConverter();
                         }
-                        ciw = new AutoPilot.lo();
+                        ciw = new AutoPilot.ConverterScope();
                         ciw.bxf = civ;
                         // Chooses the profile that is not active now, so the switch is a real
                         // change.
@@ -751,7 +751,7 @@ namespace Selbevan.Client
                 {
                     return ReportMark();
                 }
-                AutoPilot.ln scope = default(AutoPilot.ln);
+                AutoPilot.MarkOrigin scope = default(AutoPilot.MarkOrigin);
                 // Distances are measured from the spotter when one is alive, then from the own
                 // ship, and from the origin if there is no own ship.
                 scope.hawk = owner.session.HasSelf ? new Vector2((float)owner.session.Self.X, (float)owner.session.Self.Y) : Vector2.zero;
@@ -769,10 +769,10 @@ namespace Selbevan.Client
                 cje = float.MaxValue;
                 foreach (EntityState candidate in owner.session.Frame)
                 {
-                    if (civ.bwv(candidate) && AutoPilot.ahs(candidate, ref scope) < cje)
+                    if (civ.bwv(candidate) && AutoPilot.DistanceToOrigin(candidate, ref scope) < cje)
                     {
                         // cje keeps the best distance between steps, because step 32 logs it.
-                        cje = AutoPilot.ahs(candidate, ref scope);
+                        cje = AutoPilot.DistanceToOrigin(candidate, ref scope);
                         nearest = candidate;
                     }
                 }
@@ -838,8 +838,8 @@ namespace Selbevan.Client
             public int cis;
             public object cit;
             public AutoPilot ciu;
-            private AutoPilot.lk civ;
-            private AutoPilot.lo ciw;
+            private AutoPilot.DroneWireScope civ;
+            private AutoPilot.ConverterScope ciw;
             private string cix;
             private int ciy, cjd;
             private float ciz, cje;
@@ -853,11 +853,11 @@ namespace Selbevan.Client
             void System.IDisposable.Dispose() { }
         }
 
-        /// <summary>The drone test (-dronewire): the steps of nm, W00 to W26.</summary>
-        System.Collections.IEnumerator DroneWireShots() => new nm { ciu = this };
+        /// <summary>The drone test (-dronewire): the steps in DroneWireSteps, W00 to W26.</summary>
+        System.Collections.IEnumerator DroneWireShots() => new DroneWireSteps { ciu = this };
 
         /// <summary>The drone test's shared values and the conditions its steps wait on.</summary>
-        private sealed class lk
+        private sealed class DroneWireScope
         {
             public AutoPilot bwj;
             public int droneHits;
@@ -890,9 +890,9 @@ namespace Selbevan.Client
         }
 
         /// <summary>The converter steps: the profile wanted and the answer heard to a switch.</summary>
-        private sealed class lo
+        private sealed class ConverterScope
         {
-            public lk bxf;
+            public DroneWireScope bxf;
             public string other;
             public string switched { get => bxf.bwj.switchedProfile; set => bxf.bwj.switchedProfile = value; }
             public void bxg(ServerMessage m) => bxf.bwj.OnProfileSwitched(m);
@@ -901,11 +901,11 @@ namespace Selbevan.Client
         }
 
         /// <summary>Where a mark attempt measures from: the spotter, else the own ship.</summary>
-        private struct ln
+        private struct MarkOrigin
         {
             public Vector2 hawk;
         }
 
-        private static float ahs(EntityState e, ref ln scope) => Vector2.Distance(new Vector2((float)e.X, (float)e.Y), scope.hawk);
+        private static float DistanceToOrigin(EntityState e, ref MarkOrigin scope) => Vector2.Distance(new Vector2((float)e.X, (float)e.Y), scope.hawk);
     }
 }
