@@ -9,176 +9,176 @@ namespace Selbevan.Client
         private sealed partial class DroneWireSteps : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             /// <summary>
-            /// Each case runs one step of the drone test, sets cit to what the caller should wait
-            /// on, and sets cis to the step to resume at; returning false ends the run. Steps are
+            /// Each case runs one step of the drone test, sets current to what the caller should wait
+            /// on, and sets step to the case to resume at; returning false ends the run. Steps are
             /// resumed by number, so the helper methods below jump straight to a later case by
-            /// setting cis themselves.
+            /// setting step themselves.
             /// </summary>
             bool System.Collections.IEnumerator.MoveNext()
             {
-                // cis is set to -1 at the top of every case, so if a step throws before choosing
+                // step is set to -1 at the top of every case, so if a step throws before choosing
                 // its next state, the next MoveNext hits the default branch and the run stops
                 // instead of repeating the step.
-                int state = cis;
-                AutoPilot owner = ciu;
+                int state = step;
+                AutoPilot owner = this.owner;
                 switch (state)
                 {
                     default:
                         return false;
                     case 0:
-                        cis = -1;
-                        civ = new AutoPilot.DroneWireScope();
-                        civ.bwj = ciu;
+                        step = -1;
+                        shared = new AutoPilot.DroneWireScope();
+                        shared.bwj = this.owner;
                         // Without a "-pilot" argument, the run drives the pilot named Nova; every
                         // console command below is aimed at this name.
-                        cix = SelbevanApp.Arg("-pilot") ?? "Nova";
+                        pilot = SelbevanApp.Arg("-pilot") ?? "Nova";
                         owner.plainPilot = true;
-                        civ.droneHits = 0;
+                        shared.droneHits = 0;
                         // This handler is added here and removed only in the last step, so it
                         // counts drone hits for the whole run; W26 at the end depends on that
                         // count.
-                        owner.session.CombatEvents += civ.bwk;
-                        owner.Console("max-hull", new string[] { cix, "reset" });
-                        cit = owner.Teleport(cix, "sector.01", 900, 650);
-                        cis = 1;
+                        owner.session.CombatEvents += shared.bwk;
+                        owner.Console("max-hull", new string[] { pilot, "reset" });
+                        current = owner.Teleport(pilot, "sector.01", 900, 650);
+                        step = 1;
                         return true;
                     case 1:
-                        cis = -1;
+                        step = -1;
                         // Waits up to 20 seconds on the condition in bwl; after the timeout the
                         // run goes on anyway, and W00 reports whether the catalogue is ready.
-                        cit = owner.WaitFor(civ.bwl, 20f);
-                        cis = 2;
+                        current = owner.WaitFor(shared.bwl, 20f);
+                        step = 2;
                         return true;
                     case 2:
-                        cis = -1;
+                        step = -1;
                         owner.Check("W00: the server's catalogue has the rework", DroneWire.Ready(owner.session), "");
                         // Gives two of each drone type into storage; the fitted counts are set
                         // separately in the next step.
                         foreach (string droneId in new string[] { "drone.gunship", "drone.aegis", "drone.scout" })
                         {
-                            owner.Console("give-drone", new string[] { cix, droneId, "2" });
+                            owner.Console("give-drone", new string[] { pilot, droneId, "2" });
                         }
-                        cit = new WaitForSeconds(1.5f);
-                        cis = 3;
+                        current = new WaitForSeconds(1.5f);
+                        step = 3;
                         return true;
                     case 3:
                     {
-                        cis = -1;
+                        step = -1;
                         // If no catalogue ship matches bwm, the slot count is taken as 0.
-                        ShipTypeInfo ship = owner.session.Catalogue.Ships.FirstOrDefault(civ.bwm);
-                        ciy = ship != null ? ship.DroneSlots : 0;
+                        ShipTypeInfo ship = owner.session.Catalogue.Ships.FirstOrDefault(shared.bwm);
+                        droneSlots = ship != null ? ship.DroneSlots : 0;
                         // Clamps the gunship count to between 1 and 2 while leaving a slot free
                         // for the Aegis where possible. With 3 slots this is min(2, max(1, 2)) =
                         // 2, with 2 slots it is 1, and with 0 or 1 slots it is still 1.
-                        owner.Console("set-drone-count", new string[] { cix, "drone.gunship", System.Math.Min(2, System.Math.Max(1, ciy - 1)).ToString() });
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.gunship", System.Math.Min(2, System.Math.Max(1, droneSlots - 1)).ToString() });
                         // The Aegis is fitted only when the ship has at least two slots, so on a
                         // one-slot ship the bay holds gunships alone.
-                        if (ciy >= 2)
+                        if (droneSlots >= 2)
                         {
-                            owner.Console("set-drone-count", new string[] { cix, "drone.aegis", "1" });
+                            owner.Console("set-drone-count", new string[] { pilot, "drone.aegis", "1" });
                         }
-                        cit = new WaitForSeconds(3f);
-                        cis = 4;
+                        current = new WaitForSeconds(3f);
+                        step = 4;
                         return true;
                     }
                     case 4:
-                        cis = -1;
-                        civ.wire = DroneWire.For(owner.session);
-                        owner.checks.Add("INFO ship " + owner.session.Player.ActiveShipId + " slots " + ciy + ", fitted " + civ.wire.Bay.FittedTotal + ": " + owner.ConsoleSaid("set-drone-count"));
+                        step = -1;
+                        shared.wire = DroneWire.For(owner.session);
+                        owner.checks.Add("INFO ship " + owner.session.Player.ActiveShipId + " slots " + droneSlots + ", fitted " + shared.wire.Bay.FittedTotal + ": " + owner.ConsoleSaid("set-drone-count"));
                         // The slot count on the wire has to match the catalogue value read above,
                         // not just be nonzero.
-                        owner.Check("W01: the bay reads the fitted drones from the wire", civ.wire.Bay.FittedTotal >= 1 && civ.wire.Bay.Slots == ciy, civ.wire.Bay.FittedTotal + " fitted of " + civ.wire.Bay.Slots);
+                        owner.Check("W01: the bay reads the fitted drones from the wire", shared.wire.Bay.FittedTotal >= 1 && shared.wire.Bay.Slots == droneSlots, shared.wire.Bay.FittedTotal + " fitted of " + shared.wire.Bay.Slots);
                         owner.app.Shell.Open("ship.drones");
-                        cit = new WaitForSeconds(1.5f);
-                        cis = 5;
+                        current = new WaitForSeconds(1.5f);
+                        step = 5;
                         return true;
                     case 5:
-                        cis = -1;
-                        cit = owner.Shot("W01-bucht");
-                        cis = 6;
+                        step = -1;
+                        current = owner.Shot("W01-bucht");
+                        step = 6;
                         return true;
                     case 6:
-                        cis = -1;
+                        step = -1;
                         // A very large hull keeps the ship alive while it chases raiders; the hull
                         // limit is reset once the chase ends.
-                        owner.Console("max-hull", new string[] { cix, "500000" });
-                        owner.Console("hull", new string[] { cix, "500000" });
-                        owner.Console("spawn-npcs", new string[] { "2", "npc.raider", cix });
+                        owner.Console("max-hull", new string[] { pilot, "500000" });
+                        owner.Console("hull", new string[] { pilot, "500000" });
+                        owner.Console("spawn-npcs", new string[] { "2", "npc.raider", pilot });
                         // The chase lasts at most 10 seconds; ChaseRaiders stops earlier once the
                         // first drone hit comes in.
-                        ciz = Time.time + 10f;
+                        chaseUntil = Time.time + 10f;
                         return ChaseRaiders();
                     case 7:
-                        cis = -1;
+                        step = -1;
                         return ChaseRaiders();
                     case 8:
-                        cis = -1;
+                        step = -1;
                         owner.session.ClearTarget();
-                        owner.Console("max-hull", new string[] { cix, "reset" });
-                        owner.Check("W02: formations offered for the fitted count, with places", civ.wire.Bay.Formations.Count >= 2 && civ.wire.Bay.FormationPlaces.Count >= 2, string.Join(",", civ.wire.Bay.Formations));
+                        owner.Console("max-hull", new string[] { pilot, "reset" });
+                        owner.Check("W02: formations offered for the fitted count, with places", shared.wire.Bay.Formations.Count >= 2 && shared.wire.Bay.FormationPlaces.Count >= 2, string.Join(",", shared.wire.Bay.Formations));
                         // If no formation matches bwn, pick stays empty; the formation steps are
                         // skipped and the panel is closed straight away.
-                        civ.pick = civ.wire.Bay.Formations.Find(civ.bwn) ?? "";
-                        if (civ.pick.Length <= 0)
+                        shared.pick = shared.wire.Bay.Formations.Find(shared.bwn) ?? "";
+                        if (shared.pick.Length <= 0)
                         {
                             return CloseFormationPanel();
                         }
-                        civ.wire.SetFormation(civ.pick);
-                        cit = owner.WaitFor(civ.bwo, 5f);
-                        cis = 9;
+                        shared.wire.SetFormation(shared.pick);
+                        current = owner.WaitFor(shared.bwo, 5f);
+                        step = 9;
                         return true;
                     case 9:
-                        cis = -1;
+                        step = -1;
                         // The detail line shows both the chosen formation and the one being flown,
                         // plus any refusal, so a failure shows which side fell behind.
-                        owner.Check("W03: the chosen formation comes back in the player state", owner.session.Player.DroneFormationId == civ.pick, "chosen " + civ.pick + ", state " + owner.session.Player.DroneFormationId + " / flown " + owner.session.Player.DroneFormationActiveId + (civ.wire.Refusal.Length > 0 ? ", refused " + civ.wire.Refusal : ""));
-                        cit = new WaitForSeconds(1f);
-                        cis = 10;
+                        owner.Check("W03: the chosen formation comes back in the player state", owner.session.Player.DroneFormationId == shared.pick, "chosen " + shared.pick + ", state " + owner.session.Player.DroneFormationId + " / flown " + owner.session.Player.DroneFormationActiveId + (shared.wire.Refusal.Length > 0 ? ", refused " + shared.wire.Refusal : ""));
+                        current = new WaitForSeconds(1f);
+                        step = 10;
                         return true;
                     case 10:
-                        cis = -1;
-                        cit = owner.Shot("W03-formation-gewaehlt");
-                        cis = 11;
+                        step = -1;
+                        current = owner.Shot("W03-formation-gewaehlt");
+                        step = 11;
                         return true;
                     case 11:
-                        cis = -1;
+                        step = -1;
                         return CloseFormationPanel();
                     case 12:
-                        cis = -1;
-                        civ.wire.Command(DroneOrder.Guard, "drone.gunship");
-                        cit = owner.WaitFor(civ.bwp, 5f);
-                        cis = 13;
+                        step = -1;
+                        shared.wire.Command(DroneOrder.Guard, "drone.gunship");
+                        current = owner.WaitFor(shared.bwp, 5f);
+                        step = 13;
                         return true;
                     case 13:
                     {
-                        cis = -1;
+                        step = -1;
                         DroneTypeOrder order = owner.session.Player.DroneTypeOrders.FirstOrDefault(o => o.DroneId == "drone.gunship");
-                        owner.Check("W04: a type order (GUARD for the hornets) arrives as drone_type_orders", order != null && order.Mode == DroneMode.Guard, order == null ? "none; refused " + civ.wire.Refusal : order.Mode.ToString());
-                        cit = new WaitForSeconds(1f);
-                        cis = 14;
+                        owner.Check("W04: a type order (GUARD for the hornets) arrives as drone_type_orders", order != null && order.Mode == DroneMode.Guard, order == null ? "none; refused " + shared.wire.Refusal : order.Mode.ToString());
+                        current = new WaitForSeconds(1f);
+                        step = 14;
                         return true;
                     }
                     case 14:
-                        cis = -1;
-                        cit = owner.Shot("W04-leiste-typbefehl");
-                        cis = 15;
+                        step = -1;
+                        current = owner.Shot("W04-leiste-typbefehl");
+                        step = 15;
                         return true;
                     case 15:
-                        cis = -1;
+                        step = -1;
                         // DevWheel opens the command wheel only so it can be captured in the
                         // screenshot; it is closed again in the next step.
                         owner.app.Hud.DevWheel(1);
-                        cit = new WaitForSeconds(0.6f);
-                        cis = 16;
+                        current = new WaitForSeconds(0.6f);
+                        step = 16;
                         return true;
                     case 16:
-                        cis = -1;
-                        cit = owner.Shot("W05-befehlsrad");
-                        cis = 17;
+                        step = -1;
+                        current = owner.Shot("W05-befehlsrad");
+                        step = 17;
                         return true;
                     case 17:
                     {
-                        cis = -1;
+                        step = -1;
                         owner.app.Hud.CloseWheel();
                         int typed = 0;
                         int own = 0;
@@ -200,110 +200,110 @@ namespace Selbevan.Client
                         // Zooms in for the drone screenshot, then sets the zoom back to 1 before
                         // any other step runs.
                         WorldView.ProofZoom = 1.8f;
-                        cit = new WaitForSeconds(1f);
-                        cis = 18;
+                        current = new WaitForSeconds(1f);
+                        step = 18;
                         return true;
                     }
                     case 18:
-                        cis = -1;
-                        cit = owner.Shot("W06-drohnen-im-raum");
-                        cis = 19;
+                        step = -1;
+                        current = owner.Shot("W06-drohnen-im-raum");
+                        step = 19;
                         return true;
                     case 19:
-                        cis = -1;
+                        step = -1;
                         WorldView.ProofZoom = 1f;
-                        owner.Console("give-drone", new string[] { cix, "drone.mender", "1" });
+                        owner.Console("give-drone", new string[] { pilot, "drone.mender", "1" });
                         // With the Aegis removed, the shield read in the next step has no Aegis
                         // bonus in it.
-                        owner.Console("set-drone-count", new string[] { cix, "drone.aegis", "0" });
-                        cit = new WaitForSeconds(2.5f);
-                        cis = 20;
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.aegis", "0" });
+                        current = new WaitForSeconds(2.5f);
+                        step = 20;
                         return true;
                     case 20:
-                        cis = -1;
+                        step = -1;
                         // Measures the max shield without the Aegis before it is fitted again, so
                         // W08 can compare the two values.
-                        civ.withoutAegis = civ.bwq();
-                        owner.Console("set-drone-count", new string[] { cix, "drone.aegis", "1" });
-                        cit = owner.WaitFor(civ.bwr, 6f);
-                        cis = 21;
+                        shared.withoutAegis = shared.bwq();
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.aegis", "1" });
+                        current = owner.WaitFor(shared.bwr, 6f);
+                        step = 21;
                         return true;
                     case 21:
-                        cis = -1;
-                        owner.Check("W08: a living Aegis raises the max shield in the entity stream (dr4)", civ.bwq() > civ.withoutAegis, civ.withoutAegis + " → " + civ.bwq() + " — " + owner.ConsoleSaid("set-drone-count"));
+                        step = -1;
+                        owner.Check("W08: a living Aegis raises the max shield in the entity stream (dr4)", shared.bwq() > shared.withoutAegis, shared.withoutAegis + " → " + shared.bwq() + " — " + owner.ConsoleSaid("set-drone-count"));
                         // Repair per second is read before the mender is fitted. The gunship is
                         // taken out first to free a slot, and the mender is fitted only in the
                         // step after that.
-                        civ.repairBefore = owner.session.Player.RepairPerSecond;
-                        owner.Console("set-drone-count", new string[] { cix, "drone.gunship", "0" });
-                        cit = new WaitForSeconds(1f);
-                        cis = 22;
+                        shared.repairBefore = owner.session.Player.RepairPerSecond;
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.gunship", "0" });
+                        current = new WaitForSeconds(1f);
+                        step = 22;
                         return true;
                     case 22:
-                        cis = -1;
-                        owner.Console("set-drone-count", new string[] { cix, "drone.mender", "1" });
-                        cit = owner.WaitFor(civ.bws, 6f);
-                        cis = 23;
+                        step = -1;
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.mender", "1" });
+                        current = owner.WaitFor(shared.bws, 6f);
+                        step = 23;
                         return true;
                     case 23:
-                        cis = -1;
-                        owner.Check("W09: a living Flicker raises repair per second in the player state (dr4)", owner.session.Player.RepairPerSecond > civ.repairBefore, civ.repairBefore + " → " + owner.session.Player.RepairPerSecond + " — " + owner.ConsoleSaid("set-drone-count"));
-                        owner.Console("set-drone-count", new string[] { cix, "drone.mender", "0" });
-                        owner.Console("set-drone-count", new string[] { cix, "drone.gunship", "1" });
-                        cit = new WaitForSeconds(1f);
-                        cis = 24;
+                        step = -1;
+                        owner.Check("W09: a living Flicker raises repair per second in the player state (dr4)", owner.session.Player.RepairPerSecond > shared.repairBefore, shared.repairBefore + " → " + owner.session.Player.RepairPerSecond + " — " + owner.ConsoleSaid("set-drone-count"));
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.mender", "0" });
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.gunship", "1" });
+                        current = new WaitForSeconds(1f);
+                        step = 24;
                         return true;
                     case 24:
-                        cis = -1;
+                        step = -1;
                         foreach (string droneId in new string[] { "drone.spotter", "drone.disruptor", "drone.decoy" })
                         {
-                            owner.Console("give-drone", new string[] { cix, droneId, "1" });
+                            owner.Console("give-drone", new string[] { pilot, droneId, "1" });
                         }
                         // Clears every earlier drone type so the three action drones get slots,
                         // since the fitted total is limited by the ship's slots.
                         foreach (string droneId in new string[] { "drone.gunship", "drone.aegis", "drone.mender", "drone.scout" })
                         {
-                            owner.Console("set-drone-count", new string[] { cix, droneId, "0" });
+                            owner.Console("set-drone-count", new string[] { pilot, droneId, "0" });
                         }
-                        cit = new WaitForSeconds(1f);
-                        cis = 25;
+                        current = new WaitForSeconds(1f);
+                        step = 25;
                         return true;
                     case 25:
-                        cis = -1;
-                        owner.Console("set-drone-count", new string[] { cix, "drone.spotter", "1" });
-                        owner.Console("set-drone-count", new string[] { cix, "drone.disruptor", "1" });
-                        owner.Console("set-drone-count", new string[] { cix, "drone.decoy", "1" });
+                        step = -1;
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.spotter", "1" });
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.disruptor", "1" });
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.decoy", "1" });
                         // Fills up the energy, which the action drones use.
-                        owner.Console("energy", new string[] { cix, "9999" });
-                        cit = new WaitForSeconds(3f);
-                        cis = 26;
+                        owner.Console("energy", new string[] { pilot, "9999" });
+                        current = new WaitForSeconds(3f);
+                        step = 26;
                         return true;
                     case 26:
-                        cis = -1;
-                        owner.Check("W10: the three action drones are fitted", civ.wire.Bay.Entry("drone.spotter") != null && civ.wire.Bay.Entry("drone.disruptor") != null && civ.wire.Bay.Entry("drone.decoy") != null, string.Join(",", civ.wire.Bay.Entries.Select(e => e.DroneId)) + " — " + owner.ConsoleSaid("set-drone-count"));
+                        step = -1;
+                        owner.Check("W10: the three action drones are fitted", shared.wire.Bay.Entry("drone.spotter") != null && shared.wire.Bay.Entry("drone.disruptor") != null && shared.wire.Bay.Entry("drone.decoy") != null, string.Join(",", shared.wire.Bay.Entries.Select(e => e.DroneId)) + " — " + owner.ConsoleSaid("set-drone-count"));
                         // answer holds the last refusal code. An empty string means the action was
                         // used, so it is cleared before the first action.
-                        civ.answer = "";
-                        cit = owner.Teleport(cix, "sector.02", 2600, 2400);
-                        cis = 27;
+                        shared.answer = "";
+                        current = owner.Teleport(pilot, "sector.02", 2600, 2400);
+                        step = 27;
                         return true;
                     case 27:
-                        cis = -1;
-                        owner.Console("max-hull", new string[] { cix, "500000" });
-                        owner.Console("hull", new string[] { cix, "500000" });
-                        owner.Console("energy", new string[] { cix, "9999" });
-                        owner.Console("spawn-npcs", new string[] { "3", "npc.raider", cix });
-                        cit = owner.WaitFor(civ.bwu, 12f);
-                        cis = 28;
+                        step = -1;
+                        owner.Console("max-hull", new string[] { pilot, "500000" });
+                        owner.Console("hull", new string[] { pilot, "500000" });
+                        owner.Console("energy", new string[] { pilot, "9999" });
+                        owner.Console("spawn-npcs", new string[] { "3", "npc.raider", pilot });
+                        current = owner.WaitFor(shared.bwu, 12f);
+                        step = 28;
                         return true;
                     case 28:
-                        cis = -1;
-                        cit = new WaitForSeconds(2.5f);
-                        cis = 29;
+                        step = -1;
+                        current = new WaitForSeconds(2.5f);
+                        step = 29;
                         return true;
                     case 29:
                     {
-                        cis = -1;
+                        step = -1;
                         EntityState raider;
                         // If no live raider is found yet, the run goes on with no target, and the
                         // mark attempts below choose their own target.
@@ -311,190 +311,190 @@ namespace Selbevan.Client
                         {
                             owner.session.SetTarget(raider.Id);
                         }
-                        cit = new WaitForSeconds(0.6f);
-                        cis = 30;
+                        current = new WaitForSeconds(0.6f);
+                        step = 30;
                         return true;
                     }
                     case 30:
-                        cis = -1;
+                        step = -1;
                         // Counts mark attempts; NextMarkAttempt reports after three tries.
-                        cjd = 0;
+                        markAttempts = 0;
                         return NextMarkAttempt();
                     case 31:
-                        cis = -1;
-                        cjd++;
+                        step = -1;
+                        markAttempts++;
                         return NextMarkAttempt();
                     case 32:
-                        cis = -1;
-                        owner.checks.Add("INFO mark target " + owner.session.TargetId + " at " + (int)cje + " from the hawk");
-                        cit = civ.bwt("drone.spotter");
-                        cis = 33;
+                        step = -1;
+                        owner.checks.Add("INFO mark target " + owner.session.TargetId + " at " + (int)nearestDistance + " from the hawk");
+                        current = shared.bwt("drone.spotter");
+                        step = 33;
                         return true;
                     case 33:
-                        cis = -1;
+                        step = -1;
                         // Only an invalid-target refusal leads to another try with a new target.
                         // Any other answer, including success, is reported at once.
-                        if (civ.answer != "drone_action_target_invalid")
+                        if (shared.answer != "drone_action_target_invalid")
                         {
                             return ReportMark();
                         }
-                        cjd++;
+                        markAttempts++;
                         return NextMarkAttempt();
                     case 34:
-                        cis = -1;
+                        step = -1;
                         WorldView.ProofZoom = 1.4f;
-                        cit = owner.Shot("W11-markiert");
-                        cis = 35;
+                        current = owner.Shot("W11-markiert");
+                        step = 35;
                         return true;
                     case 35:
-                        cis = -1;
+                        step = -1;
                         WorldView.ProofZoom = 1f;
-                        cit = civ.bwt("drone.spotter");
-                        cis = 36;
+                        current = shared.bwt("drone.spotter");
+                        step = 36;
                         return true;
                     case 36:
-                        cis = -1;
+                        step = -1;
                         // The mark is used again right after success, so the server has to refuse
                         // it because of the cooldown.
-                        owner.Check("W12: a second mark right away is refused with the cooldown", civ.answer == "drone_action_cooldown", civ.answer);
+                        owner.Check("W12: a second mark right away is refused with the cooldown", shared.answer == "drone_action_cooldown", shared.answer);
                         // A refusal must map to its own text and not the generic unknown-error
                         // text.
-                        owner.Check("W12: the refusal has its own words", civ.answer.Length > 0 && DroneArt.RefusalText(civ.answer) != I18n.T("apiError.UNKNOWN_ERROR"), DroneArt.RefusalText(civ.answer));
-                        cit = civ.bwt("drone.disruptor");
-                        cis = 37;
+                        owner.Check("W12: the refusal has its own words", shared.answer.Length > 0 && DroneArt.RefusalText(shared.answer) != I18n.T("apiError.UNKNOWN_ERROR"), DroneArt.RefusalText(shared.answer));
+                        current = shared.bwt("drone.disruptor");
+                        step = 37;
                         return true;
                     case 37:
-                        cis = -1;
-                        owner.Check("W13: the pulse answers (used, or no effect without an enemy in its radius)", civ.answer == "" || civ.answer == "drone_action_no_effect", civ.answer);
-                        cit = new WaitForSeconds(0.2f);
-                        cis = 38;
+                        step = -1;
+                        owner.Check("W13: the pulse answers (used, or no effect without an enemy in its radius)", shared.answer == "" || shared.answer == "drone_action_no_effect", shared.answer);
+                        current = new WaitForSeconds(0.2f);
+                        step = 38;
                         return true;
                     case 38:
-                        cis = -1;
+                        step = -1;
                         // The screenshot is taken only when the pulse was actually used.
-                        if (civ.answer != "")
+                        if (shared.answer != "")
                         {
                             return DeployDecoy();
                         }
-                        cit = owner.Shot("W13-impuls");
-                        cis = 39;
+                        current = owner.Shot("W13-impuls");
+                        step = 39;
                         return true;
                     case 39:
-                        cis = -1;
+                        step = -1;
                         return DeployDecoy();
                     case 40:
-                        cis = -1;
-                        owner.Check("W14: the lure draws the raiders that attack the ship (used, or no effect if none fights right now)", civ.answer == "" || civ.answer == "drone_action_no_effect", civ.answer);
+                        step = -1;
+                        owner.Check("W14: the lure draws the raiders that attack the ship (used, or no effect if none fights right now)", shared.answer == "" || shared.answer == "drone_action_no_effect", shared.answer);
                         // As with the pulse, the lure screenshot is skipped when the action did
                         // nothing.
-                        if (civ.answer != "")
+                        if (shared.answer != "")
                         {
                             return CheckMarkCooldown();
                         }
-                        cit = new WaitForSeconds(0.3f);
-                        cis = 41;
+                        current = new WaitForSeconds(0.3f);
+                        step = 41;
                         return true;
                     case 41:
-                        cis = -1;
-                        cit = owner.Shot("W14-koeder");
-                        cis = 42;
+                        step = -1;
+                        current = owner.Shot("W14-koeder");
+                        step = 42;
                         return true;
                     case 42:
-                        cis = -1;
+                        step = -1;
                         return CheckMarkCooldown();
                     case 43:
-                        cis = -1;
+                        step = -1;
                         owner.Check("W15b: the mark is heard (cue.ability.drone_mark, with its sound file)", owner.app.Audio != null && owner.app.Audio.Counts.ContainsKey("cue.ability.drone_mark") && owner.app.Audio.WithSound.Contains("cue.ability.drone_mark"), owner.app.Audio == null ? "no audio" : string.Join(",", owner.app.Audio.Counts.Keys).Replace("cue.", ""));
-                        cit = owner.Shot("W15-leiste-abklingzeit");
-                        cis = 44;
+                        current = owner.Shot("W15-leiste-abklingzeit");
+                        step = 44;
                         return true;
                     case 44:
-                        cis = -1;
+                        step = -1;
                         owner.session.ClearTarget();
-                        owner.Console("max-hull", new string[] { cix, "reset" });
-                        cit = owner.Teleport(cix, "sector.01", 900, 650);
-                        cis = 45;
+                        owner.Console("max-hull", new string[] { pilot, "reset" });
+                        current = owner.Teleport(pilot, "sector.01", 900, 650);
+                        step = 45;
                         return true;
                     case 45:
-                        cis = -1;
+                        step = -1;
                         foreach (string droneId in new string[] { "drone.spotter", "drone.disruptor", "drone.decoy" })
                         {
-                            owner.Console("set-drone-count", new string[] { cix, droneId, "0" });
+                            owner.Console("set-drone-count", new string[] { pilot, droneId, "0" });
                         }
-                        owner.Console("set-drone-count", new string[] { cix, "drone.gunship", "2" });
-                        owner.Console("set-drone-count", new string[] { cix, "drone.aegis", "1" });
-                        cit = new WaitForSeconds(1.5f);
-                        cis = 46;
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.gunship", "2" });
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.aegis", "1" });
+                        current = new WaitForSeconds(1.5f);
+                        step = 46;
                         return true;
                     case 46:
-                        cis = -1;
+                        step = -1;
                         // Destroys gunships through the console so W16 to W22 have a rebuild to
                         // look at.
-                        owner.Console("drone-down", new string[] { cix, "drone.gunship", "300" });
-                        cit = owner.WaitFor(civ.bwx, 6f);
-                        cis = 47;
+                        owner.Console("drone-down", new string[] { pilot, "drone.gunship", "300" });
+                        current = owner.WaitFor(shared.bwx, 6f);
+                        step = 47;
                         return true;
                     case 47:
                     {
-                        cis = -1;
-                        DroneBayEntryView gunships = civ.wire.Bay.Entry("drone.gunship");
+                        step = -1;
+                        DroneBayEntryView gunships = shared.wire.Bay.Entry("drone.gunship");
                         int rebuildCount;
-                        // This rebuild quote is kept in cja so W18 can compare it with the
+                        // This rebuild quote is kept in rebuildQuote so W18 can compare it with the
                         // overhaul price later.
-                        cja = owner.session.DroneRebuildPrice(out rebuildCount);
-                        owner.Check("W16: a downed hornet is destroyed and the rebuild is quoted", gunships != null && gunships.Alive < gunships.Fitted && cja > 0L && rebuildCount >= 1, (gunships != null ? gunships.Alive + "/" + gunships.Fitted : "no entry") + ", quote " + cja + " for " + rebuildCount + " — " + owner.ConsoleSaid("drone-down"));
+                        rebuildQuote = owner.session.DroneRebuildPrice(out rebuildCount);
+                        owner.Check("W16: a downed hornet is destroyed and the rebuild is quoted", gunships != null && gunships.Alive < gunships.Fitted && rebuildQuote > 0L && rebuildCount >= 1, (gunships != null ? gunships.Alive + "/" + gunships.Fitted : "no entry") + ", quote " + rebuildQuote + " for " + rebuildCount + " — " + owner.ConsoleSaid("drone-down"));
                         DroneStatsView stats;
-                        owner.Check("W20: the bay comes from PlayerState.drone_bay and the stats from DroneBayStats", owner.session.Player.DroneBay != null && owner.session.Player.DroneBay.Entries.Count > 0 && civ.wire.Bay.Stats.TryGetValue("drone.gunship", out stats) && stats.Dps > 0f, (owner.session.Player.DroneBay?.Entries.Count ?? 0) + " entries, stats " + civ.wire.Bay.Stats.Count);
+                        owner.Check("W20: the bay comes from PlayerState.drone_bay and the stats from DroneBayStats", owner.session.Player.DroneBay != null && owner.session.Player.DroneBay.Entries.Count > 0 && shared.wire.Bay.Stats.TryGetValue("drone.gunship", out stats) && stats.Dps > 0f, (owner.session.Player.DroneBay?.Entries.Count ?? 0) + " entries, stats " + shared.wire.Bay.Stats.Count);
                         // The first respawn timer is saved as the baseline for W21. It is -1 when
                         // there is no timer, which makes W21 fail.
-                        cjb = gunships != null && gunships.RespawnRemainingMs.Count > 0 ? gunships.RespawnRemainingMs[0] : -1L;
-                        cit = new WaitForSeconds(2f);
-                        cis = 48;
+                        firstRespawnMs = gunships != null && gunships.RespawnRemainingMs.Count > 0 ? gunships.RespawnRemainingMs[0] : -1L;
+                        current = new WaitForSeconds(2f);
+                        step = 48;
                         return true;
                     }
                     case 48:
                     {
-                        cis = -1;
-                        DroneBayEntryView gunships = civ.wire.Bay.Entry("drone.gunship");
+                        step = -1;
+                        DroneBayEntryView gunships = shared.wire.Bay.Entry("drone.gunship");
                         long remaining = gunships != null && gunships.RespawnRemainingMs.Count > 0 ? gunships.RespawnRemainingMs[0] : -1L;
                         // After two seconds the remaining time has to be positive and strictly
                         // lower, which shows that the pushes update it.
-                        owner.Check("W21: the remaining time counts down between pushes", cjb > 0L && remaining > 0L && remaining < cjb, cjb + " → " + remaining + " ms");
+                        owner.Check("W21: the remaining time counts down between pushes", firstRespawnMs > 0L && remaining > 0L && remaining < firstRespawnMs, firstRespawnMs + " → " + remaining + " ms");
                         // Each destroyed drone has exactly one respawn timer, so the number alive
                         // plus the number of timers must equal the number fitted.
                         owner.Check("W22: alive + remaining times = fitted", gunships != null && gunships.Alive + gunships.RespawnRemainingMs.Count == gunships.Fitted, gunships == null ? "no entry" : gunships.Alive + " + " + gunships.RespawnRemainingMs.Count + " = " + gunships.Fitted);
                         owner.app.Shell.Open("ship.drones");
-                        cit = new WaitForSeconds(1.5f);
-                        cis = 49;
+                        current = new WaitForSeconds(1.5f);
+                        step = 49;
                         return true;
                     }
                     case 49:
-                        cis = -1;
-                        cit = owner.Shot("W21-bucht-zerstoert-restzeit");
-                        cis = 50;
+                        step = -1;
+                        current = owner.Shot("W21-bucht-zerstoert-restzeit");
+                        step = 50;
                         return true;
                     case 50:
-                        cis = -1;
+                        step = -1;
                         owner.app.Shell.Close();
                         // Goes out to another sector and back to check that the destroyed state
                         // lasts across sector changes.
-                        cit = owner.Teleport(cix, "sector.02", 2600, 2400);
-                        cis = 51;
+                        current = owner.Teleport(pilot, "sector.02", 2600, 2400);
+                        step = 51;
                         return true;
                     case 51:
-                        cis = -1;
-                        cit = owner.Teleport(cix, "sector.01", 900, 650);
-                        cis = 52;
+                        step = -1;
+                        current = owner.Teleport(pilot, "sector.01", 900, 650);
+                        step = 52;
                         return true;
                     case 52:
-                        cis = -1;
-                        cit = new WaitForSeconds(2f);
-                        cis = 53;
+                        step = -1;
+                        current = new WaitForSeconds(2f);
+                        step = 53;
                         return true;
                     case 53:
                     {
-                        cis = -1;
-                        DroneBayEntryView gunships = civ.wire.Bay.Entry("drone.gunship");
+                        step = -1;
+                        DroneBayEntryView gunships = shared.wire.Bay.Entry("drone.gunship");
                         owner.Check("W17: after the sector change it is still destroyed", gunships != null && gunships.Alive < gunships.Fitted, gunships != null ? gunships.Alive + "/" + gunships.Fitted : "no entry");
                         Landmark station = owner.Station();
                         // With no station in the sector, the overhaul checks W18 and W19 are
@@ -503,67 +503,67 @@ namespace Selbevan.Client
                         {
                             return GiveConverter();
                         }
-                        owner.Console("teleport", new string[] { cix, "sector.01", ((int)station.X).ToString(), ((int)station.Y).ToString() });
-                        cit = owner.WaitFor(civ.bwy, 12f);
-                        cis = 54;
+                        owner.Console("teleport", new string[] { pilot, "sector.01", ((int)station.X).ToString(), ((int)station.Y).ToString() });
+                        current = owner.WaitFor(shared.bwy, 12f);
+                        step = 54;
                         return true;
                     }
                     case 54:
-                        cis = -1;
-                        cit = new WaitForSeconds(1f);
-                        cis = 55;
+                        step = -1;
+                        current = new WaitForSeconds(1f);
+                        step = 55;
                         return true;
                     case 55:
                     {
-                        cis = -1;
+                        step = -1;
                         long overhaul = owner.session.OverhaulPrice();
                         int pending;
-                        // cja must be positive; otherwise W18 would pass even when no rebuild was
+                        // rebuildQuote must be positive; otherwise W18 would pass even when no rebuild was
                         // pending.
-                        owner.Check("W18: the overhaul includes the rebuild", overhaul >= cja && cja > 0L, "overhaul " + overhaul + ", rebuild " + owner.session.DroneRebuildPrice(out pending));
+                        owner.Check("W18: the overhaul includes the rebuild", overhaul >= rebuildQuote && rebuildQuote > 0L, "overhaul " + overhaul + ", rebuild " + owner.session.DroneRebuildPrice(out pending));
                         owner.app.Shell.Open("station.services");
-                        cit = new WaitForSeconds(1.2f);
-                        cis = 56;
+                        current = new WaitForSeconds(1.2f);
+                        step = 56;
                         return true;
                     }
                     case 56:
-                        cis = -1;
-                        cit = owner.Shot("W18-ueberholung-drohnen");
-                        cis = 57;
+                        step = -1;
+                        current = owner.Shot("W18-ueberholung-drohnen");
+                        step = 57;
                         return true;
                     case 57:
-                        cis = -1;
+                        step = -1;
                         owner.app.Shell.Close();
                         // Gives enough money that the overhaul cannot fail on cost.
-                        owner.Console("money", new string[] { cix, "1000000" });
-                        cit = new WaitForSeconds(0.5f);
-                        cis = 58;
+                        owner.Console("money", new string[] { pilot, "1000000" });
+                        current = new WaitForSeconds(0.5f);
+                        step = 58;
                         return true;
                     case 58:
-                        cis = -1;
+                        step = -1;
                         owner.session.Shop(new ShopAction { Kind = ShopActionKind.RepairOverhaul });
-                        cit = owner.WaitFor(civ.bwz, 8f);
-                        cis = 59;
+                        current = owner.WaitFor(shared.bwz, 8f);
+                        step = 59;
                         return true;
                     case 59:
                     {
-                        cis = -1;
-                        DroneBayEntryView gunships = civ.wire.Bay.Entry("drone.gunship");
+                        step = -1;
+                        DroneBayEntryView gunships = shared.wire.Bay.Entry("drone.gunship");
                         int pending;
                         owner.Check("W19: the overhaul rebuilt the hornet at once", gunships != null && gunships.Alive == gunships.Fitted && owner.session.DroneRebuildPrice(out pending) == 0L, gunships != null ? gunships.Alive + "/" + gunships.Fitted : "no entry");
                         return GiveConverter();
                     }
                     case 60:
-                        cis = -1;
-                        owner.Console("set-drone-count", new string[] { cix, "drone.prism", "1" });
-                        cit = owner.WaitFor(civ.bxa, 6f);
-                        cis = 61;
+                        step = -1;
+                        owner.Console("set-drone-count", new string[] { pilot, "drone.prism", "1" });
+                        current = owner.WaitFor(shared.bxa, 6f);
+                        step = 61;
                         return true;
                     case 61:
                     {
-                        cis = -1;
-                        DroneTypeView prism = civ.wire.Types.FirstOrDefault(t => t.Id == "drone.prism");
-                        DroneBayEntryView prismEntry = civ.wire.Bay.Entry("drone.prism");
+                        step = -1;
+                        DroneTypeView prism = shared.wire.Types.FirstOrDefault(t => t.Id == "drone.prism");
+                        DroneBayEntryView prismEntry = shared.wire.Bay.Entry("drone.prism");
                         // The converter tests need exactly two profiles and a bay entry; otherwise
                         // the run records a failure and removes the converter.
                         if (prism == null || prism.Profiles.Length != 2 || prismEntry == null)
@@ -571,121 +571,121 @@ namespace Selbevan.Client
                             owner.checks.Add("FAIL W23: no converter with two profiles in the catalogue (" + (prism != null ? prism.Profiles.Length : 0) + ")");
                             return RemoveConverter();
                         }
-                        ciw = new AutoPilot.ConverterScope();
-                        ciw.bxf = civ;
+                        converter = new AutoPilot.ConverterScope();
+                        converter.bxf = shared;
                         // Chooses the profile that is not active now, so the switch is a real
                         // change.
-                        ciw.other = prismEntry.ActiveProfile == prism.Profiles[1] ? prism.Profiles[0] : prism.Profiles[1];
-                        ciw.switched = "";
-                        cjf = ciw.bxg;
+                        converter.other = prismEntry.ActiveProfile == prism.Profiles[1] ? prism.Profiles[0] : prism.Profiles[1];
+                        converter.switched = "";
+                        profileHandler = converter.bxg;
                         // Listens to incoming messages to catch a profile-switch refusal in
                         // switched; the handler is removed in step 66.
-                        owner.session.MessageReceived += cjf;
+                        owner.session.MessageReceived += profileHandler;
                         // Waits a little over a second before the first switch; the profile switch
                         // can be refused with the action cooldown code, as W25 allows.
-                        cit = new WaitForSeconds(1.1f);
-                        cis = 62;
+                        current = new WaitForSeconds(1.1f);
+                        step = 62;
                         return true;
                     }
                     case 62:
-                        cis = -1;
-                        ciw.bxf.wire.SwitchProfile("drone.prism", ciw.other);
-                        cit = owner.WaitFor(ciw.bxh, 5f);
-                        cis = 63;
+                        step = -1;
+                        converter.bxf.wire.SwitchProfile("drone.prism", converter.other);
+                        current = owner.WaitFor(converter.bxh, 5f);
+                        step = 63;
                         return true;
                     case 63:
-                        cis = -1;
-                        owner.Check("W23: the converter switches to its other profile (drone_bay.active_profile)", ciw.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile == ciw.other, "wanted " + ciw.other + ", now " + ciw.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile + (ciw.switched.Length > 0 ? ", refused " + ciw.switched : ""));
-                        owner.Check("W24: the profile's own numbers are on the wire (DroneBayStats.profiles)", ciw.bxf.wire.Bay.Stats.ContainsKey(ciw.other), string.Join(",", ciw.bxf.wire.Bay.Stats.Keys));
+                        step = -1;
+                        owner.Check("W23: the converter switches to its other profile (drone_bay.active_profile)", converter.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile == converter.other, "wanted " + converter.other + ", now " + converter.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile + (converter.switched.Length > 0 ? ", refused " + converter.switched : ""));
+                        owner.Check("W24: the profile's own numbers are on the wire (DroneBayStats.profiles)", converter.bxf.wire.Bay.Stats.ContainsKey(converter.other), string.Join(",", converter.bxf.wire.Bay.Stats.Keys));
                         // switched is set to a placeholder that cannot be a refusal code, so the
                         // wait on bxi can tell when a new answer arrives.
-                        ciw.switched = "(none)";
-                        cit = new WaitForSeconds(1.1f);
-                        cis = 64;
+                        converter.switched = "(none)";
+                        current = new WaitForSeconds(1.1f);
+                        step = 64;
                         return true;
                     case 64:
-                        cis = -1;
+                        step = -1;
                         // Asks for the same profile again on purpose, and it has to be refused.
-                        ciw.bxf.wire.SwitchProfile("drone.prism", ciw.other);
-                        cit = owner.WaitFor(ciw.bxi, 4f);
-                        cis = 65;
+                        converter.bxf.wire.SwitchProfile("drone.prism", converter.other);
+                        current = owner.WaitFor(converter.bxi, 4f);
+                        step = 65;
                         return true;
                     case 65:
-                        cis = -1;
+                        step = -1;
                         // Either refusal code is accepted, but the active profile must still be
                         // the one chosen before.
-                        owner.Check("W25: the same profile again is refused (cooldown or same profile) and changes nothing", (ciw.switched == "drone_profile_same" || ciw.switched == "drone_action_cooldown") && ciw.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile == ciw.other, ciw.switched + " → " + DroneArt.RefusalText(ciw.switched));
-                        cit = owner.WaitFor(ciw.bxf.bxb, 3f);
-                        cis = 66;
+                        owner.Check("W25: the same profile again is refused (cooldown or same profile) and changes nothing", (converter.switched == "drone_profile_same" || converter.switched == "drone_action_cooldown") && converter.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile == converter.other, converter.switched + " → " + DroneArt.RefusalText(converter.switched));
+                        current = owner.WaitFor(converter.bxf.bxb, 3f);
+                        step = 66;
                         return true;
                     case 66:
-                        cis = -1;
+                        step = -1;
                         owner.Check("W25b: the switch is heard (cue.ability.drone_switch, with its sound file)", owner.app.Audio != null && owner.app.Audio.Counts.ContainsKey("cue.ability.drone_switch") && owner.app.Audio.WithSound.Contains("cue.ability.drone_switch"), owner.app.Audio == null ? "no audio" : string.Join(",", owner.app.Audio.Counts.Keys).Replace("cue.", ""));
-                        owner.session.MessageReceived -= cjf;
+                        owner.session.MessageReceived -= profileHandler;
                         owner.app.Shell.Open("ship.drones");
-                        cit = new WaitForSeconds(1.2f);
-                        cis = 67;
+                        current = new WaitForSeconds(1.2f);
+                        step = 67;
                         return true;
                     case 67:
-                        cis = -1;
+                        step = -1;
                         (owner.app.Shell.Tree.Find("ship.drones")?.Page as DroneBayPage)?.DevSelect("drone.prism", true);
-                        cit = new WaitForSeconds(0.8f);
-                        cis = 68;
+                        current = new WaitForSeconds(0.8f);
+                        step = 68;
                         return true;
                     case 68:
-                        cis = -1;
-                        cit = owner.Shot("W23-wandler-profile");
-                        cis = 69;
+                        step = -1;
+                        current = owner.Shot("W23-wandler-profile");
+                        step = 69;
                         return true;
                     case 69:
-                        cis = -1;
+                        step = -1;
                         owner.app.Shell.Close();
                         // Clears the profile-test state after the handler has been removed.
-                        ciw = null;
-                        cjf = null;
+                        converter = null;
+                        profileHandler = null;
                         return RemoveConverter();
                     case 70:
-                        cis = -1;
-                        cjc = owner.app.Shell.Tree.Find("trade.shop");
+                        step = -1;
+                        shopNode = owner.app.Shell.Tree.Find("trade.shop");
                         owner.app.Shell.Open("trade.shop");
-                        cit = new WaitForSeconds(0.8f);
-                        cis = 71;
+                        current = new WaitForSeconds(0.8f);
+                        step = 71;
                         return true;
                     case 71:
-                        cis = -1;
+                        step = -1;
                         // Selects every catalogue category of the "drones" kind; if there are
                         // several, the last one stays selected for the screenshot.
                         foreach (Category category in owner.session.Catalogue.Categories)
                         {
                             if (category.Kind == "drones")
                             {
-                                ((ShopPage)cjc.Page).SelectCategory(category.Id);
+                                ((ShopPage)shopNode.Page).SelectCategory(category.Id);
                             }
                         }
-                        cit = new WaitForSeconds(1.2f);
-                        cis = 72;
+                        current = new WaitForSeconds(1.2f);
+                        step = 72;
                         return true;
                     case 72:
-                        cis = -1;
-                        cit = owner.Shot("W07-shop-drohnen");
-                        cis = 73;
+                        step = -1;
+                        current = owner.Shot("W07-shop-drohnen");
+                        step = 73;
                         return true;
                     case 73:
                     {
-                        cis = -1;
+                        step = -1;
                         owner.app.Shell.Close();
                         // Puts the drones back to following and the default formation so the pilot
                         // is left in a plain state.
-                        civ.wire.Command(DroneOrder.Follow, "");
-                        owner.Console("drone-formation", new string[] { cix, "default" });
-                        owner.session.CombatEvents -= civ.bwk;
+                        shared.wire.Command(DroneOrder.Follow, "");
+                        owner.Console("drone-formation", new string[] { pilot, "default" });
+                        owner.session.CombatEvents -= shared.bwk;
                         bool heard = owner.app.Audio != null && (owner.app.Audio.Counts.ContainsKey("cue.impact.drone_beam") || owner.app.Audio.Counts.ContainsKey("cue.impact.drone_rocket"));
                         bool withSound = owner.app.Audio != null && (owner.app.Audio.WithSound.Contains("cue.impact.drone_beam") || owner.app.Audio.WithSound.Contains("cue.impact.drone_rocket"));
                         // W26 is checked only when the run actually had drone hits; otherwise only
                         // an info line is written.
-                        if (civ.droneHits > 0)
+                        if (shared.droneHits > 0)
                         {
-                            owner.Check("W26: drone hits (cause_id = drone id) are heard with their own cue and sound file", heard && withSound, civ.droneHits + " drone hits");
+                            owner.Check("W26: drone hits (cause_id = drone id) are heard with their own cue and sound file", heard && withSound, shared.droneHits + " drone hits");
                         }
                         else
                         {
@@ -702,8 +702,8 @@ namespace Selbevan.Client
             /// </summary>
             private bool ChaseRaiders()
             {
-                AutoPilot owner = ciu;
-                if (Time.time < ciz && civ.droneHits == 0)
+                AutoPilot owner = this.owner;
+                if (Time.time < chaseUntil && shared.droneHits == 0)
                 {
                     EntityState raider;
                     if (owner.TryNearest(e => e.Kind == EntityKind.Npc && e.Hull > 0, out raider))
@@ -722,20 +722,20 @@ namespace Selbevan.Client
                             owner.session.Attack(raider.Id);
                         }
                     }
-                    cit = new WaitForSeconds(0.4f);
-                    cis = 7;
+                    current = new WaitForSeconds(0.4f);
+                    step = 7;
                     return true;
                 }
-                cit = new WaitForSeconds(1f);
-                cis = 8;
+                current = new WaitForSeconds(1f);
+                step = 8;
                 return true;
             }
 
             private bool CloseFormationPanel()
             {
-                ciu.app.Shell.Close();
-                cit = new WaitForSeconds(1f);
-                cis = 12;
+                owner.app.Shell.Close();
+                current = new WaitForSeconds(1f);
+                step = 12;
                 return true;
             }
 
@@ -746,8 +746,8 @@ namespace Selbevan.Client
             /// </summary>
             private bool NextMarkAttempt()
             {
-                AutoPilot owner = ciu;
-                if (cjd >= 3)
+                AutoPilot owner = this.owner;
+                if (markAttempts >= 3)
                 {
                     return ReportMark();
                 }
@@ -766,95 +766,95 @@ namespace Selbevan.Client
                     }
                 }
                 EntityState nearest = default(EntityState);
-                cje = float.MaxValue;
+                nearestDistance = float.MaxValue;
                 foreach (EntityState candidate in owner.session.Frame)
                 {
-                    if (civ.bwv(candidate) && AutoPilot.DistanceToOrigin(candidate, ref scope) < cje)
+                    if (shared.bwv(candidate) && AutoPilot.DistanceToOrigin(candidate, ref scope) < nearestDistance)
                     {
-                        // cje keeps the best distance between steps, because step 32 logs it.
-                        cje = AutoPilot.DistanceToOrigin(candidate, ref scope);
+                        // nearestDistance keeps the best distance between steps, because step 32 logs it.
+                        nearestDistance = AutoPilot.DistanceToOrigin(candidate, ref scope);
                         nearest = candidate;
                     }
                 }
-                if (cje < 600f)
+                if (nearestDistance < 600f)
                 {
                     owner.session.SetTarget(nearest.Id);
                 }
-                else if (cje < float.MaxValue)
+                else if (nearestDistance < float.MaxValue)
                 {
                     owner.session.MoveTo(nearest.X, nearest.Y);
-                    cit = new WaitForSeconds(2f);
-                    cis = 31;
+                    current = new WaitForSeconds(2f);
+                    step = 31;
                     return true;
                 }
-                cit = new WaitForSeconds(0.2f);
-                cis = 32;
+                current = new WaitForSeconds(0.2f);
+                step = 32;
                 return true;
             }
 
             private bool ReportMark()
             {
-                ciu.Check("W11: mark on the target is used (empty reason)", civ.answer == "", civ.answer.Length == 0 ? "used" : civ.answer + " → " + DroneArt.RefusalText(civ.answer));
-                cit = new WaitForSeconds(0.4f);
-                cis = 34;
+                owner.Check("W11: mark on the target is used (empty reason)", shared.answer == "", shared.answer.Length == 0 ? "used" : shared.answer + " → " + DroneArt.RefusalText(shared.answer));
+                current = new WaitForSeconds(0.4f);
+                step = 34;
                 return true;
             }
 
             private bool DeployDecoy()
             {
-                cit = civ.bwt("drone.decoy");
-                cis = 40;
+                current = shared.bwt("drone.decoy");
+                step = 40;
                 return true;
             }
 
             private bool CheckMarkCooldown()
             {
-                AutoPilot owner = ciu;
-                DroneBayEntryView spotter = civ.wire.Bay.Entry("drone.spotter");
+                AutoPilot owner = this.owner;
+                DroneBayEntryView spotter = shared.wire.Bay.Entry("drone.spotter");
                 owner.Check("W15: the bar shows the mark's cooldown", spotter != null && spotter.ActionCooldownMs > 0L, spotter != null ? spotter.ActionCooldownMs + " ms" : "no entry");
-                cit = owner.WaitFor(civ.bww, 3f);
-                cis = 43;
+                current = owner.WaitFor(shared.bww, 3f);
+                step = 43;
                 return true;
             }
 
             private bool GiveConverter()
             {
-                ciu.Console("give-drone", new string[] { cix, "drone.prism", "1" });
-                cit = new WaitForSeconds(1f);
-                cis = 60;
+                owner.Console("give-drone", new string[] { pilot, "drone.prism", "1" });
+                current = new WaitForSeconds(1f);
+                step = 60;
                 return true;
             }
 
             private bool RemoveConverter()
             {
-                ciu.Console("set-drone-count", new string[] { cix, "drone.prism", "0" });
-                cit = new WaitForSeconds(1f);
-                cis = 70;
+                owner.Console("set-drone-count", new string[] { pilot, "drone.prism", "0" });
+                current = new WaitForSeconds(1f);
+                step = 70;
                 return true;
             }
 
             // The step to resume at, what the caller waits on now, and the values kept across
             // steps.
-            public int cis;
-            public object cit;
-            public AutoPilot ciu;
-            private AutoPilot.DroneWireScope civ;
-            private AutoPilot.ConverterScope ciw;
-            private string cix;
-            private int ciy, cjd;
-            private float ciz, cje;
-            private long cja, cjb;
-            private NavNode cjc;
-            private System.Action<ServerMessage> cjf;
+            public int step;
+            public object current;
+            public AutoPilot owner;
+            private AutoPilot.DroneWireScope shared;
+            private AutoPilot.ConverterScope converter;
+            private string pilot;
+            private int droneSlots, markAttempts;
+            private float chaseUntil, nearestDistance;
+            private long rebuildQuote, firstRespawnMs;
+            private NavNode shopNode;
+            private System.Action<ServerMessage> profileHandler;
 
-            object System.Collections.Generic.IEnumerator<object>.Current => cit;
-            object System.Collections.IEnumerator.Current => cit;
+            object System.Collections.Generic.IEnumerator<object>.Current => current;
+            object System.Collections.IEnumerator.Current => current;
             void System.Collections.IEnumerator.Reset() => throw new System.NotSupportedException();
             void System.IDisposable.Dispose() { }
         }
 
         /// <summary>The drone test (-dronewire): the steps in DroneWireSteps, W00 to W26.</summary>
-        System.Collections.IEnumerator DroneWireShots() => new DroneWireSteps { ciu = this };
+        System.Collections.IEnumerator DroneWireShots() => new DroneWireSteps { owner = this };
 
         /// <summary>The drone test's shared values and the conditions its steps wait on.</summary>
         private sealed class DroneWireScope
