@@ -28,7 +28,7 @@ namespace Selbevan.Client
                     case 0:
                         step = -1;
                         shared = new AutoPilot.DroneWireScope();
-                        shared.bwj = this.owner;
+                        shared.owner = this.owner;
                         // Without a "-pilot" argument, the run drives the pilot named Nova; every
                         // console command below is aimed at this name.
                         pilot = SelbevanApp.Arg("-pilot") ?? "Nova";
@@ -37,16 +37,16 @@ namespace Selbevan.Client
                         // This handler is added here and removed only in the last step, so it
                         // counts drone hits for the whole run; W26 at the end depends on that
                         // count.
-                        owner.session.CombatEvents += shared.bwk;
+                        owner.session.CombatEvents += shared.CountDroneHits;
                         owner.Console("max-hull", new string[] { pilot, "reset" });
                         current = owner.Teleport(pilot, "sector.01", 900, 650);
                         step = 1;
                         return true;
                     case 1:
                         step = -1;
-                        // Waits up to 20 seconds on the condition in bwl; after the timeout the
+                        // Waits up to 20 seconds on the condition in CatalogueReady; after the timeout the
                         // run goes on anyway, and W00 reports whether the catalogue is ready.
-                        current = owner.WaitFor(shared.bwl, 20f);
+                        current = owner.WaitFor(shared.CatalogueReady, 20f);
                         step = 2;
                         return true;
                     case 2:
@@ -64,8 +64,8 @@ namespace Selbevan.Client
                     case 3:
                     {
                         step = -1;
-                        // If no catalogue ship matches bwm, the slot count is taken as 0.
-                        ShipTypeInfo ship = owner.session.Catalogue.Ships.FirstOrDefault(shared.bwm);
+                        // If no catalogue ship matches IsActiveShip, the slot count is taken as 0.
+                        ShipTypeInfo ship = owner.session.Catalogue.Ships.FirstOrDefault(shared.IsActiveShip);
                         droneSlots = ship != null ? ship.DroneSlots : 0;
                         // Clamps the gunship count to between 1 and 2 while leaving a slot free
                         // for the Aegis where possible. With 3 slots this is min(2, max(1, 2)) =
@@ -116,15 +116,15 @@ namespace Selbevan.Client
                         owner.session.ClearTarget();
                         owner.Console("max-hull", new string[] { pilot, "reset" });
                         owner.Check("W02: formations offered for the fitted count, with places", shared.wire.Bay.Formations.Count >= 2 && shared.wire.Bay.FormationPlaces.Count >= 2, string.Join(",", shared.wire.Bay.Formations));
-                        // If no formation matches bwn, pick stays empty; the formation steps are
+                        // If no formation matches IsOtherFormation, pick stays empty; the formation steps are
                         // skipped and the panel is closed straight away.
-                        shared.pick = shared.wire.Bay.Formations.Find(shared.bwn) ?? "";
+                        shared.pick = shared.wire.Bay.Formations.Find(shared.IsOtherFormation) ?? "";
                         if (shared.pick.Length <= 0)
                         {
                             return CloseFormationPanel();
                         }
                         shared.wire.SetFormation(shared.pick);
-                        current = owner.WaitFor(shared.bwo, 5f);
+                        current = owner.WaitFor(shared.FormationAnswered, 5f);
                         step = 9;
                         return true;
                     case 9:
@@ -146,7 +146,7 @@ namespace Selbevan.Client
                     case 12:
                         step = -1;
                         shared.wire.Command(DroneOrder.Guard, "drone.gunship");
-                        current = owner.WaitFor(shared.bwp, 5f);
+                        current = owner.WaitFor(shared.GuardOrderAnswered, 5f);
                         step = 13;
                         return true;
                     case 13:
@@ -223,14 +223,14 @@ namespace Selbevan.Client
                         step = -1;
                         // Measures the max shield without the Aegis before it is fitted again, so
                         // W08 can compare the two values.
-                        shared.withoutAegis = shared.bwq();
+                        shared.withoutAegis = shared.MaxShield();
                         owner.Console("set-drone-count", new string[] { pilot, "drone.aegis", "1" });
-                        current = owner.WaitFor(shared.bwr, 6f);
+                        current = owner.WaitFor(shared.ShieldRaised, 6f);
                         step = 21;
                         return true;
                     case 21:
                         step = -1;
-                        owner.Check("W08: a living Aegis raises the max shield in the entity stream (dr4)", shared.bwq() > shared.withoutAegis, shared.withoutAegis + " → " + shared.bwq() + " — " + owner.ConsoleSaid("set-drone-count"));
+                        owner.Check("W08: a living Aegis raises the max shield in the entity stream (dr4)", shared.MaxShield() > shared.withoutAegis, shared.withoutAegis + " → " + shared.MaxShield() + " — " + owner.ConsoleSaid("set-drone-count"));
                         // Repair per second is read before the mender is fitted. The gunship is
                         // taken out first to free a slot, and the mender is fitted only in the
                         // step after that.
@@ -242,7 +242,7 @@ namespace Selbevan.Client
                     case 22:
                         step = -1;
                         owner.Console("set-drone-count", new string[] { pilot, "drone.mender", "1" });
-                        current = owner.WaitFor(shared.bws, 6f);
+                        current = owner.WaitFor(shared.RepairRaised, 6f);
                         step = 23;
                         return true;
                     case 23:
@@ -293,7 +293,7 @@ namespace Selbevan.Client
                         owner.Console("hull", new string[] { pilot, "500000" });
                         owner.Console("energy", new string[] { pilot, "9999" });
                         owner.Console("spawn-npcs", new string[] { "3", "npc.raider", pilot });
-                        current = owner.WaitFor(shared.bwu, 12f);
+                        current = owner.WaitFor(shared.RaidersPresent, 12f);
                         step = 28;
                         return true;
                     case 28:
@@ -327,7 +327,7 @@ namespace Selbevan.Client
                     case 32:
                         step = -1;
                         owner.checks.Add("INFO mark target " + owner.session.TargetId + " at " + (int)nearestDistance + " from the hawk");
-                        current = shared.bwt("drone.spotter");
+                        current = shared.UseDroneAction("drone.spotter");
                         step = 33;
                         return true;
                     case 33:
@@ -349,7 +349,7 @@ namespace Selbevan.Client
                     case 35:
                         step = -1;
                         WorldView.ProofZoom = 1f;
-                        current = shared.bwt("drone.spotter");
+                        current = shared.UseDroneAction("drone.spotter");
                         step = 36;
                         return true;
                     case 36:
@@ -360,7 +360,7 @@ namespace Selbevan.Client
                         // A refusal must map to its own text and not the generic unknown-error
                         // text.
                         owner.Check("W12: the refusal has its own words", shared.answer.Length > 0 && DroneArt.RefusalText(shared.answer) != I18n.T("apiError.UNKNOWN_ERROR"), DroneArt.RefusalText(shared.answer));
-                        current = shared.bwt("drone.disruptor");
+                        current = shared.UseDroneAction("drone.disruptor");
                         step = 37;
                         return true;
                     case 37:
@@ -431,7 +431,7 @@ namespace Selbevan.Client
                         // Destroys gunships through the console so W16 to W22 have a rebuild to
                         // look at.
                         owner.Console("drone-down", new string[] { pilot, "drone.gunship", "300" });
-                        current = owner.WaitFor(shared.bwx, 6f);
+                        current = owner.WaitFor(shared.GunshipDown, 6f);
                         step = 47;
                         return true;
                     case 47:
@@ -504,7 +504,7 @@ namespace Selbevan.Client
                             return GiveConverter();
                         }
                         owner.Console("teleport", new string[] { pilot, "sector.01", ((int)station.X).ToString(), ((int)station.Y).ToString() });
-                        current = owner.WaitFor(shared.bwy, 12f);
+                        current = owner.WaitFor(shared.IsDocked, 12f);
                         step = 54;
                         return true;
                     }
@@ -542,7 +542,7 @@ namespace Selbevan.Client
                     case 58:
                         step = -1;
                         owner.session.Shop(new ShopAction { Kind = ShopActionKind.RepairOverhaul });
-                        current = owner.WaitFor(shared.bwz, 8f);
+                        current = owner.WaitFor(shared.GunshipsRebuilt, 8f);
                         step = 59;
                         return true;
                     case 59:
@@ -556,7 +556,7 @@ namespace Selbevan.Client
                     case 60:
                         step = -1;
                         owner.Console("set-drone-count", new string[] { pilot, "drone.prism", "1" });
-                        current = owner.WaitFor(shared.bxa, 6f);
+                        current = owner.WaitFor(shared.ConverterFitted, 6f);
                         step = 61;
                         return true;
                     case 61:
@@ -572,12 +572,12 @@ namespace Selbevan.Client
                             return RemoveConverter();
                         }
                         converter = new AutoPilot.ConverterScope();
-                        converter.bxf = shared;
+                        converter.shared = shared;
                         // Chooses the profile that is not active now, so the switch is a real
                         // change.
                         converter.other = prismEntry.ActiveProfile == prism.Profiles[1] ? prism.Profiles[0] : prism.Profiles[1];
                         converter.switched = "";
-                        profileHandler = converter.bxg;
+                        profileHandler = converter.OnProfileSwitched;
                         // Listens to incoming messages to catch a profile-switch refusal in
                         // switched; the handler is removed in step 66.
                         owner.session.MessageReceived += profileHandler;
@@ -589,16 +589,16 @@ namespace Selbevan.Client
                     }
                     case 62:
                         step = -1;
-                        converter.bxf.wire.SwitchProfile("drone.prism", converter.other);
-                        current = owner.WaitFor(converter.bxh, 5f);
+                        converter.shared.wire.SwitchProfile("drone.prism", converter.other);
+                        current = owner.WaitFor(converter.ProfileSwitchedOrRefused, 5f);
                         step = 63;
                         return true;
                     case 63:
                         step = -1;
-                        owner.Check("W23: the converter switches to its other profile (drone_bay.active_profile)", converter.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile == converter.other, "wanted " + converter.other + ", now " + converter.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile + (converter.switched.Length > 0 ? ", refused " + converter.switched : ""));
-                        owner.Check("W24: the profile's own numbers are on the wire (DroneBayStats.profiles)", converter.bxf.wire.Bay.Stats.ContainsKey(converter.other), string.Join(",", converter.bxf.wire.Bay.Stats.Keys));
+                        owner.Check("W23: the converter switches to its other profile (drone_bay.active_profile)", converter.shared.wire.Bay.Entry("drone.prism")?.ActiveProfile == converter.other, "wanted " + converter.other + ", now " + converter.shared.wire.Bay.Entry("drone.prism")?.ActiveProfile + (converter.switched.Length > 0 ? ", refused " + converter.switched : ""));
+                        owner.Check("W24: the profile's own numbers are on the wire (DroneBayStats.profiles)", converter.shared.wire.Bay.Stats.ContainsKey(converter.other), string.Join(",", converter.shared.wire.Bay.Stats.Keys));
                         // switched is set to a placeholder that cannot be a refusal code, so the
-                        // wait on bxi can tell when a new answer arrives.
+                        // wait on ProfileSwitchAnswered can tell when a new answer arrives.
                         converter.switched = "(none)";
                         current = new WaitForSeconds(1.1f);
                         step = 64;
@@ -606,16 +606,16 @@ namespace Selbevan.Client
                     case 64:
                         step = -1;
                         // Asks for the same profile again on purpose, and it has to be refused.
-                        converter.bxf.wire.SwitchProfile("drone.prism", converter.other);
-                        current = owner.WaitFor(converter.bxi, 4f);
+                        converter.shared.wire.SwitchProfile("drone.prism", converter.other);
+                        current = owner.WaitFor(converter.ProfileSwitchAnswered, 4f);
                         step = 65;
                         return true;
                     case 65:
                         step = -1;
                         // Either refusal code is accepted, but the active profile must still be
                         // the one chosen before.
-                        owner.Check("W25: the same profile again is refused (cooldown or same profile) and changes nothing", (converter.switched == "drone_profile_same" || converter.switched == "drone_action_cooldown") && converter.bxf.wire.Bay.Entry("drone.prism")?.ActiveProfile == converter.other, converter.switched + " → " + DroneArt.RefusalText(converter.switched));
-                        current = owner.WaitFor(converter.bxf.bxb, 3f);
+                        owner.Check("W25: the same profile again is refused (cooldown or same profile) and changes nothing", (converter.switched == "drone_profile_same" || converter.switched == "drone_action_cooldown") && converter.shared.wire.Bay.Entry("drone.prism")?.ActiveProfile == converter.other, converter.switched + " → " + DroneArt.RefusalText(converter.switched));
+                        current = owner.WaitFor(converter.shared.SwitchHeard, 3f);
                         step = 66;
                         return true;
                     case 66:
@@ -678,7 +678,7 @@ namespace Selbevan.Client
                         // is left in a plain state.
                         shared.wire.Command(DroneOrder.Follow, "");
                         owner.Console("drone-formation", new string[] { pilot, "default" });
-                        owner.session.CombatEvents -= shared.bwk;
+                        owner.session.CombatEvents -= shared.CountDroneHits;
                         bool heard = owner.app.Audio != null && (owner.app.Audio.Counts.ContainsKey("cue.impact.drone_beam") || owner.app.Audio.Counts.ContainsKey("cue.impact.drone_rocket"));
                         bool withSound = owner.app.Audio != null && (owner.app.Audio.WithSound.Contains("cue.impact.drone_beam") || owner.app.Audio.WithSound.Contains("cue.impact.drone_rocket"));
                         // W26 is checked only when the run actually had drone hits; otherwise only
@@ -769,7 +769,7 @@ namespace Selbevan.Client
                 nearestDistance = float.MaxValue;
                 foreach (EntityState candidate in owner.session.Frame)
                 {
-                    if (shared.bwv(candidate) && AutoPilot.DistanceToOrigin(candidate, ref scope) < nearestDistance)
+                    if (shared.IsLiveNpc(candidate) && AutoPilot.DistanceToOrigin(candidate, ref scope) < nearestDistance)
                     {
                         // nearestDistance keeps the best distance between steps, because step 32 logs it.
                         nearestDistance = AutoPilot.DistanceToOrigin(candidate, ref scope);
@@ -802,7 +802,7 @@ namespace Selbevan.Client
 
             private bool DeployDecoy()
             {
-                current = shared.bwt("drone.decoy");
+                current = shared.UseDroneAction("drone.decoy");
                 step = 40;
                 return true;
             }
@@ -812,7 +812,7 @@ namespace Selbevan.Client
                 AutoPilot owner = this.owner;
                 DroneBayEntryView spotter = shared.wire.Bay.Entry("drone.spotter");
                 owner.Check("W15: the bar shows the mark's cooldown", spotter != null && spotter.ActionCooldownMs > 0L, spotter != null ? spotter.ActionCooldownMs + " ms" : "no entry");
-                current = owner.WaitFor(shared.bww, 3f);
+                current = owner.WaitFor(shared.MarkHeard, 3f);
                 step = 43;
                 return true;
             }
@@ -859,7 +859,7 @@ namespace Selbevan.Client
         /// <summary>The drone test's shared values and the conditions its steps wait on.</summary>
         private sealed class DroneWireScope
         {
-            public AutoPilot bwj;
+            public AutoPilot owner;
             public int droneHits;
             public DroneWire wire;
             public string pick;
@@ -868,36 +868,36 @@ namespace Selbevan.Client
             public string answer;
 
             // A drone's hit names the drone as its cause.
-            public void bwk(System.Collections.Generic.IList<CombatEvent> events) { foreach (CombatEvent e in events) if (e.Kind == CombatEventKind.Hit && e.CauseId.StartsWith("drone.")) droneHits++; }
-            public bool bwl() => DroneWire.Ready(bwj.session);
-            public bool bwm(ShipTypeInfo ship) => ship.Id == bwj.session.Player.ActiveShipId;
-            public bool bwn(string formation) => formation != bwj.session.Player.DroneFormationId;
-            public bool bwo() => bwj.session.Player.DroneFormationId == pick || wire.Refusal.Length > 0;
-            public bool bwp() => bwj.session.Player.DroneTypeOrders.Any(o => o.DroneId == "drone.gunship" && o.Mode == DroneMode.Guard) || wire.Refusal.Length > 0;
-            public int bwq() => bwj.session.HasSelf ? bwj.session.Self.MaxShield : 0;
-            public bool bwr() => bwq() > withoutAegis;
-            public bool bws() => bwj.session.Player.RepairPerSecond > repairBefore;
-            public System.Collections.IEnumerator bwt(string droneId) { yield return bwj.AskDrone(wire, droneId); answer = bwj.droneAnswer; }
-            public bool bwu() => bwj.LiveNpcs() > 0;
-            public bool bwv(EntityState e) => e.Kind == EntityKind.Npc && e.Hull > 0;
-            public bool bww() => Heard("cue.ability.drone_mark");
-            public bool bwx() { DroneBayEntryView g = wire.Bay.Entry("drone.gunship"); return g != null && g.Alive < g.Fitted; }
-            public bool bwy() => bwj.Docked();
-            public bool bwz() { DroneBayEntryView g = wire.Bay.Entry("drone.gunship"); return g != null && g.Alive == g.Fitted; }
-            public bool bxa() => wire.Bay.Entry("drone.prism") != null;
-            public bool bxb() => Heard("cue.ability.drone_switch");
-            bool Heard(string cue) => bwj.app.Audio != null && bwj.app.Audio.Counts.ContainsKey(cue);
+            public void CountDroneHits(System.Collections.Generic.IList<CombatEvent> events) { foreach (CombatEvent e in events) if (e.Kind == CombatEventKind.Hit && e.CauseId.StartsWith("drone.")) droneHits++; }
+            public bool CatalogueReady() => DroneWire.Ready(owner.session);
+            public bool IsActiveShip(ShipTypeInfo ship) => ship.Id == owner.session.Player.ActiveShipId;
+            public bool IsOtherFormation(string formation) => formation != owner.session.Player.DroneFormationId;
+            public bool FormationAnswered() => owner.session.Player.DroneFormationId == pick || wire.Refusal.Length > 0;
+            public bool GuardOrderAnswered() => owner.session.Player.DroneTypeOrders.Any(o => o.DroneId == "drone.gunship" && o.Mode == DroneMode.Guard) || wire.Refusal.Length > 0;
+            public int MaxShield() => owner.session.HasSelf ? owner.session.Self.MaxShield : 0;
+            public bool ShieldRaised() => MaxShield() > withoutAegis;
+            public bool RepairRaised() => owner.session.Player.RepairPerSecond > repairBefore;
+            public System.Collections.IEnumerator UseDroneAction(string droneId) { yield return owner.AskDrone(wire, droneId); answer = owner.droneAnswer; }
+            public bool RaidersPresent() => owner.LiveNpcs() > 0;
+            public bool IsLiveNpc(EntityState e) => e.Kind == EntityKind.Npc && e.Hull > 0;
+            public bool MarkHeard() => Heard("cue.ability.drone_mark");
+            public bool GunshipDown() { DroneBayEntryView g = wire.Bay.Entry("drone.gunship"); return g != null && g.Alive < g.Fitted; }
+            public bool IsDocked() => owner.Docked();
+            public bool GunshipsRebuilt() { DroneBayEntryView g = wire.Bay.Entry("drone.gunship"); return g != null && g.Alive == g.Fitted; }
+            public bool ConverterFitted() => wire.Bay.Entry("drone.prism") != null;
+            public bool SwitchHeard() => Heard("cue.ability.drone_switch");
+            bool Heard(string cue) => owner.app.Audio != null && owner.app.Audio.Counts.ContainsKey(cue);
         }
 
         /// <summary>The converter steps: the profile wanted and the answer heard to a switch.</summary>
         private sealed class ConverterScope
         {
-            public DroneWireScope bxf;
+            public DroneWireScope shared;
             public string other;
-            public string switched { get => bxf.bwj.switchedProfile; set => bxf.bwj.switchedProfile = value; }
-            public void bxg(ServerMessage m) => bxf.bwj.OnProfileSwitched(m);
-            public bool bxh() => ProfileActive(bxf.wire, other) || switched.Length > 0;
-            public bool bxi() => bxf.bwj.ProfileSwitchAnswered();
+            public string switched { get => shared.owner.switchedProfile; set => shared.owner.switchedProfile = value; }
+            public void OnProfileSwitched(ServerMessage m) => shared.owner.OnProfileSwitched(m);
+            public bool ProfileSwitchedOrRefused() => ProfileActive(shared.wire, other) || switched.Length > 0;
+            public bool ProfileSwitchAnswered() => shared.owner.ProfileSwitchAnswered();
         }
 
         /// <summary>Where a mark attempt measures from: the spotter, else the own ship.</summary>
