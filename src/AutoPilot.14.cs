@@ -19,19 +19,19 @@ namespace Selbevan.Client
             yield return Teleport(name, "sector.01", 900, 650);
             pad = InputSystem.AddDevice<Gamepad>("ProofPad");
             padState = default(GamepadState);
-            var pm = app.GetComponent<GamepadNav>();
+            var padNav = app.GetComponent<GamepadNav>();
             yield return HoldPad(0.3f);
 
             app.Shell.Open("map.sector");
             // Waits well past the one hidden frame so resolved styles and layout are ready before
             // the map's view is read.
             yield return new WaitForSeconds(1.2f);   // a newly shown panel is hidden for one frame
-            var mp = (app.Shell.Tree.Find("map.sector")?.Page as MapPage)?.View;
-            var vorher = mp != null ? mp.DevView : Vector3.zero;
+            var mapView = (app.Shell.Tree.Find("map.sector")?.Page as MapPage)?.View;
+            var vorher = mapView != null ? mapView.DevView : Vector3.zero;
             // RT is held for 0.8 s and then released; the zoom is read after a further 0.2 s so
             // the last frames of input have landed in the map's view.
             padState.rightTrigger = 1f; yield return HoldPad(0.8f); padState.rightTrigger = 0f; yield return HoldPad(0.2f);
-            var nachher = mp != null ? mp.DevView : Vector3.zero;
+            var nachher = mapView != null ? mapView.DevView : Vector3.zero;
             var sign = app.UiRoot.Q(className: "h-gh__pad");
             Check("P09: the cockpit shows the controller's sign (RT) instead of the key",
                 sign != null && sign.resolvedStyle.display == DisplayStyle.Flex
@@ -39,7 +39,7 @@ namespace Selbevan.Client
                 sign == null ? "no sign" : sign.resolvedStyle.display + ", " +
                     (sign.resolvedStyle.backgroundImage.texture != null ? sign.resolvedStyle.backgroundImage.texture.name : "no picture"));
             Check("P01: a controller in use hides the keyboard's hints (panel class pad)",
-                pm.PadInUse && app.UiRoot.ClassListContains("pad") && (app.UiRoot.Q(className: "keyhint") == null
+                padNav.PadInUse && app.UiRoot.ClassListContains("pad") && (app.UiRoot.Q(className: "keyhint") == null
                     || app.UiRoot.Q(className: "keyhint").resolvedStyle.display == DisplayStyle.None), "");
             // The zoom must grow by more than 0.2 on z, so a tiny drift in the view does not count
             // as a pass.
@@ -48,11 +48,11 @@ namespace Selbevan.Client
 
             padState.rightStick = new Vector2(0.9f, 0f); yield return HoldPad(0.6f);
             padState.rightStick = Vector2.zero; yield return HoldPad(0.2f);
-            var da = mp != null ? mp.DevView : Vector3.zero;
+            var afterStick = mapView != null ? mapView.DevView : Vector3.zero;
             // A stick held at 0.9 for 0.6 s must move the view more than one unit on x; the
             // baseline is the view after zooming, not the one before it.
-            Check("P03: the right stick moves the map's view", da.x > nachher.x + 1f,
-                nachher.x.ToString("0") + " → " + da.x.ToString("0"));
+            Check("P03: the right stick moves the map's view", afterStick.x > nachher.x + 1f,
+                nachher.x.ToString("0") + " → " + afterStick.x.ToString("0"));
             yield return Shot("P03-karte-gamepad");
 
             yield return PressPad(GamepadButton.West);
@@ -80,29 +80,29 @@ namespace Selbevan.Client
             yield return new WaitForSeconds(0.8f);
             // The field is emptied before the handler is attached, so only an echo that arrives
             // after this point can satisfy P07.
-            sentChat = ""; Action<ServerMessage> da3 = OnChatSent; session.MessageReceived += da3;
+            sentChat = ""; Action<ServerMessage> chatHandler = OnChatSent; session.MessageReceived += chatHandler;
             yield return PressPad(GamepadButton.RightShoulder);
             yield return new WaitForSeconds(0.4f);
-            Check("P06: RB opens the quick chat", pm.QuickChatOpen, "");
+            Check("P06: RB opens the quick chat", padNav.QuickChatOpen, "");
             yield return Shot("P06-schnellchat");
             yield return PressPad(GamepadButton.South);
             yield return WaitFor(() => sentChat.Length > 0, 4f);
             // The handler is detached whether or not an echo came within the 4 s, so later steps
             // never write to the field.
-            session.MessageReceived -= da3;
+            session.MessageReceived -= chatHandler;
             Check("P07: A sends the focused quick message", sentChat == "o7", sentChat.Length > 0 ? sentChat : "nothing heard back");
-            Check("P07: the quick chat closed", !pm.QuickChatOpen, "");
+            Check("P07: the quick chat closed", !padNav.QuickChatOpen, "");
 
             // P08 — the second weapon's ammunition: D-pad down steps through it.
             slot2 = session.Player.ActiveAmmoSlot2;
             // Counts the filled ammunition slots; with fewer than two there is nothing to step to,
             // and P08 passes without a change.
-            int im = 0; foreach (var ns in session.Player.AmmoSlots2) if (!string.IsNullOrEmpty(ns)) im++;
+            int filled = 0; foreach (var spec in session.Player.AmmoSlots2) if (!string.IsNullOrEmpty(spec)) filled++;
             yield return PressPad(GamepadButton.DpadDown);
             yield return WaitFor(() => session.Player.ActiveAmmoSlot2 != slot2, 3f);
             Check("P08: D-pad down steps the second weapon's ammunition",
-                im < 2 || session.Player.ActiveAmmoSlot2 != slot2,
-                slot2 + " → " + session.Player.ActiveAmmoSlot2 + " (" + im + " filled)");
+                filled < 2 || session.Player.ActiveAmmoSlot2 != slot2,
+                slot2 + " → " + session.Player.ActiveAmmoSlot2 + " (" + filled + " filled)");
             // The first pad is removed before the PlayStation pad is added, so the hints follow
             // the new device alone.
             InputSystem.RemoveDevice(pad);
@@ -200,8 +200,8 @@ namespace Selbevan.Client
             PerfProbe.On = true;
             PerfProbe.Reset();
             int denizens = 0;
-            float das = Time.time + 20;
-            while (Time.time < das)
+            float fightEnds = Time.time + 20;
+            while (Time.time < fightEnds)
             {
                 // The peak count covers every NPC in the frame, the wrecked ones included.
                 denizens = Math.Max(denizens, session.Frame.Count(e => e.Kind == EntityKind.Npc));
@@ -220,7 +220,7 @@ namespace Selbevan.Client
             checks.Add(meter.End(Heard() + "\"enemiesPeak\":" + denizens + "," + PerfProbe.Report()));
 
             // -- Scene 3: the boss in sector.02, spawned when missing, with a drone escort. -------------------------------
-            var harv = BossStore.For(session);
+            var bosses = BossStore.For(session);
             if (cheat)
             {
                 if (!Boss(out _)) { Console("spawn-boss", new[] { "sector.02" }); yield return WaitFor(() => Boss(out _), 8); }
@@ -237,15 +237,15 @@ namespace Selbevan.Client
             yield return new WaitForSeconds(3f);
             if (Boss(out var boss)) session.Attack(boss.Id);
             bossHoldFire = true;                           // a stray kill would take the boss out of the scene mid-window
-            StartCoroutine(StayOnBoss(harv));
+            StartCoroutine(StayOnBoss(bosses));
             meter.Begin("boss");
             PerfProbe.On = true;
             PerfProbe.Reset();
             int teles = 0, drones = 0;
-            float dbs = Time.time + 20;
-            while (Time.time < dbs)
+            float bossEnds = Time.time + 20;
+            while (Time.time < bossEnds)
             {
-                teles = Math.Max(teles, harv.Telegraphs.Count);
+                teles = Math.Max(teles, bosses.Telegraphs.Count);
                 drones = Math.Max(drones, session.Frame.Count(e => e.Kind == EntityKind.Drone && e.Hull > 0));
                 // Sampled every frame, so a telegraph that lasts for only one frame still counts
                 // toward the peak.
