@@ -156,7 +156,7 @@ namespace Selbevan.Client
                 var row = Ui.In(K.Box("row", "mt-12"), card);
                 Ui.In(K.Spacer(), row);
                 Ui.In(K.Button(I18n.T("achievement.clearTitle"), () => SetTitle(""),
-                    K.Tone.Secondary, K.Size.S) as Button, row).SetEnabled(!pending);
+                    K.Tone.Secondary, K.Size.S), row).SetEnabled(!pending);
             }
 
             Titles(right, player, catalogue, false);
@@ -213,7 +213,7 @@ namespace Selbevan.Client
                 }
                 else
                     Ui.In(Ui.Cls(K.Button(I18n.T("achievement.selectTitle"), () => SetTitle(id),
-                        K.Tone.Primary, K.Size.S) as Button, "ml-8"), row).SetEnabled(!pending);
+                        K.Tone.Primary, K.Size.S), "ml-8"), row).SetEnabled(!pending);
             }
             if (set.Count == 0)
                 Ui.In(K.Empty(I18n.T("ui.ach.noTitles")), into);
