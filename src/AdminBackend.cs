@@ -402,7 +402,7 @@ namespace Selbevan.Client
             // locally until then.
             if (answer.Code == "rate_limited")
             {
-                quietUntil = UnityEngine.Time.unscaledTime + 1f;
+                quietUntil = UnityEngine.Time.unscaledTime + QuietSeconds;
             }
             List<AdminSuggestion> found = new List<AdminSuggestion>();
             foreach (Priviria.V1.AdminSuggestion s in answer.Suggestions)
