@@ -59,7 +59,7 @@ namespace Selbevan.Client
 
             foreach (var line in PlayerPrefs.GetString(UsePrefix + scope, "").Split('\n'))
             {
-                var pair = line.Split('\t');
+                var pair = line.Split(FieldBreak);
                 if (pair.Length == 2 && pair[0].Length > 0 && int.TryParse(pair[1], out var count) && count > 0)
                     uses[pair[0]] = count;
             }
@@ -176,7 +176,7 @@ namespace Selbevan.Client
         private static string Clean(string value)
         {
             // Both separators and line breaks become spaces so a value cannot split a stored line.
-            return (value ?? "").Replace('\t', ' ').Replace(PartBreak, ' ').Replace('\n', ' ').Replace('\r', ' ');
+            return (value ?? "").Replace(FieldBreak, ' ').Replace(PartBreak, ' ').Replace('\n', ' ').Replace('\r', ' ');
         }
 
         private void Save()
