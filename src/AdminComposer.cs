@@ -851,7 +851,7 @@ namespace Selbevan.Client {
             if (touch) {
                 Blur();
             }
-            ((BaseField<string>)Input.Field).SetValueWithoutNotify(text);
+            Input.Field.SetValueWithoutNotify(text);
             int end = text.Length;
             // The caret is moved to the end in a scheduled callback rather than immediately.
             Input.Field.schedule.Execute(() => {
@@ -867,7 +867,7 @@ namespace Selbevan.Client {
             // the field.
             for (VisualElement ancestor = focused; ancestor != null; ancestor = ancestor.parent) {
                 if (ancestor == Input.Field) {
-                    ((Focusable)focused).Blur();
+                    focused.Blur();
                     return;
                 }
             }
