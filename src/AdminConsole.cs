@@ -339,7 +339,7 @@ namespace Selbevan.Client
             if (StaffRanks.IsStaff(backend.RoleToken))
                 Ui.In(Ui.Cls(StaffFrame.Chip(backend.RoleToken), "mr-6"), roleSlot);
             if (backend.RoleName.Length > 0)
-                Ui.In(K.Badge(backend.RoleName, (int)backend.Role >= (int)AdminRole.Moderator && backend.Role != AdminRole.Unknown ? K.BadgeTone.Accent : K.BadgeTone.Info), roleSlot);
+                Ui.In(K.Badge(backend.RoleName, backend.Role >= AdminRole.Moderator && backend.Role != AdminRole.Unknown ? K.BadgeTone.Accent : K.BadgeTone.Info), roleSlot);
             server.text = backend.Server;
             sector.text = backend.Sector;
         }
