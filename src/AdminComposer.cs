@@ -1765,7 +1765,7 @@ namespace Selbevan.Client {
             void Take(AdminCommandDef def) {
                 // At most 20 names are kept, and a command already taken by an earlier pass is not
                 // added again.
-                if (found.Count >= 20 || !seen.Add(def.Name)) {
+                if (found.Count >= AdminBackend.SuggestionLimit || !seen.Add(def.Name)) {
                     return;
                 }
                 found.Add(new AdminSuggestion(def.Name, "", false));
