@@ -206,7 +206,7 @@ namespace Selbevan.Client
 
             if (late)
             {
-                K.Text(I18n.T("ui.admin.timeout", ("seconds", Mathf.RoundToInt(15f))), "adm-entry__note", "c-warning").In(body);
+                K.Text(I18n.T("ui.admin.timeout", ("seconds", Mathf.RoundToInt(AdminBackend.TimeoutSeconds))), "adm-entry__note", "c-warning").In(body);
                 return;
             }
 
