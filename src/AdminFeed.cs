@@ -384,7 +384,7 @@ namespace Selbevan.Client
                 cell.RemoveFromClassList("unity-text-element");
                 cell.EnableInClassList("adm-th--on", on);
                 cell.style.width = widths[c];
-                var label = Plain(table.Columns[c], "adm-th__label").In(cell);
+                Plain(table.Columns[c], "adm-th__label").In(cell);
 
                 if (on)
                     K.Icon(entry.Descending ? "arrow-down" : "arrow-up", 11f, Theme.TextPrimary).Cls("adm-th__arrow").In(cell);
