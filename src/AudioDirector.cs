@@ -673,10 +673,10 @@ namespace Selbevan.Client
                         // A hit is keyed by its ammo only when the catalogue has a ref cue for
                         // that ammo under "combat.hit"; otherwise the cause id is used, which may
                         // still reach the generic cue.
-                        string padded = !string.IsNullOrEmpty(combat.AmmoId)
+                        string hitValue = !string.IsNullOrEmpty(combat.AmmoId)
                             && byRef.TryGetValue("combat.hit", out Dictionary<string, AudioCueInfo> cues)
                             && cues.ContainsKey(combat.AmmoId) ? combat.AmmoId : combat.CauseId;
-                        SignalAt("combat.hit", padded, combat.SourceX, combat.SourceY);
+                        SignalAt("combat.hit", hitValue, combat.SourceX, combat.SourceY);
                         break;
                     case CombatEventKind.Destroyed:
                         SignalAt("combat.destroyed", VictimClass(combat.TargetEntityId), combat.SourceX, combat.SourceY);
