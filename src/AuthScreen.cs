@@ -46,7 +46,7 @@ namespace Selbevan.Client
         private bool serverOpen;
 
         // Back-off after a 429: a player hammering login is indistinguishable from an attacker,
-        // so the button stays down for the time the server asked (Line 96).
+        // so the button stays down for the time the server asked.
         private float lockedUntil;
 
         private const string DesktopHintDismissedKey = "web.desktopHint.dismissed";
@@ -123,7 +123,7 @@ namespace Selbevan.Client
         }
 
         /// <summary>
-        /// Phone, by the device's own definition (#155): tablets keep the desktop sizes.
+        /// Phone, by the device's own definition: tablets keep the desktop sizes.
         /// </summary>
         private static bool Phone => SelbevanApp.Device == DeviceClass.Phone;
 
@@ -231,7 +231,7 @@ namespace Selbevan.Client
         }
 
         /// <summary>
-        /// Line 119: the login *is* a profile card. One click resumes, and after
+        /// The login *is* a profile card. One click resumes, and after
         /// AutoResumeSeconds without that click it happens by itself (Update). "Other account"
         /// switches to the form.
         /// </summary>
@@ -244,7 +244,7 @@ namespace Selbevan.Client
             var tagline = screen;
             if (Phone)
             {
-                // Line 127: on a phone the brand is the whole screen, so the profile stops living
+                // On a phone the brand is the whole screen, so the profile stops living
                 // in the middle of it. App.uss rides the root and catches this class's descendants.
                 screen.AddToClassList("a-start");
                 // On a phone the logo, notice and links go into a separate brand column; elsewhere
@@ -478,7 +478,7 @@ namespace Selbevan.Client
             }
             catch (ApiException)
             {
-                // Not a refusal (#129): the session is untouched; phrase the failure and let the
+                // Not a refusal: the session is untouched; phrase the failure and let the
                 // player act on it rather than leaving the profile spinning.
                 await Awaiters.MainThread;
                 // The server address is added so the player can see which server failed to answer.
@@ -498,12 +498,12 @@ namespace Selbevan.Client
         private void BuildForm()
         {
             // The adaptive sizing applies to the form too: on a phone it is the brand plus the
-            // card, not a desktop box left to run off the short edge (#139, #143).
+            // card, not a desktop box left to run off the short edge.
             Root.EnableInClassList("touch", SelbevanApp.Touch);
             Root.EnableInClassList("phone", Phone);
             Root.EnableInClassList("tablet", SelbevanApp.Touch && !Phone);
             var card = K.Box("a-card", "glass").In(Root);
-            // Phone (#143): the card keeps the wordmark above the scrolling form; the fields
+            // Phone: the card keeps the wordmark above the scrolling form; the fields
             // scroll below it.
             var cardTop = card;
             var cardForm = card;
@@ -528,14 +528,13 @@ namespace Selbevan.Client
                 .OnSubmit(() => Submit())
                 .In(cardForm);
 
-            // Mandatory, non-prefilled consent (Line 130 §12.6).
+            // Mandatory, non-prefilled consent.
             // Owns its fetch, preload and success cache; the form only places it and reacts.
             terms = new TermsConsent(() => app.Api);
             terms.Root.In(cardForm);
             terms.Changed += () =>
             {
-                // A stale refusal leaves once the player supplies what they were asked about
-                // (#145).
+                // A stale refusal leaves once the player supplies what they were asked about.
                 if (errorCode == "TERMS_NOT_ACCEPTED" || errorCode == "AGE_NOT_CONFIRMED")
                 {
                     errorText = errorCode = "";
@@ -559,11 +558,11 @@ namespace Selbevan.Client
             // A single space, not an empty string; Refresh sets the real label straight away.
             submit = K.Button(" ", () => Submit(), K.Tone.Primary, K.Size.L).Cls("mt-12").In(cardForm);
 
-            // Phone (#143): the two card links side by side in one row.
+            // Phone: the two card links side by side in one row.
             var links = Phone ? K.Box("row", "a-links").In(cardForm) : cardForm;
             toggle = Link("", () =>
             {
-                // Sign-in and create-account share an inscription and a place (Line 122, decision 5).
+                // Sign-in and create-account share an inscription and a place.
                 SetMode(mode == Mode.Login ? Mode.Register : Mode.Login);
             }).In(links);
             forgot = Link(I18n.T("auth.forgotPassword"), () => SetMode(Mode.Forgot)).In(links);
@@ -572,7 +571,7 @@ namespace Selbevan.Client
             Ui.Show(inviteLink, false);
             demoLink = Link(I18n.T("ui.demo.play"), () => StartDemo()).In(Phone ? cardForm : links);
             Ui.Show(demoLink, !SelbevanApp.DemoOff);
-            // Closed deployment (Line 130 §12.8): a start may need an access code the operator
+            // Closed deployment: a start may need an access code the operator
             // handed out. The link opens one field; starting sends whatever it holds.
             demoCodeLink = Link(I18n.T(demoCodeOpen ? "ui.demo.startWithCode" : "ui.demo.haveCode"),
                 () =>
@@ -595,7 +594,7 @@ namespace Selbevan.Client
             Ui.Show(demoCode, demoCodeOpen);
 
             // The addendum: server line, then language and legal links in one row. The server
-            // field stays collapsed until the server line is clicked (Line 96).
+            // field stays collapsed until the server line is clicked.
             var footer = K.Box("col", "mt-12");
             var legal = K.Box("row", "a-footlinks");
             // The footer is added to cardTop before the server field on a phone and after it
@@ -606,7 +605,7 @@ namespace Selbevan.Client
                 footer.In(cardTop);
             }
 
-            // The field appears within the addendum, in place (Line 122, decision 6).
+            // The field appears within the addendum, in place.
             server = K.Input(I18n.T("ui.server"), false, 200).Small().In(cardTop);
             // The field always shows the address currently in use, not one typed earlier.
             server.Value = api.BaseUrl;
@@ -826,7 +825,7 @@ namespace Selbevan.Client
             // The notice area is rebuilt on every Refresh, so at most one strip shows.
             notice.Clear();
             // The failure lives under the field it belongs to when there is one; only otherwise
-            // does it get a strip above the form (#145).
+            // does it get a strip above the form.
             var markedField = MarkFields();
             // An error whose field is shown sits under that field. One whose field is hidden, or
             // with no field, gets the strip. Info only shows when no error is shown in the strip.
@@ -873,7 +872,7 @@ namespace Selbevan.Client
         public void DevInviteOpen() => SetMode(Mode.Invite);
 
         /// <summary>
-        /// Fill and submit the invitation form (Line 96). The consent checkbox stays where the
+        /// Fill and submit the invitation form. The consent checkbox stays where the
         /// test sets it: the spec runs both the refusal and the acceptance.
         /// </summary>
         public Task DevInviteSend(string address, string name, string message, bool consent)
@@ -886,7 +885,7 @@ namespace Selbevan.Client
             return Submit();
         }
 
-        /// <summary>For self-tests: the announcement the server sent back (Line 97).</summary>
+        /// <summary>For self-tests: the announcement the server sent back.</summary>
         public string DevInfo => infoText;
 
         /// <summary>For self-tests: the failure shown on the account screen.</summary>
@@ -914,7 +913,7 @@ namespace Selbevan.Client
         /// <summary>The play button on the account screen.</summary>
         public void PlayDemo() => StartDemo();
 
-        /// <summary>For self-tests: the Play button's own path (Line 97, StartDemo).</summary>
+        /// <summary>For self-tests: the Play button's own path (StartDemo).</summary>
         public Task DevStartDemo() => StartDemo();
 
         /// <summary>Opens the form in registration mode.</summary>
@@ -929,7 +928,7 @@ namespace Selbevan.Client
         }
 
         /// <summary>
-        /// Starts the demo account (Line 130): no registration, no email, no invitation. An
+        /// Starts the demo account: no registration, no email, no invitation. An
         /// access code from the link or the field is sent along. A refused code opens the code
         /// field with the refusal shown next to it.
         /// </summary>
@@ -969,7 +968,7 @@ namespace Selbevan.Client
             catch (ApiException e)
             {
                 await Awaiters.MainThread;
-                // Closed access is answered with the fields in place (Line 130 §12.8): the refusal
+                // Closed access is answered with the fields in place: the refusal
                 // is seen next to the code field and the next try needs no second start of the
                 // flow.
                 if (e.Code == "INVALID_INVITE_CODE")
@@ -1091,7 +1090,7 @@ namespace Selbevan.Client
             Refresh();
             try
             {
-                // The address in the field decides where this account lives (#154): registration
+                // The address in the field decides where this account lives: registration
                 // has to reach that server before it can create anything there.
                 var wanted = server.Value.Trim();
                 if (wanted.Length > 0 && wanted != api.BaseUrl)
@@ -1162,7 +1161,7 @@ namespace Selbevan.Client
                 var mail = email.Value.Trim();
                 if (mode == Mode.Register)
                 {
-                    // Client-side check first (Line 130 §12.6): unchecked or unready means no
+                    // Client-side check first: unchecked or unready means no
                     // registration is sent at all.
                     var refused = await terms.Check();
                     await Awaiters.MainThread;
@@ -1178,7 +1177,7 @@ namespace Selbevan.Client
                     // Switches to login first, so that if the login below fails the form shows
                     // login with this notice.
                     mode = Mode.Login;
-                    // Said again in the world once it is shown (Line 96): login replaces this
+                    // Said again in the world once it is shown: login replaces this
                     // screen wholesale, so the notice the form set must not be the only one.
                     if (mail.Length > 0)
                     {
@@ -1227,7 +1226,7 @@ namespace Selbevan.Client
             }
         }
 
-        // Mandatory consent (Line 130 §12.6/12.7): the Toolkit widget owns its own
+        // Mandatory consent: the Toolkit widget owns its own
         // markup, links, age control and fetch — this file only places it and reacts to it.
         private TermsConsent terms;
         public void DevTerms(bool accept, bool age) => terms?.DevTick(accept, age);
