@@ -698,11 +698,11 @@ namespace Selbevan.Client
         {
             // The client and the label are captured before the await, because Submit can switch
             // servers and Rebuild can replace serverStatus while the request is out.
-            var waiter = api;
+            var client = api;
             var target = serverStatus;
             try
             {
-                var version = await waiter.Version();
+                var version = await client.Version();
                 await Awaiters.MainThread;
                 SelbevanApp.ServerVersion = version.version ?? "";
                 SelbevanApp.ServerChannel = version.channel ?? "";
