@@ -178,12 +178,12 @@ namespace Selbevan.Client
             {
                 // Whole seconds until withdrawal opens; zero or negative once that time has
                 // passed.
-                long around = (storage.CanWithdrawAtUnixMs - session.ServerNowUnixMs) / 1000;
+                long waitSeconds = (storage.CanWithdrawAtUnixMs - session.ServerNowUnixMs) / 1000;
                 // Roles compare by their numeric value: when the player's role is at or below the
                 // required one and time is still left, the wait is shown; otherwise the required
                 // rank.
-                K.Text((int)session.Clan.OwnRole <= (int)storage.WithdrawRole && around > 0
-                        ? I18n.T("ui.clan2.storage.waitFor", ("time", Ui.Time(around)))
+                K.Text((int)session.Clan.OwnRole <= (int)storage.WithdrawRole && waitSeconds > 0
+                        ? I18n.T("ui.clan2.storage.waitFor", ("time", Ui.Time(waitSeconds)))
                         : I18n.T("ui.clan2.storage.rankNeeded", ("role", RoleLabel(storage.WithdrawRole))),
                         "c-muted", "t-12", "wrap", "mt-8").In(contentsCard);
             }
