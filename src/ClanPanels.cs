@@ -182,7 +182,7 @@ namespace Selbevan.Client
                 // Roles compare by their numeric value: when the player's role is at or below the
                 // required one and time is still left, the wait is shown; otherwise the required
                 // rank.
-                K.Text((int)session.Clan.OwnRole <= (int)storage.WithdrawRole && waitSeconds > 0
+                K.Text(session.Clan.OwnRole <= storage.WithdrawRole && waitSeconds > 0
                         ? I18n.T("ui.clan2.storage.waitFor", ("time", Ui.Time(waitSeconds)))
                         : I18n.T("ui.clan2.storage.rankNeeded", ("role", RoleLabel(storage.WithdrawRole))),
                         "c-muted", "t-12", "wrap", "mt-8").In(contentsCard);
