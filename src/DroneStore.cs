@@ -166,13 +166,13 @@ namespace Selbevan.Client
                     var entry = new DroneBayEntryView
                     {
                         DroneId = e.DroneId,
-                        Fitted = (int)e.Fitted,
-                        Alive = (int)e.Alive,
+                        Fitted = e.Fitted,
+                        Alive = e.Alive,
                         ActiveProfile = e.ActiveProfile ?? "",
                         LowestHull = (float)e.LowestHull,
-                        ActionCooldownMs = (long)e.ActionCooldownMs,
+                        ActionCooldownMs = e.ActionCooldownMs,
                     };
-                    foreach (var ms in e.RespawnRemainingMs) entry.RespawnRemainingMs.Add((long)ms);
+                    foreach (var ms in e.RespawnRemainingMs) entry.RespawnRemainingMs.Add(ms);
                     bay.Entries.Add(entry);
                 }
             }
