@@ -122,10 +122,10 @@ namespace Selbevan.Client
         /// any other stat.</summary>
         public static ModuleKind[] Families(params ModuleKind[] slotKinds)
         {
-            var shapes = new System.Collections.Generic.List<ModuleKind>();
+            var families = new System.Collections.Generic.List<ModuleKind>();
             foreach (var kind in slotKinds)
-                for (int step = 0; step <= 3; step++) shapes.Add((ModuleKind)((int)kind + FamilyStep * step));
-            return shapes.ToArray();
+                for (int step = 0; step <= 3; step++) families.Add((ModuleKind)((int)kind + FamilyStep * step));
+            return families.ToArray();
         }
 
         /// <summary>The icon drawn for a module of this family, or null for anything that is neither
