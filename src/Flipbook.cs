@@ -56,14 +56,14 @@ namespace Selbevan.Client
         /// destroys itself when it reaches the last frame. False where the sheet is missing.</summary>
         public static bool Once(string name, Transform parent, Vector3 at, float size, int order, float framesPerSecond = 24f, float strength = 1f)
         {
-            var fb = Add(name, parent, order, true, framesPerSecond);
-            if (fb == null) return false;
-            fb.transform.position = at;
-            fb.transform.rotation = Quaternion.Euler(0f, 0f, Random.value * 360f);
-            Shapes.Fit(fb, size);
-            fb.color = new Color(1f, 1f, 1f, strength);
+            var sprite = Add(name, parent, order, true, framesPerSecond);
+            if (sprite == null) return false;
+            sprite.transform.position = at;
+            sprite.transform.rotation = Quaternion.Euler(0f, 0f, Random.value * 360f);
+            Shapes.Fit(sprite, size);
+            sprite.color = new Color(1f, 1f, 1f, strength);
             // A one-shot starts at frame 0 and plays whatever the animation setting is.
-            var once = fb.GetComponent<Flipbook>();
+            var once = sprite.GetComponent<Flipbook>();
             once.clock = 0f;
             once.once = true;
             return true;
