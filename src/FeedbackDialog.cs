@@ -64,10 +64,10 @@ namespace Selbevan.Client
             }
             input.Field.RegisterValueChangedCallback(evt =>
             {
-                var text = !string.IsNullOrEmpty(evt.newValue);
+                var hasText = !string.IsNullOrEmpty(evt.newValue);
                 // In Sent the field is empty; only new text leaves Sent and so stops the pending
                 // auto-close. Any change after a failure returns to editing.
-                if (state == State.Failed || (state == State.Sent && text))
+                if (state == State.Failed || (state == State.Sent && hasText))
                 {
                     SetState(State.Editing);
                 }
