@@ -330,7 +330,7 @@ namespace Selbevan.Client
             string name = friend.DisplayName;
 
             sheet = PageTouch.Sheet(Root, name, () => { sheetFriend = null; Refresh(); },
-                                    out var body, out var actions_, wide: false);
+                                    out var body, out var buttons, wide: false);
             // Online says so like the Online block does; last seen lives here rather than in a
             // column that is no longer on screen.
             var state = Ui.In(K.Row(), body);
@@ -339,15 +339,15 @@ namespace Selbevan.Client
 
             if (friend.Online)
             {
-                PageTouch.Action(actions_, I18n.T("ui.chat.whisper"), () => SocialActions.Whisper(App, name), K.Tone.Secondary, "message-square");
-                PageTouch.Action(actions_, I18n.T(inGroup ? "group.inviteButton" : "ui.friends.startGroup"),
+                PageTouch.Action(buttons, I18n.T("ui.chat.whisper"), () => SocialActions.Whisper(App, name), K.Tone.Secondary, "message-square");
+                PageTouch.Action(buttons, I18n.T(inGroup ? "group.inviteButton" : "ui.friends.startGroup"),
                                  () => actions.InviteToGroup(name), K.Tone.Secondary, "users");
             }
             // Proposing a trade also closes the sheet, since the trade flow takes over the screen.
-            PageTouch.Action(actions_, I18n.T("trade.proposeButton"),
+            PageTouch.Action(buttons, I18n.T("trade.proposeButton"),
                              () => { App.Trade.Request(name); sheetFriend = null; Refresh(); }, K.Tone.Secondary);
-            Ui.In(actions.Confirm("friend.remove." + name, I18n.T("friends.remove"), () => actions.RemoveFriend(name), K.Size.M), actions_);
-            Ui.In(actions.Confirm("friend.block." + name, I18n.T("friends.block"), () => actions.BlockPlayer(name), K.Size.M), actions_);
+            Ui.In(actions.Confirm("friend.remove." + name, I18n.T("friends.remove"), () => actions.RemoveFriend(name), K.Size.M), buttons);
+            Ui.In(actions.Confirm("friend.block." + name, I18n.T("friends.block"), () => actions.BlockPlayer(name), K.Size.M), buttons);
         }
     }
 }
