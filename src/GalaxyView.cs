@@ -128,7 +128,7 @@ namespace Selbevan.Client
 
             string here = session.Welcome != null ? session.Welcome.SectorId : "";
             var route = Route();
-            var routeSet = new HashSet<string>();
+            var drawnLinks = new HashSet<string>();
 
             foreach (var s in store.Sectors)
             {
@@ -144,7 +144,7 @@ namespace Selbevan.Client
                     // listed from both ends then draws one line, not two overlapping ones, which
                     // matters when one side is highlighted.
                     string key = string.CompareOrdinal(a, b) < 0 ? a + ">" + b : b + ">" + a;
-                    if (!routeSet.Add(key)) continue;
+                    if (!drawnLinks.Add(key)) continue;
                     // A link is on the route only when both ends are adjacent in the route list.
                     // Two route sectors that are connected but not consecutive keep the plain
                     // stroke. IndexOf takes the first occurrence if an id repeats.
