@@ -1296,10 +1296,10 @@ namespace Selbevan.Client
             // drops on time. Every recalculation starts by clearing this deadline.
             speedBoostEndsAt = 0;
             if (Catalogue == null || Player == null) return;
-            double estimatedWorth = 0;
+            double maxSpeed = 0;
             foreach (var type in Catalogue.Ships)
-                if (type.Id == Player.ActiveShipId) estimatedWorth = type.MaxSpeed;
-            if (estimatedWorth <= 0) return;
+                if (type.Id == Player.ActiveShipId) maxSpeed = type.MaxSpeed;
+            if (maxSpeed <= 0) return;
             double multiplier = 1d;
             foreach (var fitted in Player.FittedModules)
             {
@@ -1308,7 +1308,7 @@ namespace Selbevan.Client
                     if (module.Id == fitted.ModuleId && module.Kind == ModuleKind.Engine && EnergyRules.ActsOnOwnStat(module))
                         multiplier += module.Bonus * fitted.Count;
             }
-            estimatedWorth *= multiplier;
+            maxSpeed *= multiplier;
             if (Player.AbilityEffectRemaining > 0 && playerStateAt >= 0f)
             {
                 // The remaining effect counts down from when the PlayerState arrived. Ten seconds
@@ -1321,12 +1321,12 @@ namespace Selbevan.Client
                         // Only the equipped, non-held speed ability multiplies the speed. Held
                         // abilities act through the boost factor.
                         if (ability.Held || ability.Id != Player.EquippedAbilityId || ability.Kind != "speed_boost" || ability.Magnitude <= 0) continue;
-                        estimatedWorth *= ability.Magnitude;
+                        maxSpeed *= ability.Magnitude;
                         speedBoostEndsAt = Time.unscaledTime + remaining;
                     }
                 }
             }
-            Predictor.SetMaxSpeed(estimatedWorth);
+            Predictor.SetMaxSpeed(maxSpeed);
         }
 
         /// <summary>Erlösschätzung aus dem vom Server gerechneten Wert. Der Client verifiziert nichts.</summary>
