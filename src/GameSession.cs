@@ -1200,7 +1200,7 @@ namespace Selbevan.Client
                     LastDeathCause = combat.CauseId == "danger_zone" ? "danger_zone" : "";
                     if (combat.CauseId == "danger_zone") pendingKiller = "";
                     else if (!string.IsNullOrEmpty(combat.CauseId)) pendingKiller = I18n.Def("npcs", combat.CauseId);
-                    else if (pendingKiller.Length == 0 && Identities.TryGetValue(combat.TargetEntityId, out var key)) pendingKiller = key.Name;
+                    else if (pendingKiller.Length == 0 && Identities.TryGetValue(combat.TargetEntityId, out var killer)) pendingKiller = killer.Name;
                 }
             }
 
@@ -1750,15 +1750,15 @@ namespace Selbevan.Client
             foreach (var m in Catalogue.Modules)
             {
                 if (m.Id != id) continue;
-                var variant = I18n.Def("modules", m.NameKey);
-                return string.IsNullOrEmpty(m.VariantNameKey) ? variant : I18n.Def("variants", m.VariantNameKey) + " " + variant;
+                var name = I18n.Def("modules", m.NameKey);
+                return string.IsNullOrEmpty(m.VariantNameKey) ? name : I18n.Def("variants", m.VariantNameKey) + " " + name;
             }
             foreach (var ship in Catalogue.Ships) if (ship.Id == id) return I18n.Def("ships", ship.NameKey);
             foreach (var achievement in Catalogue.Achievements) if (achievement.Id == id) return I18n.Def("achievements", achievement.NameKey);
             foreach (var npc in Catalogue.Npcs) if (npc.Id == id) return I18n.Def("npcs", npc.NameKey);
             foreach (var recipe in Catalogue.Recipes) if (recipe.Id == id) return I18n.Def("recipes", recipe.NameKey);
             foreach (var drone in Catalogue.Drones) if (drone.Id == id) return I18n.Def("drones", drone.NameKey);
-            foreach (var ad in Catalogue.Abilities) if (ad.Id == id) return I18n.Def("abilities", ad.NameKey);
+            foreach (var ability in Catalogue.Abilities) if (ability.Id == id) return I18n.Def("abilities", ability.NameKey);
             foreach (var design in Catalogue.Designs) if (design.Id == id) return I18n.Def("designs", design.NameKey);
             foreach (var structure in Catalogue.Structures) if (structure.Id == id) return I18n.Def("structures", structure.NameKey);
             return id;
@@ -1769,8 +1769,8 @@ namespace Selbevan.Client
             get
             {
                 // The faction seen in the world wins over the one stored on the account.
-                return Identities.TryGetValue(SelfId, out var id) && !string.IsNullOrEmpty(id.FactionId)
-                    ? id.FactionId
+                return Identities.TryGetValue(SelfId, out var identity) && !string.IsNullOrEmpty(identity.FactionId)
+                    ? identity.FactionId
                     : (Account?.faction_id ?? "");
             }
         }
@@ -1782,8 +1782,8 @@ namespace Selbevan.Client
             {
                 case EntityKind.Npc: return true;
                 case EntityKind.Ship:
-                    return Identities.TryGetValue(e.Id, out var id)
-                           && !string.IsNullOrEmpty(id.FactionId) && id.FactionId == OwnFactionId ? false : true;
+                    return Identities.TryGetValue(e.Id, out var identity)
+                           && !string.IsNullOrEmpty(identity.FactionId) && identity.FactionId == OwnFactionId ? false : true;
                 case EntityKind.Drone:
                     if (e.OwnerEntity == SelfId) return false;
                     // Drones follow their owner. A drone with an unknown owner is hostile.
