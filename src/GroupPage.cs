@@ -355,7 +355,7 @@ namespace Selbevan.Client
                         if (e.Kind != EntityKind.Ship || e.Id == Session.SelfId || e.Hull <= 0) continue;
                         // Members are matched to ships by display name through the identity table;
                         // a ship with no known identity is never matched.
-                        if (!Session.Identities.TryGetValue(e.Id, out var n) || n.Name != name) continue;
+                        if (!Session.Identities.TryGetValue(e.Id, out var identity) || identity.Name != name) continue;
                         peer = e;
                         shown = true;
                         break;
