@@ -31,7 +31,7 @@ namespace Selbevan.Client
             app = selbevanApp;
             session = app.Session;
             // A death drops all held steering and boost, so a respawn starts idle.
-            session.Died += (author, cause) => { ReleaseHeld(); };
+            session.Died += (loss, killer) => { ReleaseHeld(); };
             if (SelbevanApp.Touch) EnhancedTouchSupport.Enable();
         }
 
