@@ -521,7 +521,7 @@ namespace Selbevan.Client
                     ? Theme.ValuePremium
                     : Theme.ValueCredits;
             var row = Row("no-shrink");
-            var icon = CurrencyIcon(currency, 16, affordable).In(row);
+            CurrencyIcon(currency, 16, affordable).In(row);
             var text = Text(I18n.Number(amount), "t-14", "t-medium").In(row);
             text.style.color = color;
             text.style.marginLeft = 5;
