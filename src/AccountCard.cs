@@ -200,11 +200,11 @@ namespace Selbevan.Client
             // The chosen currency is kept under a fixed key, so the player's choice survives every
             // refresh and is the same tag the purchase later uses.
             var tag = offer == null ? default : nameChoices.Get(NameKey, offer.Prices);
-            var flies = offer != null && !offer.Free;
+            var paid = offer != null && !offer.Free;
             // Anything that costs nothing, or anything outside play, counts as affordable so the
             // button stays enabled.
-            var affordable = !flies || (offer.Usable && PriceUi.Affordable(player, tag));
-            var armed = flies && NameArmed;
+            var affordable = !paid || (offer.Usable && PriceUi.Affordable(player, tag));
+            var armed = paid && NameArmed;
             saveName.SetEnabled(!busy && !desk.Busy && affordable);
 
             // The signature string folds every input the price display depends on (free,
