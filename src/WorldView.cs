@@ -870,11 +870,11 @@ namespace Selbevan.Client
                 var coreTint = Color.Lerp(color, Color.white, 0.35f);
                 core.color = coreTint;
                 core.transform.SetPositionAndRotation(centre, rotation * Quaternion.Euler(0, 0, 90));
-                var suz = artCore.bounds.size;
+                var size = artCore.bounds.size;
                 // The art is rotated 90°, so local x is width and y is length. Width 3 is divided
                 // by 1% of the sprite width, and length by 73% of its height. The sprite's drawn
                 // core is presumably those fractions of the image.
-                var scale = new Vector3(3f / (suz.x * 0.01f), beamLength / (suz.y * 0.73f), 1);
+                var scale = new Vector3(3f / (size.x * 0.01f), beamLength / (size.y * 0.73f), 1);
                 core.transform.localScale = scale;
                 effects.Add(new Effect
                 {
