@@ -920,16 +920,15 @@ namespace Selbevan.Client
         void ApplySafeArea()
         {
             var safe = SafeArea;
-            var root_height = root.resolvedStyle.height;
+            var rootHeight = root.resolvedStyle.height;
             // Layout is skipped until the root has a real height, and it is redone only when the
             // safe area changes. The preview notch is therefore computed once per change.
             if (safe == appliedSafeArea || root.panel == null || Screen.width == 0 || Screen.height == 0
-                || float.IsNaN(root_height) || root_height <= 0f)
+                || float.IsNaN(rootHeight) || rootHeight <= 0f)
             {
                 return;
             }
             appliedSafeArea = safe;
-            var rootHeight = root_height;
             // Converts pixels to panel units. Example: a panel height of 480 on a 1080-pixel
             // screen gives 0.444.
             var scale = rootHeight / Screen.height;
