@@ -349,11 +349,11 @@ namespace Selbevan.Client
                     // the timed-out action. With nothing pending it reports None.
                     var acted = pending;
                     pending = MarkerAction.None;
-                    var accepted = msg.MapMarkerActionResult;
+                    var result = msg.MapMarkerActionResult;
                     // A null, empty or "ok" reason counts as success and is passed on as an empty
                     // text.
-                    var aimed = string.IsNullOrEmpty(accepted.Reason) || accepted.Reason == "ok";
-                    ActionResult?.Invoke(acted, aimed ? "" : ReasonText(accepted.Reason));
+                    var succeeded = string.IsNullOrEmpty(result.Reason) || result.Reason == "ok";
+                    ActionResult?.Invoke(acted, succeeded ? "" : ReasonText(result.Reason));
                     Changed?.Invoke();
                     break;
                 case ServerMessage.PayloadOneofCase.FactionSectorStandings:
