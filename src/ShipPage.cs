@@ -713,8 +713,8 @@ namespace Selbevan.Client
                     if (Tiers(kind).Count == 0) continue;
                     // Each button shows the kind's current slot count on this ship, base plus
                     // refits.
-                    int label = SlotsFor(ship, kind);
-                    Button slotBtn = K.Button(KindName(kind) + "  " + label, () => BuySlot(shipId, kind, slotPrice),
+                    int slots = SlotsFor(ship, kind);
+                    Button slotBtn = K.Button(KindName(kind) + "  " + slots, () => BuySlot(shipId, kind, slotPrice),
                         K.Tone.Secondary, K.Size.S, "plus");
                     slotBtn.SetEnabled(slotOk && !desk.Busy);
                     slotBtn.AddToClassList("mr-8");
