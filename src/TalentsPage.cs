@@ -685,12 +685,12 @@ namespace Selbevan.Client
             var chosen = RespecPrice(card, player, "mt-12", "t-30", 20f);
 
             // Affordability is checked on the chosen price, not on any offered one.
-            var costed = chosen.HasValue && PriceUi.Affordable(player, chosen.Value);
+            var affordable = chosen.HasValue && PriceUi.Affordable(player, chosen.Value);
             PageTouch.Action(body, I18n.T("shop.cancel"), () => { confirmRespec = false; Refresh(); }, K.Tone.Ghost, null);
             // The sheet closes on confirm inside Respec, before the request is sent.
             PageTouch.Action(body, I18n.T("ui.talents.respecConfirm"), () => { if (chosen.HasValue) Respec(chosen.Value); },
                 K.Tone.Danger, "rotate-cw")
-                .SetEnabled(player.AtStation && costed && player.Talents.Count > 0 && !Pending);
+                .SetEnabled(player.AtStation && affordable && player.Talents.Count > 0 && !Pending);
         }
 
         /// <summary>
@@ -776,11 +776,11 @@ namespace Selbevan.Client
             Ui.In(K.Text(I18n.T("ui.talents.respecBody"), "wrap"), body);
             var chosen = RespecPrice(body, player, "mt-18", "d-price", 22f);
 
-            var costed = chosen.HasValue && PriceUi.Affordable(player, chosen.Value);
+            var affordable = chosen.HasValue && PriceUi.Affordable(player, chosen.Value);
             Ui.In(K.Button(I18n.T("shop.cancel"), () => { confirmRespec = false; Refresh(); }, K.Tone.Ghost), row);
             Ui.In(K.Button(I18n.T("ui.talents.respecConfirm"), () => { if (chosen.HasValue) Respec(chosen.Value); },
                 K.Tone.Danger, K.Size.M, "rotate-cw"), row)
-                .SetEnabled(player.AtStation && costed && player.Talents.Count > 0 && !Pending);
+                .SetEnabled(player.AtStation && affordable && player.Talents.Count > 0 && !Pending);
             return scrim;
         }
     }
