@@ -551,9 +551,8 @@ namespace Selbevan.Client
             var text = K.Col("grow").In(row);
             // A column of a row takes capacity from the row's shrink pool
             // instead of holding its natural width (design-system.md §6.12):
-            var pane = text;
-            pane.style.flexShrink = 1;
-            pane.style.flexBasis = 0;
+            text.style.flexShrink = 1;
+            text.style.flexBasis = 0;
             K.Text(label, "t-14").In(text);
             K.Text(hint, "c-muted", "t-12", "wrap").In(text);
             // Tab id "1" means on and every other id means off.
