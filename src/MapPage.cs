@@ -1246,9 +1246,8 @@ namespace Selbevan.Client
             }
             // ranked NPCs that are still alive
             if (Shown("elite"))
-                foreach (var e in Session.Frame)
+                foreach (var entity in Session.Frame)
                 {
-                    EntityState entity = e;
                     // Only ranked NPCs that are still alive are listed. Rank 0 is a plain NPC, and
                     // a hull at or below zero means it is destroyed.
                     if (entity.Kind != EntityKind.Npc || entity.NpcRank == 0 || entity.Hull <= 0) continue;
