@@ -185,7 +185,7 @@ namespace Selbevan.Client
             {
                 return;
             }
-            var ext = (Vector3)sr.sprite.bounds.size;
+            var ext = sr.sprite.bounds.size;
             // Scaling by the larger side keeps the aspect ratio and makes the longer side exactly
             // the given size.
             float scale = size / Mathf.Max(ext.x, ext.y);

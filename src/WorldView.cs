@@ -661,7 +661,7 @@ namespace Selbevan.Client
                     var color = byMe ? new Color(1, 0.82f, 0.45f) : haveSource && sv.Hostile ? new Color(1, 0.3f, 0.35f) : new Color(0.45f, 0.8f, 1f);
                     // Hit art is jittered by at most 8 units or a fifth of the target size,
                     // whichever is smaller.
-                    var burstAt = at + (Vector2)UnityEngine.Random.insideUnitCircle * Mathf.Min(8f, tv.Size * 0.2f);
+                    var burstAt = at + UnityEngine.Random.insideUnitCircle * Mathf.Min(8f, tv.Size * 0.2f);
                     bool rocket = IsProjectileCause(ev.CauseId);
                     var ammoId = ShotLook(ev.AmmoId, byMe, haveSource && sv.Hostile, rocket);
                     // Beams draw only for a known source at least one unit away, and never for
@@ -1442,7 +1442,7 @@ namespace Selbevan.Client
                     var color = ev.SourceEntityId == session.SelfId ? new Color(1, 0.82f, 0.45f) : new Color(1, 0.3f, 0.35f);
                     // A jitter of up to 35% of the structure radius, so repeated hits do not land
                     // on one point.
-                    var burstAt = v.Position + (Vector2)UnityEngine.Random.insideUnitCircle * (v.Radius * 0.7f * 0.5f);
+                    var burstAt = v.Position + UnityEngine.Random.insideUnitCircle * (v.Radius * 0.7f * 0.5f);
                     bool rocket = IsProjectileCause(ev.CauseId);
                     if (ev.SourceEntityId != 0 && (from - v.Position).sqrMagnitude > 1 && !rocket)
                     {
