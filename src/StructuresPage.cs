@@ -247,16 +247,16 @@ namespace Selbevan.Client
             {
                 // The marker position is copied into locals when the card is built, so both
                 // buttons use the coordinates shown at that moment.
-                double placedAt = placed.X, placedBy = placed.Y;
+                double placedX = placed.X, placedY = placed.Y;
                 Ui.In<Button>(Ui.Cls(K.Button(I18n.T("ui.struct.showOnMap"), () =>
                 {
-                    store.FocusOnMap(id, placedAt, placedBy);
+                    store.FocusOnMap(id, placedX, placedY);
                     App.Shell.Open("map.sector");
                 }, K.Tone.Secondary, K.Size.S, "map"), "mr-8", "mb-4"), actions);
                 Ui.In<Button>(Ui.Cls(K.Button(I18n.T("ui.map.flyTo"), () =>
                 {
-                    Session.MoveTo(placedAt, placedBy);
-                    App.World.PulseMoveTarget(new Vector2((float)placedAt, (float)placedBy));
+                    Session.MoveTo(placedX, placedY);
+                    App.World.PulseMoveTarget(new Vector2((float)placedX, (float)placedY));
                     App.Hud.SelectStructure(id);
                     App.Shell.Close();
                 }, K.Tone.Secondary, K.Size.S, "target"), "mr-8", "mb-4"), actions);
