@@ -220,9 +220,9 @@ namespace Selbevan.Client
                 Ui.In<Label>(K.Section(I18n.T("ui.mail.attachments")), col);
                 foreach (var a in m.Attachments)
                 {
-                    var crow = Ui.In<VisualElement>(K.Box("d-row", "mb-8"), col);
-                    Ui.In<VisualElement>(Ui.Cls(AttachmentIcon(a, 32f), "mr-12"), crow);
-                    Ui.In<Label>(K.Text(AttachmentText(a), "t-14", "t-medium", "wrap", "grow"), crow);
+                    var row = Ui.In<VisualElement>(K.Box("d-row", "mb-8"), col);
+                    Ui.In<VisualElement>(Ui.Cls(AttachmentIcon(a, 32f), "mr-12"), row);
+                    Ui.In<Label>(K.Text(AttachmentText(a), "t-14", "t-medium", "wrap", "grow"), row);
                 }
 
                 var take = Ui.In<VisualElement>(K.Row("mb-12"), col);
