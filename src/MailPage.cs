@@ -468,16 +468,16 @@ namespace Selbevan.Client
                     return;
                 }
 
-                var lines2 = new List<MailAttachmentLine>();
+                var attachmentLines = new List<MailAttachmentLine>();
                 // Away from a station goods are dropped from the letter even if still listed,
                 // matching the money rule.
                 if (docked)
                     foreach (var (g, q) in attached)
-                        lines2.Add(new MailAttachmentLine { ItemKind = g.Kind, ItemId = g.Id, Quantity = q });
+                        attachmentLines.Add(new MailAttachmentLine { ItemKind = g.Kind, ItemId = g.Id, Quantity = q });
 
                 // Let go of the keyboard before sending.
                 App.BlurText();
-                store.Send(recipient.Trim(), subject.Trim(), body, docked ? amount : 0, lines2);
+                store.Send(recipient.Trim(), subject.Trim(), body, docked ? amount : 0, attachmentLines);
             }, K.Tone.Primary, K.Size.L, "mail"), col)
                 .SetEnabled(!store.Busy);
         }
