@@ -67,92 +67,91 @@ namespace Selbevan.Client
         {
             // Resolve the colour once, so every part of a glyph shares the same tint.
             Color c = tint ?? ColorOf(glyph);
-            float sc = size;
 
             switch (glyph)
             {
                 case MapGlyph.Self:
                     // The Self wedge is the only glyph that turns with rotation; every other glyph
                     // is symmetric or fixed upright.
-                    Wedge(p, at, rotation, 7f * sc, c);
-                    Circle(p, at, 11f * sc, Of("--entity-self-ring", 0.55f), false, 1f);
+                    Wedge(p, at, rotation, 7f * size, c);
+                    Circle(p, at, 11f * size, Of("--entity-self-ring", 0.55f), false, 1f);
                     break;
                 case MapGlyph.Station:
-                    Circle(p, at, 6.5f * sc, c, false, 1.5f);
-                    Circle(p, at, 3f * sc, c, false, 1.5f);
+                    Circle(p, at, 6.5f * size, c, false, 1.5f);
+                    Circle(p, at, 3f * size, c, false, 1.5f);
                     break;
                 case MapGlyph.Protection:
-                    Circle(p, at, 6.5f * sc, c, false, 1f);
+                    Circle(p, at, 6.5f * size, c, false, 1f);
                     break;
                 case MapGlyph.Portal:
-                    DashedCircle(p, at, 6f * sc, c, 1.5f);
-                    Circle(p, at, 1.5f * sc, c, true);
+                    DashedCircle(p, at, 6f * size, c, 1.5f);
+                    Circle(p, at, 1.5f * size, c, true);
                     break;
                 case MapGlyph.AnomalyPortal:
-                    DashedCircle(p, at, 6f * sc, c, 1.5f);
-                    Diamond(p, at, 2.6f * sc, c, true);
+                    DashedCircle(p, at, 6f * size, c, 1.5f);
+                    Diamond(p, at, 2.6f * size, c, true);
                     break;
                 case MapGlyph.Deposit:
                     // At 0.55 alpha the outer ring is fainter than the solid centre, so the
                     // diamond reads as the feature and the ring as its halo.
-                    Circle(p, at, 6.5f * sc, WithAlpha(c, 0.55f), false);
-                    Diamond(p, at, 3f * sc, c, true);
+                    Circle(p, at, 6.5f * size, WithAlpha(c, 0.55f), false);
+                    Diamond(p, at, 3f * size, c, true);
                     break;
                 case MapGlyph.DangerZone:
                     // Fill first and then stroke at the same radius, so the outline sits on top of
                     // the quiet fill and is not covered by it.
-                    Circle(p, at, 6.5f * sc, Of("--danger-quiet"), true);
-                    Circle(p, at, 6.5f * sc, WithAlpha(c, 0.55f), false);
+                    Circle(p, at, 6.5f * size, Of("--danger-quiet"), true);
+                    Circle(p, at, 6.5f * size, WithAlpha(c, 0.55f), false);
                     break;
                 case MapGlyph.EnemyArea:
                     // The quad takes corners rather than a centre and size: at size 1 this is a 14
                     // by 10 box centred on the point.
-                    Quad(p, at.x - 7f * sc, at.y - 5f * sc, at.x + 7f * sc, at.y + 5f * sc, Of("--danger-quiet"));
+                    Quad(p, at.x - 7f * size, at.y - 5f * size, at.x + 7f * size, at.y + 5f * size, Of("--danger-quiet"));
                     break;
                 case MapGlyph.Hazard:
-                    Quad(p, at.x - 7f * sc, at.y - 4f * sc, at.x + 7f * sc, at.y + 4f * sc, WithAlpha(c, 0.3f));
+                    Quad(p, at.x - 7f * size, at.y - 4f * size, at.x + 7f * size, at.y + 4f * size, WithAlpha(c, 0.3f));
                     break;
                 case MapGlyph.PointOfInterest:
-                    Diamond(p, at, 4.5f * sc, c, false);
+                    Diamond(p, at, 4.5f * size, c, false);
                     break;
                 case MapGlyph.WorldEvent:
-                    Circle(p, at, 7f * sc, c, false, 1.5f);
-                    Circle(p, at, 2f * sc, c, true);
+                    Circle(p, at, 7f * size, c, false, 1.5f);
+                    Circle(p, at, 2f * size, c, true);
                     break;
                 case MapGlyph.Npc:
-                    Circle(p, at, 2.6f * sc, c, true);
+                    Circle(p, at, 2.6f * size, c, true);
                     break;
                 case MapGlyph.Elite:
-                    Circle(p, at, 3f * sc, c, true);
-                    Circle(p, at, 5.5f * sc, c, false, 1.2f);
+                    Circle(p, at, 3f * size, c, true);
+                    Circle(p, at, 5.5f * size, c, false, 1.2f);
                     break;
                 case MapGlyph.Boss:
-                    Circle(p, at, 4f * sc, c, true);
-                    Circle(p, at, 6.5f * sc, c, false, 1.2f);
-                    Circle(p, at, 9f * sc, WithAlpha(c, 0.6f), false);
+                    Circle(p, at, 4f * size, c, true);
+                    Circle(p, at, 6.5f * size, c, false, 1.2f);
+                    Circle(p, at, 9f * size, WithAlpha(c, 0.6f), false);
                     break;
                 case MapGlyph.Player:
-                    Circle(p, at, 3f * sc, c, true);
+                    Circle(p, at, 3f * size, c, true);
                     break;
                 case MapGlyph.Hostile:
-                    Circle(p, at, 3f * sc, c, true);
-                    Circle(p, at, 5f * sc, c, false);
+                    Circle(p, at, 3f * size, c, true);
+                    Circle(p, at, 5f * size, c, false);
                     break;
                 case MapGlyph.Group:
-                    Circle(p, at, 2.6f * sc, Of("--text-secondary"), true);
-                    Circle(p, at, 6.5f * sc, c, false, 1.5f);
+                    Circle(p, at, 2.6f * size, Of("--text-secondary"), true);
+                    Circle(p, at, 6.5f * size, c, false, 1.5f);
                     break;
                 case MapGlyph.Structure:
-                    Quad(p, at.x - 3.5f * sc, at.y - 3.5f * sc, at.x + 3.5f * sc, at.y + 3.5f * sc, c);
+                    Quad(p, at.x - 3.5f * size, at.y - 3.5f * size, at.x + 3.5f * size, at.y + 3.5f * size, c);
                     break;
                 case MapGlyph.Territory:
-                    DashedRing(p, at, 7f * sc, WithAlpha(c, 0.7f));
+                    DashedRing(p, at, 7f * size, WithAlpha(c, 0.7f));
                     break;
                 case MapGlyph.Quest:
-                    Diamond(p, at, 6f * sc, c, true);
+                    Diamond(p, at, 6f * size, c, true);
                     break;
                 case MapGlyph.Waypoint:
-                    Circle(p, at, 6f * sc, c, false, 1.5f);
+                    Circle(p, at, 6f * size, c, false, 1.5f);
                     // The crosshair arms go through Line, which sets no stroke colour or width
                     // itself, so both must be set here. The preceding Circle has already set them,
                     // but this step does not rely on that.
@@ -160,18 +159,18 @@ namespace Selbevan.Client
                     p.lineWidth = 1.5f;
                     // The arms stop 3 units from the centre and the ring has radius 6, so each arm
                     // crosses the ring and leaves a gap at the centre.
-                    Line(p, at + new Vector2(-10, 0) * sc, at + new Vector2(-3, 0) * sc);
-                    Line(p, at + new Vector2(3, 0) * sc, at + new Vector2(10, 0) * sc);
-                    Line(p, at + new Vector2(0, -10) * sc, at + new Vector2(0, -3) * sc);
-                    Line(p, at + new Vector2(0, 3) * sc, at + new Vector2(0, 10) * sc);
+                    Line(p, at + new Vector2(-10, 0) * size, at + new Vector2(-3, 0) * size);
+                    Line(p, at + new Vector2(3, 0) * size, at + new Vector2(10, 0) * size);
+                    Line(p, at + new Vector2(0, -10) * size, at + new Vector2(0, -3) * size);
+                    Line(p, at + new Vector2(0, 3) * size, at + new Vector2(0, 10) * size);
                     break;
                 case MapGlyph.Marker:
                 case MapGlyph.Shared:
                     // Marker and Shared have the same outline; Shared is filled, Marker is hollow.
-                    Pin(p, at, 6f * sc, c, glyph == MapGlyph.Shared);
+                    Pin(p, at, 6f * size, c, glyph == MapGlyph.Shared);
                     break;
                 case MapGlyph.ViewRange:
-                    Circle(p, at, 7f * sc, c, false);
+                    Circle(p, at, 7f * size, c, false);
                     break;
             }
         }
