@@ -972,9 +972,9 @@ namespace Selbevan.Client
                 if (place.Found)
                 {
                     double spotX = place.X, spotY = place.Y;
-                    string when = place.Landmark != null ? LandmarkName(place.Landmark) : Coords(spotX, spotY);
-                    questSpots.Add(new MapQuestSpot { QuestId = id, Name = questName, Place = when, X = spotX, Y = spotY, Tracked = tracked });
-                    Ui.In(K.Text(when, "c-muted", "t-12", "nowrap"), text);
+                    string placeName = place.Landmark != null ? LandmarkName(place.Landmark) : Coords(spotX, spotY);
+                    questSpots.Add(new MapQuestSpot { QuestId = id, Name = questName, Place = placeName, X = spotX, Y = spotY, Tracked = tracked });
+                    Ui.In(K.Text(placeName, "c-muted", "t-12", "nowrap"), text);
                     Ui.In(K.IconButton("target", () => FlyTo(spotX, spotY), I18n.T("ui.map.flyTo")), row);
                 }
                 else
