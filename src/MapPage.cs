@@ -1407,35 +1407,35 @@ namespace Selbevan.Client
             Welcome welcome = Session.Welcome;
             if (welcome == null) return;
             // One pass over the landmarks sets every kind flag the legend needs.
-            bool has_deposits = false, has_threats = false, has_portals = false;
+            bool hasDeposits = false, hasThreats = false, hasPortals = false;
             foreach (var lm in Session.Landmarks)
             {
-                has_deposits |= lm.Kind == LandmarkKind.Deposit;
-                has_threats |= lm.Kind == LandmarkKind.DangerZone;
-                has_portals |= lm.Kind == LandmarkKind.Portal;
+                hasDeposits |= lm.Kind == LandmarkKind.Deposit;
+                hasThreats |= lm.Kind == LandmarkKind.DangerZone;
+                hasPortals |= lm.Kind == LandmarkKind.Portal;
             }
 
             Legend(MapGlyph.Self, "ui.map.legend.self");
             if (InGroup) Legend(MapGlyph.Group, "ui.map.legend.group");
             Legend(MapGlyph.Player, "ui.map.legend.player");
             Legend(MapGlyph.Npc, "ui.map.legend.hostile");
-            bool has_elite = false, has_boss = false;
+            bool hasElite = false, hasBoss = false;
             foreach (var entity in Session.Frame)
                 if (entity.Kind == EntityKind.Npc && entity.Hull > 0)
                 {
                     // Rank 1 counts as elite and rank 2 as boss, and only for NPCs that are alive.
-                    has_elite |= entity.NpcRank == 1u;
-                    has_boss |= entity.NpcRank == 2u;
+                    hasElite |= entity.NpcRank == 1u;
+                    hasBoss |= entity.NpcRank == 2u;
                 }
-            if (has_elite) Legend(MapGlyph.Elite, "ui.map.legend.elite");
-            if (has_boss) Legend(MapGlyph.Boss, "ui.map.legend.boss");
+            if (hasElite) Legend(MapGlyph.Elite, "ui.map.legend.elite");
+            if (hasBoss) Legend(MapGlyph.Boss, "ui.map.legend.boss");
             Legend(MapGlyph.Station, "ui.map.legend.station");
-            bool has_protection = false;
-            foreach (var lm in Session.Landmarks) has_protection |= lm.ProtectionRadius > 0;
-            if (has_protection) Legend(MapGlyph.Protection, "ui.map.legend.protection");
-            if (has_portals) Legend(MapGlyph.Portal, "ui.map.legend.portal");
-            if (has_deposits) Legend(MapGlyph.Deposit, "ui.map.legend.deposit");
-            if (has_threats) Legend(MapGlyph.DangerZone, "ui.map.legend.npcZone");
+            bool hasProtection = false;
+            foreach (var lm in Session.Landmarks) hasProtection |= lm.ProtectionRadius > 0;
+            if (hasProtection) Legend(MapGlyph.Protection, "ui.map.legend.protection");
+            if (hasPortals) Legend(MapGlyph.Portal, "ui.map.legend.portal");
+            if (hasDeposits) Legend(MapGlyph.Deposit, "ui.map.legend.deposit");
+            if (hasThreats) Legend(MapGlyph.DangerZone, "ui.map.legend.npcZone");
             if (welcome.DangerZoneWidth > 0) Legend(MapGlyph.Hazard, "ui.map.legend.hazard");
             if (welcome.NpcAreas.Count > 0 && map.ShowEnemies) Legend(MapGlyph.EnemyArea, "ui.map.legend.enemyArea");
             if (welcome.ViewRadius > 0) Legend(MapGlyph.ViewRange, "ui.map.legend.sight");
