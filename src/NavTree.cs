@@ -69,12 +69,12 @@ namespace Selbevan.Client
 
             // One ship page backs four tabs, each choosing its own page tab.
             ShipPage ship = new ShipPage(session, app);
-            NavNode ship0 = t.Root(NavKind.Area, "ship", "ship", "I");
-            t.Tab(ship0, "fit", "wrench", ship, "loadout");
-            t.Tab(ship0, "hangar", "warehouse", ship, "hangar");
-            t.Tab(ship0, "inventory", "boxes", ship, "modules");
-            t.Tab(ship0, "designs", "palette", ship, "extras");
-            t.Tab(ship0, "drones", "role-laser", new DroneBayPage(session, app, () => DroneSources.Current(session)))
+            NavNode shipArea = t.Root(NavKind.Area, "ship", "ship", "I");
+            t.Tab(shipArea, "fit", "wrench", ship, "loadout");
+            t.Tab(shipArea, "hangar", "warehouse", ship, "hangar");
+            t.Tab(shipArea, "inventory", "boxes", ship, "modules");
+            t.Tab(shipArea, "designs", "palette", ship, "extras");
+            t.Tab(shipArea, "drones", "role-laser", new DroneBayPage(session, app, () => DroneSources.Current(session)))
                 .Shown = () => DronePreview.On;
 
             NavNode pilot = t.Root(NavKind.Area, "pilot", "user", "C");
