@@ -399,16 +399,16 @@ namespace Selbevan.Client
             var parts = Gfx.VramBreakdown();
             long explained = 0;
             foreach (var (_, bytes) in parts) explained += bytes;
-            long measured = Gfx.VramMeasured, reserved = Gfx.VramAvailable;
+            long measured = Gfx.VramMeasured, available = Gfx.VramAvailable;
             // For example, parts of 300 MB and 200 MB with no measurement show as 500 MB.
             long total = measured > 0 ? measured : explained;
-            Meter(I18n.T(measured > 0 ? "ui.vram.titleMeasured" : "ui.vram.title"), total, reserved);
+            Meter(I18n.T(measured > 0 ? "ui.vram.titleMeasured" : "ui.vram.title"), total, available);
             if (measured <= 0) vramBox.Add(K.Text(I18n.T("ui.vram.noExact"), "c-muted", "t-12", "wrap", "mt-4"));
             if (measured > 0 && Gfx.VramReserved > measured) vramBox.Add(K.KeyValue(I18n.T("ui.vram.reserved"), Mb(Gfx.VramReserved)));
             // The note depends on the available figure: if it is 0 or below, the browser note is
             // shown. macOS and touch devices are labelled as unified memory, and everything else
             // as dedicated.
-            vramBox.Add(K.Text(I18n.T(reserved <= 0 ? "ui.vram.browser" : SystemInfo.operatingSystemFamily == OperatingSystemFamily.MacOSX || SelbevanApp.Touch ? "ui.vram.unified" : "ui.vram.dedicated"), "c-muted", "t-12", "wrap", "mt-8", "mb-18"));
+            vramBox.Add(K.Text(I18n.T(available <= 0 ? "ui.vram.browser" : SystemInfo.operatingSystemFamily == OperatingSystemFamily.MacOSX || SelbevanApp.Touch ? "ui.vram.unified" : "ui.vram.dedicated"), "c-muted", "t-12", "wrap", "mt-8", "mb-18"));
             Meter(I18n.T("ui.ram.title"), Gfx.RamProcess, Gfx.RamInstalled);
             if (Gfx.RamEngine > 0) vramBox.Add(K.KeyValue(I18n.T("ui.ram.engine"), Mb(Gfx.RamEngine)));
             if (Gfx.RamScripts > 0) vramBox.Add(K.KeyValue(I18n.T("ui.ram.scripts"), Mb(Gfx.RamScripts)));
