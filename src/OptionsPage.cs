@@ -223,9 +223,9 @@ namespace Selbevan.Client
             var recommended = Gfx.DefaultPreset();
             // The recommendation is only ever low or balanced, because any other default is
             // labelled balanced.
-            string now = recommended == Gfx.Preset.Low ? low : I18n.T("ui.gfx.balanced");
+            string recommendedName = recommended == Gfx.Preset.Low ? low : I18n.T("ui.gfx.balanced");
             var row = K.Box("row", "mt-8").In(card); row.style.alignItems = Align.Center;
-            var note = K.Text(I18n.T("ui.gfx.detected", ("device", device), ("platform", platform), ("preset", now)), "c-2", "t-12", "wrap", "grow", "mr-8").In(row);
+            var note = K.Text(I18n.T("ui.gfx.detected", ("device", device), ("platform", platform), ("preset", recommendedName)), "c-2", "t-12", "wrap", "grow", "mr-8").In(row);
             note.style.flexShrink = 1; note.style.flexBasis = 0;
             // The button appears only when the current preset differs from the recommendation.
             if (Gfx.Current != recommended)
