@@ -247,11 +247,11 @@ namespace Selbevan.Client
                     Ui.Show(icon, true);
                     title.text = session.TerminalTitle;
                     SetBody(session.TerminalBody);
-                    bool logoutElsewhere = session.LastCloseCode == 4012;
+                    bool demoExpired = session.LastCloseCode == 4012;
                     Ui.Show(retry, session.TerminalCanRetry);
                     // Back to login is hidden for code 4012; the demo buttons stand in for it
                     // there.
-                    Ui.Show(toLogin, !logoutElsewhere);
+                    Ui.Show(toLogin, !demoExpired);
                     break;
                 default:
                     // Any other phase hides the panel but not the banners, which UpdateAfk and
