@@ -155,10 +155,10 @@ namespace Selbevan.Client
                 return Vector4.zero;
             // The panel's own height is the reference. The ratio against Screen.height converts
             // screen pixels into panel units.
-            float width = panel.layout.height;
+            float panelHeight = panel.layout.height;
             // Layout is NaN before the first layout pass. Returning zero then lets the polling in
             // SafePadding fill in the real values later.
-            if (float.IsNaN(width) || width <= 0) return Vector4.zero;
+            if (float.IsNaN(panelHeight) || panelHeight <= 0) return Vector4.zero;
             var safe = SelbevanApp.SafeArea;
             if (!Application.isMobilePlatform)
             {
@@ -171,7 +171,7 @@ namespace Selbevan.Client
             }
             // Example: a panel 1080 high on a 2160-pixel screen gives s = 0.5, so a 100-pixel
             // notch becomes 50 panel units.
-            float s = width / Screen.height;
+            float s = panelHeight / Screen.height;
             return new Vector4(
                 safe.xMin * s,
                 (Screen.height - safe.yMax) * s,
