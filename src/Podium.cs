@@ -368,12 +368,12 @@ namespace Selbevan.Client
         {
             var p = ctx.painter2D;
             // The ring centre is fixed in stage units and is independent of EmblemCentre.
-            var cx = new Vector2(280, 320);
+            var ringCentre = new Vector2(280, 320);
 
             // Three concentric ellipses, drawn outside → in.
-            Ellipse(p, cx, 236, 50, ringOuter, 1f);
-            Ellipse(p, cx, 160, 34, ringMiddle, 1f);
-            Ellipse(p, cx, 96, 20, ringInner, 1f);
+            Ellipse(p, ringCentre, 236, 50, ringOuter, 1f);
+            Ellipse(p, ringCentre, 160, 34, ringMiddle, 1f);
+            Ellipse(p, ringCentre, 96, 20, ringInner, 1f);
 
             if (emblem)
             {
@@ -406,7 +406,7 @@ namespace Selbevan.Client
                 p.BeginPath();
                 // Starts 26px below the disk's edge and runs to the ring centre (280, 320).
                 p.MoveTo(new Vector2(EmblemCentre.x, EmblemCentre.y + EmblemRadius + 26));
-                p.LineTo(new Vector2(cx.x, cx.y));
+                p.LineTo(new Vector2(ringCentre.x, ringCentre.y));
                 p.Stroke();
             }
 
