@@ -418,8 +418,8 @@ namespace Selbevan.Client
 
             // The fill waits until the view is ready, so a map without a layout keeps the request
             // pending.
-            if (fillPending && Ready(out var fit))
-                ApplyFill(fit);
+            if (fillPending && Ready(out var fillWelcome))
+                ApplyFill(fillWelcome);
 
             if (hasTarget && session.HasSelf && welcome != null)
             {
