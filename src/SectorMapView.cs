@@ -1065,7 +1065,7 @@ namespace Selbevan.Client
 
             if (!session.HasSelf) return;
             var center = ToScreen(session.Self.X, session.Self.Y, scale);
-            var maps = SelbevanApp.Instance.Nav;
+            var navTarget = SelbevanApp.Instance.Nav;
 
             // The scanner radius around the ship, outside instances.
             if (welcome.ViewRadius > 0 && welcome.InstanceClosesAtUnixMs == 0)
@@ -1075,10 +1075,10 @@ namespace Selbevan.Client
 
             // A guide line to the navigation target and to a client waypoint the
             // player typed; the server's destination is drawn on the static layer.
-            if (maps.Quest.Found)
-                MapGlyphs.DashedLine(painter, center, ToScreen(maps.Quest.X, maps.Quest.Y, scale), MapGlyphs.WithAlpha(MapGlyphs.ColorOf(MapGlyph.Quest), 0.45f));
-            if (maps.Picked != null)
-                MapGlyphs.DashedLine(painter, center, ToScreen(maps.Picked.X, maps.Picked.Y, scale), MapGlyphs.WithAlpha(MapGlyphs.ColorOf(MapGlyph.Waypoint), 0.45f));
+            if (navTarget.Quest.Found)
+                MapGlyphs.DashedLine(painter, center, ToScreen(navTarget.Quest.X, navTarget.Quest.Y, scale), MapGlyphs.WithAlpha(MapGlyphs.ColorOf(MapGlyph.Quest), 0.45f));
+            if (navTarget.Picked != null)
+                MapGlyphs.DashedLine(painter, center, ToScreen(navTarget.Picked.X, navTarget.Picked.Y, scale), MapGlyphs.WithAlpha(MapGlyphs.ColorOf(MapGlyph.Waypoint), 0.45f));
             // Where the ship is currently being steered.
             if (hasTarget)
             {
@@ -1203,7 +1203,7 @@ namespace Selbevan.Client
 
                 if (ShowLabels)
                 {
-                    var maps = SelbevanApp.Instance.Nav;
+                    var navTarget = SelbevanApp.Instance.Nav;
 
                     // The territory name is the largest thing in the background, so it
                     // takes a slot before any landmark does.
@@ -1331,11 +1331,11 @@ namespace Selbevan.Client
                                 MapGlyphs.ColorOf(MapGlyph.Quest), 11, Anchor.Above,
                                 spot.Tracked ? RankQuest : RankOther, spot.Tracked);
 
-                    if (maps.Picked != null && session.HasSelf)
+                    if (navTarget.Picked != null && session.HasSelf)
                     {
-                        double dx = maps.Picked.X - session.Self.X;
-                        double dy = maps.Picked.Y - session.Self.Y;
-                        Want(MapPage.Km(Math.Sqrt(dx * dx + dy * dy)), ToScreen(maps.Picked.X, maps.Picked.Y, scale) + new Vector2(14f, 0f), MapGlyphs.ColorOf(MapGlyph.Waypoint), 11, Anchor.Right, RankWaypoint, true);
+                        double dx = navTarget.Picked.X - session.Self.X;
+                        double dy = navTarget.Picked.Y - session.Self.Y;
+                        Want(MapPage.Km(Math.Sqrt(dx * dx + dy * dy)), ToScreen(navTarget.Picked.X, navTarget.Picked.Y, scale) + new Vector2(14f, 0f), MapGlyphs.ColorOf(MapGlyph.Waypoint), 11, Anchor.Right, RankWaypoint, true);
                     }
 
                     if (ShowMarkers)
