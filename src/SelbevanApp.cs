@@ -20,15 +20,13 @@ namespace Selbevan.Client
 
         static string LoadServer()
         {
-            var t = Resources.Load<TextAsset>("server");
+            var asset = Resources.Load<TextAsset>("server");
             // A missing "server" resource yields "", which fails the "http" test below and falls
             // back to the built-in origin. The trailing slash is trimmed so that paths like
             // "/legal/x" can be appended directly.
-            var u = (t != null ? t.text.Trim().TrimEnd('/') : "");
-            string r;
-            r = u.StartsWith("http") ? u : "https://cosmos.dev.example";
-            defaultServer = r;
-            return r;
+            var url = (asset != null ? asset.text.Trim().TrimEnd('/') : "");
+            defaultServer = url.StartsWith("http") ? url : "https://cosmos.dev.example";
+            return defaultServer;
         }
         static Dictionary<string, string> legalPaths;
 
