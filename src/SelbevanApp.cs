@@ -383,27 +383,22 @@ namespace Selbevan.Client
                 {
                     return;
                 }
-                var o = "ui.gfx.autoLowered";
-                var tuples = new (string, object)[1];
-                var p = 0;
-                var n = "preset";
-                string path;
+                string key;
                 switch (preset)
                 {
                     case Gfx.Preset.Balanced:
-                        path = "ui.gfx.balanced";
+                        key = "ui.gfx.balanced";
                         break;
                     case Gfx.Preset.Low:
-                        path = "ui.gfx.low";
+                        key = "ui.gfx.low";
                         break;
                     // Ultra never reaches this branch in practice, but any preset not listed here
                     // is reported with the "high" label.
                     default:
-                        path = "ui.gfx.high";
+                        key = "ui.gfx.high";
                         break;
                 }
-                tuples[p] = (n, I18n.T(path));
-                s.Notify(I18n.T(o, tuples), false);
+                s.Notify(I18n.T("ui.gfx.autoLowered", ("preset", I18n.T(key))), false);
             };
             // The window mode is applied only for a real desktop player. The editor, explicit
             // screen sizes, device previews and autopilot keep the window Unity gave them.
