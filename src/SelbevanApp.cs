@@ -564,8 +564,7 @@ namespace Selbevan.Client
             root.Add(death.Root);
 
             Maps = new MapStore(Session);
-            var maps = Maps;
-            Nav = new NavTarget(Session, maps);
+            Nav = new NavTarget(Session, Maps);
             Stations = new StationStore(Session);
             Auctions = new AuctionStore(Session);
             Handbook = new HandbookStore(Session);
@@ -578,7 +577,7 @@ namespace Selbevan.Client
             Arena = new ArenaStore(Session);
             Profiles = new ProfileStore(Session);
             Shell = new CommandShell(Session, this);
-            Shell.Use(NavTree.Build(Session, this, Social, maps, Stations, Auctions));
+            Shell.Use(NavTree.Build(Session, this, Social, Maps, Stations, Auctions));
             root.Add(Shell.Root);
             Trade = new TradeDialog(Session, this);
             root.Add(Trade.Root);
