@@ -682,7 +682,7 @@ namespace Selbevan.Client
             }
             var player = Session.Player;
             var prior = RememberedLogin.Load() ?? new RememberedLogin();
-            var session = Api.SessionToken;
+            var token = Api.SessionToken;
             // The ship and level saved on the card carry over only while the same username logs in
             // again. A different account starts from an empty ship and level 0.
             var sameAccount = prior.username == account.username;
@@ -697,7 +697,7 @@ namespace Selbevan.Client
             }
             // The prefs are written only when one of these fields changes. Repeated state changes
             // with the same values cost nothing.
-            var signature = Api.BaseUrl + "|" + account.username + "|" + account.faction_id + "|" + shipSprite + "|" + level + "|" + session;
+            var signature = Api.BaseUrl + "|" + account.username + "|" + account.faction_id + "|" + shipSprite + "|" + level + "|" + token;
             if (signature == rememberedSignature)
             {
                 return;
@@ -717,9 +717,9 @@ namespace Selbevan.Client
             prior.level = level;
             // An empty token keeps the earlier saved session on native builds. On the web the
             // placeholder "browser" is stored instead.
-            if (session.Length > 0)
+            if (token.Length > 0)
             {
-                prior.session = session;
+                prior.session = token;
             }
             else if (IsWeb)
             {
