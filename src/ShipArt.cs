@@ -48,10 +48,10 @@ namespace Selbevan.Client
             {
                 return cached;
             }
-            return spriteNames[(shipTypeId ?? "", variant ?? "")] = Work(shipTypeId, variant);
+            return spriteNames[(shipTypeId ?? "", variant ?? "")] = FindSpriteName(shipTypeId, variant);
         }
 
-        static string Work(string shipTypeId, string variant)
+        static string FindSpriteName(string shipTypeId, string variant)
         {
             var hull = Short(shipTypeId);
             string name;
