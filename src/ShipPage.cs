@@ -630,23 +630,23 @@ namespace Selbevan.Client
             });
 
             ServiceOffer naming = PriceRules.NameShip(p, shipId);
-            // quote is true only when there is no offer and the server quotes no names at all,
+            // freeRename is true only when there is no offer and the server quotes no names at all,
             // which means renaming is free.
-            bool quote = naming == null && !PriceRules.Quotes(p);
+            bool freeRename = naming == null && !PriceRules.Quotes(p);
             string renameKey = "name:" + shipId;
             renameInput.OnSubmit(() => AskRename(shipId, current, naming));
 
             if (naming == null)
             {
                 VisualElement act = K.Box("row", "mt-12").In(card);
-                if (!quote)
+                if (!freeRename)
                 {
                     // The server quotes names, but not this one: a reason, not a silent blank.
                     K.Text(I18n.T("ui.prices.unavailable"), "c-muted", "t-12", "wrap", "grow", "mr-8").In(act);
                 }
                 else K.Spacer().In(act);
                 Button rename = K.Button(I18n.T("shop.rename"), () => Rename(shipId, current, null), K.Tone.Secondary, K.Size.S);
-                rename.SetEnabled(quote && !desk.Busy);
+                rename.SetEnabled(freeRename && !desk.Busy);
                 rename.In(act);
             }
             else
