@@ -272,7 +272,7 @@ namespace Selbevan.Client
             }
 
             // With no target the desired velocity stays zero, so the ship brakes to a stop.
-            double desiredSpeed = 0, desiredVx = 0, desiredVy = 0;
+            double desiredVx = 0, desiredVy = 0;
             if (hasTarget)
             {
                 // The fastest speed this can still stop from within what remains: capping
@@ -288,7 +288,6 @@ namespace Selbevan.Client
                     double desired = Math.Min(effectiveMaxSpeed, Math.Sqrt(2 * acceleration * dist0));
                     desiredVx = dX0 / dist0 * desired;
                     desiredVy = dY0 / dist0 * desired;
-                    desiredSpeed = desired;
                 }
             }
 
