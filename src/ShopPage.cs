@@ -1191,13 +1191,13 @@ namespace Selbevan.Client
                 bool shown = kind == selectedKind;
                 stage.AddLeader(spot.at, spot.elbow, shown);
                 var kindTiers = Tiers(kind);
-                int owned = 0;
+                int fittedLevel = 0;
                 foreach (var t in kindTiers)
-                    if (Fitted(t.Id, true) > 0) owned = Math.Max(owned, t.Level);
+                    if (Fitted(t.Id, true) > 0) fittedLevel = Math.Max(fittedLevel, t.Level);
                 var label = K.Text(
                     (kindTiers.Count > 0 ? I18n.Def("modules", kindTiers[0].NameKey) : kind.ToString())
                     + "\n" + (SlotsFor(active, kind) <= 0 ? "–"
-                    : owned > 0 ? I18n.T("shop.moduleLevel", ("level", owned))
+                    : fittedLevel > 0 ? I18n.T("shop.moduleLevel", ("level", fittedLevel))
                     : I18n.T("shop.slotEmpty")),
                     Flex.D_Hp_Label);
                 if (shown) label.AddToClassList(Flex.D_Hp_Label__On);
