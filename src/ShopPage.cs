@@ -1262,17 +1262,16 @@ namespace Selbevan.Client
 
             // This floor on the maximum keeps tier.Bonus / max defined when every tier's bonus is
             // zero.
-            double max = 0.0001, fitted = 0;
+            double max = 0.0001;
             foreach (var t in tiersOfKind) max = Math.Max(max, t.Bonus);
-            fitted = fittedBonus;
             // A fractional bonus is shown as a percentage. A bonus of 0.15 reads "+15 %", and the
             // difference against the fitted tier is scaled the same way.
             double unit = tier.BonusUnit == BonusUnit.Fraction ? 100 : 1;
             string suffix = tier.BonusUnit == BonusUnit.Fraction ? " %" : "";
             new CompareRow(I18n.Def("modules", tier.NameKey),
                 "+" + (tier.Bonus * unit).ToString("0.##") + suffix,
-                (tier.Bonus - fitted) * unit,
-                (float)(tier.Bonus / max), (float)(fitted / max)).In(buy);
+                (tier.Bonus - fittedBonus) * unit,
+                (float)(tier.Bonus / max), (float)(fittedBonus / max)).In(buy);
 
             int ownedCount = Owned(tier.Id);
             K.KeyValue(I18n.T("shop.ownedBadge"), ownedCount.ToString()).In(buy);
