@@ -402,7 +402,7 @@ namespace Selbevan.Client
             /// <summary>How many units the purchase buys; the price is per
             /// unit, so the quote scales by it.</summary>
             public long Count = 1;
-            public bool Two => Prices.Length > 1;
+            public bool TwoCurrencies => Prices.Length > 1;
         }
 
         private Deal DealOf(string key, PriceTag[] prices, Discount discount, long count = 1)
@@ -655,7 +655,7 @@ namespace Selbevan.Client
             var buy = frame.Foot;
             K.Spacer().In(buy);
             NoticeInto(buy, Flex.Mb12);
-            if (deal.Two)
+            if (deal.TwoCurrencies)
             {
                 K.Text(I18n.T("ui.prices.payWith"), Flex.CMuted, Flex.T12, Flex.Mb4).In(buy);
                 CurrencyToggle(deal).Cls(Flex.Mb12).In(buy);
@@ -740,7 +740,7 @@ namespace Selbevan.Client
             }
             // With two coins the toggle replaces the single price line, since it already shows
             // each coin's amount.
-            if (deal.Two) CurrencyToggle(deal).In(info);
+            if (deal.TwoCurrencies) CurrencyToggle(deal).In(info);
             else
             {
                 var priceLine = K.Box(Flex.Row).In(info);
