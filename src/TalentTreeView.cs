@@ -172,11 +172,11 @@ namespace Selbevan.Client
             // The halo is decoration only and never takes taps.
             K.Box("tl-node__halo").In(disc).pickingMode = PickingMode.Ignore;
             // Icon colour: inverse on a maxed disc, muted when locked and untouched, secondary when open and untouched, primary otherwise.
-            var icon = node.State == TalentNodeState.Maxed ? Theme.TextInverse
+            var tint = node.State == TalentNodeState.Maxed ? Theme.TextInverse
                 : node.State == TalentNodeState.Locked && node.Rank <= 0 ? Theme.TextMuted
                 : node.State == TalentNodeState.Open && node.Rank <= 0 ? Theme.TextSecondary : Theme.TextPrimary;
-            var def = K.DefIcon(info.Id, IconName(info.Icon));
-            var glyph = K.Icon(def, 34f, icon).Cls("tl-node__icon").In(disc);
+            var iconName = K.DefIcon(info.Id, IconName(info.Icon));
+            var glyph = K.Icon(iconName, 34f, tint).Cls("tl-node__icon").In(disc);
             glyph.style.width = StyleKeyword.Null;
             glyph.style.height = StyleKeyword.Null;
             if (node.State == TalentNodeState.Locked) K.Icon("lock", 11f, Theme.TextSecondary).In(K.Box("tl-node__mark").In(disc));
