@@ -38,9 +38,9 @@ namespace Selbevan.Client
             watches[surface] = watch;
             // Trickle-down lets focus changes anywhere inside the surface reach it, including
             // focus on a field's inner text element.
-            surface.RegisterCallback<FocusInEvent>(_ =>
+            surface.RegisterCallback<FocusInEvent>(evt =>
             {
-                TextField field = FieldOf(_.target as VisualElement);
+                TextField field = FieldOf(evt.target as VisualElement);
                 if (field == null)
                 {
                     return;
@@ -52,11 +52,11 @@ namespace Selbevan.Client
                 watch.Poll.Resume();
                 Adjust(watch);
             }, TrickleDown.TrickleDown);
-            surface.RegisterCallback<FocusOutEvent>(_ =>
+            surface.RegisterCallback<FocusOutEvent>(evt =>
             {
                 // Focus leaving some other element must not drop the lift held for the field still
                 // being edited.
-                if (watch.Field == null || FieldOf(_.target as VisualElement) != watch.Field)
+                if (watch.Field == null || FieldOf(evt.target as VisualElement) != watch.Field)
                 {
                     return;
                 }
