@@ -149,13 +149,13 @@ namespace Selbevan.Client
                 return;
             }
             float panelH = field.panel.visualTree.layout.height;
-            Rect field0 = field.worldBound;
+            Rect bounds = field.worldBound;
             // worldBound already includes the current lift, so adding it back gives the field's
             // position when unshifted.
-            float current = field0.yMin + watch.Lift;
+            float current = bounds.yMin + watch.Lift;
             // Lift needed so the field's bottom plus Margin clears the keyboard top; for example
             // yMax 700, panel 800, keyboard 300 gives 700 + 14 - 500 = 214.
-            float needed = field0.yMax + watch.Lift + Margin - (panelH - keyboard);
+            float needed = bounds.yMax + watch.Lift + Margin - (panelH - keyboard);
             // Capped at 4 units less than the field's unshifted top, so a tall field is never
             // pushed past the top of the panel.
             needed = Mathf.Clamp(needed, 0f, Mathf.Max(0f, current - 4f));
