@@ -338,13 +338,13 @@ namespace Selbevan.Client
                     // session id was ever recorded (a refused proposal); a stale end from another
                     // session gets an empty name.
                     var current = msg.TradeEnded.SessionId == sessionId || sessionId == 0;
-                    var ended = current ? partnerName : "";
-                    var end = msg.TradeEnded.Reason;
+                    var partner = current ? partnerName : "";
+                    var reason = msg.TradeEnded.Reason;
                     // For the current session, Hide runs before the toast, so the notice comes after
                     // the window is gone. A reason of "completed" shows as a normal toast, and any
                     // other reason shows as an error.
                     if (current) Hide();
-                    session.Notify(EndedMessage(end, ended), end != "completed");
+                    session.Notify(EndedMessage(reason, partner), reason != "completed");
                     break;
                 case ServerMessage.PayloadOneofCase.TradeActionResult:
                     OnResult(msg.TradeActionResult);
