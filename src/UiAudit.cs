@@ -20,11 +20,10 @@ namespace Selbevan.Client
             // a device height other than the current window's.
             float height = float.TryParse(SelbevanApp.Arg("-pt-height") ?? "", NumberStyles.Float, CultureInfo.InvariantCulture, out float arg)
                 ? arg : Screen.height;
-            var layout = root.panel.visualTree.layout;
+            var screen = root.panel.visualTree.layout;
             // Points per layout unit. For example, a 2532-high target over an 844-high panel gives
             // 3, and 1 is used when the panel has no height yet.
-            float unit = layout.height > 0 ? height / layout.height : 1f;
-            var screen = root.panel.visualTree.layout;
+            float unit = screen.height > 0 ? height / screen.height : 1f;
             var sb = new StringBuilder();
             sb.Append("{\"shot\":").Append(Json(shot)).Append(",\"ptPerUnit\":").Append(F(unit)).Append(",\"small\":[");
             bool first = true;
