@@ -114,9 +114,9 @@ namespace Selbevan.Client
             float radius = bossStore.ArenaRadius;
             // The ring shows only while the status marks the arena active and the store reports a
             // positive radius.
-            bool enraged = st != null && st.ArenaActive && radius > 0;
-            arenaRing.enabled = arenaGlow.enabled = enraged;
-            if (enraged)
+            bool arenaShown = st != null && st.ArenaActive && radius > 0;
+            arenaRing.enabled = arenaGlow.enabled = arenaShown;
+            if (arenaShown)
             {
                 var at = ToUnity(st.ArenaX, st.ArenaY);
                 arenaRing.transform.position = arenaGlow.transform.position = at;
