@@ -544,10 +544,10 @@ namespace Selbevan.Client
             if (e.Kind == EntityKind.Projectile) return new Color(1, 0.6f, 0.25f);
             // Drones take their owner's faction colour. Players without an identity or faction get
             // the default blue.
-            var of = e.Kind == EntityKind.Drone ? e.OwnerEntity : e.Id;
-            if (session.Identities.TryGetValue(of, out var id))
+            var ownerId = e.Kind == EntityKind.Drone ? e.OwnerEntity : e.Id;
+            if (session.Identities.TryGetValue(ownerId, out var identity))
             {
-                var f = session.Faction(id.FactionId);
+                var f = session.Faction(identity.FactionId);
                 if (f != null) return Theme.Token(f.ColorToken);
             }
             return new Color(0.6f, 0.8f, 1f);
