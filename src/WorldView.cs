@@ -1941,11 +1941,11 @@ namespace Selbevan.Client
             root.localPosition = ToUnity(lm.X, lm.Y);
 
             // Hull art keyed by the last segment of the landmark id.
-            var shortId = lm.Id ?? "";
+            var landmarkId = lm.Id ?? "";
             // The art key is the segment after the last '/' or '.'. "a/b.station_x" gives
             // "station-station-x".
-            int id = Mathf.Max(shortId.LastIndexOf('/'), shortId.LastIndexOf('.'));
-            var hull = Shapes.World("station-" + (id >= 0 ? shortId.Substring(id + 1) : shortId).Replace('_', '-'));
+            int lastSeparator = Mathf.Max(landmarkId.LastIndexOf('/'), landmarkId.LastIndexOf('.'));
+            var hull = Shapes.World("station-" + (lastSeparator >= 0 ? landmarkId.Substring(lastSeparator + 1) : landmarkId).Replace('_', '-'));
             if (hull != null)
             {
                 var art = Shapes.NewSprite("body", root, hull, OrderStation + 2, false);
@@ -1962,9 +1962,9 @@ namespace Selbevan.Client
                 }
                 else
                 {
-                    var lamp = shortId.EndsWith("citadel")
+                    var lamp = landmarkId.EndsWith("citadel")
                         ? new Color(0.62f, 0.72f, 1f)
-                        : shortId.EndsWith("outpost") ? new Color(0.45f, 0.95f, 0.9f) : Theme.Accent;
+                        : landmarkId.EndsWith("outpost") ? new Color(0.45f, 0.95f, 0.9f) : Theme.Accent;
                     for (int i = 0; i < 8; i++)
                     {
                         float pa = i * Mathf.PI / 4f, beacon = r * StationDrawnPerRadius * (i % 2 == 0 ? 0.47f : 0.3f);
