@@ -2031,9 +2031,9 @@ namespace Selbevan.Client
 
         void BuildPortal(Landmark lm)
         {
-            var desc = new GameObject("Portal " + lm.Id).transform;
-            desc.SetParent(landmarkRoot, false);
-            desc.localPosition = ToUnity(lm.X, lm.Y);
+            var root = new GameObject("Portal " + lm.Id).transform;
+            root.SetParent(landmarkRoot, false);
+            root.localPosition = ToUnity(lm.X, lm.Y);
             var dest = lm.DestinationSectorId ?? "";
             // Portals into anomalies ("@anomaly:" destinations) use their own art.
             var beacon = dest.StartsWith("@anomaly:")
@@ -2042,7 +2042,7 @@ namespace Selbevan.Client
             var beaconArt = beacon != null ? Shapes.World(beacon) : null;
             // Anomaly art draws at 3x PortalRadius (138); the regular ring at 2.4x (110.4).
             var diameter = PortalRadius * (beaconArt != null ? 3f : 2.4f);
-            var aura = Flipbook.Add(beacon ?? "portal", desc, OrderPortal, false, 12f);
+            var aura = Flipbook.Add(beacon ?? "portal", root, OrderPortal, false, 12f);
             if (aura != null)
             {
                 Shapes.Fit(aura, diameter);
@@ -2050,15 +2050,15 @@ namespace Selbevan.Client
             }
             else
             {
-                var membrane = Shapes.NewSprite("membrane", desc, Shapes.World("portal-membran"), OrderPortal, true);
+                var membrane = Shapes.NewSprite("membrane", root, Shapes.World("portal-membran"), OrderPortal, true);
                 Shapes.Fit(membrane, PortalRadius * 2f);
                 membrane.color = new Color(1, 1, 1, 0.5f);
                 spinners.Add((membrane.transform, -22f));
             }
-            var ring = Shapes.NewSprite("ring", desc, beaconArt ?? Shapes.World("portal"), OrderPortal + 1, false);
+            var ring = Shapes.NewSprite("ring", root, beaconArt ?? Shapes.World("portal"), OrderPortal + 1, false);
             Shapes.Fit(ring, diameter);
             if (beaconArt != null) spinners.Add((ring.transform, 6f));
-            var halo = Shapes.NewSprite("aura", desc, Shapes.Glow, OrderPortal - 1, true);
+            var halo = Shapes.NewSprite("aura", root, Shapes.Glow, OrderPortal - 1, true);
             halo.sharedMaterial = glowMaterial;
             halo.color = new Color(Theme.PortalGlow.r, Theme.PortalGlow.g, Theme.PortalGlow.b, 0.28f);
             pulsers.Add((halo.transform, PortalRadius * 3.2f, PortalRadius * 4.2f, 1.1f, 0f));
