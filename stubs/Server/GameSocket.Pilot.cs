@@ -377,12 +377,12 @@ public sealed partial class GameSocket
     private string ClaimPass(int level, SeasonPassTrack track)
     {
         var pass = Pass();
-        var rank = pass.Levels.FirstOrDefault(l => l.Level == level);
-        if (rank == null || track == SeasonPassTrack.Unspecified) return "unknown_item";
+        var passLevel = pass.Levels.FirstOrDefault(l => l.Level == level);
+        if (passLevel == null || track == SeasonPassTrack.Unspecified) return "unknown_item";
         if (level > pass.Level) return "pass_level_not_reached";
         if (track == SeasonPassTrack.Premium && !pass.PremiumUnlocked) return "pass_not_unlocked";
         if (Record.Claims.Any(c => c.Level == level && c.Track == track)) return "already_claimed";
-        var reward = track == SeasonPassTrack.Free ? rank.Free : rank.Premium;
+        var reward = track == SeasonPassTrack.Free ? passLevel.Free : passLevel.Premium;
         var state = pilot.State;
         state.Money += reward.Money;
         state.PremiumCurrency += reward.Premium;
