@@ -1314,10 +1314,10 @@ namespace Selbevan.Client
                     K.Icon(glyph, 44f, locked ? Theme.TextMuted : Theme.TextPrimary)
                         .Cls(Flex.D_Tier__Art).In(card);
                 string tierName = I18n.T("shop.moduleLevel", ("level", t.Level));
-                var name = K.Box(Flex.Row).In(card);
-                K.Text(tierName, Flex.T16, Flex.T_Medium).Cls(Flex.Grow).In(name);
-                if (got) K.Icon("check", 16f, Theme.Success).In(name);
-                else if (locked) K.Icon("lock", 14f, Theme.TextMuted).In(name);
+                var nameRow = K.Box(Flex.Row).In(card);
+                K.Text(tierName, Flex.T16, Flex.T_Medium).Cls(Flex.Grow).In(nameRow);
+                if (got) K.Icon("check", 16f, Theme.Success).In(nameRow);
+                else if (locked) K.Icon("lock", 14f, Theme.TextMuted).In(nameRow);
                 K.Text(locked ? I18n.T("ui.fromLevel", ("level", t.MinLevel))
                                : Effect(t), locked ? Flex.CMuted : Flex.C2, Flex.T12, Flex.Wrap, Flex.Mt4).In(card);
                 K.Spacer().In(card);
