@@ -220,9 +220,9 @@ namespace Selbevan.Client
                 Ui.In<Label>(K.Section(I18n.T("ui.mail.attachments")), col);
                 foreach (var a in m.Attachments)
                 {
-                    var crow = Ui.In<VisualElement>(K.Box("d-row", "mb-8"), col);
-                    Ui.In<VisualElement>(Ui.Cls(AttachmentIcon(a, 32f), "mr-12"), crow);
-                    Ui.In<Label>(K.Text(AttachmentText(a), "t-14", "t-medium", "wrap", "grow"), crow);
+                    var row = Ui.In<VisualElement>(K.Box("d-row", "mb-8"), col);
+                    Ui.In<VisualElement>(Ui.Cls(AttachmentIcon(a, 32f), "mr-12"), row);
+                    Ui.In<Label>(K.Text(AttachmentText(a), "t-14", "t-medium", "wrap", "grow"), row);
                 }
 
                 var take = Ui.In<VisualElement>(K.Row("mb-12"), col);
@@ -468,16 +468,16 @@ namespace Selbevan.Client
                     return;
                 }
 
-                var lines2 = new List<MailAttachmentLine>();
+                var attachmentLines = new List<MailAttachmentLine>();
                 // Away from a station goods are dropped from the letter even if still listed,
                 // matching the money rule.
                 if (docked)
                     foreach (var (g, q) in attached)
-                        lines2.Add(new MailAttachmentLine { ItemKind = g.Kind, ItemId = g.Id, Quantity = q });
+                        attachmentLines.Add(new MailAttachmentLine { ItemKind = g.Kind, ItemId = g.Id, Quantity = q });
 
                 // Let go of the keyboard before sending.
                 App.BlurText();
-                store.Send(recipient.Trim(), subject.Trim(), body, docked ? amount : 0, lines2);
+                store.Send(recipient.Trim(), subject.Trim(), body, docked ? amount : 0, attachmentLines);
             }, K.Tone.Primary, K.Size.L, "mail"), col)
                 .SetEnabled(!store.Busy);
         }

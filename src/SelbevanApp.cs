@@ -20,15 +20,13 @@ namespace Selbevan.Client
 
         static string LoadServer()
         {
-            var t = Resources.Load<TextAsset>("server");
+            var asset = Resources.Load<TextAsset>("server");
             // A missing "server" resource yields "", which fails the "http" test below and falls
             // back to the built-in origin. The trailing slash is trimmed so that paths like
             // "/legal/x" can be appended directly.
-            var u = (t != null ? t.text.Trim().TrimEnd('/') : "");
-            string r;
-            r = u.StartsWith("http") ? u : "https://cosmos.dev.example";
-            defaultServer = r;
-            return r;
+            var url = (asset != null ? asset.text.Trim().TrimEnd('/') : "");
+            defaultServer = url.StartsWith("http") ? url : "https://cosmos.dev.example";
+            return defaultServer;
         }
         static Dictionary<string, string> legalPaths;
 
@@ -385,27 +383,22 @@ namespace Selbevan.Client
                 {
                     return;
                 }
-                var o = "ui.gfx.autoLowered";
-                var tuples = new (string, object)[1];
-                var p = 0;
-                var n = "preset";
-                string path;
+                string key;
                 switch (preset)
                 {
                     case Gfx.Preset.Balanced:
-                        path = "ui.gfx.balanced";
+                        key = "ui.gfx.balanced";
                         break;
                     case Gfx.Preset.Low:
-                        path = "ui.gfx.low";
+                        key = "ui.gfx.low";
                         break;
                     // Ultra never reaches this branch in practice, but any preset not listed here
                     // is reported with the "high" label.
                     default:
-                        path = "ui.gfx.high";
+                        key = "ui.gfx.high";
                         break;
                 }
-                tuples[p] = (n, I18n.T(path));
-                s.Notify(I18n.T(o, tuples), false);
+                s.Notify(I18n.T("ui.gfx.autoLowered", ("preset", I18n.T(key))), false);
             };
             // The window mode is applied only for a real desktop player. The editor, explicit
             // screen sizes, device previews and autopilot keep the window Unity gave them.
@@ -571,8 +564,7 @@ namespace Selbevan.Client
             root.Add(death.Root);
 
             Maps = new MapStore(Session);
-            var maps = Maps;
-            Nav = new NavTarget(Session, maps);
+            Nav = new NavTarget(Session, Maps);
             Stations = new StationStore(Session);
             Auctions = new AuctionStore(Session);
             Handbook = new HandbookStore(Session);
@@ -585,7 +577,7 @@ namespace Selbevan.Client
             Arena = new ArenaStore(Session);
             Profiles = new ProfileStore(Session);
             Shell = new CommandShell(Session, this);
-            Shell.Use(NavTree.Build(Session, this, Social, maps, Stations, Auctions));
+            Shell.Use(NavTree.Build(Session, this, Social, Maps, Stations, Auctions));
             root.Add(Shell.Root);
             Trade = new TradeDialog(Session, this);
             root.Add(Trade.Root);
@@ -690,7 +682,7 @@ namespace Selbevan.Client
             }
             var player = Session.Player;
             var prior = RememberedLogin.Load() ?? new RememberedLogin();
-            var session = Api.SessionToken;
+            var token = Api.SessionToken;
             // The ship and level saved on the card carry over only while the same username logs in
             // again. A different account starts from an empty ship and level 0.
             var sameAccount = prior.username == account.username;
@@ -705,7 +697,7 @@ namespace Selbevan.Client
             }
             // The prefs are written only when one of these fields changes. Repeated state changes
             // with the same values cost nothing.
-            var signature = Api.BaseUrl + "|" + account.username + "|" + account.faction_id + "|" + shipSprite + "|" + level + "|" + session;
+            var signature = Api.BaseUrl + "|" + account.username + "|" + account.faction_id + "|" + shipSprite + "|" + level + "|" + token;
             if (signature == rememberedSignature)
             {
                 return;
@@ -725,9 +717,9 @@ namespace Selbevan.Client
             prior.level = level;
             // An empty token keeps the earlier saved session on native builds. On the web the
             // placeholder "browser" is stored instead.
-            if (session.Length > 0)
+            if (token.Length > 0)
             {
-                prior.session = session;
+                prior.session = token;
             }
             else if (IsWeb)
             {
@@ -920,16 +912,15 @@ namespace Selbevan.Client
         void ApplySafeArea()
         {
             var safe = SafeArea;
-            var root_height = root.resolvedStyle.height;
+            var rootHeight = root.resolvedStyle.height;
             // Layout is skipped until the root has a real height, and it is redone only when the
             // safe area changes. The preview notch is therefore computed once per change.
             if (safe == appliedSafeArea || root.panel == null || Screen.width == 0 || Screen.height == 0
-                || float.IsNaN(root_height) || root_height <= 0f)
+                || float.IsNaN(rootHeight) || rootHeight <= 0f)
             {
                 return;
             }
             appliedSafeArea = safe;
-            var rootHeight = root_height;
             // Converts pixels to panel units. Example: a panel height of 480 on a 1080-pixel
             // screen gives 0.444.
             var scale = rootHeight / Screen.height;

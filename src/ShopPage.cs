@@ -402,7 +402,7 @@ namespace Selbevan.Client
             /// <summary>How many units the purchase buys; the price is per
             /// unit, so the quote scales by it.</summary>
             public long Count = 1;
-            public bool Two => Prices.Length > 1;
+            public bool TwoCurrencies => Prices.Length > 1;
         }
 
         private Deal DealOf(string key, PriceTag[] prices, Discount discount, long count = 1)
@@ -655,7 +655,7 @@ namespace Selbevan.Client
             var buy = frame.Foot;
             K.Spacer().In(buy);
             NoticeInto(buy, Flex.Mb12);
-            if (deal.Two)
+            if (deal.TwoCurrencies)
             {
                 K.Text(I18n.T("ui.prices.payWith"), Flex.CMuted, Flex.T12, Flex.Mb4).In(buy);
                 CurrencyToggle(deal).Cls(Flex.Mb12).In(buy);
@@ -740,7 +740,7 @@ namespace Selbevan.Client
             }
             // With two coins the toggle replaces the single price line, since it already shows
             // each coin's amount.
-            if (deal.Two) CurrencyToggle(deal).In(info);
+            if (deal.TwoCurrencies) CurrencyToggle(deal).In(info);
             else
             {
                 var priceLine = K.Box(Flex.Row).In(info);
@@ -1191,13 +1191,13 @@ namespace Selbevan.Client
                 bool shown = kind == selectedKind;
                 stage.AddLeader(spot.at, spot.elbow, shown);
                 var kindTiers = Tiers(kind);
-                int owned = 0;
+                int fittedLevel = 0;
                 foreach (var t in kindTiers)
-                    if (Fitted(t.Id, true) > 0) owned = Math.Max(owned, t.Level);
+                    if (Fitted(t.Id, true) > 0) fittedLevel = Math.Max(fittedLevel, t.Level);
                 var label = K.Text(
                     (kindTiers.Count > 0 ? I18n.Def("modules", kindTiers[0].NameKey) : kind.ToString())
                     + "\n" + (SlotsFor(active, kind) <= 0 ? "–"
-                    : owned > 0 ? I18n.T("shop.moduleLevel", ("level", owned))
+                    : fittedLevel > 0 ? I18n.T("shop.moduleLevel", ("level", fittedLevel))
                     : I18n.T("shop.slotEmpty")),
                     Flex.D_Hp_Label);
                 if (shown) label.AddToClassList(Flex.D_Hp_Label__On);
@@ -1262,17 +1262,16 @@ namespace Selbevan.Client
 
             // This floor on the maximum keeps tier.Bonus / max defined when every tier's bonus is
             // zero.
-            double max = 0.0001, fitted = 0;
+            double max = 0.0001;
             foreach (var t in tiersOfKind) max = Math.Max(max, t.Bonus);
-            fitted = fittedBonus;
             // A fractional bonus is shown as a percentage. A bonus of 0.15 reads "+15 %", and the
             // difference against the fitted tier is scaled the same way.
             double unit = tier.BonusUnit == BonusUnit.Fraction ? 100 : 1;
             string suffix = tier.BonusUnit == BonusUnit.Fraction ? " %" : "";
             new CompareRow(I18n.Def("modules", tier.NameKey),
                 "+" + (tier.Bonus * unit).ToString("0.##") + suffix,
-                (tier.Bonus - fitted) * unit,
-                (float)(tier.Bonus / max), (float)(fitted / max)).In(buy);
+                (tier.Bonus - fittedBonus) * unit,
+                (float)(tier.Bonus / max), (float)(fittedBonus / max)).In(buy);
 
             int ownedCount = Owned(tier.Id);
             K.KeyValue(I18n.T("shop.ownedBadge"), ownedCount.ToString()).In(buy);
@@ -1315,10 +1314,10 @@ namespace Selbevan.Client
                     K.Icon(glyph, 44f, locked ? Theme.TextMuted : Theme.TextPrimary)
                         .Cls(Flex.D_Tier__Art).In(card);
                 string tierName = I18n.T("shop.moduleLevel", ("level", t.Level));
-                var name = K.Box(Flex.Row).In(card);
-                K.Text(tierName, Flex.T16, Flex.T_Medium).Cls(Flex.Grow).In(name);
-                if (got) K.Icon("check", 16f, Theme.Success).In(name);
-                else if (locked) K.Icon("lock", 14f, Theme.TextMuted).In(name);
+                var nameRow = K.Box(Flex.Row).In(card);
+                K.Text(tierName, Flex.T16, Flex.T_Medium).Cls(Flex.Grow).In(nameRow);
+                if (got) K.Icon("check", 16f, Theme.Success).In(nameRow);
+                else if (locked) K.Icon("lock", 14f, Theme.TextMuted).In(nameRow);
                 K.Text(locked ? I18n.T("ui.fromLevel", ("level", t.MinLevel))
                                : Effect(t), locked ? Flex.CMuted : Flex.C2, Flex.T12, Flex.Wrap, Flex.Mt4).In(card);
                 K.Spacer().In(card);

@@ -114,9 +114,9 @@ namespace Selbevan.Client
             float radius = bossStore.ArenaRadius;
             // The ring shows only while the status marks the arena active and the store reports a
             // positive radius.
-            bool enraged = st != null && st.ArenaActive && radius > 0;
-            arenaRing.enabled = arenaGlow.enabled = enraged;
-            if (enraged)
+            bool arenaShown = st != null && st.ArenaActive && radius > 0;
+            arenaRing.enabled = arenaGlow.enabled = arenaShown;
+            if (arenaShown)
             {
                 var at = ToUnity(st.ArenaX, st.ArenaY);
                 arenaRing.transform.position = arenaGlow.transform.position = at;
@@ -544,10 +544,10 @@ namespace Selbevan.Client
             if (e.Kind == EntityKind.Projectile) return new Color(1, 0.6f, 0.25f);
             // Drones take their owner's faction colour. Players without an identity or faction get
             // the default blue.
-            var of = e.Kind == EntityKind.Drone ? e.OwnerEntity : e.Id;
-            if (session.Identities.TryGetValue(of, out var id))
+            var ownerId = e.Kind == EntityKind.Drone ? e.OwnerEntity : e.Id;
+            if (session.Identities.TryGetValue(ownerId, out var identity))
             {
-                var f = session.Faction(id.FactionId);
+                var f = session.Faction(identity.FactionId);
                 if (f != null) return Theme.Token(f.ColorToken);
             }
             return new Color(0.6f, 0.8f, 1f);
@@ -661,7 +661,7 @@ namespace Selbevan.Client
                     var color = byMe ? new Color(1, 0.82f, 0.45f) : haveSource && sv.Hostile ? new Color(1, 0.3f, 0.35f) : new Color(0.45f, 0.8f, 1f);
                     // Hit art is jittered by at most 8 units or a fifth of the target size,
                     // whichever is smaller.
-                    var burstAt = at + (Vector2)UnityEngine.Random.insideUnitCircle * Mathf.Min(8f, tv.Size * 0.2f);
+                    var burstAt = at + UnityEngine.Random.insideUnitCircle * Mathf.Min(8f, tv.Size * 0.2f);
                     bool rocket = IsProjectileCause(ev.CauseId);
                     var ammoId = ShotLook(ev.AmmoId, byMe, haveSource && sv.Hostile, rocket);
                     // Beams draw only for a known source at least one unit away, and never for
@@ -870,11 +870,11 @@ namespace Selbevan.Client
                 var coreTint = Color.Lerp(color, Color.white, 0.35f);
                 core.color = coreTint;
                 core.transform.SetPositionAndRotation(centre, rotation * Quaternion.Euler(0, 0, 90));
-                var suz = artCore.bounds.size;
+                var size = artCore.bounds.size;
                 // The art is rotated 90°, so local x is width and y is length. Width 3 is divided
                 // by 1% of the sprite width, and length by 73% of its height. The sprite's drawn
                 // core is presumably those fractions of the image.
-                var scale = new Vector3(3f / (suz.x * 0.01f), beamLength / (suz.y * 0.73f), 1);
+                var scale = new Vector3(3f / (size.x * 0.01f), beamLength / (size.y * 0.73f), 1);
                 core.transform.localScale = scale;
                 effects.Add(new Effect
                 {
@@ -1442,7 +1442,7 @@ namespace Selbevan.Client
                     var color = ev.SourceEntityId == session.SelfId ? new Color(1, 0.82f, 0.45f) : new Color(1, 0.3f, 0.35f);
                     // A jitter of up to 35% of the structure radius, so repeated hits do not land
                     // on one point.
-                    var burstAt = v.Position + (Vector2)UnityEngine.Random.insideUnitCircle * (v.Radius * 0.7f * 0.5f);
+                    var burstAt = v.Position + UnityEngine.Random.insideUnitCircle * (v.Radius * 0.7f * 0.5f);
                     bool rocket = IsProjectileCause(ev.CauseId);
                     if (ev.SourceEntityId != 0 && (from - v.Position).sqrMagnitude > 1 && !rocket)
                     {
@@ -1941,11 +1941,11 @@ namespace Selbevan.Client
             root.localPosition = ToUnity(lm.X, lm.Y);
 
             // Hull art keyed by the last segment of the landmark id.
-            var shortId = lm.Id ?? "";
+            var landmarkId = lm.Id ?? "";
             // The art key is the segment after the last '/' or '.'. "a/b.station_x" gives
             // "station-station-x".
-            int id = Mathf.Max(shortId.LastIndexOf('/'), shortId.LastIndexOf('.'));
-            var hull = Shapes.World("station-" + (id >= 0 ? shortId.Substring(id + 1) : shortId).Replace('_', '-'));
+            int lastSeparator = Mathf.Max(landmarkId.LastIndexOf('/'), landmarkId.LastIndexOf('.'));
+            var hull = Shapes.World("station-" + (lastSeparator >= 0 ? landmarkId.Substring(lastSeparator + 1) : landmarkId).Replace('_', '-'));
             if (hull != null)
             {
                 var art = Shapes.NewSprite("body", root, hull, OrderStation + 2, false);
@@ -1962,9 +1962,9 @@ namespace Selbevan.Client
                 }
                 else
                 {
-                    var lamp = shortId.EndsWith("citadel")
+                    var lamp = landmarkId.EndsWith("citadel")
                         ? new Color(0.62f, 0.72f, 1f)
-                        : shortId.EndsWith("outpost") ? new Color(0.45f, 0.95f, 0.9f) : Theme.Accent;
+                        : landmarkId.EndsWith("outpost") ? new Color(0.45f, 0.95f, 0.9f) : Theme.Accent;
                     for (int i = 0; i < 8; i++)
                     {
                         float pa = i * Mathf.PI / 4f, beacon = r * StationDrawnPerRadius * (i % 2 == 0 ? 0.47f : 0.3f);
@@ -2031,9 +2031,9 @@ namespace Selbevan.Client
 
         void BuildPortal(Landmark lm)
         {
-            var desc = new GameObject("Portal " + lm.Id).transform;
-            desc.SetParent(landmarkRoot, false);
-            desc.localPosition = ToUnity(lm.X, lm.Y);
+            var root = new GameObject("Portal " + lm.Id).transform;
+            root.SetParent(landmarkRoot, false);
+            root.localPosition = ToUnity(lm.X, lm.Y);
             var dest = lm.DestinationSectorId ?? "";
             // Portals into anomalies ("@anomaly:" destinations) use their own art.
             var beacon = dest.StartsWith("@anomaly:")
@@ -2042,7 +2042,7 @@ namespace Selbevan.Client
             var beaconArt = beacon != null ? Shapes.World(beacon) : null;
             // Anomaly art draws at 3x PortalRadius (138); the regular ring at 2.4x (110.4).
             var diameter = PortalRadius * (beaconArt != null ? 3f : 2.4f);
-            var aura = Flipbook.Add(beacon ?? "portal", desc, OrderPortal, false, 12f);
+            var aura = Flipbook.Add(beacon ?? "portal", root, OrderPortal, false, 12f);
             if (aura != null)
             {
                 Shapes.Fit(aura, diameter);
@@ -2050,15 +2050,15 @@ namespace Selbevan.Client
             }
             else
             {
-                var membrane = Shapes.NewSprite("membrane", desc, Shapes.World("portal-membran"), OrderPortal, true);
+                var membrane = Shapes.NewSprite("membrane", root, Shapes.World("portal-membran"), OrderPortal, true);
                 Shapes.Fit(membrane, PortalRadius * 2f);
                 membrane.color = new Color(1, 1, 1, 0.5f);
                 spinners.Add((membrane.transform, -22f));
             }
-            var ring = Shapes.NewSprite("ring", desc, beaconArt ?? Shapes.World("portal"), OrderPortal + 1, false);
+            var ring = Shapes.NewSprite("ring", root, beaconArt ?? Shapes.World("portal"), OrderPortal + 1, false);
             Shapes.Fit(ring, diameter);
             if (beaconArt != null) spinners.Add((ring.transform, 6f));
-            var halo = Shapes.NewSprite("aura", desc, Shapes.Glow, OrderPortal - 1, true);
+            var halo = Shapes.NewSprite("aura", root, Shapes.Glow, OrderPortal - 1, true);
             halo.sharedMaterial = glowMaterial;
             halo.color = new Color(Theme.PortalGlow.r, Theme.PortalGlow.g, Theme.PortalGlow.b, 0.28f);
             pulsers.Add((halo.transform, PortalRadius * 3.2f, PortalRadius * 4.2f, 1.1f, 0f));
