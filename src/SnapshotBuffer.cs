@@ -182,11 +182,7 @@ namespace Selbevan.Client
                 e.Y = a.Y + (b.Y - a.Y) * alpha;
                 // Turns the short way round: from 350° to 10° it turns +20°, not −340°.
                 e.Rotation = a.Rotation + NormalizeAngle(b.Rotation - a.Rotation) * alpha;
-                if (extrapolated.TryGetValue(kv.Key, out var p))
-                {
-                    corrections[kv.Key] = (p.x - e.X, p.y - e.Y);
-                    extrapolated.Remove(kv.Key);
-                }
+                if (extrapolated.TryGetValue(kv.Key, out var p)) corrections[kv.Key] = (p.x - e.X, p.y - e.Y);
                 ApplyCorrection(ref e);
                 result.Add(e);
             }
